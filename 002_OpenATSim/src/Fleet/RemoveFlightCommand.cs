@@ -1,0 +1,69 @@
+using OpenAT.Sim.Airport;
+using OpenAT.Sim.Core;
+using OpenAT.Sim.Contracts;
+
+namespace OpenAT.Sim.Fleet
+{
+    /// <summary>Deletes one upcoming flight of a plane. The slot is cleared
+    /// and the plane's plan is re-checked.</summary>
+    public sealed class RemoveFlightCommand : PlayerCommand
+    {
+        public int PlaneId;
+        public int EntryIndex;
+
+        public RemoveFlightCommand(int player, int planeId, int entryIndex) : base(player)
+        { PlaneId = planeId; EntryIndex = entryIndex; }
+
+        protected override CommandResult Check(World w, Player p)
+        {
+            var pl = p.Planes.Find(PlaneId);
+            if (pl == null) return CommandResult.Fail("no-plane");
+            if (EntryIndex < 0 || EntryIndex >= 60) return CommandResult.Fail("bad-entry");
+            var e = pl.Plan.Entries[EntryIndex];
+            // Empty and kind 3 slots cannot be removed; nor can flights already started.
+            if (e.Kind == 0 || e.Kind == 3) return CommandResult.Fail("bad-entry");
+            if (!e.IsFuture(w.Clock.Date, w.Clock.Hour))
+                return CommandResult.Fail("too-late");
+            return CommandResult.Success;
+        }
+
+        protected override void Do(World w, Player p)
+        {
+            var pl = p.Planes.Find(PlaneId);
+            // Only the kind is reset, and AfterEdit then refreshes pointers and checks.
+            pl.Plan.Entries[EntryIndex].Kind = 0;
+            FlightPlanner.AfterEdit(w, p, pl, true);
+        }
+    }
+
+    /// <summary>Removes every future flight of a plane, then refreshes the
+    /// plan pointers, contract and freight accounting and the plan check.</summary>
+    public sealed class ClearPlanCommand : PlayerCommand
+    {
+        public int PlaneId;
+        public ClearPlanCommand(int player, int planeId) : base(player) => PlaneId = planeId;
+
+        protected override CommandResult Check(World w, Player p)
+            => p.Planes.Find(PlaneId) != null ? CommandResult.Success : CommandResult.Fail("no-plane");
+
+        protected override void Do(World w, Player p)
+        {
+            var pl = p.Planes.Find(PlaneId);
+            var entries = pl.Plan.Entries;
+            // Only future flights are cleared, so flights already flown or under way stay in the
+            // plan.
+            for (int i = 59; i >= 0; i--)
+            {
+                ref var e = ref entries[i];
+                if (e.Kind != 0 && e.IsFuture(w.Clock.Date, w.Clock.Hour))
+                    e.Kind = 0;
+            }
+            // Pointers are updated before contract and freight usage is recounted, and the plan
+            // check runs last.
+            pl.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
+            ContractUsage.UpdateContracts(w, p);
+            ContractUsage.UpdateFreight(w, p);
+            FlightPlanner.Check(w, p, pl, false, true);
+        }
+    }
+}

@@ -1,0 +1,94 @@
+namespace OpenAT.Sim
+{
+    /// <summary>
+    /// Game settings as shown on the settings tab: display and control options plus
+    /// individually switchable fixes to the original game's arithmetic and data
+    /// handling. Clone returns an independent copy.
+    /// </summary>
+    public sealed class GameOptions
+    {
+        /// <summary>
+        /// Fields are plain values, so the shallow copy made by Clone fully separates two
+        /// instances.
+        /// </summary>
+        public bool RandomStartDay = true;
+        public bool ShortBriefing = true;        // ☑ SHORT BRIEFING
+        public bool Autosave = true;             // ☑ BACKUP CURRENT GAME
+        public bool FixLoanInterest = true;        // F17 lower credit line
+
+        // ── Arithmetic/data fixes of the original game's behaviour. ──
+        public bool FixFirstClassDemand = true;    // AND CL,0FE => CL,0FA -> 97F97/97FC1
+        /// <summary>
+        /// Every flag in this block starts on; turning one off returns that single rule to the
+        /// original game's behaviour without affecting the others.
+        /// </summary>
+        public bool FixComputerBonusAbs = true;    // unique abs trigger -> 6096/609C/6366/636C
+        public bool FixCreditLimit = true;         // F18 higher DOS predicate -> 3F783
+        public bool FixOverdraftInterest = true;   // F19 overdue 2% -> 3F992
+        public bool FixLoanRepayCash = true;       // F31 cash concept inversion -> 3F032
+        public bool FixShareSaleFee = true;        // F32 effective gross fee -> 72D08
+        public bool FixDividendStatistics = true;  // F34 dividends in revenue, not profit -> CAE9/CAD5
+        public bool FixDilutionFreeFloat = true;   // F35 stale cap base -> 280E0
+        public bool FixShareIssueRounding = true;  // F36 straight per-share rounding -> 281C7
+        public bool FixProfitMissionProgress = true; // F37 high numeric id -> 79336/79357
+        public bool FixFinanceAdvisorPerk = true;  // F38 finance text/runtime dispatch -> 21D9A
+        public bool FixCrewMapping = true;         // F39 unused train commands -> select cabin crew
+        public bool FixFreightTonnageCount = true; // F40 count tonnage in freight mission counter
+        public bool FixOutOfGatesCounter = true;   // F41 omit cargo-delay marker -> 54C1D
+        public bool FixPasteCabinEquipment = true; // F42 MXY fields -> IX fields
+        /// <summary>
+        /// Repair costs are clamped at 65535, the largest unsigned 16-bit value, so a large cost
+        /// stops at that ceiling instead of wrapping to a small number.
+        /// </summary>
+        public bool FixRepairCostOverflow = true;  // F43 clamp cost at 65535 -> 5AAE0
+        public bool FixHiddenBonusDeduction = true; // F44 subtract cents before split -> 7310A
+        /// <summary>
+        /// Minutes carry into a full hour at 60, so flight time past 59 minutes adds an hour rather
+        /// than wrapping.
+        /// </summary>
+        public bool FixFlightHourWrap = true;      // F45 60-minute carry -> 6098E/6B5EA
+        public bool FixMissionBranchTries = true;  // F46 use current mission tries -> 761B5
+        public bool FixRouteAvgFlown = true;       // F47 success count as successful hours -> 7160F
+        public bool FixStatisticsDayShift = true;  // F48 520/530/540/550 day base -> CBBC
+        public bool FixHallWestboundLane = true;   // F49 hall aircraft flipHorizontal..westbound -> 58ADB
+        /// <summary>
+        /// Applies to the same routine as FixHallWestboundLane; the two flags are separate so each
+        /// hall change can be switched alone.
+        /// </summary>
+        public bool FixHallWaitPatience = true;    // F50 initializeWaitingTimer called twice -> 58ADB
+        public bool FixHallMonitorSpot = true;     // F51 Zurich shadow at 500 not 167 -> 587FD
+        public bool FixSabotageDelayStatistic = true; // F52 count final valid delay second -> 584A6
+        public bool FixSabotageRetrigger = true;   // F53 rolled second-time trigger check -> 547E1/54060
+        public bool FixImpoundComputerPlanes = true; // F54 aggregate report input -> 54A25
+        public bool FixRouteTheftTransfer = true;  // F55 count transferred excess aircraft -> 64C15
+        public bool FixSabotageSpecialAffordability = true; // F56 count bribe-only second option -> 656E4
+        public bool FixSpecialPrankTrust = true;   // F57 Special prank twice failure -> 6D8AB
+        public bool FixSpecialPrankNeeded = true;  // F58 count material needed by Special -> 6D8AB
+        public bool FixRobotRocketPrices = true;   // F59 charge copy -> base robot cost -> 6A5F2
+        public bool FixLaptopFullInventory = true; // F60 capacity parameter sign -> 7308F
+
+        public bool Widescreen = true;           // ☑ WIDESCREEN
+        public bool PlannerEnhancements = true;  // ☑ PLANNER ENHANCEMENTS
+        public bool PlannerHiResFilofax = true;  // ☑ Filofax PDA face in high resolution
+        public bool PlannerHiResLaptop = true;   // ☑ Laptop face in high resolution
+        public bool GamepadSupport = true;       // ☑ GAMEPAD SUPPORT
+        public bool SkipStartWalk = true;        // ☑ TRAVELLING TABLET / SKIP THE START WALK
+        public bool PadFollowCamera = true;      // padCamera during a movie walk, no joystick scroll
+
+        // Compatibility/experimental behaviour changes; off by default.
+        public bool RealCityCodes;               // A90 sets DestinationName, not Destination
+        /// <summary>
+        /// The fields in this block are left at false, so these changes apply only when chosen on
+        /// the settings tab.
+        /// </summary>
+        public bool RouteTheftReachable;         // fill moving nXTRoutes slots before A1EE
+        public bool FairRouteCompetition;        // conscious one-route-per-province change
+        public bool ComputerPhonePose;           // display known PC/Filofax in phone/pocket pose
+
+        /// <summary>
+        /// Returns an independent copy; changing the copy leaves the settings it came from
+        /// untouched.
+        /// </summary>
+        public GameOptions Clone() => (GameOptions)MemberwiseClone();
+    }
+}

@@ -1,0 +1,27 @@
+namespace OpenAT.Sim
+{
+    /// <summary>
+    /// Options for starting a new game.
+    /// </summary>
+    public sealed class NewGameSettings
+    {
+        /// <summary>
+        /// -1 means no difficulty has been chosen.
+        /// </summary>
+        public int Difficulty = -1;
+
+        public int HomeCity;
+        public int LocalPlayer;
+        public Owner[] Owners;
+        public string[] PlayerNames = new string[4];
+        public string[] AirlineNames = new string[4];
+        public string[] Abbreviations = new string[4];
+
+        public int Seed = 12345;
+
+        /// <summary>
+        /// Null leaves the start time to the new-game code.
+        /// </summary>
+        public long? StartTime;
+    }
+}
