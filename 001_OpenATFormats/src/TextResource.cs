@@ -11,7 +11,7 @@ public sealed class TextResource
 {
     // Language order as stored in the install file; InstallLanguage uses the
     // stored index verbatim.
-    public enum Language { German, English, French, Taiwanese, Polish, Dutch, Italian, Spanish, Portuguese, Brazilian }
+    public enum Language { German, English, French, Taiwanese, Polish, Dutch, Italian, Spanish, Portuguese, Brazilian, Deutsch = German, Nederla = Dutch, Portugues = Portuguese }
 
     // Segment letter per language: language i reads segment letter LanguageLetters[i].
     public const string LanguageLetters = "DEFTPNISOBJKLMNQRTUV";
