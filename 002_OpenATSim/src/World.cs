@@ -605,7 +605,7 @@ namespace OpenAT.Sim
             if (!Rules.Has<IRobotFeatures>()) Rules.Set<IRobotFeatures>(RobotFeatureTable.CreateOriginal());
             if (!Rules.Has<IRobotBrain>()) Rules.Set<IRobotBrain>(new OriginalRobotBrain());
             if (!Rules.Has<IRivalActions>()) Rules.Set<IRivalActions>(new NoRivalActions());
-            if (!Rules.Has<IRivalSympathy>()) Rules.Set<IRivalSympathy>(new PlayerSympathyLedger());
+            if (!Rules.Has<IRivalSympathy>()) Rules.Set<IRivalSympathy>(new LedgerSympathy());
             AiSystems.Register(this);
         }
 

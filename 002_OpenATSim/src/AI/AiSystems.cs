@@ -1,16 +1,10 @@
 using OpenAT.Sim.Airport;
-using OpenAT.Sim.Ati;
 using OpenAT.Sim.Core;
-using OpenAT.Sim.Credit;
 using OpenAT.Sim.Data;
 using OpenAT.Sim.Finance;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Hall;
-using OpenAT.Sim.Management;
 using OpenAT.Sim.Missions;
-using OpenAT.Sim.Plane;
-using OpenAT.Sim.Route;
-using OpenAT.Sim.Tech;
 using OpenAT.Sim.Tutorial;
 
 namespace OpenAT.Sim.AI;

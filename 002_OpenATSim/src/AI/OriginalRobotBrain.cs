@@ -3,8 +3,6 @@ using OpenAT.Sim.Core;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Hall;
 using OpenAT.Sim.Missions;
-using OpenAT.Sim.Plane;
-using OpenAT.Sim.Route;
 
 namespace OpenAT.Sim.AI;
 

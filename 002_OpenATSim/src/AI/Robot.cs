@@ -1,5 +1,4 @@
 using OpenAT.Sim.Core;
-using OpenAT.Sim.Plane;
 
 namespace OpenAT.Sim.AI;
 

@@ -1,4 +1,3 @@
-using OpenAT.Sim.Credit;
 using OpenAT.Sim.Hall;
 
 namespace OpenAT.Sim.AI;

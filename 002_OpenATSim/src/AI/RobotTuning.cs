@@ -1,7 +1,5 @@
-using OpenAT.Formats.Original;
 using OpenAT.Sim.Core;
 using OpenAT.Sim.Hall;
-using OpenAT.Sim.Route;
 
 namespace OpenAT.Sim.AI;
 

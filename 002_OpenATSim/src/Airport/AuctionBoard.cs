@@ -184,7 +184,7 @@ namespace OpenAT.Sim.Airport
                     w.Events.Publish(new RivalMove
                     {
                         Rival = p,
-                        Kind = isGate ? RivalMoveKind.GateOutbid : RivalMoveKind.SlotOutbid,
+                        Kind = isGate ? RivalMoveKind.OutbidGate : RivalMoveKind.OutbidBranch,
                         Previous = w.Players[previousLeader],
                         ObjectId = slip.ObjectId,
                     });

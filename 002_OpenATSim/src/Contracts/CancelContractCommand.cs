@@ -30,7 +30,7 @@ public sealed class CancelContractCommand : PlayerCommand
     protected override void Do(World w, Player p)
     {
         int penalty, from, to;
-        int kind = Freight ? FlightEntry.KindFrecheck : FlightEntry.KindKont;
+        int kind = Freight ? FlightKinds.Freight : FlightKinds.Order;
         // The terms are read before the job is removed further down, because the penalty and the
         // city pair come from it.
         if (Freight) { var f = p.Freights.Find(ContractId)!; penalty = f.Penalty; from = f.From; to = f.To; }
@@ -42,7 +42,7 @@ public sealed class CancelContractCommand : PlayerCommand
         {
             p.Book(-penalty, Freight ? Accounting.TakeOverLossFreight : Accounting.TakeOverLossPassenger,
                 ContractUsage.CityPair(w, from, to));
-            p.Statistics.Add(Stat.Penalty, -penalty);
+            p.Statistics.Add(Stats.StatId.Penalties, -penalty);
             p.Profit -= penalty;
         }
 
@@ -53,10 +53,10 @@ public sealed class CancelContractCommand : PlayerCommand
             // its entry.
             var e = plane.Plan.Entries;
             bool touched = false;
-            for (int i = 0; i < FlightPlan.Capacity; i++)
+            for (int i = 0; i < FlightPlan.Size; i++)
                 if (e[i].Kind == kind && e[i].ObjectId == ContractId && e[i].IsFuture(w.Clock.Date, w.Clock.Hour))
                 {
-                    e[i].Kind = FlightEntry.KindEmpty;
+                    e[i].Kind = FlightKinds.Empty;
                     touched = true;
                 }
             if (touched)
@@ -64,7 +64,7 @@ public sealed class CancelContractCommand : PlayerCommand
                 // The pointers are moved before Check runs, so the check sees the plan with the
                 // blocks already gone.
                 plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
-                FlightPlanner.Check(w, p, plane, removeInvalidFlights: true, sendMenu: true);
+                FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
             }
         }
 

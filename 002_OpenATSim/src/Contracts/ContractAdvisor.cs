@@ -78,8 +78,8 @@ public static class ContractAdvisor
     private static bool FerryInWindow(World w, Plane pl, int from, int to, int first, int last)
     {
         var e = pl.Plan.Entries;
-        for (int i = 0; i < FlightPlan.Capacity; i++)
-            if (e[i].Kind == FlightEntry.KindFerryFly && e[i].IsFuture(w.Clock.Date, w.Clock.Hour)
+        for (int i = 0; i < FlightPlan.Size; i++)
+            if (e[i].Kind == FlightKinds.SightSeeing && e[i].IsFuture(w.Clock.Date, w.Clock.Hour)
                 && e[i].From == from && e[i].To == to && e[i].StartDate >= first && e[i].StartDate <= last)
                 return true;
         return false;

@@ -27,10 +27,10 @@ public static class ContractUsage
         foreach (var plane in p.Planes.Items)
         {
             var e = plane.Plan.Entries;
-            for (int i = FlightPlan.Capacity - 1; i >= 0; i--)
+            for (int i = FlightPlan.Size - 1; i >= 0; i--)
             {
                 ref var it = ref e[i];
-                if (it.Kind == FlightEntry.KindKont && p.IsHuman)
+                if (it.Kind == FlightKinds.Order && p.IsHuman)
                 {
                     var c = p.Contracts.Find(it.ObjectId);
                     if (c == null) continue;
@@ -59,7 +59,7 @@ public static class ContractUsage
                         it.Okay = 1; // outside the contract dates
                     }
                 }
-                else if (it.Kind != FlightEntry.KindFrecheck)
+                else if (it.Kind != FlightKinds.Freight)
                     it.Okay = 0;
             }
         }
@@ -85,10 +85,10 @@ public static class ContractUsage
         foreach (var plane in p.Planes.Items)
         {
             var e = plane.Plan.Entries;
-            for (int i = 0; i < FlightPlan.Capacity; i++)
+            for (int i = 0; i < FlightPlan.Size; i++)
             {
                 ref var it = ref e[i];
-                if (it.Kind != FlightEntry.KindFrecheck) continue;
+                if (it.Kind != FlightKinds.Freight) continue;
                 var c = p.Freights.Find(it.ObjectId);
                 if (c == null) continue;
                 if (it.StartDate < c.Date || it.StartDate > c.LastDate)
@@ -155,9 +155,9 @@ public static class ContractUsage
                 foreach (var plane in p.Planes.ToList())
                 {
                     var e = plane.Plan.Entries;
-                    for (int i = FlightPlan.Capacity - 1; i >= 0; i--)
+                    for (int i = FlightPlan.Size - 1; i >= 0; i--)
                     {
-                        if (e[i].Kind != FlightEntry.KindKont || e[i].ObjectId != c.Id) continue;
+                        if (e[i].Kind != FlightKinds.Order || e[i].ObjectId != c.Id) continue;
                         // Blocks that start today at hour 2 or earlier are treated as still flying
                         // and keep the job alive.
                         if (e[i].StartDate > day || e[i].StartHour > 2)
@@ -165,9 +165,9 @@ public static class ContractUsage
                             // Clearing the first block makes the plan start where that block
                             // landed.
                             if (i == 0) plane.Plan.StartCity = e[i].To;
-                            e[i].Kind = FlightEntry.KindEmpty;
+                            e[i].Kind = FlightKinds.Empty;
                             plane.Plan.UpdatePointers(day, w.Clock.Hour);
-                            FlightPlanner.Check(w, p, plane, removeInvalidFlights: true, sendMenu: true);
+                            FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
                             UpdateContracts(w, p);
                         }
                         else blocked = true; // flight in progress: settled tomorrow normally
@@ -205,15 +205,15 @@ public static class ContractUsage
                     while (removed)
                     {
                         removed = false;
-                        for (int i = FlightPlan.Capacity - 1; i >= 0; i--)
+                        for (int i = FlightPlan.Size - 1; i >= 0; i--)
                         {
-                            if (e[i].Kind != FlightEntry.KindFrecheck || e[i].ObjectId != c.Id) continue;
+                            if (e[i].Kind != FlightKinds.Freight || e[i].ObjectId != c.Id) continue;
                             if (e[i].StartDate > day || e[i].StartHour > 2)
                             {
                                 if (i == 0) plane.Plan.StartCity = e[i].To;
-                                e[i].Kind = FlightEntry.KindEmpty;
+                                e[i].Kind = FlightKinds.Empty;
                                 plane.Plan.UpdatePointers(day, w.Clock.Hour);
-                                FlightPlanner.Check(w, p, plane, removeInvalidFlights: true, sendMenu: true);
+                                FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
                                 UpdateFreight(w, p);
                                 removed = true;
                                 // Check and UpdateFreight may change the plan entries, so the scan

@@ -7,7 +7,8 @@ namespace OpenAT.Sim.Contracts;
 public enum OfferBoard
 {
     TravelAgency, LastMinute, Branch, FreightOffice, BranchFreight,
-    MuseumCity  // city-local museum/heritage brochure board
+    MuseumCity,  // city-local museum/heritage brochure board
+    Foreign = Branch, Freight = BranchFreight
 }
 
 /// <summary>

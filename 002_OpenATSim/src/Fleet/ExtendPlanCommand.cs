@@ -22,6 +22,6 @@ public sealed class ExtendPlanCommand : PlayerCommand
         FlightPlanner.Extend(w, p, plane);
         ContractUsage.UpdateContracts(w, p);
         ContractUsage.UpdateFreight(w, p);
-        FlightPlanner.Check(w, p, plane, late: false, generate: true);
+        FlightPlanner.Check(w, p, plane, sort: false, planGates: true);
     }
 }

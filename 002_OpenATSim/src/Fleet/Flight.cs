@@ -23,6 +23,7 @@ namespace OpenAT.Sim.Fleet
         public int TicketPrice;
         public int TicketPriceFC;
         public int Gate;            // -1 when none
+        public const int GateNone = -1, GateAway = -2;   // GateAway: neither end is the home city
         public bool GateWarning;
         public int Okay;
 

@@ -438,7 +438,7 @@ public static class FlightOps
                         if (e.StartHour >= 24) { e.StartHour -= 24; e.StartDate++; }
                         w.Events.Publish(new FlightDelayed { Player = p, Plane = plane, EntryIndex = i, ReasonTextId = reason });
                         plane.Plan.UpdatePointers(date, hour);
-                        FlightPlanner.Check(w, p, plane, late: true, generate: true);
+                        FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
                         ContractUsage.UpdateContracts(w, p);
                     }
                 }

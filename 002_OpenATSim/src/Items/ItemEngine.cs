@@ -401,7 +401,7 @@ namespace OpenAT.Sim.Items
         }
 
         // ───── Laptop state ─────
-        public enum LaptopOffer { Buy, Locked, SoldToday, VirusDialog, MaxModel }
+        public enum LaptopOffer { Buy, Locked, SoldToday, VirusDialog, MaxModel, DayLimit = VirusDialog, Owned = Locked, TooSoon = SoldToday, Empty = MaxModel }
 
         public static LaptopOffer LaptopState(World w, Player p)
         {

@@ -21,6 +21,10 @@ public enum ItemUseOutcome
     Refused,
     /// <summary>Opened another screen instead.</summary>
     OpenScreen,
+    Dialog = Gift,
+    Processing = Applied,
+    Menu = Refused,
+    Screen = OpenScreen,
 }
 
 /// <summary>
@@ -34,4 +38,7 @@ public enum PrankFamily
     Plane = 1,
     Person = 2,
     Special = 3,
+    PlaneHit = Plane,
+    Reports = Person,
+    Promotion = Special,
 }

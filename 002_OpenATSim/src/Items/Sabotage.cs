@@ -95,7 +95,7 @@ public static class ItemSystems {
                         // Pointers and checks are refreshed after each moved entry, so the plan is
                         // consistent before the next slot is looked at.
                         pl.Plan.UpdatePointers(now, hour);
-                        OpenAT.Sim.Fleet.FlightPlanner.Check(w, p, pl, very: true, console: true);
+                        OpenAT.Sim.Fleet.FlightPlanner.Check(w, p, pl, sort: true, planGates: true);
                         OpenAT.Sim.Contracts.ContractUsage.UpdateContracts(w, p);
                     }
             }

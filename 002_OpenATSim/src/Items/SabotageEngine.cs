@@ -147,10 +147,10 @@ public sealed class SelectPlanePrankCommand : ItemPlayerCommand {
     public readonly int Victim, Mode;
     public SelectPlanePrankCommand(int player, int victim, int mode) : base(player) { Victim = victim; Mode = mode; }
     /// <summary>
-    /// requireOffer is false here, unlike OrderPrankCommand, and no target plane is checked.
+    /// targetChosen is false here, unlike OrderPrankCommand, and no target plane is checked.
     /// </summary>
     protected override OpenAT.Sim.Core.CommandResult Check(World w, Player p) =>
-        OrderPrankCommand.Result(SabotageEngine.CheckOrder(w, p, Victim, PrankFamily.Plane, Mode, -1, requireOffer: false));
+        OrderPrankCommand.Result(SabotageEngine.CheckOrder(w, p, Victim, PrankFamily.Plane, Mode, -1, targetChosen: false));
     protected override void Run(World w, Player p) {
         // The victim, not the ordering player, gets the mode marked.
         SabotageEngine.MarkNeeded(w.Players[Victim], PrankFamily.Plane, Mode);
@@ -176,7 +176,7 @@ public sealed class OrderPrankCommand : ItemPlayerCommand {
             _ => OpenAT.Sim.Core.CommandResult.Fail("sabo-" + code)
         };
     protected override OpenAT.Sim.Core.CommandResult Check(World w, Player p) =>
-        Result(SabotageEngine.CheckOrder(w, p, Victim, Family, Mode, Target, requireOffer: true));
+        Result(SabotageEngine.CheckOrder(w, p, Victim, Family, Mode, Target, targetChosen: true));
     protected override void Run(World w, Player p) =>
         SabotageEngine.Commit(w, p, Victim, Family, Mode, Target);
 }

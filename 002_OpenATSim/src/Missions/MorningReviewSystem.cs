@@ -2,7 +2,6 @@ namespace OpenAT.Sim.Missions;
 
 using OpenAT.Sim.Core;
 using OpenAT.Sim.Fleet;
-using OpenAT.Sim.Hr;
 using OpenAT.Sim.Mail;
 
 /// <summary>

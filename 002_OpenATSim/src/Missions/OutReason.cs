@@ -13,4 +13,6 @@ public enum OutReason
     Absorbed = 3,
     /// <summary>Wound up by the government.</summary>
     Liquidated = 4,
+    Insolvent = Bankrupt,
+    Takeover = Absorbed,
 }

@@ -37,7 +37,7 @@ namespace OpenAT.Sim.Routes
                     // the caller and players who are out; RentAtOffice overwrites it afterwards
                     // with NextRank.
                     int rank = 1;
-                    for (int n = 0; n < w.Players.Count; n++)
+                    for (int n = 0; n < w.Players.Length; n++)
                         if (w.Players[n].RentRoutes[i].Rank != 0) rank++;
 
                     RentRoute rr = p.RentRoutes[i];

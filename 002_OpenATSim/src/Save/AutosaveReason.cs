@@ -7,5 +7,6 @@ public enum AutosaveReason
     /// Occasions on which the day's autosave runs.
     /// </summary>
     FiveOClock,
-    CallItADay
+    CallItADay,
+    Bankruptcy
 }

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Reflection;
+using W = OpenAT.Sim.Save.Tag;
 
 namespace OpenAT.Sim.Save;
 
@@ -156,14 +157,14 @@ internal sealed class GraphWriter
             case TypeCode.UInt32:  _o.Byte((byte)W.U32); _o.UVar((uint)v);   return;
             case TypeCode.Int64:   _o.Byte((byte)W.I64); _o.Var((long)v);    return;
             case TypeCode.UInt64:  _o.Byte((byte)W.U64); _o.UVar((ulong)v);  return;
-            case TypeCode.Char:    _o.Byte((byte)W.Chr); _o.UVar((char)v);   return;
+            case TypeCode.Char:    _o.Byte((byte)W.Char); _o.UVar((char)v);   return;
             // Floats are stored as raw bits, so NaN and negative zero round-trip exactly.
             case TypeCode.Single: _o.Byte((byte)W.F32); _o.Fixed32(BitConverter.ToUInt32(BitConverter.GetBytes((float)v), 0)); return;
             case TypeCode.Double: _o.Byte((byte)W.F64); _o.Fixed64(unchecked((ulong)BitConverter.DoubleToInt64Bits((double)v))); return;
-            case TypeCode.String: _o.Byte((byte)W.Str); _o.Str((string)v); return;
+            case TypeCode.String: _o.Byte((byte)W.String); _o.Str((string)v); return;
             case TypeCode.Decimal:
             {
-                _o.Byte((byte)W.Dec);
+                _o.Byte((byte)W.Decimal);
                 var bits = decimal.GetBits((decimal)v);
                 for (int i = 0; i < bits.Length; i++) _o.Fixed32(unchecked((uint)bits[i]));
                 return;
@@ -183,7 +184,7 @@ internal sealed class GraphWriter
         switch (st.Kind)
         {
             case TypeKind.Skip:       _o.Byte((byte)W.Null); return;
-            case TypeKind.TypeValue:  _o.Byte((byte)W.TypeVal); _o.Str(TypeNames.Of((Type)v)); return;
+            case TypeKind.TypeValue:  _o.Byte((byte)W.TypeValue); _o.Str(TypeNames.Of((Type)v)); return;
             case TypeKind.Unsupported:
                 // Refusing names the field that needs attention instead of silently dropping it.
                 throw new SaveException($" type {TypeNames.Of(t)} cannot be saved; mark the field or type [NotSaved] (and rebuild it in " + nameof(ISaveHooks) + ".OnAfterLoad), or use a supported collection");
@@ -236,7 +237,7 @@ internal sealed class GraphWriter
             case TypeKind.Dictionary:
             {
                 var d = (IDictionary)v;
-                _o.Byte((byte)W.Dict); WriteType(st);
+                _o.Byte((byte)W.Dictionary); WriteType(st);
                 _o.UVar((ulong)d.Count);
                 var keys = new List<object?>(d.Count);
                 foreach (DictionaryEntry e in d) keys.Add(e.Key);

@@ -49,7 +49,7 @@ namespace OpenAT.Sim.Staff
 
         private static void Tell(World w, Player me, int textId, params object[] args)
         {
-            w.Events.Publish(new AdvisorMessage(me, (int)AdvisorSector.Informer, textId, args));
+            w.Events.Publish(new AdvisorMessage(me, (int)AdvisorType.Informer, textId, args));
         }
 
         private static void OnPlaneTraded(World w, PlaneTraded e)

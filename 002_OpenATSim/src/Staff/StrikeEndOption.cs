@@ -12,4 +12,6 @@ public enum StrikeEndOption
     RaiseSalaries = 2,
     Threaten = 1,
     BribeDrunk = 3,
+    StartNow = RaiseSalaries,
+    Finish = Threaten,
 }

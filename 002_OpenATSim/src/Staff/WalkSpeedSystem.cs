@@ -83,7 +83,7 @@ namespace OpenAT.Sim.Staff
             // ten.
             if (one == null) return;
 
-            const int sector = (int)AdvisorSector.Personnel;
+            const int sector = (int)AdvisorType.Personnel;
             // More than ten unhappy workers gives one collective message and warns them all at
             // once.
             if (unhappy > 10)
@@ -105,7 +105,7 @@ namespace OpenAT.Sim.Staff
         {
             int k = w.Kerosene;
             int[] past = w.KerosenePast;
-            const int sector = (int)AdvisorSector.Kerosene;
+            const int sector = (int)AdvisorType.Kerosene;
             int planes = w.OperationsBridge.Planes(w, p).Count;
 
             // The first matching condition speaks; at most one kerosene tip per turn.
@@ -124,7 +124,7 @@ namespace OpenAT.Sim.Staff
             // Only modes 0-2 are handled; any other value keeps the analyst silent.
             if (mode < 0 || mode > 2) return;
             var planes = w.OperationsBridge.Planes(w, p);
-            const int sector = (int)AdvisorSector.Mechanic;
+            const int sector = (int)AdvisorType.PlaneAnalyst;
 
             // planes below 30% condition, else below 55% — the worse
             // threshold speaks first

@@ -182,7 +182,7 @@ namespace OpenAT.Sim.Testing
             {
                 // Item 0 is bought through the laptop path so the laptop gets set up; other items
                 // only go into the inventory.
-                if (it == 0) Itm.ItemEngine.BuyLaptop(w, p, legal: true);
+                if (it == 0) Itm.ItemEngine.BuyLaptop(w, p, free: true);
                 else if (!p.Items.Add(it)) Warnings.Add("inventory full for item "
                      + ItemNames[it]);
             }
@@ -306,7 +306,7 @@ namespace OpenAT.Sim.Testing
                 bool placed = false;
                 foreach (var f in p.Planes.Items)
                     for (int d = Math.Max(c.Date, w.Clock.Date); d <= c.LastDate && !placed; d++)
-                        placed = w.Execute(new Fleet.PlaceFlightCommand(p.Index, f.Id, flight:
+                        placed = w.Execute(new Fleet.PlaceFlightCommand(p.Index, f.Id, kind:
                             2, c.Id, d, 8)).Ok;
                 if (!placed) Warnings.Add("could not plan an order");
             }

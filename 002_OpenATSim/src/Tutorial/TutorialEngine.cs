@@ -58,7 +58,7 @@ namespace OpenAT.Sim.Tutorial
             int kind = rand.Rand(2);
             int id = hall.CustomerId(sex: 0, kind, rand);
             if (place.HasValue && id >= 0)
-                hall.AddPersonToQueue(id, place.Value, Hall.RuneArea.TicketCounters,
+                hall.AddPersonToQueue(id, place.Value, Hall.Reason.Flying,
                     airline, planeId, planIndex, 10, first: false);
 
             // Moves to step 1602 even when no spot or customer was found, so step 1600 only spawns
