@@ -12,6 +12,9 @@ public sealed class Bitmap16
     public int Height { get; }
     public ushort[] Pixels { get; }
 
+    /// <summary>The pixel at column x of row y.</summary>
+    public ushort this[int x, int y] => Pixels[y * Width + x];
+
     public Bitmap16(int width, int height, ushort[] pixels)
     {
         Width = width;

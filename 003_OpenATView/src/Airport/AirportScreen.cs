@@ -16,6 +16,7 @@ using OpenAT.View.UI;
 using OpenAT.View.UI.Menus;
 using UnityEngine;
 using Plane = OpenAT.Sim.Fleet.Plane;
+using Mood = OpenAT.Sim.Hall.Mood;
 
 namespace OpenAT.View.Airport
 {
@@ -970,7 +971,7 @@ namespace OpenAT.View.Airport
                 }
                 else
                 {
-                    DrawBuild(s, in builds[b]);
+                    DrawBuild(s, builds[b]);
                     b++;
                 }
             }
@@ -1366,7 +1367,7 @@ namespace OpenAT.View.Airport
             string s = Assets.StdText.Get("Tool", 5000 + room);
             if (s == null) return null;
             // office and personnel tooltips name the airline
-            if (RoomIds.IsOfficeOrPersonnel(room))
+            if (OpenAT.Sim.Hall.RoomIds.IsOfficeOrPersonnel(room))
             {
                 // Room 10-19 belongs to player 0, 20-29 to player 1, and so on.
                 int p = room / 10 - 1;

@@ -70,7 +70,7 @@ namespace OpenAT.View.Boot
                 foreach (Player p in w.Players)
                 {
                     if (p.IsOut || (!_all && p.IsComputer)) continue;
-                    List<Plane> planes = new List<Plane>(p.Planes);
+                    List<Plane> planes = new List<Plane>(p.Planes.Items);
                     if (planes.Count == 0) continue;
                     int r = RentShortHomeRoute(w, p, planes[0]);
                     if (r < 0) { Debug.LogWarning("OpenAT debug: no home route for " + p.Airline); continue; }

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 namespace OpenAT.View.Boot
 {

@@ -30,10 +30,10 @@ namespace OpenAT.View.Modding
                 // A mod is wanted on unless the disabled list names it or its manifest turns it
                 // off; a missing manifest counts as enabled.
                 bool wantOn = !disabled.Contains(id) && (m.Manifest == null || m.Manifest.Enabled);
-                bool active = m.Status == ModStatus.Active;
+                bool active = m.Status == ModStatus.Loaded;
                 // Load failures win over everything; then '*' for a pending change, blank for
                 // active and '-' for off and unchanged.
-                char mark = m.Status == ModStatus.BadManifest || m.Status == ModStatus.Incompatible ? '!'
+                char mark = m.Status == ModStatus.Failed || m.Status == ModStatus.Duplicate ? '!'
                           : wantOn != active ? '*' : active ? ' ' : '-';
                 string name = (m.Manifest?.DisplayName ?? id).ToUpperInvariant();
                 string line = mark + (wantOn ? "ON  " : "OFF ") + name;

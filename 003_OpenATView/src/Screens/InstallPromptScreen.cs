@@ -40,9 +40,9 @@ namespace OpenAT.View.Screens
             void OnGUI()
             {
                 // Scales the layout up to keep it readable above a 540-pixel height, never down.
-                float scale = Mathf.Max(1f, Screen.height / 540f);
+                float scale = Mathf.Max(1f, UnityEngine.Screen.height / 540f);
                 GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
-                GUILayout.BeginArea(new Rect(40, 40, Screen.width / scale - 80, 300));
+                GUILayout.BeginArea(new Rect(40, 40, UnityEngine.Screen.width / scale - 80, 300));
                 GUILayout.Label("OpenAT needs the files of your own copy of Airline Tycoon Deluxe.");
                 GUILayout.Label("Enter the folder that contains At.exe, gli/ and room/:");
                 Owner._path = GUILayout.TextField(Owner._path);

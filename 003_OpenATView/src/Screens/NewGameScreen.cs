@@ -2,7 +2,6 @@ using OpenAT.View.Render;
 using OpenAT.View.Session;
 using OpenAT.View.UI;
 using UnityEngine;
-using static OpenAT.View.Screens.ScreenText;
 
 namespace OpenAT.View.Screens {
     /// <summary>Mission select (campaign/add-on), player setup and airport select.</summary>

@@ -115,7 +115,7 @@ public sealed class FastTravelMenu
         // The menu closes before Travel runs, so the clock is released even when the trip fails
         // and only the note is shown.
         Close();
-        if (RoomHotkeys.Travel(_app, target, commit: true)) { _app.Audio.Play("SOUND/click.raw"); return; }
+        if (RoomHotkeys.Travel(_app, target, run: true)) { _app.Audio.Play("SOUND/click.raw"); return; }
         // The note lasts 1.5 s and is drawn by Draw only while the menu is closed.
         _note = name; _noteUntil = Time.unscaledTime + 1.5f;
     }

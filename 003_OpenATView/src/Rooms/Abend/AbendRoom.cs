@@ -8,7 +8,7 @@ namespace OpenAT.View.Rooms.Abend
 {
     // Night screen: the AIRPORT day layer fades over the NACHT backdrop by
     // the hour, and a random ambient sound may play on each new hour.
-    [Room(Rooms.Room.Abend), ScreenName("abend")]
+    [Room(RoomIds.Abend), ScreenName("abend")]
     public sealed class AbendRoom : RoomScreen
     {
         private readonly Random _rng = new Random();

@@ -1,10 +1,9 @@
-using OpenAT.Formats.Resources;
 using OpenAT.Sim;
 using OpenAT.Sim.Items;
 using OpenAT.View.Boot;
 using OpenAT.View.Render;
 using OpenAT.View.Rooms.Framework;
-using OpenAT.View.Texts;
+using OpenAT.View.Screens;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using UnityEngine;

@@ -76,7 +76,7 @@ namespace OpenAT.View.Rooms.ArabAir
                 Player me = d.Player;
                 d.World.Execute(new ChooseKeroseneCommand(me.Index, (KeroseneKind)Mathf.Clamp(d.Par2, 0, 2)));
                 // an advisor comments on the choice
-                if (me.HasAdvisor(AdvisorType.CompanyBoss))
+                if (me.HasAdvisor(AdvisorType.Kerosene))
                 {
                     string line = d.Assets.StdText.Get("Advi", 3020 + d.Par2);
                     if (line != null)

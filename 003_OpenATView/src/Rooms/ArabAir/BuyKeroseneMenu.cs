@@ -3,6 +3,7 @@ using OpenAT.Sim;
 using OpenAT.Sim.Finance;
 using OpenAT.View.Boot;
 using OpenAT.View.Render;
+using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.View.UI.Menus;

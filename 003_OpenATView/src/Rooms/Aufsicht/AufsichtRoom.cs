@@ -13,6 +13,7 @@ using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using System;
 using UnityEngine;
+using Mood = OpenAT.View.Rooms.Framework.Mood;
 
 namespace OpenAT.View.Rooms.Aufsicht
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using OpenAT.Sim;
-using OpenAT.Sim.Data.Missions;
 using OpenAT.Sim.Missions;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
@@ -233,7 +232,7 @@ namespace OpenAT.View.Rooms.Aufsicht
             var text = new StringBuilder();
             text.Append(DialogText.Get(d.Assets, "Boss", fleet, player.Airline) ?? "");
             // The extra line 2036 appears only for an airline with planes and a zero total rating.
-            if (review.Planes > 0 && player.Statistics.Total(Metric.Rating) == 0)
+            if (review.Planes > 0 && player.Statistics.Total(OpenAT.Sim.Stats.StatId.SatisfiedPassengers) == 0)
                 text.Append(' ').Append(DialogText.Get(d.Assets, "Boss", 2036, player.Airline) ?? "");
             text.Append(' ').Append(DialogText.Get(d.Assets, "Boss", crew, player.Airline) ?? "");
             d.SayText(2040, text.ToString());

@@ -1,11 +1,8 @@
-using OpenAT.Formats.Resources;
 using OpenAT.Sim;
 using OpenAT.Sim.Missions;
-using OpenAT.Sim.Official;
 using OpenAT.View.Boot;
 using OpenAT.View.Render;
 using OpenAT.View.Rooms.Framework;
-using OpenAT.View.Texts;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Menus;
 using UnityEngine;

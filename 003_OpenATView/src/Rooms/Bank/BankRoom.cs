@@ -70,7 +70,7 @@ namespace OpenAT.View.Rooms.Bank
         }
     }
 
-    [Room(RoomIndex.Bank)]
+    [Room(RoomIds.Bank)]
     [ScreenName("bank")]
     public sealed class BankRoom : RoomScreen
     {
@@ -120,22 +120,22 @@ namespace OpenAT.View.Rooms.Bank
         protected override void OnCreate()
         {
             _man = new SmackerPerson(Assets, App.Audio);
-            _man.Clip(0, "BM_Wait.smk", 430, 160, Mood.Idle, "A6:0 A4:1 E1:2", 2, 4, loop: true);
+            _man.Clip(0, "BM_Wait.smk", 430, 160, Mood.Idle, "A6:0 A4:1 E1:2", 2, 4, canCancel: true);
             _man.Clip(1, "BM_Scrib.smk", 430, 160, Mood.Idle, "A1:0");
             _man.Clip(2, "BM_Turn.smk", 430, 160, Mood.Idle, "A1:4 E1:3 E1:4");
-            _man.Clip(3, "BM_RedeW.smk", 430, 160, Mood.Listening, "A9:3 A2:8 E1:4 E1:7", 2, 5, loop: true);
-            _man.Clip(4, "BM_Rede.smk", 430, 160, Mood.Talking, "A9:5 E1:3 E1:7", loop: true);
-            _man.Clip(5, "BM_Taste.smk", 430, 160, Mood.Talking, "A1:6 E1:3 E1:7", raw: "BM_Taste.raw");
-            _man.Clip(6, "BM_Rede.smk", 430, 160, Mood.Talking, "A9:6 A1:5 E1:3 E1:7", loop: true);
+            _man.Clip(3, "BM_RedeW.smk", 430, 160, Mood.Listening, "A9:3 A2:8 E1:4 E1:7", 2, 5, canCancel: true);
+            _man.Clip(4, "BM_Rede.smk", 430, 160, Mood.Talking, "A9:5 E1:3 E1:7", canCancel: true);
+            _man.Clip(5, "BM_Taste.smk", 430, 160, Mood.Talking, "A1:6 E1:3 E1:7", sound: "BM_Taste.raw");
+            _man.Clip(6, "BM_Rede.smk", 430, 160, Mood.Talking, "A9:6 A1:5 E1:3 E1:7", canCancel: true);
             _man.Clip(7, "BM_TurnZ.smk", 430, 160, Mood.Idle, "A1:0");
-            _man.Clip(8, "BM_RedeK.smk", 430, 160, Mood.Listening, "A1:3 E1:4 E1:7", 1, 1, 1, 1, loop: true);
+            _man.Clip(8, "BM_RedeK.smk", 430, 160, Mood.Listening, "A1:3 E1:4 E1:7", 1, 1, 1, 1, canCancel: true);
 
             _woman = new SmackerPerson(Assets, App.Audio);
-            _woman.Clip(0, "BF_Wait.smk", 252, 150, Mood.Idle, "A6:0 A4:1 E1:2", 2, 4, loop: true);
+            _woman.Clip(0, "BF_Wait.smk", 252, 150, Mood.Idle, "A6:0 A4:1 E1:2", 2, 4, canCancel: true);
             _woman.Clip(1, "BF_Work.smk", 252, 150, Mood.Idle, "A1:0", 1, 3);
             _woman.Clip(2, "BF_Turn.smk", 252, 150, Mood.Idle, "A1:3 E1:4");
-            _woman.Clip(3, "BF_RedeW.smk", 252, 150, Mood.Listening, "A3:3 A2:7 A1:5 E1:4 E1:6", 5, 5, loop: true);
-            _woman.Clip(4, "BF_Rede.smk", 252, 150, Mood.Talking, "A9:4 E1:3 E1:6", loop: true);
+            _woman.Clip(3, "BF_RedeW.smk", 252, 150, Mood.Listening, "A3:3 A2:7 A1:5 E1:4 E1:6", 5, 5, canCancel: true);
+            _woman.Clip(4, "BF_Rede.smk", 252, 150, Mood.Talking, "A9:4 E1:3 E1:6", canCancel: true);
             _woman.Clip(5, "BF_Taste.smk", 252, 150, Mood.Listening, "A1:3 E1:3 E1:4 E1:7");
             _woman.Clip(6, "BF_RedeW.smk", 252, 150, Mood.Idle, "A1:3 A1:4 A1:8", 1, 1, 7, 7);
             _woman.Clip(7, "BF_RedeK.smk", 252, 150, Mood.Listening, "A1:3 E1:3 E1:4 E1:7", 1, 1, 1, 1);
@@ -143,21 +143,21 @@ namespace OpenAT.View.Rooms.Bank
             _woman.Clip(9, "BF_TurnZ.smk", 252, 150, Mood.Idle, "A9:0");
 
             _plant = new SmackerPerson(Assets, App.Audio);
-            _plant.Clip(0, "BlumW.smk", 406, 122, Mood.Idle, "A9:0 A2:2 A2:3", 1, 1, 30, 50, loop: true);
+            _plant.Clip(0, "BlumW.smk", 406, 122, Mood.Idle, "A9:0 A2:2 A2:3", 1, 1, 30, 50, canCancel: true);
             // Frame 8 of the eating clip is when the fly counts as caught. From then on, the fly's
             // Mood.Listening clip and the plant's reset decision are applied in Animate.
-            _plant.Clip(1, "Blum.smk", 406, 122, Mood.Idle, "A1:2", raw: "SnakEat.raw").OnFrame = f => { if (f == 8) _flyCaught = true; };
-            _plant.Clip(2, "BlumZug.smk", 406, 122, Mood.Idle, "A1:0", raw: "BlumZug.raw");
-            _plant.Clip(3, "BlumZugB.smk", 406, 122, Mood.Idle, "A6:0", loop: true, raw: "BlumZugB.raw");
+            _plant.Clip(1, "Blum.smk", 406, 122, Mood.Idle, "A1:2", sound: "SnakEat.raw").OnFrame = f => { if (f == 8) _flyCaught = true; };
+            _plant.Clip(2, "BlumZug.smk", 406, 122, Mood.Idle, "A1:0", sound: "BlumZug.raw");
+            _plant.Clip(3, "BlumZugB.smk", 406, 122, Mood.Idle, "A6:0", canCancel: true, sound: "BlumZugB.raw");
 
             _fly = new SmackerPerson(Assets, App.Audio);
-            _fly.Clip(0, "", 504, 99, Mood.Idle, "A5:1 A5:4", loop: true);
-            _fly.Clip(1, "fliege.smk", 504, 99, Mood.Idle, "A5:2", 3, 6, loop: true);
+            _fly.Clip(0, "", 504, 99, Mood.Idle, "A5:1 A5:4", canCancel: true);
+            _fly.Clip(1, "fliege.smk", 504, 99, Mood.Idle, "A5:2", 3, 6, canCancel: true);
             // When the fly's buzzing loop reaches frame 24, the plant is told to eat it. The flag
             // check stops this from happening again after the catch.
-            _fly.Clip(2, "fliege.smk", 504, 99, Mood.Idle, "A5:2 E1:3", 3, 6, loop: true).OnFrame = f => { if (f == 24 && !_flyCaught) _plant.Decision = 1; };
-            _fly.Clip(3, "", 504, 99, Mood.Listening, "A5:3", 1, 1, 99, 99, loop: true);
-            _fly.Clip(4, "", 504, 99, Mood.Idle, "A5:4", 1, 1, 99, 99, loop: true);
+            _fly.Clip(2, "fliege.smk", 504, 99, Mood.Idle, "A5:2 E1:3", 3, 6, canCancel: true).OnFrame = f => { if (f == 24 && !_flyCaught) _plant.Decision = 1; };
+            _fly.Clip(3, "", 504, 99, Mood.Listening, "A5:3", 1, 1, 99, 99, canCancel: true);
+            _fly.Clip(4, "", 504, 99, Mood.Idle, "A5:4", 1, 1, 99, 99, canCancel: true);
         }
 
         protected override void OnRoomEnter()
@@ -202,12 +202,12 @@ namespace OpenAT.View.Rooms.Bank
 
         protected override void Hotspots(InputState input)
         {
-            Hot(462, 207, 601, 352, ClickBanker1, cursor: CursorLook.Hot);
-            Hot(251, 155, 335, 262, ClickBanker2, cursor: CursorLook.Hot);
+            Hot(462, 207, 601, 352, ClickBanker1, look: CursorLook.Hot);
+            Hot(251, 155, 335, 262, ClickBanker2, look: CursorLook.Hot);
             Exit(62, 64, 173, 186);
             // The money hotspot exists only while there is money in the bin, which matches the
             // MONEY sprite drawn in DrawRoom.
-            if (MoneyInBin) Hot(288, 388, 326, 410, ClickMoney, cursor: CursorLook.Hot);
+            if (MoneyInBin) Hot(288, 388, 326, 410, ClickMoney, look: CursorLook.Hot);
         }
 
         protected override void OnClick(int id)
@@ -221,7 +221,7 @@ namespace OpenAT.View.Rooms.Bank
                     // The money dialog starts only if the collect command reports success. A
                     // failed or empty collection is silent.
                     if (s != null && s.World.Execute(new OpenAT.Sim.Finance.CollectBankBinMoneyCommand(s.World.LocalPlayer)).Ok)
-                        StartDialog(8, DialogMedium.Air, hotspotClick: ClickMoney);
+                        StartDialog(8, DialogMedium.Air, par1: ClickMoney);
                     break;
             }
         }

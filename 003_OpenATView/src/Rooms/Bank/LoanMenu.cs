@@ -3,6 +3,7 @@ using System;
 using OpenAT.View;
 using OpenAT.View.Render;
 using OpenAT.View.UI;
+using OpenAT.View.UI.Dialog;
 using OpenAT.View.UI.Menus;
 using OpenAT.View.Boot;
 using OpenAT.View.Rooms.Framework;

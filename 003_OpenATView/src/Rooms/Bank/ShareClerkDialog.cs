@@ -221,7 +221,7 @@ public sealed class ShareClerkDialog : DialogTree
 		On(1004, d =>
 		{
 			if (d.Medium == DialogMedium.Phone) d.Say(1200);
-			else d.OpenMenu(new DividendMenu(), position: null);
+			else d.OpenMenu(new DividendMenu(), zoomFrom: null);
 		});
 	}
 

@@ -5,12 +5,9 @@ using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.View.Render;
-using OpenAT.View.Menu;
-using OpenAT.View.Menu.Menus;
 using OpenAT.View.Screens;
 using UnityEngine;
 using System.Linq;
-using OpenAT.View.Audio;
 using OpenAT.View.Boot;
 
 // Offer counter for freight: up to six crates hang on ropes with a contract
@@ -19,7 +16,7 @@ using OpenAT.View.Boot;
 
 namespace OpenAT.View.Rooms.Counters
 {
-    [Room(RoomId.Freight)]
+    [Room(RoomIds.Fracht)]
     [ScreenName("freight")]
     public sealed class FreightRoom : OrderCounterRoom
     {
@@ -143,7 +140,7 @@ namespace OpenAT.View.Rooms.Counters
         /// clickable.
         /// </summary>
         private bool GlueThere =>
-            W != null && W.Items.GlueState != 2 && !(App.Session?.Local.HasItem(Item.Glue) ?? true);
+            W != null && W.Items.GlueState != 2 && !(App.Session?.Local.HasItem(ItemId.Glue) ?? true);
 
         /// <summary>
         /// A slot stays busy from the take until the end of its fall, which keeps its hotspot and
@@ -180,7 +177,7 @@ namespace OpenAT.View.Rooms.Counters
                     StartDialog(24, DialogMedium.Air, 1010);
                     return;
                 }
-                s.World.Execute(new PickUpItemCommand(s.Local.Index, Item.Glue));
+                s.World.Execute(new PickUpItemCommand(s.Local.Index, ItemId.Glue));
                 return;
             }
             if (TabClick(id)) return;

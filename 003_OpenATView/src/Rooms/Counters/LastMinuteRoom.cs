@@ -4,11 +4,8 @@ using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.View.Render;
-using OpenAT.View.Menu;
-using OpenAT.View.Menu.Menus;
 using OpenAT.View.Screens;
 using UnityEngine;
-using OpenAT.View.Audio;
 using OpenAT.View.Boot;
 
 // The last-minute counter: a clerk at the desk, a crane moving between its
@@ -16,7 +13,7 @@ using OpenAT.View.Boot;
 
 namespace OpenAT.View.Rooms.Counters
 {
-    [Room(RoomId.LastMinute)]
+    [Room(RoomIds.LastMinute)]
     [ScreenName("lastminute")]
     public sealed class LastMinuteRoom : OrderCounterRoom
     {

@@ -928,7 +928,7 @@ public abstract class OrderCounterRoom : RoomScreen {
         // it.
         if (Hover >= 0 && Hover != _commented) {
             _commented = Hover;
-            if (P.HasAdvisor(AdvisorType.ContractMonitor)) { P best; int r = FreightBoard ? ContractAdvisor.RateFreight(W, P, W.FreightOffice.Offers[Hover], out best) : ContractAdvisor.Rate(W, P, Offer(Hover), out best); string note = Assets.StdText.Get("Advi", r); if (note != null && best != null) note = DialogText.Format(note, best.Name); if (note != null) App.Advisors.Queue(AdvisorKind.Contract, note, AdvisorUrgency.Comment); }
+            if (P.HasAdvisor(AdvisorType.Order)) { P best; int r = FreightBoard ? ContractAdvisor.RateFreight(W, P, W.FreightOffice.Offers[Hover], out best) : ContractAdvisor.Rate(W, P, Offer(Hover), out best); string note = Assets.StdText.Get("Advi", r); if (note != null && best != null) note = DialogText.Format(note, best.Name); if (note != null) App.Advisors.Queue(AdvisorKind.Contract, note, AdvisorUrgency.Comment); }
         }
         if (Hover < 0 && _commented >= 0) { _commented = -1; App.Advisors.NoComments(); }
     }
@@ -977,7 +977,7 @@ public abstract class OrderCounterRoom : RoomScreen {
         f.Draw(s, cx, y + 52, Clip(f, Short(dg?.Name), w - 4), TextAlign.Center);
     }
     protected static string Clip(BitmapFont f, string t, int w) { if (t == null) return ""; while (t.Length > 1 && f.Measure(t) > w) t = t.Substring(0, t.Length - 1); return t; }
-    protected void DrawCard(Screen2D s, int slot, int from, int to, Vector2Int target) {
+    protected void DrawCard(Screen2D s, int slot, int from, int to, Vector2Int target = default) {
         // One of three paper looks, chosen by slot.
         var tex = App.Ui.Kit.Std("ZETTEL0" + (slot % 3 + 1));
         var p = SlotPos[slot];
@@ -992,7 +992,7 @@ public abstract class OrderCounterRoom : RoomScreen {
         }
     }
     // the offer tip: a passenger offer as a short form, a freight offer with its rows and the planes able to fly it
-    protected void DrawOrderTip(Screen2D s, int from, int to, int persons, int tons, int date, int last, long premium, long penalty, bool freight) {
+    protected void DrawOrderTip(Screen2D s, int from, int to, int persons, int tons, int date, int last, long premium, long penalty, bool freight = false) {
         var bloc = Assets.Texture("gli/tipau.gli", "BLOC1");
         int x = RX + TipPos.x, y = TipPos.y;
         s.Draw(bloc, x, y);

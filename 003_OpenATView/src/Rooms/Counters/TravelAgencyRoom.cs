@@ -5,12 +5,9 @@ using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.View.Render;
-using OpenAT.View.Menu;
-using OpenAT.View.Menu.Menus;
 using OpenAT.View.Screens;
 using UnityEngine;
 using System.Linq;
-using OpenAT.View.Audio;
 using OpenAT.View.Boot;
 
 // The travel-agency counter: the clerk, the monitor and, in harder worlds,
@@ -19,7 +16,7 @@ using OpenAT.View.Boot;
 
 namespace OpenAT.View.Rooms.Counters
 {
-    [Room(RoomId.TravelAgency)]
+    [Room(RoomIds.Reisebuero)]
     [ScreenName("travelagency")]
     public sealed class TravelAgencyRoom : OrderCounterRoom
     {
@@ -51,7 +48,7 @@ namespace OpenAT.View.Rooms.Counters
         /// <summary>
         /// With no session the spider counts as owned, so it is never created.
         /// </summary>
-        private bool HasSpider => App.Session?.Local.HasItem(Item.Spider) ?? true;
+        private bool HasSpider => App.Session?.Local.HasItem(ItemId.Spider) ?? true;
 
         protected override void OnCreate()
         {
@@ -131,7 +128,7 @@ namespace OpenAT.View.Rooms.Counters
             {
                 var s = App.Session;
                 // If the world refuses the pickup the animations stay as they are.
-                if (!s.World.Execute(new PickUpItemCommand(s.Local.Index, Item.Spider)).Ok) return;
+                if (!s.World.Execute(new PickUpItemCommand(s.Local.Index, ItemId.Spider)).Ok) return;
                 _spider.Decision = 2;
                 // The snake exists whenever the spider does, so it can be sent back to waiting
                 // here.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using OpenAT.Sim;
+using OpenAT.Sim.Core;
 using OpenAT.Sim.Data;
 using UnityEngine;
 

@@ -372,7 +372,7 @@ namespace OpenAT.View.Rooms.Designer
                     App.Rooms.Leave();
                     break;
                 case IdRename:
-                    Menus.Open(new TextEntryMenu(42, 3099, _ed.Design.Name, n => _ed.Design.Name = n, _ed.Design.Name),
+                    Menus.Open(new TextEntryMenu(42, 3099, _ed.Design.Name, n => _ed.Design.Name = n, new object[] { _ed.Design.Name }),
                         new Vector2Int(320, 10));
                     break;
                 case IdDelete:
@@ -568,7 +568,7 @@ namespace OpenAT.View.Rooms.Designer
             int error = _ed.Design.Error(_cat);
             if (error != 0)
                 Kit.Stat(3).DrawBlock(s, new RectInt(RX + 480, 180, 100, 120),
-                    Std("Misc", error), Color.white, TextAlign.Left, wrap: false);
+                    Std("Misc", error), Color.white, TextAlign.Left);
         }
 
         private static string[] Names(params (string prefix, int count)[] groups)

@@ -35,7 +35,7 @@ namespace OpenAT.View.Rooms.Framework
         private bool _running;
         private readonly System.Random _rng = new System.Random();
 
-        public FrameAnimation(string lib, string prefix, int count, AnimMode mode, int prelude, int speed, int cyclicWait = 0, string sound = null, bool showFirst = true, int first = 1, int digits = 2)
+        public FrameAnimation(string lib, string prefix, int count, AnimMode mode, int prelude = 0, int speed = 1, int cyclicWait = 0, string sound = null, bool showFirst = true, int first = 1, int digits = 2)
         {
             _lib = lib;
             _prefix = prefix;

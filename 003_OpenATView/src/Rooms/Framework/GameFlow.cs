@@ -52,7 +52,7 @@ namespace OpenAT.View.Rooms.Framework
 
         /// <summary>
         /// Releases <see cref="_startWaitHeld"/>'s counted reference to the app-wide
-        /// <see cref="UiState.WaitCounter"/>, if this screen still holds one.
+        /// <see cref="GameUi.WaitCounter"/>, if this screen still holds one.
         /// </summary>
         private void ReleaseStartWait(GameApp app)
         {

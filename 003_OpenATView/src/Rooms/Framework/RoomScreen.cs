@@ -1,9 +1,6 @@
 using OpenAT.Sim.Core;
-using OpenAT.Sim.Model;
 using OpenAT.View.Boot;
-using OpenAT.View.Plane;
 using OpenAT.View.Render;
-using OpenAT.View.Rooms.Wcs;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.View.UI.Menus;
@@ -402,7 +399,7 @@ public abstract class RoomScreen : GameScreen, IStatusBarHost, IDialogStage
         {
             if (sides && rx > 0)
             {
-                WideFill.Sides(s, _bg, rx);
+                WideFill.Sides(s, _bg, rx, 0);
                 // Vignette so the canvas itself reads as the focus.
                 // 47% black over the wide background's own flank bands.
                 var shade = new Color32(0, 0, 0, 120);

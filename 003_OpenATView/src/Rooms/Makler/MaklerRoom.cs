@@ -1,6 +1,4 @@
 using System;
-using OpenAT.Formats.Gli;
-using OpenAT.Formats.Smacker;
 using OpenAT.Sim.Fleet;
 using OpenAT.View.Boot;
 using OpenAT.View.Rooms.Framework;
@@ -43,29 +41,29 @@ namespace OpenAT.View.Rooms.Makler
             // The broker in his aquarium.
             int x = 470, y = 218;
             _man = new SmackerPerson(Assets, App.Audio);
-            _man.Clip(0, "M_Wait.smk", x, y, Mood.Idle, "A9:0 A2:1 A2:2 E1:3", 1, 1, 15, 15, looping: true);
+            _man.Clip(0, "M_Wait.smk", x, y, Mood.Idle, "A9:0 A2:1 A2:2 E1:3", 1, 1, 15, 15, canCancel: true);
             // Frame 6 of the turn clip toggles the aquarium light, frame 4 of the press clip the
             // fountain.
             _man.Clip(1, "M_Dreh.smk", x, y, Mood.Idle, "A9:0 E1:3", 1, 1, 0, 0, sound: "m_dreh.raw").OnFrame = f => { if (f == 6) _light = !_light; };
             _man.Clip(2, "M_Druc.smk", x, y, Mood.Idle, "A9:0 E1:3", 1, 1, 0, 0, sound: "m_druc.raw").OnFrame = f => { if (f == 4) _water = !_water; };
             _man.Clip(3, "M_Turn.smk", x, y, Mood.Idle, "A1:4 E1:5", 1, 1, 0, 0);
-            _man.Clip(4, "M_Rede.smk", x, y, Mood.Talking, "A9:4 A5:7 E1:5 E1:6", 2, 2, 0, 0, looping: true);
-            _man.Clip(5, "M_List.smk", x, y, Mood.Listening, "A9:5 A9:8 E1:4 E1:6", 1, 1, ClickBroker, ClickFlap, looping: true);
+            _man.Clip(4, "M_Rede.smk", x, y, Mood.Talking, "A9:4 A5:7 E1:5 E1:6", 2, 2, 0, 0, canCancel: true);
+            _man.Clip(5, "M_List.smk", x, y, Mood.Listening, "A9:5 A9:8 E1:4 E1:6", 1, 1, ClickBroker, ClickFlap, canCancel: true);
             _man.Clip(6, "M_Back.smk", x, y, Mood.Idle, "A9:0");
-            _man.Clip(7, "M_RedeB.smk", x, y, Mood.Talking, "A9:4 E1:5 E1:6", 1, 1, 0, 0, looping: true);
+            _man.Clip(7, "M_RedeB.smk", x, y, Mood.Talking, "A9:4 E1:5 E1:6", 1, 1, 0, 0, canCancel: true);
             _man.Clip(8, "M_ListK.smk", x, y, Mood.Listening, "A9:5", 1, 1, 1, 1);
 
             _bubbles = new FrameAnimation(Lib, "BUL", 7, AnimMode.Repeat);
             _fish = new FrameAnimation(Lib, "FISH", 35, AnimMode.Repeat, 400, 2, 300, null, false);
-            _lightL = new FrameAnimation(Lib, "LICHTL", 5, AnimMode.Repeat, start: 5);
-            _lightR = new FrameAnimation(Lib, "LICHTR", 5, AnimMode.Repeat, start: 5);
+            _lightL = new FrameAnimation(Lib, "LICHTL", 5, AnimMode.Repeat, speed: 5);
+            _lightR = new FrameAnimation(Lib, "LICHTR", 5, AnimMode.Repeat, speed: 5);
             // The flap appears in half of the visits.
             if (UnityEngine.Random.value < 0.5f)
             {
                 // The flap shows the bra frames only while the bra is still behind it; otherwise
                 // the empty set.
                 _flap = new FrameAnimation(Lib, BraBehindFlap ? "KLAPPE" : "KLAPOH", 4,
-                    AnimMode.Once, startDelay: 500, start: 5, sound: "Klappe.raw");
+                    AnimMode.Once, prelude: 500, speed: 5, sound: "Klappe.raw");
             }
         }
 

@@ -49,9 +49,9 @@ namespace OpenAT.View.Rooms.Museum
             _man.Clip(1, "MU_putzB.smk", x, y, Mood.Idle, "A9:0 A9:1 E1:2", sound: "mu_putzb.raw");
             _man.Clip(2, "MU_turn.smk", x, y, Mood.Idle, "A1:5 E1:3 E1:5 E1:6")
                 .OnStart = () => _trigEmergency = -1;
-            _man.Clip(3, "MU_redeA.smk", x, y, Mood.Talking, "A8:3 A8:4 E1:5 E1:6", wait: true);
-            _man.Clip(4, "MU_redeB.smk", x, y, Mood.Talking, "A8:3 A8:4 E1:5 E1:6", wait: true);
-            _man.Clip(5, "MU_RedeW.smk", x, y, Mood.Listening, "A9:5 A1:9 E1:3 E1:5 E1:6", waitFrom: 5, waitTo: 5, wait: true)
+            _man.Clip(3, "MU_redeA.smk", x, y, Mood.Talking, "A8:3 A8:4 E1:5 E1:6", canCancel: true);
+            _man.Clip(4, "MU_redeB.smk", x, y, Mood.Talking, "A8:3 A8:4 E1:5 E1:6", canCancel: true);
+            _man.Clip(5, "MU_RedeW.smk", x, y, Mood.Listening, "A9:5 A1:9 E1:3 E1:5 E1:6", waitMin: 5, waitMax: 5, canCancel: true)
                 .OnEnd = () => _trigMan = -1;
             _man.Clip(6, "MU_turnZ.smk", x, y, Mood.Idle, "A9:0")
                 .OnStart = () => _trigEmergency = 0;
@@ -59,24 +59,24 @@ namespace OpenAT.View.Rooms.Museum
             // When the man stops looking, the skeleton is sent to its grin, clip 3.
             _man.Clip(8, "MU_GuckZ.smk", x, y, Mood.Listening, "A1:5").OnEnd = () => _trigSkeleton = 3;
             var listen = _man.Clip(9, "MU_RedeW.smk", x, y, Mood.Listening, "A1:5 E1:3 E1:5 E1:6",
-                waitFrom: 370, waitTo: 370, wait: true);
+                waitMin: 370, waitMax: 370, canCancel: true);
             // Starting to listen triggers the skeleton's clip 1, whose start resets the trigger.
             listen.OnStart = () => _trigSkeleton = 1;
             listen.Decide = () => _trigMan;
-            _man.Clip(ClickPlane, "", x, y, Mood.Listening, "A1:11", wait: true)
+            _man.Clip(ClickPlane, "", x, y, Mood.Listening, "A1:11", canCancel: true)
                 .OnEnd = () => _trigMan = -1;
             _man.Clip(ClickMan, "MU_Guck.smk", x, y, Mood.Listening, "A1:12",
-                waitFrom: ClickPlane, waitTo: ClickPlane).OnStart = () => _trigMan = -1;
+                waitMin: ClickPlane, waitMax: ClickPlane).OnStart = () => _trigMan = -1;
             _man.Clip(12, "MU_GuckZ.smk", x, y, Mood.Listening, "A1:13");
-            var hit = _man.Clip(13, "MU_Hit.smk", x, y, Mood.Listening, "A1:5", wait: true);
+            var hit = _man.Clip(13, "MU_Hit.smk", x, y, Mood.Listening, "A1:5", canCancel: true);
             // At the hit's third frame the skeleton jumps to clip 4, its reaction.
             hit.OnFrame = f => { if (f == 3) _trigSkeleton = 4; };
             hit.Decide = () => _trigMan;
 
             _skeleton = new SmackerPerson(Assets, App.Audio, 0);
-            _skeleton.Clip(0, "flyingmw.smk", 420, 180, Mood.Idle, "A9:0", waitFrom: 60, waitTo: 60, wait: true)
+            _skeleton.Clip(0, "flyingmw.smk", 420, 180, Mood.Idle, "A9:0", waitMin: 60, waitMax: 60, canCancel: true)
                 .Decide = () => _trigSkeleton;
-            _skeleton.Clip(1, "", 420, 180, Mood.Idle, "A9:2 A9:6", waitFrom: 0, waitTo: 0)
+            _skeleton.Clip(1, "", 420, 180, Mood.Idle, "A9:2 A9:6", waitMin: 0, waitMax: 0)
                 .OnStart = () => _trigSkeleton = -1;
             string[] sounds = { "flyingm.raw" };
             var walk = _skeleton.Clip(2, "FlyingM.smk", 420, 180, Mood.Idle, "A9:0", 1, 3, sound: sounds[0]);
@@ -167,7 +167,7 @@ namespace OpenAT.View.Rooms.Museum
             _commented = _hoverSlot;
             // Leaving all planes removes any queued comments.
             if (_hoverSlot < 0) { App.Advisors.NoComments(); return; }
-            if (!App.Session.Local.HasAdvisor(AdvisorType.Plane)) return;
+            if (!App.Session.Local.HasAdvisor(AdvisorType.PlaneAnalyst)) return;
             var plane = W.UsedPlanes[_hoverSlot];
             // Age wins: before 1960 is always 4001, else condition in steps of 20; condition 55
             // gives 4003.

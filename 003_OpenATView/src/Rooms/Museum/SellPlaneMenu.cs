@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using OpenAT.Sim;
 using OpenAT.Sim.Core;
 using OpenAT.Sim.Data;
-using OpenAT.Sim.Economy;
 using OpenAT.Sim.Fleet;
 using OpenAT.View.Boot;
 using OpenAT.View.Rooms.Framework;

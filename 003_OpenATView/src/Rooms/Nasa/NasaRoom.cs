@@ -39,32 +39,32 @@ namespace OpenAT.View.Rooms.Nasa
             // button-press clip.
             int tip(){return TipNow;}
 
-            _man.Clip(0, "LE_RedeW.smk", x, y, Mood.Talking, "A1:7", waitFrom: 2, waitTo: 2);
-            _man.Clip(1, "LE_WaitK.smk", x, y, Mood.Idle, "A1:14", wait: true);
+            _man.Clip(0, "LE_RedeW.smk", x, y, Mood.Talking, "A1:7", waitMin: 2, waitMax: 2);
+            _man.Clip(1, "LE_WaitK.smk", x, y, Mood.Idle, "A1:14", canCancel: true);
             _man.Clip(2, "LE_lock.smk", x, y, Mood.Idle, "A1:14");
             _man.Clip(3, "LE_strck.smk", x, y, Mood.Idle, "A1:4");
-            _man.Clip(4, "LE_strkW.smk", x, y, Mood.Idle, "A1:5", waitFrom: 20, waitTo: 90, wait: true);
+            _man.Clip(4, "LE_strkW.smk", x, y, Mood.Idle, "A1:5", waitMin: 20, waitMax: 90, canCancel: true);
             _man.Clip(5, "LE_strkZ.smk", x, y, Mood.Idle, "A1:14");
             _man.Clip(6, "LE_turn.smk", x, y, Mood.Idle, "A9:7 E1:7 E1:9 E1:13");
             _man.Clip(7, "LE_RedeW.smk", x, y, Mood.Listening, "A9:7 A2:8 E1:9 E1:10 E1:11 E1:13 A1:15",
-                waitFrom: ClickMan, waitTo: ClickMan, wait: true).Decide = tip;
-            _man.Clip(8, "LE_RedeK.smk", x, y, Mood.Listening, "A9:7 E1:9 E1:13", wait: true).Decide = tip;
+                waitMin: ClickMan, waitMax: ClickMan, canCancel: true).Decide = tip;
+            _man.Clip(8, "LE_RedeK.smk", x, y, Mood.Listening, "A9:7 E1:9 E1:13", canCancel: true).Decide = tip;
             for (int i = 0; i < 3; i++)
                 _man.Clip(9 + i, "LE_Rede" + (char)('A' + i) + ".smk", x, y, Mood.Talking,
-                    "A4:9 A4:10 A4:11 E1:13 E1:7", wait: true).Decide = tip;
+                    "A4:9 A4:10 A4:11 E1:13 E1:7", canCancel: true).Decide = tip;
             // Clearing TipNow on start keeps the press from replaying on the next decision.
             _man.Clip(12, "LE_taste.smk", x, y, Mood.Listening, "A9:7 E1:9 E1:13")
                 .OnStart = () =>
                 { TipNow = -1; };
             _man.Clip(13, "LE_TurnZ.smk", x, y, Mood.Idle, "A9:14");
             _man.Clip(14, "LE_Wait.smk", x, y, Mood.Idle, "A9:14 A2:1 A1:2 A1:3 E1:6",
-                waitFrom: ClickMan, waitTo: ClickMan, wait: true);
+                waitMin: ClickMan, waitMax: ClickMan, canCancel: true);
             _man.Clip(15, "LE_taste.smk", x, y, Mood.Listening, "A9:7 E1:9 E1:13")
                 .OnFrame = f => { if (f == 6) _alien = 1; };
 
             _case = new SmackerPerson(Assets, App.Audio, 0);
-            _case.Clip(0, "Chick_.smk", 445, 175, Mood.Idle, "A1:0", wait: true).Decide = () => _alien;
-            _case.Clip(1, "Alien_.smk", 445, 175, Mood.Idle, "A9:0", wait: true)
+            _case.Clip(0, "Chick_.smk", 445, 175, Mood.Idle, "A1:0", canCancel: true).Decide = () => _alien;
+            _case.Clip(1, "Alien_.smk", 445, 175, Mood.Idle, "A9:0", canCancel: true)
                 .OnStart = () => _alien = -1;
         }
 

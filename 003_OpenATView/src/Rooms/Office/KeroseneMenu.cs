@@ -56,7 +56,7 @@ namespace OpenAT.View.Rooms.Office
             var w = App.Session.World;
             f.Draw(s, x + 18, y + 8, Std("Tank", 1000), TextAlign.Left);
             Row(28, Std("Tank", 1030), UiKit.Money(w.Kerosene)); // reservoir level
-            Row(41, Std("Tank", 1031), UiKit.Money(P.TankPrice)); // price per barrel
+            Row(41, Std("Tank", 1031), UiKit.Money((long)P.TankPrice)); // price per barrel
             Row(58, Std("Tank", 1001), UiKit.Thousands(P.Tank) + " Barrel");
             // The 64-bit product keeps large tanks from overflowing, e.g. 30000 of 120000 barrels
             // gives 25. A tank size of 0 shows 0%.

@@ -75,7 +75,7 @@ namespace OpenAT.View.Rooms.Personal
             On(new[] { 100, 102, 250 }, d => d.Choices(200, 203));
             // Choices 200..202 index MenuTypes through id - 200.
             On(200, 202, (d, id) => d.OpenMenu(new PersonalMenu(
-                MenuTypes[id - 200]), -1, new UnityEngine.Vector2Int(291, 279)));
+                MenuTypes[id - 200], hire: true), -1, new UnityEngine.Vector2Int(291, 279)));
             On(300, d => d.End());
             On(301, d =>
             {

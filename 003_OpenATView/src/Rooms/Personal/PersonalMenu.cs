@@ -312,7 +312,7 @@ namespace OpenAT.View.Rooms.Personal
                     }
                     font.DrawBlock(s, new RectInt(col, y + 155, 210, 24),
                         planeName == null ? Std("Jobs", 1100) : DialogText.Format(Std("Jobs", 1101), planeName),
-                        Color.white, TextAlign.Left, horizontal: false);
+                        Color.white, TextAlign.Left);
                     // This band and the hot rectangle in Update must stay the same so the
                     // highlight and the click agree; the same applies to the hire, fire and salary
                     // bands.
@@ -323,7 +323,7 @@ namespace OpenAT.View.Rooms.Personal
             // the comment of a free worker
             if (!mine && wk.Employer == 101 && !string.IsNullOrEmpty(wk.Comment))
             {
-                font.DrawBlock(s, new RectInt(col, y + 184, 205, 66), wk.Comment, Color.white, TextAlign.Left, horizontal: false);
+                font.DrawBlock(s, new RectInt(col, y + 184, 205, 66), wk.Comment, Color.white, TextAlign.Left);
             }
             if (!mine && wk.Employer == 101)
             {

@@ -94,7 +94,7 @@ namespace OpenAT.View.Rooms.Personal
                 }
                 // Valid only for ids 602..604, which map to MenuTypes indices 0..2; for example
                 // 603 opens the folder of type 10.
-                d.OpenMenu(new PersonalMenu(MenuTypes[id - 602], hire: false), fixedPos: new UnityEngine.Vector2Int(405, 261));
+                d.OpenMenu(new PersonalMenu(MenuTypes[id - 602], hire: false), zoomFrom: new UnityEngine.Vector2Int(405, 261));
             });
             // The strike talk: the choices 960..962
             On(950, d => d.Choices(960, 962, ChoiceArgs.Same));

@@ -14,7 +14,7 @@ namespace OpenAT.View.Rooms.Planner
     /// <summary>
     /// The globe room: a turnable globe, the Filofax that folds out of the corner, and the room's exits.
     /// </summary>
-    [Room(Rooms.Globe)]
+    [Room(RoomIds.Globe)]
     [ScreenName("globe")]
     public sealed class GlobeRoom : PlannerRoom
     {

@@ -1,7 +1,6 @@
 using System.Linq;
 using OpenAT.View.Rooms.Framework;
 using OpenAT.View.Screens;
-using OpenAT.View.Sound;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using Object = UnityEngine.Object;
@@ -64,7 +63,7 @@ namespace OpenAT.View.Rooms.Ricks
         protected override void OnRoomEnter()
         {
             SetBackgroundFx(0, "Kaffee.raw", 40000);
-            SetBackgroundFx(2, "toilet.raw", 120000, volume: 40);
+            SetBackgroundFx(2, "toilet.raw", 120000, volumePct: 40);
         }
 
         protected override void OnLeaveRoom()
@@ -111,7 +110,7 @@ namespace OpenAT.View.Rooms.Ricks
     {
         private const string Met = "openat.rickMet", Today = "openat.rickDay";
 
-        private static readonly AdvisorType[] AdvisorOrder = { AdvisorType.Market, AdvisorType.Propose, AdvisorType.Mechanics, AdvisorType.Services, AdvisorType.CustomerSupport, AdvisorType.Flight, AdvisorType.Personnel };
+        private static readonly AdvisorType[] AdvisorOrder = { AdvisorType.Finance, AdvisorType.Order, AdvisorType.PlaneAnalyst, AdvisorType.Kerosene, AdvisorType.Informer, AdvisorType.Route, AdvisorType.Personnel };
 
         public RickDialog() : base("Rick")
         {

@@ -1,4 +1,3 @@
-using OpenAT.View.Sound;
 using OpenAT.View.Boot;
 using OpenAT.View.UI.Dialog;
 using OpenAT.Sim;

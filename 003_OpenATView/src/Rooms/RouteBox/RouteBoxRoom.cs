@@ -161,7 +161,7 @@ namespace OpenAT.View.Rooms.RouteBox
             return Vector2.Distance(p, a + s * t);
         }
 
-        bool InfoAdvisor => P != null && P.HasAdvisor(AdvisorType.Information);
+        bool InfoAdvisor => P != null && P.HasAdvisor(AdvisorType.Informer);
         bool Clips => W != null && W.Items.PaperClip;
 
         protected override void Hotspots(InputState input)
@@ -253,7 +253,7 @@ namespace OpenAT.View.Rooms.RouteBox
             // Advice is queued once per hover change, not every frame while the cursor rests.
             if (_hover == _commented) return;
             _commented = _hover;
-            if (_hover < 0 || !P!.HasAdvisor(AdvisorType.Routes)) return;
+            if (_hover < 0 || !P!.HasAdvisor(AdvisorType.Route)) return;
             var w = W!;
             // Advice text for the hovered route, plus a recommendation line
             // when there is one.

@@ -145,11 +145,11 @@ namespace OpenAT.View.Rooms.Statistics
             int sy = (int)_sheetY;
 
             // BUTTON: the staff handle, up = close/open
-            if (Hot(190, 11 + sy, 639, 38 + sy, 100, cursor: CursorLook.Hot))
+            if (Hot(190, 11 + sy, 639, 38 + sy, 100, look: CursorLook.Hot))
                 _hoverButton = 100;
             // COMPANY 1..4: the flags along the counter, absent when out
             for (int n = 0; n < 4; n++)
-                if (!w.Players[n].IsOut && Hot(190 + 110 * n, 370, 299 + 110 * n, 429, 110 + n, cursor: CursorLook.Hot))
+                if (!w.Players[n].IsOut && Hot(190 + 110 * n, 370, 299 + 110 * n, 429, 110 + n, look: CursorLook.Hot))
                 {
                     _hoverButton = 110 + n;
                     App.Ui.Tooltip.Set(w.Players[n].Airline + " (" + w.Players[n].Name + ")");
@@ -161,8 +161,8 @@ namespace OpenAT.View.Rooms.Statistics
             // the period buttons on the sheet
             if (SheetDown)
             {
-                if (Hot(374, 11, 408, 36, 130, cursor: CursorLook.Hot)) _hoverButton = 130;
-                if (Hot(412, 11, 446, 36, 131, cursor: CursorLook.Hot)) _hoverButton = 131;
+                if (Hot(374, 11, 408, 36, 130, look: CursorLook.Hot)) _hoverButton = 130;
+                if (Hot(412, 11, 446, 36, 131, look: CursorLook.Hot)) _hoverButton = 131;
             }
         }
 
@@ -303,9 +303,9 @@ namespace OpenAT.View.Rooms.Statistics
             switch (kind)
             {
                 case StatRowKind.Money: case StatRowKind.Asking:
-                case StatRowKind.SharePrice: case StatRowKind.Costs:
+                case StatRowKind.Costs:
                     return UiKit.Money(v);
-                case StatRowKind.Planes: case StatRowKind.Pax:
+                case StatRowKind.Planes:
                     return UiKit.Unit(7, v);
                 default:
                     return v.ToString(CultureInfo.InvariantCulture);

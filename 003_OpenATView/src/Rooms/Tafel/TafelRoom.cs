@@ -1,4 +1,3 @@
-using OpenAT.Formats.Data;
 using OpenAT.Sim;
 using OpenAT.Sim.Airport;
 using OpenAT.Sim.Items;
@@ -116,7 +115,7 @@ namespace OpenAT.View.Rooms.Tafel
                         // player does not rent that city yet.
                         if (a.Player != p.Index && p.RentCities[a.ObjectId].Rank == 0)
                             Hot(r.xMin, r.yMin, r.xMax, r.yMax, ClickCity + n,
-                                cursor: CursorLook.Hot);
+                                look: CursorLook.Hot);
                     }
                 }
                 for (int n = 0; n < 7 && !found; n++)
@@ -127,7 +126,7 @@ namespace OpenAT.View.Rooms.Tafel
                         found = true;
                         if (a.Player != p.Index)
                             Hot(r.xMin, r.yMin, r.xMax, r.yMax, ClickGate + n,
-                                cursor: CursorLook.Hot);
+                                look: CursorLook.Hot);
                     }
                 }
             }
@@ -136,9 +135,9 @@ namespace OpenAT.View.Rooms.Tafel
             {
                 // The three boxes overlap; they share one id, so a click anywhere on the card
                 // means the same thing.
-                Hot(25, 317, 188, 410, ClickPostcard, cursor: CursorLook.Hot);
-                Hot(116, 299, 182, 334, ClickPostcard, cursor: CursorLook.Hot);
-                Hot(37, 385, 116, 425, ClickPostcard, cursor: CursorLook.Hot);
+                Hot(25, 317, 188, 410, ClickPostcard, look: CursorLook.Hot);
+                Hot(116, 299, 182, 334, ClickPostcard, look: CursorLook.Hot);
+                Hot(37, 385, 116, 425, ClickPostcard, look: CursorLook.Hot);
             }
             Exit(580, 369, 639, 423);
         }

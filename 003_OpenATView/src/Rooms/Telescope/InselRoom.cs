@@ -160,7 +160,7 @@ namespace OpenAT.View.Rooms.Telescope
         {
             for (int row = 0; row < tex.height; row++)
                 s.Draw(tex, x + Ripple(ms, row + phase), y + row,
-                    new RectInt(0, row, tex.width, 1), Color.white, bilinear: false);
+                    new RectInt(0, row, tex.width, 1), Color.white);
         }
 
         public override void Animate(float dt)

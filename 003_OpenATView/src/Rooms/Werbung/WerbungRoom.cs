@@ -59,10 +59,10 @@ namespace OpenAT.View.Rooms.Werbung
             _man.Clip(7, "WA_turnZ.smk", 290, 240, Mood.Idle, "A9:0", 1, 1, 0, 0, false, null);
             var lib = Lib;
             // Animations load from the same library as the backdrop, taken once here.
-            _boy = new FrameAnimation(lib, "BOY_", 3, AnimMode.Random, 0, 25, 0, null, rectText: true, markW: 1, markE: 2);
-            _screen = new FrameAnimation(lib, "SCREEN", 6, AnimMode.Repeat, 250, 4, 0, null, rectText: true, markW: 1, markE: 2);
-            _cafe = new FrameAnimation(lib, "CAFE", 15, AnimMode.Repeat, 280, 3, 380, "Kaffee.raw", rectText: true, markW: 1, markE: 2);
-            _sparks = new FrameAnimation(lib, "SPRATZL", 5, AnimMode.Repeat, 280, 1, 190, "Spratzel.raw", rectText: false, markW: 0, markE: 1);
+            _boy = new FrameAnimation(lib, "BOY_", 3, AnimMode.Random, 0, 25, 0, null, showFirst: true, first: 1, digits: 2);
+            _screen = new FrameAnimation(lib, "SCREEN", 6, AnimMode.Repeat, 250, 4, 0, null, showFirst: true, first: 1, digits: 2);
+            _cafe = new FrameAnimation(lib, "CAFE", 15, AnimMode.Repeat, 280, 3, 380, "Kaffee.raw", showFirst: true, first: 1, digits: 2);
+            _sparks = new FrameAnimation(lib, "SPRATZL", 5, AnimMode.Repeat, 280, 1, 190, "Spratzel.raw", showFirst: false, first: 0, digits: 1);
         }
 
         protected override void OnRoomEnter() { }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OpenAT.Formats.Gli;
 using OpenAT.Sim;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Items;
@@ -58,8 +57,8 @@ namespace OpenAT.View.Rooms.Werkstatt
             const int x = 190, y = 209;
             _man.Clip(0, "WK_Wait.smk", x, y, Mood.Idle, "A9:0 A1:4 E1:1", 1, 1, ClickMech, ClickMech, true, null);
             _man.Clip(1, "WK_Turn.smk", x, y, Mood.Idle, "E1:2 E1:3", 1, 1);
-            _man.Clip(2, "WK_Rede.smk", x, y, Mood.Talking, "A9:2 E1:3 E1:7", loop: true);
-            _man.Clip(3, "WK_RedeW.smk", x, y, Mood.Listening, "A9:3 E1:2 E1:7 A3:8", 1, 1, ClickMech, ClickMech, loop: true);
+            _man.Clip(2, "WK_Rede.smk", x, y, Mood.Talking, "A9:2 E1:3 E1:7", canCancel: true);
+            _man.Clip(3, "WK_RedeW.smk", x, y, Mood.Listening, "A9:3 E1:2 E1:7 A3:8", 1, 1, ClickMech, ClickMech, canCancel: true);
             _man.Clip(4, "WK_Tuch.smk", x, y, Mood.Idle, "A9:5");
             _man.Clip(5, "WK_Putz.smk", x, y, Mood.Idle, "A9:6", 1, 3);
             _man.Clip(6, "WK_TuchZ.smk", x, y, Mood.Idle, "A9:0");
@@ -68,21 +67,21 @@ namespace OpenAT.View.Rooms.Werkstatt
             _man.Clip(8, "WK_Rauch.smk", 173, y, Mood.Listening, "A9:3 E1:2 E1:7", 1, 1, 0, 0, true, null).OnFrame = f => { if (f == 18) _lit = true; };
 
             _plane = new SmackerPerson(Assets, App.Audio);
-            if (Guarded) _plane.Clip(0, "spike.smk", 535, 72, Mood.Idle, "A1:0", loop: true);
+            if (Guarded) _plane.Clip(0, "spike.smk", 535, 72, Mood.Idle, "A1:0", canCancel: true);
             else
             {
-                _plane.Clip(0, "WerStand.smk", 535, 72, Mood.Idle, "A1:1", minWait: 100, maxWait: 210, loop: true);
-                _plane.Clip(1, "WerL.smk", 535, 72, Mood.Idle, "A1:2", loop: true);
-                _plane.Clip(2, "WerStand.smk", 535, 72, Mood.Idle, "A1:3", minWait: 100, maxWait: 210, loop: true);
-                _plane.Clip(3, "WerR.smk", 535, 72, Mood.Idle, "A1:0", loop: true);
+                _plane.Clip(0, "WerStand.smk", 535, 72, Mood.Idle, "A1:1", waitMin: 100, waitMax: 210, canCancel: true);
+                _plane.Clip(1, "WerL.smk", 535, 72, Mood.Idle, "A1:2", canCancel: true);
+                _plane.Clip(2, "WerStand.smk", 535, 72, Mood.Idle, "A1:3", waitMin: 100, waitMax: 210, canCancel: true);
+                _plane.Clip(3, "WerR.smk", 535, 72, Mood.Idle, "A1:0", canCancel: true);
             }
 
             _slime = new SmackerPerson(Assets, App.Audio);
-            if (!Slimed) _slime.Clip(0, "SLIMEW.smk", 0, 275, Mood.Idle, UnityEngine.Random.Range(0, 10) == 0 ? "A8:0 A1:1" : "A4:0", minWait: 60, maxWait: 60, loop: true);
+            if (!Slimed) _slime.Clip(0, "SLIMEW.smk", 0, 275, Mood.Idle, UnityEngine.Random.Range(0, 10) == 0 ? "A8:0 A1:1" : "A4:0", waitMin: 60, waitMax: 60, canCancel: true);
             else _slime.Clip(0, "SLIME02.smk", 0, 275, Mood.Idle, "A9:2", 99, 99);
             // When the slime clip ends the workshop is marked slimed, but not while the room is
             // only shown as a phone pane.
-            _slime.Clip(1, "SLIME01.smk", 0, 275, Mood.Idle, "A9:2", 1, 1, raw: "SLIME01.raw").OnEnd = () =>
+            _slime.Clip(1, "SLIME01.smk", 0, 275, Mood.Idle, "A9:2", 1, 1, sound: "SLIME01.raw").OnEnd = () =>
             {
                 var w = App.Session?.World;
                 if (w != null && !IsPhonePane) w.Execute(new SetWorkshopSlimedCommand());
@@ -95,16 +94,16 @@ namespace OpenAT.View.Rooms.Werkstatt
                 Vector2Int p = BubblePos[i];
                 // Bubbles wait in clip 0 until the workshop is slimed, then move to their rising
                 // cycle.
-                b.Clip(0, "BLASEW.smk", p.x, p.y, Mood.Idle, "A9:0", loop: true).Decide = () => Slimed ? 2 : -1;
+                b.Clip(0, "BLASEW.smk", p.x, p.y, Mood.Idle, "A9:0", canCancel: true).Decide = () => Slimed ? 2 : -1;
                 b.Clip(1, "BLASE0" + (i % 3 + 1) + ".smk", p.x, p.y, Mood.Idle, "A9:0");
-                b.Clip(2, "BLASEW.smk", p.x, p.y, Mood.Idle, "A9:1", minWait: 60 + UnityEngine.Random.Range(0, 160), maxWait: 260 + UnityEngine.Random.Range(0, 160));
+                b.Clip(2, "BLASEW.smk", p.x, p.y, Mood.Idle, "A9:1", waitMin: 60 + UnityEngine.Random.Range(0, 160), waitMax: 260 + UnityEngine.Random.Range(0, 160));
             }
 
             _bomb = new SmackerPerson(Assets, App.Audio);
             // The bomb waits until the mechanic's smoke clip lights it, then plays the blast once,
             // which clears the flag.
-            _bomb.Clip(0, "BombeW.smk", 180, 386, Mood.Idle, "A9:0", minWait: 200, maxWait: 420, loop: true).Decide = () => _lit ? 1 : -1;
-            _bomb.Clip(1, "Bombe.smk", 180, 386, Mood.Idle, "A9:0", raw: "Bombe.raw").OnStart = () => _lit = false;
+            _bomb.Clip(0, "BombeW.smk", 180, 386, Mood.Idle, "A9:0", waitMin: 200, waitMax: 420, canCancel: true).Decide = () => _lit ? 1 : -1;
+            _bomb.Clip(1, "Bombe.smk", 180, 386, Mood.Idle, "A9:0", sound: "Bombe.raw").OnStart = () => _lit = false;
 
             if (UnityEngine.Random.Range(0, 6) == 0) _saw = new FrameAnimation(Lib, "SOUD", 21, AnimMode.Repeat, 150, 2, 100, "saw.raw", true, 0, 4);
             _flame = new FrameAnimation(Lib, "FLAME", 3, AnimMode.Repeat, 0, 1, 0, null, true, 1, 2);
@@ -211,11 +210,11 @@ namespace OpenAT.View.Rooms.Werkstatt
             int row = -1;
             // Rows are 12 pixels tall from y 51; a row past the last aircraft on this page, or
             // past the thirteenth, is not a row.
-            if (Hot(l, 55, 51, 348, 212, cursor: CursorLook.Hot)) { row = (l.y - 51) / 12; if (_page * 13 + row >= list.Count || row >= 13) row = -1; }
-            bool close = Hot(l, 55, 211, 120, 226, cursor: CursorLook.Hot);
-            bool all = Hot(l, 214, 211, 346, 226, cursor: CursorLook.Hot);
-            bool left = pages > 1 && Hot(l, 32, 208, 62, 238, cursor: CursorLook.Left);
-            bool right = pages > 1 && Hot(l, 328, 208, 358, 238, cursor: CursorLook.Right);
+            if (Hot(l, 55, 51, 348, 212, look: CursorLook.Hot)) { row = (l.y - 51) / 12; if (_page * 13 + row >= list.Count || row >= 13) row = -1; }
+            bool close = Hot(l, 55, 211, 120, 226, look: CursorLook.Hot);
+            bool all = Hot(l, 214, 211, 346, 226, look: CursorLook.Hot);
+            bool left = pages > 1 && Hot(l, 32, 208, 62, 238, look: CursorLook.Left);
+            bool right = pages > 1 && Hot(l, 328, 208, 358, 238, look: CursorLook.Right);
             // Keys act only while a real row is hovered, and each typed key is applied in turn, so
             // two '+' presses in one frame raise the target by ten.
             if (row >= 0) foreach (char k in input.Typed)
@@ -295,13 +294,13 @@ namespace OpenAT.View.Rooms.Werkstatt
             List<Plane> list = Planes;
             int pages = Math.Max(1, (list.Count + 12) / 13);
             // While a detail page is open the list rows are not clickable.
-            int row = _detail < 0 && Hot(l, 55, 51, 348, 212, cursor: CursorLook.Hot) ? (l.y - 51) / 12 : -1;
+            int row = _detail < 0 && Hot(l, 55, 51, 348, 212, look: CursorLook.Hot) ? (l.y - 51) / 12 : -1;
             if (row >= 0 && (row >= 13 || _page * 13 + row >= list.Count)) row = -1;
-            bool close = Hot(l, 55, 211, 120, 226, cursor: CursorLook.Hot);
+            bool close = Hot(l, 55, 211, 120, 226, look: CursorLook.Hot);
             // Unlike the repairs popup, the arrows are always live here, since on a detail page
             // they step through aircraft rather than pages.
-            bool left = Hot(l, 32, 208, 62, 238, cursor: CursorLook.Left);
-            bool right = Hot(l, 328, 208, 358, 238, cursor: CursorLook.Right);
+            bool left = Hot(l, 32, 208, 62, 238, look: CursorLook.Left);
+            bool right = Hot(l, 328, 208, 358, 238, look: CursorLook.Right);
             if (!input.LeftDown) return;
             // Close first leaves the detail page and returns to the list; only from the list does
             // it close the popup.

@@ -271,7 +271,7 @@ namespace OpenAT.View.Rooms.WorldPhone {
             if (p < 0) return false;
             Player rival = App.Session.World.Players[p];
             // A mobile row can be called only if the rival owns the T040 mobile phone.
-            return !rival.IsOut && (!mobile || rival.HasItem(Item.MobilePhoneT040));
+            return !rival.IsOut && (!mobile || rival.HasItem(OpenAT.Sim.Items.ItemId.Phone));
         }
 
         public override void Update (InputState input, Vector2Int l) {

@@ -9,4 +9,6 @@ public enum DialogMedium
     Air,
     /// <summary>The head on the phone screen.</summary>
     Phone,
+    Person = Air,
+    Telephone = Phone,
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using OpenAT.Sim;
 using OpenAT.View.Boot;
-using OpenAT.View.Input;
 using OpenAT.View.Render;
 using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI.Menus;
@@ -155,7 +154,7 @@ namespace OpenAT.View.UI.Dialog
             CloseBubble();
             if (reEntry >= 0) Anim?.SetDesired(Mood.Listening);
             else { Anim?.SetDesired(Mood.Idle); App.Advisors.SetDialogMode(false, false); }
-            _stage.Menus.Open(menu, zoomFrom, minZoom, closeDialogOnEmpty: false);
+            _stage.Menus.Open(menu, zoomFrom, minZoom);
         }
 
         public void Stay() { _produced = true; }

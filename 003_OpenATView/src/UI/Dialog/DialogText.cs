@@ -8,7 +8,7 @@ namespace OpenAT.View.UI.Dialog
     {
         /// <summary>Renders an original sprintf-style dialog string (%s/%d/%X with
         /// flags and width).</summary>
-        public static string Format(string fmt, object[] args)
+        public static string Format(string fmt, params object[] args)
         {
             if (fmt == null) return "";
             if (fmt.IndexOf('%') < 0) return fmt;
@@ -147,7 +147,7 @@ namespace OpenAT.View.UI.Dialog
             return null;
         }
 
-        public static string Get(GameAssets assets, string group, int id, object[] args)
+        public static string Get(GameAssets assets, string group, int id, params object[] args)
         {
             string raw = assets.DialogText.Get(group, id);
             return raw != null ? Format(raw, args) : null;

@@ -45,7 +45,7 @@ namespace OpenAT.View.UI.Dialog
             // Centred on a 640-wide dialog area with its bottom edge at 439.
             int x = canvasX + 320 - _w / 2;
             int y = 439 - _h;
-            s.DrawScaled(frame, new Rect(x, y, _w, _h), new Rect(0, 0, frame.width, frame.height));
+            s.DrawScaled(frame, new Rect(x, y, _w, _h), new Rect(0, 0, frame.width, frame.height), Color.white);
             var font = kit.DialogPartner;
             // Non-breaking spaces are turned back so the font can wrap at blanks.
             string t = Text.Replace('\u00a0', ' ');

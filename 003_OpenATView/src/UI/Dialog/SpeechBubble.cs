@@ -44,16 +44,16 @@ namespace OpenAT.View.UI.Dialog
             void Row(Texture2D l, Texture2D m, int y, int srcY, int rows)
             {
                 if (rows <= 0) { return; }
-                s.Draw(l, x1, y, new RectInt(0, srcY, lw, rows));
+                s.Draw(l, x1, y, new RectInt(0, srcY, lw, rows), Color.white);
                 if (gap > 0)
                 {
                     // The gap is filled by stretching a 30-pixel strip taken 40 pixels in from the
                     // right edge of the left piece.
                     s.DrawScaled(l, new Rect(x1 + lw, y, gap, rows),
-                                 new Rect(l.width - 40, srcY, 30, rows));
+                                 new Rect(l.width - 40, srcY, 30, rows), Color.white);
                 }
                 // The right piece is cut from its right edge so its outer border stays visible.
-                s.Draw(m, x2 - rw, y, new RectInt(m.width - rw, srcY, rw, rows));
+                s.Draw(m, x2 - rw, y, new RectInt(m.width - rw, srcY, rw, rows), Color.white);
             }
             Row(tlg, trg, y1, 0, th);
             int rowy = y1 + th;

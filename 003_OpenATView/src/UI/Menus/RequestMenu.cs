@@ -22,7 +22,7 @@ public sealed class RequestMenu : PopupMenu
         RentRoute = 12, NoRentRoute1 = 13, NoRentRoute4 = 16, Forbidden = 17, Destroyed = 18, Items = 19,
         NoGlue = 30, NoStench = 31, KillFAuftrag = 27, KillFAuftrag0 = 28, KillPlane = 38;
 
-    public static RequestMenu Create(int sub, object[] args, Action yes, Action? no = null) =>
+    public static RequestMenu Create(int sub, object[]? args = null, Action? yes = null, Action? no = null) =>
         new() { Sub = sub, Args = args ?? Array.Empty<object>(), Yes = yes, No = no };
 
     /// <summary>

@@ -28,5 +28,7 @@ namespace OpenAT.View.UI.Menus
         /// Only a left click closes the box; right-click behaviour comes from the base class.
         /// </summary>
         public override void Update(InputState input, Vector2Int l) { if (input.LeftDown) Close(); }
+        /// <summary>Only the background; a box without one draws nothing.</summary>
+        public override void Draw(Render.Screen2D s, int x, int y, Vector2Int l) { if (Background != null) s.Draw(Background, x, y); }
     }
 }

@@ -1,0 +1,16 @@
+namespace OpenAT.View.Screens
+{
+    /// <summary>The pages of the <see cref="OptionsScreen"/> board.</summary>
+    public enum OptionsPage
+    {
+        Start,
+        Load,
+        Save,
+        Sound,
+        Graphics,
+        Extras,
+        Other,
+        PadButtons,
+        LeaveGame,
+    }
+}
