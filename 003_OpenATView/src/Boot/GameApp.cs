@@ -176,6 +176,10 @@ namespace OpenAT.View.Boot
         {
             float dt = Time.unscaledDeltaTime;
             _live.Capture(Screen.MousePosition);
+            // Scripted presses last one frame, and a press becomes a release on the next; they
+            // are cleared here rather than at the end of the frame, so the behaviours that read
+            // InputNow after this one still see them.
+            InjectedInput?.ResetEdges();
             _auto?.Tick(dt);
             InputNow = InjectedInput ?? _live;
             InputState input = InputNow;
@@ -204,8 +208,6 @@ namespace OpenAT.View.Boot
             Screen.EndFrame();
 
             _auto?.AfterFrame();
-            // Scripted presses last one frame, and a press becomes a release on the next.
-            InjectedInput?.ResetEdges();
             _pad?.Pump();
         }
 
