@@ -33,6 +33,10 @@ namespace UnityEngine.InputSystem
 
         public static void EnableDevice(InputDevice device) => device.enabled = true;
 
+        /// <summary>The character reaches the keyboard at the next input update (the next frame).</summary>
+        public static void QueueTextEvent(InputDevice device, char character, double time = -1) =>
+            (device as Keyboard)?.QueueText(character);
+
         /// <summary>The state reaches the device at the next input update (the next frame).</summary>
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
             where TState : struct, IInputStateTypeInfo
@@ -119,6 +123,16 @@ namespace UnityEngine.InputSystem
         public override void MakeCurrent() => current = this;
         internal override void Removed() { if (current == this) current = Last<Mouse>(); }
 
+        internal override bool ApplyState(FourCC format, byte[] raw)
+        {
+            if (!format.Equals(MouseState.Format)) return false;
+            MouseState s = MemoryMarshal.Read<MouseState>(raw);
+            position.Set(s.position);
+            leftButton.Set(s.Has(MouseButton.Left));
+            rightButton.Set(s.Has(MouseButton.Right));
+            return true;
+        }
+
         internal override void Update()
         {
             scroll.Set(Vector2.zero);
@@ -182,13 +196,17 @@ namespace UnityEngine.InputSystem
         public ButtonControl periodKey => this[Key.Period];
         public ButtonControl numpadPlusKey => this[Key.NumpadPlus];
 
-        internal void QueueText(char c) => Queue(() => onTextInput?.Invoke(c));
+        /// <summary>The characters typed this frame (IMGUI's text fields read them).</summary>
+        internal readonly List<char> Text = new List<char>();
+
+        internal void QueueText(char c) => Queue(() => { Text.Add(c); onTextInput?.Invoke(c); });
 
         public override void MakeCurrent() => current = this;
         internal override void Removed() { if (current == this) current = Last<Keyboard>(); }
 
         internal override void Update()
         {
+            Text.Clear();
             base.Update();
             bool any = false;
             foreach (ButtonControl k in _keys.Values) any |= k.isPressed;
@@ -375,6 +393,28 @@ namespace UnityEngine.InputSystem.LowLevel
     {
         DpadUp, DpadDown, DpadLeft, DpadRight, North, East, South, West,
         LeftStick, RightStick, LeftShoulder, RightShoulder, Start, Select,
+    }
+
+    public enum MouseButton { Left, Right, Middle, Forward, Back }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MouseState : IInputStateTypeInfo
+    {
+        internal static readonly FourCC Format = new FourCC('M', 'O', 'U', 'S');
+
+        /// <summary>In window pixels, origin at the bottom left.</summary>
+        public Vector2 position;
+        internal ushort buttons;
+
+        public FourCC format => Format;
+
+        public MouseState WithButton(MouseButton button, bool state = true)
+        {
+            if (state) buttons |= (ushort)(1 << (int)button); else buttons &= (ushort)~(1 << (int)button);
+            return this;
+        }
+
+        internal bool Has(MouseButton button) => (buttons & (1 << (int)button)) != 0;
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -63,15 +63,76 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
     }
 
-    /// <summary>Nothing is shown and nothing is clicked: a field keeps its text, a button stays unpressed.</summary>
+    /// <summary>
+    /// Nothing is shown. The controls stand one below the other in the area, each one line high and
+    /// as wide as the area (or its Width option), in GUI space: window pixels from the top left,
+    /// through <see cref="GUI.matrix"/>. They answer the current mouse and keyboard: a button is
+    /// clicked when the left button is released over it; a text field pressed on takes the keyboard
+    /// with its text selected, so that typing replaces it, and keeps it until a press elsewhere.
+    /// </summary>
     public static class GUILayout
     {
-        public static void BeginArea(Rect screenRect) { }
+        const float LineHeight = 20f;
+        static Rect _area;
+        static float _y;
+        static int _frame, _field, _focus;
+        static bool _selected;
+
+        public static void BeginArea(Rect screenRect)
+        {
+            _area = screenRect;
+            _y = screenRect.y;
+            if (_frame != Time.frameCount) { _frame = Time.frameCount; _field = 0; }
+        }
+
         public static void EndArea() { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        public static void Label(string text, params GUILayoutOption[] options) => Next(options);
+
+        public static string TextField(string text, params GUILayoutOption[] options)
+        {
+            Rect r = Next(options);
+            int id = ++_field;
+            var mouse = InputSystem.Mouse.current;
+            if (mouse != null && mouse.leftButton.wasPressedThisFrame)
+            {
+                if (Over(r)) { _focus = id; _selected = true; }
+                else if (_focus == id) _focus = 0;
+            }
+            var keyboard = InputSystem.Keyboard.current;
+            if (_focus != id || keyboard == null) return text;
+            bool back = keyboard.backspaceKey.wasPressedThisFrame;
+            if (_selected && (back || keyboard.Text.Count > 0)) { text = ""; _selected = false; }
+            else if (back && text.Length > 0) text = text.Substring(0, text.Length - 1);
+            foreach (char c in keyboard.Text) text += c;
+            return text;
+        }
+
+        public static bool Button(string text, params GUILayoutOption[] options)
+        {
+            Rect r = Next(options);
+            var mouse = InputSystem.Mouse.current;
+            return mouse != null && mouse.leftButton.wasReleasedThisFrame && Over(r);
+        }
+
         public static GUILayoutOption Width(float width) => new GUILayoutOption(width);
+
+        static Rect Next(GUILayoutOption[] options)
+        {
+            float w = _area.width;
+            foreach (GUILayoutOption o in options) w = o.Width;
+            var r = new Rect(_area.x, _y, w, LineHeight);
+            _y += LineHeight;
+            return r;
+        }
+
+        /// <summary>Whether the mouse, taken into GUI space, is inside the rectangle.</summary>
+        static bool Over(Rect r)
+        {
+            Vector2 p = InputSystem.Mouse.current.position.ReadValue();
+            Matrix4x4 m = GUI.matrix;
+            float x = (p.x - m._m03) / m._m00, y = (Screen.height - p.y - m._m13) / m._m11;
+            return x >= r.x && y >= r.y && x < r.x + r.width && y < r.y + r.height;
+        }
     }
 }
 

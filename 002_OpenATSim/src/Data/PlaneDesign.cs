@@ -179,6 +179,24 @@ public sealed class PlaneDesign
         return d;
     }
 
+    /// <summary>Writes the design in the .pln layout that <see cref="ReadPln"/> reads.</summary>
+    public byte[] WritePln()
+    {
+        var b = new List<byte>();
+        void I(int v) { b.Add((byte)v); b.Add((byte)(v >> 8)); b.Add((byte)(v >> 16)); b.Add((byte)(v >> 24)); }
+        void S(string s) { byte[] t = Encoding.Latin1.GetBytes(s ?? ""); I(t.Length); b.AddRange(t); }
+        S(Name);
+        I(Parts.Count);
+        foreach (var p in Parts)
+        {
+            S(p.ShortName);
+            S(p.ParentShortName);
+            I(p.RelationIndex);
+            I(p.Pos2dX); I(p.Pos2dY); I(p.Pos3dX); I(p.Pos3dY);
+        }
+        return b.ToArray();
+    }
+
     private static int I32(byte[] b, ref int at)
     {
         int v = b[at] | b[at + 1] << 8 | b[at + 2] << 16 | b[at + 3] << 24;

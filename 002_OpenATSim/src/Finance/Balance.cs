@@ -170,7 +170,11 @@ namespace OpenAT.Sim.Finance
             return CommandResult.Success;
         }
 
-        protected override void Run(World w, Player p) { p.BuyShares(w.Players[Target], Count); }
+        protected override void Run(World w, Player p)
+        {
+            p.BuyShares(w.Players[Target], Count);
+            w.Events.Publish(new Staff.RivalMove { Rival = p, Kind = Staff.RivalMoveKind.BoughtShares, Previous = w.Players[Target], Count = Count });
+        }
     }
 
     public sealed class SellSharesCommand : PlayerFinanceCommand
@@ -214,6 +218,11 @@ namespace OpenAT.Sim.Finance
             return CommandResult.Success;
         }
 
-        protected override void Run(World w, Player p) { p.IssueShares(p.SharesForPercent(Percent), Discount); }
+        protected override void Run(World w, Player p)
+        {
+            long n = p.SharesForPercent(Percent);
+            p.IssueShares(n, Discount);
+            w.Events.Publish(new Staff.RivalMove { Rival = p, Kind = Staff.RivalMoveKind.IssuedShares, Count = n });
+        }
     }
 }

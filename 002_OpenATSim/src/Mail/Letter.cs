@@ -104,6 +104,22 @@ public static class MailModule
         });
 
         w.Events.Subscribe<OpenAT.Sim.Finance.WorstAdLetter>(e => WorstAd(w, e));
+
+        // A random personal letter: subject at its text base, sender two above.
+        w.Events.Subscribe<OpenAT.Sim.Finance.FlavourLetter>(e =>
+        {
+            if (e.Player == null || e.Player.IsComputer || e.Player.World != w)
+            {
+                return;
+            }
+            e.Player.Mail.Add(new Letter("Lett", e.TextBase, null)
+            {
+                SenderTextId = e.TextBase + 2,
+                Date = w.Clock.Date,
+                Time = w.Clock.Time,
+            });
+            w.Events.Publish(new LetterArrived(e.Player));
+        });
     }
 
     private static void WorstAd(World w, OpenAT.Sim.Finance.WorstAdLetter e)

@@ -12,6 +12,8 @@ using OpenAT.View.Rooms.Planner;
 using OpenAT.View.Screens;
 using OpenAT.View.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.Rendering;
 
 namespace OpenAT.View.Boot
@@ -55,6 +57,7 @@ namespace OpenAT.View.Boot
         AutoRunner _auto;
         VirtualPad _pad;
         GameRecorder _recorder;
+        GameScreen _top;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Create()
@@ -109,15 +112,15 @@ namespace OpenAT.View.Boot
         }
 
         /// <summary>
-        /// Takes the folder as the game install when it holds the game's gli/ and room/ folders and
-        /// its game data loads; the folder is remembered for the next start and the title screen
+        /// Takes the folder as the game install when it holds At.exe and the game's gli/ and room/
+        /// folders, as the install prompt asks, and its game data loads; the folder is remembered for the next start and the title screen
         /// follows. False leaves everything as it was.
         /// </summary>
         public bool TryUseInstall(string folder)
         {
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return false;
             string root = Path.GetFullPath(folder);
-            if (!HasFolder(root, "gli") || !HasFolder(root, "room")) return false;
+            if (!Holds(root, "At.exe") || !Holds(root, "gli") || !Holds(root, "room")) return false;
             GameAssets assets;
             try { assets = GameAssets.Load(new GameInstall(root)); }
             catch (Exception e)
@@ -136,14 +139,14 @@ namespace OpenAT.View.Boot
             Music.Assets = assets;
             Ui.Init(assets);
             Debug.Log("OpenAT: using the install in " + root);
-            Screens.Set(new TitleScreen());
+            Screens.Set(ScreenFactory.Create("title") ?? new TitleScreen());
             return true;
         }
 
-        /// <summary>A sub-folder of the install, its name matched ignoring case.</summary>
-        static bool HasFolder(string root, string name)
+        /// <summary>A file or sub-folder of the install, its name matched ignoring case.</summary>
+        static bool Holds(string root, string name)
         {
-            foreach (string d in Directory.EnumerateDirectories(root))
+            foreach (string d in Directory.EnumerateFileSystemEntries(root))
                 if (string.Equals(Path.GetFileName(d), name, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
@@ -186,6 +189,9 @@ namespace OpenAT.View.Boot
             // Capture clears the pad flag of the device input each frame; the scripted input
             // gets the same before the pad writes it.
             if (input != _live) input.PadActive = false;
+            // Until an install is in, only the install prompt is up, and its IMGUI reads the mouse
+            // and keyboard rather than the frame's input: the scripted input is passed on to them.
+            if (Assets == null && input != _live) ToDevices(input);
 
             // The cursor look of the last frame tells the pad whether it is over a hot spot.
             bool padOn = Session != null ? Session.World.Options.GamepadSupport : Extras.Get("GamepadSupport");
@@ -194,9 +200,9 @@ namespace OpenAT.View.Boot
             if (input.PadFastTravel && !Ui.FastTravel.IsOpen) Ui.FastTravel.TryOpen();
             else if (Ui.FastTravel.IsOpen) Ui.FastTravel.Update(input);
 
-            Screens.ApplyPending();
+            ApplyScreens();
             Screens.Update(input, dt);
-            Screens.ApplyPending();
+            ApplyScreens();
             Ui.Pad.EndFrame(input);
             Session?.Update(dt);
 
@@ -209,6 +215,34 @@ namespace OpenAT.View.Boot
 
             _auto?.AfterFrame();
             _pad?.Pump();
+        }
+
+        /// <summary>
+        /// Queues the scripted mouse and typing to the devices, where they arrive next frame. The
+        /// mouse goes from frame coordinates to window pixels: Screen2D.MousePosition turned round.
+        /// </summary>
+        void ToDevices(InputState input)
+        {
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            if (mouse != null)
+            {
+                int w = UnityEngine.Screen.width, h = UnityEngine.Screen.height;
+                float scale = Mathf.Min(w / (float)Screen.Width, h / (float)Screen.Height);
+                float x = (w - Screen.Width * scale) / 2f + (input.Mouse.x + 0.5f) * scale;
+                float y = h - (h - Screen.Height * scale) / 2f - (input.Mouse.y + 0.5f) * scale;
+                InputSystem.QueueStateEvent(mouse, new MouseState { position = new Vector2(x, y) }.WithButton(MouseButton.Left, input.LeftHeld));
+            }
+            if (Keyboard.current != null)
+                foreach (char c in input.Typed) InputSystem.QueueTextEvent(Keyboard.current, c);
+        }
+
+        /// <summary>Applies the queued screen changes and tells when another screen is on top.</summary>
+        void ApplyScreens()
+        {
+            Screens.ApplyPending();
+            if (Screens.Top == _top) return;
+            _top = Screens.Top;
+            Debug.Log("OpenAT: screen " + (_top?.GetType().Name ?? "none"));
         }
 
         void LateUpdate() => _recorder?.Capture(Screen.Target);

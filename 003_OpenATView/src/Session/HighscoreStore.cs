@@ -1,14 +1,49 @@
+using System;
+using System.IO;
 using OpenAT.Sim.Stats;
+using UnityEngine;
 
 namespace OpenAT.View.Session
 {
     /// <summary>
-    /// The highscore table the highscore screen shows. Declared here for that screen; keeping
-    /// the table between runs and entering the scores of finished games is still to come, so
-    /// the table starts empty on every run.
+    /// The highscore table the highscore screen shows, kept between runs in
+    /// Application.persistentDataPath/Highscores.txt (<see cref="HighscoreTable.Serialize"/>).
+    /// The scores of the games played go in as the world offers them.
     /// </summary>
     public static class HighscoreStore
     {
-        public static HighscoreTable Table { get; } = new HighscoreTable();
+        static HighscoreTable _table;
+
+        static string FilePath => Path.Combine(Application.persistentDataPath, "Highscores.txt");
+
+        public static HighscoreTable Table => _table ?? (_table = Read());
+
+        static HighscoreTable Read()
+        {
+            try
+            {
+                return File.Exists(FilePath) ? HighscoreTable.Parse(File.ReadAllText(FilePath)) : new HighscoreTable();
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Debug.LogWarning("OpenAT: highscores unreadable: " + e.Message);
+                return new HighscoreTable();
+            }
+        }
+
+        /// <summary>A score the world offers; the table is written when it changed.</summary>
+        public static void Offer(HighscoreOffered e)
+        {
+            if (e.Player == null || !Table.Offer(e.Player.Name, e.Session, e.Score)) return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllText(FilePath, Table.Serialize());
+            }
+            catch (Exception x) when (x is IOException || x is UnauthorizedAccessException)
+            {
+                Debug.LogWarning("OpenAT: highscores not written: " + x.Message);
+            }
+        }
     }
 }

@@ -5,6 +5,7 @@ using OpenAT.Sim.AI;
 using OpenAT.Sim.Core;
 using OpenAT.Sim.Missions;
 using OpenAT.Sim.Save;
+using OpenAT.Sim.Stats;
 using OpenAT.View.Airport;
 using OpenAT.View.Boot;
 using OpenAT.View.Rooms.Framework;
@@ -214,6 +215,8 @@ namespace OpenAT.View.Session
                     MissionProgressStore.RecordWin(w.Difficulty);
                 }
             }));
+
+            _subs.Add(w.Events.Subscribe<HighscoreOffered>(HighscoreStore.Offer));
 
             _subs.Add(w.Events.Subscribe<RobotPhoneCall>(e =>
             {

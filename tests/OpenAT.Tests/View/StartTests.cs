@@ -8,12 +8,89 @@ public sealed class StartTests : IDisposable
 
     public void Dispose() => Directory.Delete(_data, true);
 
-    [Fact]
-    public void StartsWithTheMadeUpInstall()
+    /// <summary>The install prompt's text field and button, at the default 640x480 window.</summary>
+    private static string Answer(string folder) => "click 100 90; type " + folder + "; click 100 110; wait 5";
+
+    private static void Order(string output, params string[] lines)
     {
-        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto", "wait 30; shot " + Path.Combine(_data, "a.png") + "; quit");
+        int at = 0;
+        foreach (string line in lines)
+        {
+            at = output.IndexOf(line, at, StringComparison.Ordinal);
+            Assert.True(at >= 0, "missing in order: " + line + "\n" + output);
+        }
+    }
+
+    [Fact]
+    public void V1_StartsWithTheTitleThenTheMainMenu()
+    {
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto", "wait 200; shot " + Path.Combine(_data, "a.png") + "; quit");
         Assert.Equal(0, exit);
-        Assert.Contains("using the install", output);
+        Order(output, "using the install", "screen TitleScreen", "screen MainMenuScreen");
         Assert.True(File.Exists(Path.Combine(_data, "a.png")), output);
+    }
+
+    [Fact]
+    public void V2_NewGameFromTheMenuArrivesInTheHall()
+    {
+        // The made-up install has no texts, so the four abbreviations would all read "[N" and
+        // the players page would not offer to go on; a former run's names stand in for them.
+        File.WriteAllText(Path.Combine(_data, "PlayerPrefs.json"),
+            """{"String":{"OpenAT.NewGame.Abbrev0":"AA","OpenAT.NewGame.Abbrev1":"BB","OpenAT.NewGame.Abbrev2":"CC","OpenAT.NewGame.Abbrev3":"DD"}}""");
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto",
+            "wait 200; click 160 118; wait 30; click 400 404; wait 120; log; quit");
+        Assert.Equal(0, exit);
+        Order(output, "screen MainMenuScreen", "screen NewGameScreen", "screen AirportScreen", "OpenAT test: day 0");
+        for (int p = 0; p < 4; p++) Assert.Contains($"OpenAT test: p{p} [newg:10{p}1]", output);
+    }
+
+    [Fact]
+    public void V18_ScenarioNewGameAndLoadFlags()
+    {
+        string scenario = Path.Combine(_data, "s.json");
+        File.WriteAllText(scenario, """{ "money": 7777777, "time": "10:30", "room": "bank" }""");
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-scenario", scenario, "-openat-nopacing",
+            "-openat-auto", "wait 30; log; shot " + Path.Combine(_data, "b.png") + "; quit");
+        Assert.Equal(0, exit);
+        Order(output, "scenario: applied, day 0 10:30, money 7777777", "screen BankRoom", "OpenAT test: day 0 10:30 money 7777777");
+        Assert.True(File.Exists(Path.Combine(_data, "b.png")), output);
+
+        (exit, output) = Repo.Play(_data, "-openat-newgame", "0", "-openat-debug-autoplan", "-openat-auto", "wait 30; planes; quit");
+        Assert.Equal(0, exit);
+        Order(output, "auto-planning flights for the human airlines", "screen AirportScreen", "OpenAT test: p0 plane");
+        Assert.DoesNotContain("Exception", output);
+
+        // No save in slot 3: the load is refused and the title stays.
+        (exit, output) = Repo.Play(_data, "-openat-load", "3", "-openat-auto", "wait 30; quit");
+        Assert.Equal(0, exit);
+        Assert.Contains("-openat-load 3 failed", output);
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void NoInstallKnown_ThePromptTakesTheFolderAndRemembersIt()
+    {
+        string notInstall = Directory.CreateDirectory(Path.Combine(_data, "empty")).FullName;
+        Directory.CreateDirectory(Path.Combine(notInstall, "gli"));
+        Directory.CreateDirectory(Path.Combine(notInstall, "room"));
+        var (exit, output) = Repo.Play(_data, "-openat-auto", "wait 5; " + Answer(notInstall) + "; " + Answer(Repo.Install) + "; wait 200; quit");
+        Assert.Equal(0, exit);
+        Order(output, "screen InstallPromptScreen", "using the install", "screen TitleScreen", "screen MainMenuScreen");
+        Assert.DoesNotContain("using the install in " + notInstall, output);
+
+        (exit, output) = Repo.Play(_data, "-openat-auto", "wait 5; quit");
+        Assert.Equal(0, exit);
+        Assert.Contains("using the install in " + Path.GetFullPath(Repo.Install), output);
+        Assert.DoesNotContain("InstallPromptScreen", output);
+    }
+
+    [Fact]
+    public void AFolderThatIsNotAnInstall_LeavesThePromptUp()
+    {
+        var (exit, output) = Repo.Play(_data, "-openat-install", _data, "-openat-auto", "wait 5; " + Answer(_data) + "; quit");
+        Assert.Equal(0, exit);
+        Assert.Contains("screen InstallPromptScreen", output);
+        Assert.DoesNotContain("using the install", output);
+        Assert.DoesNotContain("OpenAT.Install", File.ReadAllText(Path.Combine(_data, "PlayerPrefs.json")));
     }
 }

@@ -699,6 +699,27 @@ namespace OpenAT.View.Rooms.Planner
             if (In(c, 37, 398, 74, 439) || In(c, 608, 312, 638, 350)) App.Ui.Cursor = CursorLook.Hot;
         }
 
+        // The desk: the icons open their windows (the first one closes the laptop), the toggle
+        // grids show a player's planes or routes, the switch spots close the laptop.
+        protected override bool WorldLeftDown(Vector2Int c, InputState input)
+        {
+            for (int i = 0; i < IconDefs.Length; i++)
+            {
+                if (!OverIcon(c, i)) continue;
+                int type = IconDefs[i].Type;
+                if (type == 0) { App.Audio.Play("SOUND/laptop1.raw", 1f); Leave(); }
+                else if (type != 2 || CanOpenPlaneWindow) OpenFromIcon(type);
+                return true;
+            }
+            int player = ToggleAt(c, 66, 277);
+            if (player >= 0 && ToggleAllowed(player)) { State.DisplayPlanes[player] = !State.DisplayPlanes[player]; App.Audio.Play("SOUND/click.raw", 1f); return true; }
+            player = ToggleAt(c, 92, 348);
+            if (player >= 0 && ToggleAllowed(player)) { State.DisplayRoutes[player] = State.DisplayRoutes[player] == 0 ? 1 : 0; App.Audio.Play("SOUND/click.raw", 1f); return true; }
+            if (In(c, 136, 225, 170, 264) || In(c, 555, 225, 589, 264)) return true;
+            if (In(c, 37, 398, 74, 439) || In(c, 608, 312, 638, 350)) { App.Audio.Play("SOUND/laptop1.raw", 1f); Leave(); return true; }
+            return base.WorldLeftDown(c, input);
+        }
+
         protected override void DrawOverlay(Screen2D s)
         {
             if (Dead) { s.Draw(Assets.Texture("room/globe_c.gli", "VR2"), RX, 0); return; }
