@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
+// The engine stand-in, the hall module and the mods are process-wide: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OpenAT.Tests;
 
 /// <summary>Where the repository and its made-up install are, and a run of the game through the player.</summary>

@@ -197,6 +197,7 @@ namespace OpenAT.View.Rooms.Planner
             if (Menus == null) Prepare();
             TurnDir = 0;
             _hoverOn = false;
+            if (input.LeftDown) Debug.Log($"DBG update state {State != null} w {W != null} menus {Menus.IsOpen} dialog {IsDialogOpen}");
             if (State != null && W != null && !Menus.IsOpen && !IsDialogOpen)
             {
                 if (InputBlocked(input))
@@ -212,6 +213,7 @@ namespace OpenAT.View.Rooms.Planner
         private void PlannerInput(InputState input)
         {
             var c = new Vector2Int(input.Mouse.x - RX, input.Mouse.y);
+            if (input.LeftDown || input.LeftUp) Debug.Log($"DBG planner {input.Mouse} down {input.LeftDown} up {input.LeftUp} consumed {input.Consumed} blocks {Blocks.Count} hit {HitBlock(input.Mouse)?.Pos} carry {Carry.Kind}/{Carry.Id} main {MainPlaneId}");
             PadTargets(input);
             if (_moving != null)
             {
