@@ -113,8 +113,8 @@ namespace OpenAT.View.Boot
 
         /// <summary>
         /// Takes the folder as the game install when it holds At.exe and the game's gli/ and room/
-        /// folders, as the install prompt asks, and its game data loads; the folder is remembered for the next start and the title screen
-        /// follows. False leaves everything as it was.
+        /// folders, as the install prompt asks, and its game data loads; the folder is remembered
+        /// for the next start and the title screen follows. False leaves everything as it was.
         /// </summary>
         public bool TryUseInstall(string folder)
         {
@@ -223,7 +223,7 @@ namespace OpenAT.View.Boot
         /// </summary>
         void ToDevices(InputState input)
         {
-            var mouse = UnityEngine.InputSystem.Mouse.current;
+            var mouse = Mouse.current;
             if (mouse != null)
             {
                 int w = UnityEngine.Screen.width, h = UnityEngine.Screen.height;
