@@ -200,11 +200,13 @@ namespace OpenAT.View.Boot
             if (input.PadFastTravel && !Ui.FastTravel.IsOpen) Ui.FastTravel.TryOpen();
             else if (Ui.FastTravel.IsOpen) Ui.FastTravel.Update(input);
 
+            // The world advances before the screens, so they see this frame's ticks
+            // (GameSession.TicksThisFrame; the hall camera follows the walking figure by them).
+            Session?.Update(dt);
             ApplyScreens();
             Screens.Update(input, dt);
             ApplyScreens();
             Ui.Pad.EndFrame(input);
-            Session?.Update(dt);
 
             Screen.BeginFrame(Color.black);
             Screens.Draw(Screen);

@@ -23,7 +23,7 @@ namespace OpenAT.View.Session
     /// </summary>
     public static class SaveSlots
     {
-        public const int Count = 12;
+        const int Count = 12;
 
         // World.Extensions keys of what the view keeps in a save.
         const string CameraKey = "openat.hallCamera";

@@ -50,7 +50,7 @@ public sealed class SlotsTests : IDisposable
             "-openat-scenario", Scenario("{\"mission\": 41, \"advanceDays\": 1, \"money\": 20000000, \"skipBriefing\": true}"),
             "-openat-evening", "-openat-auto", "wait 900; quit");
         Assert.Equal(0, exit);
-        Assert.Matches("\"OpenAT.Campaign.Atfs\": 42", File.ReadAllText(Path.Combine(_data, "PlayerPrefs.json")));
+        Assert.Contains("\"OpenAT.Campaign.Atfs\": 42", File.ReadAllText(Path.Combine(_data, "PlayerPrefs.json")));
         Assert.Matches(@"^Player 1;\d+;[1-9]\d*\n", File.ReadAllText(Path.Combine(_data, "Highscores.txt")));
     }
 

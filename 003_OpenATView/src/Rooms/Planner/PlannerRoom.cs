@@ -197,7 +197,6 @@ namespace OpenAT.View.Rooms.Planner
             if (Menus == null) Prepare();
             TurnDir = 0;
             _hoverOn = false;
-            if (input.LeftDown) Debug.Log($"DBG update state {State != null} w {W != null} menus {Menus.IsOpen} dialog {IsDialogOpen}");
             if (State != null && W != null && !Menus.IsOpen && !IsDialogOpen)
             {
                 if (InputBlocked(input))
@@ -213,7 +212,6 @@ namespace OpenAT.View.Rooms.Planner
         private void PlannerInput(InputState input)
         {
             var c = new Vector2Int(input.Mouse.x - RX, input.Mouse.y);
-            if (input.LeftDown || input.LeftUp) Debug.Log($"DBG planner {input.Mouse} down {input.LeftDown} up {input.LeftUp} consumed {input.Consumed} blocks {Blocks.Count} hit {HitBlock(input.Mouse)?.Pos} carry {Carry.Kind}/{Carry.Id} main {MainPlaneId}");
             PadTargets(input);
             if (_moving != null)
             {
@@ -582,6 +580,7 @@ namespace OpenAT.View.Rooms.Planner
             }
         }
 
+        private PlannerFonts _fonts;
         private IFont Codes => IsLaptop && Enhanced && W.Options.PlannerHiResLaptop ? FineCodeFont(App.Ui.Kit) : null;
 
         private void DrawPane(Screen2D s, Block b, bool right, int x, int y, Vector2Int l)
@@ -589,7 +588,7 @@ namespace OpenAT.View.Rooms.Planner
             var pane = b.PaneOf(right);
             if (pane.Type == BlockType.None) return;
             var g = Geom(b, right);
-            var f = FineFonts(App.Ui.Kit, IsLaptop);
+            var f = _fonts ??= FineFonts(App.Ui.Kit, IsLaptop);
             var o = new Vector2Int(x + g.Client.x, y + g.Client.y);
             f.Title.Draw(s, x + g.Title.x, y + g.Title.y, Title(pane), TextAlign.Left);
             if (pane.Pages > 1) f.Black.Draw(s, x + g.PageNo.x, y + g.PageNo.y, (pane.Page + 1) + "/" + pane.Pages, TextAlign.Center);
@@ -750,17 +749,13 @@ namespace OpenAT.View.Rooms.Planner
             return front;
         }
 
-        /// <summary>The shown plane nearest the canvas point, within 4 px, or null.</summary>
+        /// <summary>The player's own plane shown on the globe within 4 px of the canvas point, or null.</summary>
         private Plane PlaneOnGlobe(Vector2Int c)
         {
-            if (Globe == null || W == null) return null;
-            for (int p = 0; p < W.Players.Length; p++)
-            {
-                if (!ShowPlanesOf(p)) continue;
-                foreach (var plane in W.Players[p].Planes.Items)
-                    if (GlobePoint(plane.GlobeX, plane.GlobeY, out var at) && Mathf.Abs(at.x - c.x) <= 4 && Mathf.Abs(at.y - c.y) <= 4)
-                        return p == P.Index ? plane : null;
-            }
+            if (Globe == null || P == null || !ShowPlanesOf(P.Index)) return null;
+            foreach (var plane in P.Planes.Items)
+                if (GlobePoint(plane.GlobeX, plane.GlobeY, out var at) && Mathf.Abs(at.x - c.x) <= 4 && Mathf.Abs(at.y - c.y) <= 4)
+                    return plane;
             return null;
         }
 

@@ -1,0 +1,89 @@
+using OpenAT.Formats;
+using OpenAT.Sim;
+using OpenAT.Sim.Data;
+using OpenAT.Sim.Fleet;
+using OpenAT.Sim.Save;
+using Xunit;
+
+namespace OpenAT.Tests.View;
+
+public sealed class PlannerTests : IDisposable
+{
+    private readonly string _data = Directory.CreateTempSubdirectory("openat-data-").FullName;
+
+    public void Dispose() => Directory.Delete(_data, true);
+
+    private World Save(int slot)
+    {
+        using var f = File.OpenRead(Path.Combine(_data, "Saves", $"Slot{slot:00}.sav"));
+        return SaveGame.Read(f, GameData.Load(new GameInstall(Repo.Install)));
+    }
+
+    private static Plane Plane(World w, string name) => w.Local.Planes.Items.Single(p => p.Name == name);
+
+    private static IEnumerable<FlightEntry> Flights(Plane p, int kind) => p.Plan.Entries.Where(e => e.Kind == kind);
+
+    /// <summary>The laptop with the made-up start: six routes rented from London, the plane
+    /// window (desk icon) open, and in its right pane the routes, of which row 5 is London - New York.</summary>
+    private string Laptop(string planeRow, string then)
+    {
+        string scenario = Path.Combine(_data, "s.json");
+        File.WriteAllText(scenario, """{ "routes": 6, "skipBriefing": true, "room": "laptop" }""");
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-scenario", scenario, "-openat-auto",
+            "wait 30; click 100 70; wait 90; " + planeRow + "; wait 5; click 409 41; wait 5; " + then + "; save 1; quit");
+        Assert.Equal(0, exit);
+        Assert.DoesNotContain("Exception", output);
+        return output;
+    }
+
+    [Fact]
+    public void V14_AnOrderFromTheCounterIsDraggedOntoAPlanesWeekAndFlown()
+    {
+        // The counter's fifth card is Paris - London; on the globe's Filofax it is the third
+        // order, dragged onto this afternoon of the first plane.
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-newgame", "-openat-timewarp", "20", "-openat-auto",
+            "wait 30; rclick 320 200; wait 10; save 1; room 111; wait 10; click 488 321; wait 30; " +
+            "room 6; wait 10; click 168 182; wait 5; down 400 234; wait 3; move 300 200; wait 3; move 239 198; wait 3; up 239 198; wait 5; " +
+            "save 2; planes; rclick 600 420; wait 5; speed 3; wait 300; save 3; quit");
+        Assert.Equal(0, exit);
+        Assert.Contains("screen GlobeRoom", output);
+        Assert.Contains("OpenAT test: p0 plane", output);
+
+        var before = Save(1).Local.Contracts.Items.Select(c => c.Id).ToList();
+        var planned = Save(2);
+        var order = planned.Local.Contracts.Items.Single(c => !before.Contains(c.Id));
+        Assert.Equal(1, order.InPlan);
+        var leg = Flights(Plane(planned, "Isarblick"), 2).Single(e => e.ObjectId == order.Id);
+        Assert.Equal(0, leg.StartDate);
+
+        // By the afternoon the ferry to Paris and the order's flight back have been flown.
+        var flown = Plane(Save(3), "Isarblick");
+        Assert.Contains(Flights(flown, 2), e => e.ObjectId == order.Id);
+        Assert.True(flown.Kilometers >= 2 * (planned.Distance(leg.From, leg.To) / 1000), "km " + flown.Kilometers);
+        Assert.Equal(leg.To, flown.Location);
+    }
+
+    [Fact]
+    public void ACardThePlaneCannotFlyStaysInTheHandForAnotherPlane()
+    {
+        // New York lies beyond the small plane's range: the drop is refused. The card stays in
+        // the hand; stepped on to the next plane (its title's jump button), a click on its week
+        // puts the flight there.
+        Laptop("click 204 60", "down 391 190; wait 3; move 275 76; wait 3; up 275 76; wait 5; click 327 39; wait 5; click 275 76; wait 5");
+        var w = Save(1);
+        Assert.Empty(Flights(Plane(w, "Isarblick"), 1));
+        var leg = Assert.Single(Flights(Plane(w, "Kassiopeia"), 1));
+        Assert.True(w.Distance(leg.From, leg.To) > Plane(w, "Isarblick").Range * 1000);
+    }
+
+    [Fact]
+    public void AFullWeekTakesNoFlightBeyondItsSeventhDay()
+    {
+        // Twelve New York cards dropped at the start of the week, each pushing the ones before on.
+        string drops = string.Concat(Enumerable.Repeat("click 391 190; click 227 76; ", 12));
+        Laptop("click 204 86", drops + "wait 5");
+        var legs = Flights(Plane(Save(1), "Kassiopeia"), 1).ToList();
+        Assert.InRange(legs.Count, 2, 11);
+        Assert.Equal(6, legs.Max(e => e.StartDate));
+    }
+}
