@@ -33,6 +33,9 @@ namespace OpenAT.Sim.Hall
             w.PersonRandMisc.SetSeed(w.Clock.Date);
             state.UpdateClansInGame(firstDay);
             state.NewDay();
+            // on the first morning the players come in through the airport's entrance; the
+            // start walk takes them from there to the boss's briefing
+            if (firstDay) state.PlaceAt(RoomIds.AirportExit);
         }
     }
 }

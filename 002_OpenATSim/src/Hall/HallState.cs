@@ -787,18 +787,22 @@ namespace OpenAT.Sim.Hall
 
         /// <summary>Puts every player still in the game in front of the boss's office, where the
         /// briefing was; all walks and talks end.</summary>
-        public void PlaceAfterBriefing()
+        public void PlaceAfterBriefing() => PlaceAt(RoomIds.Aufsicht);
+
+        /// <summary>Puts every player still in the game in front of the room's door, side by side
+        /// where the floor lets them; all walks and talks end.</summary>
+        public void PlaceAt(int room)
         {
-            Pt? boss = RuneTile(RuneId.ToShop, RoomIds.Aufsicht);
+            Pt? door = RuneTile(RuneId.ToShop, room);
             for (int i = 0; i < 4; i++)
             {
                 ClearPlayer(i);
                 int clan = ClanOfType(ClanType.Player1 + i);
-                if (_w.Players[i].IsOut || clan < 0 || boss == null) continue;
+                if (_w.Players[i].IsOut || clan < 0 || door == null) continue;
                 // side by side where the floor lets them
-                Pt tile = new Pt(boss.Value.X - 1 + i, boss.Value.Y);
+                Pt tile = new Pt(door.Value.X - 1 + i, door.Value.Y);
                 int at = Index(tile);
-                if (at < 0 || (Plates[at] & Plate.Players) == 0) tile = boss.Value;
+                if (at < 0 || (Plates[at] & Plate.Players) == 0) tile = door.Value;
                 Person p = CreatePerson(clan, CentreOf(tile), Reason.Player, -1, -1, -1, Mood.None, false);
                 _playerPersons[i] = p;
                 _persons.Add(p);

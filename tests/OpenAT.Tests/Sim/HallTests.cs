@@ -56,8 +56,9 @@ public sealed class HallTests
 
     private static Pt Centre(AreaMarker a) => new((a.P1.X + a.P2.X) / 2, (a.P1.Y + a.P2.Y) / 2);
 
-    // S2: a new game takes its seats from the settings, builds the hall, waits in the morning;
-    // the working day puts every figure at the boss's door and the human walks to the office.
+    // S2: a new game takes its seats from the settings, builds the hall, waits in the morning
+    // with the figures at the entrance; the working day puts every figure at the boss's door and
+    // the human walks to the office.
     [Fact]
     public void NewGameStartsTheDayInTheHall()
     {
@@ -67,7 +68,8 @@ public sealed class HallTests
         HallState h = w.Hall;
         Assert.NotNull(h);
         Assert.True(w.Clock.Frozen && w.Clock.State == DayState.Morning);
-        Assert.Null(h.PlayerPerson(1));
+        Pt entrance = h.RandomRune(RuneId.ToShop, RoomIds.AirportExit, null)!.Value;
+        Assert.Equal(HallState.TileOfPosition(entrance), HallState.TileOfPosition(h.PlayerPerson(1).Position));
         var rooms = new List<RoomRequested>();
         w.Events.Subscribe<RoomRequested>(rooms.Add);
 

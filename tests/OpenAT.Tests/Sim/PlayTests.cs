@@ -21,7 +21,8 @@ namespace OpenAT.Tests.Sim;
 /// game from the made-up install: one human airline (seat 0) against three computer airlines.</summary>
 public sealed class PlayTests
 {
-    private static readonly Lazy<GameData> Data = new(() => GameData.Load(new GameInstall(Repo.Install)));
+    // English texts: the home city is London.
+    private static readonly Lazy<GameData> Data = new(() => GameData.Load(new GameInstall(Repo.Install), TextResource.Language.English));
 
     /// <summary>A new game in the given mission, the morning briefing left: the working day runs.</summary>
     private static HeadlessRunner Start(int mission = 0)

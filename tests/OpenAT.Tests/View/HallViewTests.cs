@@ -11,9 +11,9 @@ public sealed class HallViewTests : IDisposable
 
     public void Dispose() => Directory.Delete(_data, true);
 
-    /// <summary>A new game on the made-up install; Escape skips the start walk and a right
-    /// click the boss's morning talk, after which the figure stands at the boss's door with the
-    /// camera at x 2181.</summary>
+    /// <summary>A new game on the made-up install; Escape skips the start walk from the entrance
+    /// and a right click the boss's morning talk, after which the figure stands at the boss's
+    /// door (hallcam 2181 puts the camera on it).</summary>
     private (int Exit, string Output) Play(string script, params string[] flags) =>
         Repo.Play(_data, [.. new[] { "-openat-install", Repo.Install, "-openat-newgame", "1", "-openat-option", "SkipStartWalk" },
             .. flags, "-openat-auto", "wait 60; key esc; wait 60; rclick 320 200; wait 3; " + script + "; quit"]);
@@ -38,12 +38,25 @@ public sealed class HallViewTests : IDisposable
     }
 
     [Fact]
+    public void ANewGamesStartWalkReachesTheBriefing()
+    {
+        // Not skipped: the figures come in at the entrance and walk to the boss, whose room the
+        // hall opens on arrival, well inside the walk's 60 s bound; the clock waits at 9:00 until
+        // a right click ends the briefing, then the day runs.
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-newgame", "1",
+            "-openat-auto", "wait 1500; log; rclick 320 200; wait 300; log; quit");
+        Assert.Equal(0, exit);
+        Order(output, "hall requests room 107", "screen AufsichtRoom", "OpenAT test: day 0  9:00", "rooms 107", "back in the hall");
+        Assert.Matches(@"back in the hall[\s\S]*OpenAT test: day 0  9:0[1-9]", output);
+    }
+
+    [Fact]
     public void V5_TheFigureWalksThroughTheHallIntoRoomsAndFastTravelGetsThere()
     {
         // the bank's front, down the stairs; out again; the mouse at the right edge; the logo
         // in the status bar opens the statistics and closes them; the pad's fast travel to the
         // second entry (the telescope)
-        var (exit, output) = Play("click 551 185; wait 1500; rclick 320 200; wait 30; move 635 200; wait 90; move 320 200; wait 5; "
+        var (exit, output) = Play("hallcam 2181; click 551 185; wait 1500; rclick 320 200; wait 30; move 635 200; wait 90; move 320 200; wait 5; "
             + "click 40 460; wait 30; click 40 460; wait 30; "
             + "pad 0 0 0 0 y; pad; wait 5; pad 0 0 0 0 right; pad; wait 5; pad 0 0 0 0 a; pad; wait 2000; log",
             "-openat-option", "GamepadSupport", "-openat-camdebug");

@@ -51,7 +51,7 @@ public sealed class SlotsTests : IDisposable
             "-openat-evening", "-openat-auto", "wait 900; quit");
         Assert.Equal(0, exit);
         Assert.Contains("\"OpenAT.Campaign.Atfs\": 42", File.ReadAllText(Path.Combine(_data, "PlayerPrefs.json")));
-        Assert.Matches(@"^Player 1;\d+;[1-9]\d*\n", File.ReadAllText(Path.Combine(_data, "Highscores.txt")));
+        Assert.Matches(@"^Anna Lindner;\d+;[1-9]\d*\n", File.ReadAllText(Path.Combine(_data, "Highscores.txt")));
     }
 
     [Fact]

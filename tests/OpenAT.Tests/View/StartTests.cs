@@ -33,15 +33,13 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void V2_NewGameFromTheMenuArrivesInTheHall()
     {
-        // The made-up install has no texts, so the four abbreviations would all read "[N" and
-        // the players page would not offer to go on; a former run's names stand in for them.
-        File.WriteAllText(Path.Combine(_data, "PlayerPrefs.json"),
-            """{"String":{"OpenAT.NewGame.Abbrev0":"AA","OpenAT.NewGame.Abbrev1":"BB","OpenAT.NewGame.Abbrev2":"CC","OpenAT.NewGame.Abbrev3":"DD"}}""");
+        // A new user: no names from a former run, the players page shows the install's texts.
         var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto",
             "wait 200; click 160 118; wait 30; click 400 404; wait 120; log; quit");
         Assert.Equal(0, exit);
         Order(output, "screen MainMenuScreen", "screen NewGameScreen", "screen AirportScreen", "OpenAT test: day 0");
-        for (int p = 0; p < 4; p++) Assert.Contains($"OpenAT test: p{p} [newg:10{p}1]", output);
+        string[] airlines = ["Lindner Air", "Brandt Jet", "Kovacs Express", "Sethi Skyways"];
+        for (int p = 0; p < 4; p++) Assert.Contains($"OpenAT test: p{p} {airlines[p]} money", output);
     }
 
     [Fact]

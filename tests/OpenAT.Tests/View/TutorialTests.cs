@@ -12,8 +12,9 @@ public sealed class TutorialTests : IDisposable
 
     public void Dispose() => Directory.Delete(_data, true);
 
-    // The boss's briefing has no skip in the tutorial: each of his lines goes on with a click.
-    private static readonly string Briefing = string.Concat(Enumerable.Repeat("click 300 300; wait 70; ", 6)) + "wait 900; tutorial; ";
+    // The walk to the boss is over after the first wait; his briefing has no skip in the
+    // tutorial: each of his lines goes on with a click.
+    private static readonly string Briefing = string.Concat(Enumerable.Repeat("click 300 300; wait 70; ", 6)) + "wait 1500; tutorial; ";
 
     // The office's globe; in the planner the book's planes tab, the first plane, and the first
     // order dragged onto its week at 11 o'clock; the book folded, out to the office.
@@ -42,7 +43,7 @@ public sealed class TutorialTests : IDisposable
             """{"String":{"OpenAT.NewGame.Abbrev0":"AA","OpenAT.NewGame.Abbrev1":"BB","OpenAT.NewGame.Abbrev2":"CC","OpenAT.NewGame.Abbrev3":"DD"}}""");
         string hall = string.Concat(Enumerable.Repeat("wait 1000; tutorial; ", 18));
         var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto",
-            "wait 200; click 216 140; wait 30; click 216 118; wait 30; click 424 404; wait 30; click 424 404; wait 150; tutorial; "
+            "wait 200; click 216 140; wait 30; click 216 118; wait 30; click 424 404; wait 30; click 424 404; wait 2500; tutorial; "
             + Briefing + Planner + "click 600 200; wait 100; tutorial; " + hall + "quit");
 
         Assert.Equal(0, exit);
@@ -56,7 +57,7 @@ public sealed class TutorialTests : IDisposable
     public void CancelledInTheOffice()
     {
         var (exit, output) = Repo.Play(_data, "-openat-newgame", "0", "-openat-install", Repo.Install, "-openat-auto",
-            "wait 30; " + Briefing + "click 600 200; wait 20; tutorial; key space; wait 5; tutorial; click 600 200; wait 100; tutorial; quit");
+            "wait 2500; " + Briefing + "click 600 200; wait 20; tutorial; key space; wait 5; tutorial; click 600 200; wait 100; tutorial; quit");
 
         Assert.Equal(0, exit);
         int held = output.IndexOf(Step(true, 1401), StringComparison.Ordinal);
