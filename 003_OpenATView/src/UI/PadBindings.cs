@@ -11,22 +11,6 @@ namespace OpenAT.View.UI
     /// own assignment. Every reading goes through here so the remap screen
     /// only has to write the map.
     /// </summary>
-    public enum PadAction
-    {
-        Click, Back, Options, FastTravel, EndDay, Tooltip,
-        WalkPlanner, WalkOffice,
-        PrevTarget, NextTarget,
-        ScrollUp, ScrollDown,
-        Home,
-    }
-
-    /// <summary>A bindable control: the wire names kept across layouts, so
-    /// a stick or the dpad never fits a trigger's slot.</summary>
-    public enum PadButton
-    {
-        None, South, East, West, North, L1, R1, L2, R2, Start, Select, L3, R3, Touchpad,
-    }
-
     public static class PadBindings
     {
         const string Prefix = "OpenAT.Pad.";

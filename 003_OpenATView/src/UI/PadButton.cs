@@ -1,5 +1,7 @@
 namespace OpenAT.View.UI;
 
+/// <summary>A bindable control: the wire names kept across layouts, so
+/// a stick or the dpad never fits a trigger's slot.</summary>
 public enum PadButton
 {
     /// <summary>Bound to nothing.</summary>
