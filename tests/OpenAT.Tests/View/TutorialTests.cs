@@ -41,7 +41,7 @@ public sealed class TutorialTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_data, "PlayerPrefs.json"),
             """{"String":{"OpenAT.NewGame.Abbrev0":"AA","OpenAT.NewGame.Abbrev1":"BB","OpenAT.NewGame.Abbrev2":"CC","OpenAT.NewGame.Abbrev3":"DD"}}""");
-        string hall = string.Concat(Enumerable.Repeat("wait 1000; tutorial; ", 18));
+        string hall = string.Concat(Enumerable.Repeat("wait 1000; tutorial; ", 30));
         var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto",
             "wait 200; click 216 140; wait 30; click 216 118; wait 30; click 424 404; wait 30; click 424 404; wait 2500; tutorial; "
             + Briefing + Planner + "click 600 200; wait 100; tutorial; " + hall + "quit");
