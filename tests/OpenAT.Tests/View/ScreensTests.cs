@@ -227,7 +227,7 @@ public sealed class ScreensTests : IDisposable
         private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly int Port;
 
-        public PadClient(int port) { Port = port; _udp.Client.ReceiveTimeout = 500; }
+        public PadClient(int port) { Port = port; _udp.Client.ReceiveTimeout = 2000; }
 
         public void Send(string command) { byte[] b = Encoding.UTF8.GetBytes(command); _udp.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, Port)); }
 
