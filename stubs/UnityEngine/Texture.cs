@@ -98,6 +98,8 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
+        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex);
+
         /// <summary>Decodes a PNG (grey, RGB, palette, grey+alpha or RGBA; 8 or 16 bits; not interlaced)
         /// into the texture, resized to the image, first image row at the top (the texture's last row).</summary>
         public static bool LoadImage(Texture2D tex, byte[] data)
@@ -118,6 +120,49 @@ namespace UnityEngine
 
     static class Png
     {
+        /// <summary>8-bit RGBA, no filtering, zlib-compressed; the texture's last row first.</summary>
+        internal static byte[] Encode(Texture2D tex)
+        {
+            int w = tex.width, h = tex.height, row = w * 4 + 1;
+            var raw = new byte[row * h];
+            for (int y = 0; y < h; y++) Buffer.BlockCopy(tex.Pixels, (h - 1 - y) * w * 4, raw, y * row + 1, w * 4);
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            var ihdr = new byte[13];
+            BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
+            BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
+            ihdr[8] = 8; ihdr[9] = 6;
+            Chunk(png, "IHDR", ihdr);
+            var z = new MemoryStream();
+            using (var zs = new ZLibStream(z, CompressionLevel.Fastest, true)) zs.Write(raw);
+            Chunk(png, "IDAT", z.ToArray());
+            Chunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            var b = new byte[data.Length + 8];
+            BinaryPrimitives.WriteInt32BigEndian(b, data.Length);
+            for (int i = 0; i < 4; i++) b[4 + i] = (byte)type[i];
+            data.CopyTo(b, 8);
+            s.Write(b);
+            var crc = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(crc, Crc(b.AsSpan(4)));
+            s.Write(crc);
+        }
+
+        static uint Crc(ReadOnlySpan<byte> data)
+        {
+            uint c = 0xFFFFFFFFu;
+            foreach (byte d in data)
+            {
+                c ^= d;
+                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+            }
+            return c ^ 0xFFFFFFFFu;
+        }
+
         internal static bool Decode(byte[] png, out int w, out int h, out byte[] rgba)
         {
             w = h = 0; rgba = null;

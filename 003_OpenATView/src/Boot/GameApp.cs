@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using OpenAT.Formats;
 using OpenAT.Sim;
@@ -260,12 +259,13 @@ namespace OpenAT.View.Boot
             AsyncGPUReadback.Request(rt, 0, TextureFormat.RGBA32, req =>
             {
                 if (req.hasError) { Debug.LogWarning("OpenAT: screenshot readback failed"); return; }
-                byte[] rgba = req.GetData<byte>(0).ToArray();
+                var frame = new Texture2D(w, h, TextureFormat.RGBA32, false);
+                frame.LoadRawTextureData(req.GetData<byte>(0).ToArray());
                 string full = Path.GetFullPath(path);
                 string dir = Path.GetDirectoryName(full);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                // The readback starts at the bottom row; the file starts at the top one.
-                File.WriteAllBytes(full, Png(rgba, w, h, flip: true));
+                File.WriteAllBytes(full, frame.EncodeToPNG());
+                Destroy(frame);
             });
             AsyncGPUReadback.WaitAllRequests();
         }
@@ -312,72 +312,6 @@ namespace OpenAT.View.Boot
                 sb.Append(r.x).Append(',').Append(r.y).Append(',').Append(r.width).Append(',').Append(r.height);
             }
             return sb.ToString();
-        }
-
-        // ------------------------------------------------------------------ PNG
-
-        /// <summary>An RGBA image as a PNG file: 8-bit RGBA, no filtering, zlib-compressed.</summary>
-        static byte[] Png(byte[] rgba, int w, int h, bool flip)
-        {
-            var raw = new byte[(w * 4 + 1) * h];
-            for (int y = 0; y < h; y++)
-            {
-                int src = (flip ? h - 1 - y : y) * w * 4;
-                raw[y * (w * 4 + 1)] = 0;
-                Buffer.BlockCopy(rgba, src, raw, y * (w * 4 + 1) + 1, Math.Min(w * 4, Math.Max(0, rgba.Length - src)));
-            }
-            byte[] z;
-            using (var ms = new MemoryStream())
-            {
-                using (var zs = new ZLibStream(ms, CompressionLevel.Fastest, true)) zs.Write(raw, 0, raw.Length);
-                z = ms.ToArray();
-            }
-            using var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-            var ihdr = new byte[13];
-            BigEndian(ihdr, 0, w); BigEndian(ihdr, 4, h);
-            ihdr[8] = 8; ihdr[9] = 6;     // 8 bits per channel, RGBA
-            Chunk(png, "IHDR", ihdr);
-            Chunk(png, "IDAT", z);
-            Chunk(png, "IEND", Array.Empty<byte>());
-            return png.ToArray();
-        }
-
-        static void Chunk(Stream s, string type, byte[] data)
-        {
-            var head = new byte[8];
-            BigEndian(head, 0, data.Length);
-            Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
-            s.Write(head, 0, 8);
-            s.Write(data, 0, data.Length);
-            uint crc = Crc(Crc(0xFFFFFFFFu, head, 4, 4), data, 0, data.Length) ^ 0xFFFFFFFFu;
-            var tail = new byte[4];
-            BigEndian(tail, 0, (int)crc);
-            s.Write(tail, 0, 4);
-        }
-
-        static void BigEndian(byte[] b, int at, int v)
-        {
-            b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v;
-        }
-
-        static uint[] _crcTable;
-
-        static uint Crc(uint crc, byte[] data, int offset, int count)
-        {
-            if (_crcTable == null)
-            {
-                var t = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    t[n] = c;
-                }
-                _crcTable = t;
-            }
-            for (int i = offset; i < offset + count; i++) crc = _crcTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
-            return crc;
         }
     }
 }
