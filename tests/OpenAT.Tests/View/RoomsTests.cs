@@ -104,6 +104,24 @@ public sealed class RoomsTests : IDisposable
         Assert.True(shares < 0, "the shares are paid for");
     }
 
+    // V9: the broker sells one of the smallest type (sixth in his list), the museum its first used
+    // plane; the first plane of the sale list goes back to the museum.
+    [Fact]
+    public void BrokerAndMuseumBuyAndSell()
+    {
+        var (before, after, _) = Play(Begin
+            + $"room 105; wait 10; click 500 300; wait 70; {Next}click 100 {Choice(0, 4)}; wait 70; {Next}wait 20; click 400 209; wait 70; {Next}click 100 {Choice(1, 3)}; wait 70; rclick 320 200; wait 10; rclick 320 200; wait 10; "
+            + $"room 102; wait 10; click 150 280; wait 70; {Next}click 100 {Choice(0, 2)}; wait 70; save 3; "
+            + $"click 500 300; wait 70; {Next}click 100 {Choice(1, 3)}; wait 70; {Next}wait 20; click 400 144; wait 70; {Next}click 100 {Choice(0, 2)}; wait 70; ");
+
+        var bought = Read(3).Local;
+        Assert.Equal(before.Local.Planes.Count + 2, bought.Planes.Count);
+        Assert.Contains(bought.Planes.Items, p => p.Model == "NW 48 Prop");
+        Assert.True(bought.Money < before.Local.Money - 900_000);          // and the museum's price
+        Assert.Equal(bought.Planes.Count - 1, after.Local.Planes.Count);
+        Assert.True(after.Local.Money > bought.Money);
+    }
+
     // V10: an order from the travel agency, last minute and the freight counter, and a foreign
     // one from a branch rung from the office phone book.
     [Fact]
@@ -174,6 +192,26 @@ public sealed class RoomsTests : IDisposable
         Assert.True(after.Local.Money < before.Local.Money);
     }
 
+    // V13, the space mission: the horseshoe wins the drinker's trust; the space agency sells the
+    // first rocket part and says goodbye once; a look through the telescope costs a dollar.
+    [Fact]
+    public void BarSpacePartsAndTelescope()
+    {
+        var (before, after, output) = Play(Begin
+            + $"item 13; room 84; wait 10; click 270 455; wait 70; {Next}rclick 320 200; wait 10; "
+            + $"room 115; wait 10; {Next}click 300 250; wait 70; {Next}click 100 {Choice(2, 4)}; wait 70; click 100 {Choice(0, 4)}; wait 70; {Next}"
+            + $"rclick 320 200; wait 10; rclick 320 200; wait 70; {Next}"
+            + "room 118; wait 30; rclick 320 200; wait 10; ", "5");
+
+        Assert.False(before.Local.TrinkerTrust);
+        Assert.True(after.Local.TrinkerTrust);
+        Assert.False(after.Local.HasItem(13));
+        Assert.Equal(1, after.Local.Counters.RocketFlags);
+        Assert.True(after.Local.TalkedToNasa);
+        Assert.Equal(before.Local.Money - 200_000 - 1, after.Local.Money);
+        Assert.Contains("screen InselRoom", output);
+    }
+
     // V15: the boss's first briefing clicked through, the day called off, the evening, and the
     // next morning's briefing with its reviews heard again before the day starts.
     [Fact]
@@ -236,6 +274,16 @@ public sealed class RoomsTests : IDisposable
 
         Assert.Equal(-999500, after.Local.Money);
         Assert.True(after.Local.Extensions.ContainsKey(Met));            // he was asked
+    }
+
+    // The broker sells no plane that would take the money below the debt limit.
+    [Fact]
+    public void NoPlaneFromTheBrokerPastTheDebtLimit()
+    {
+        var (before, after, _) = Play(Begin + $"money -500000; room 105; wait 10; click 500 300; wait 70; {Next}click 100 {Choice(0, 4)}; wait 70; {Next}wait 20; click 400 209; wait 70; {Next}click 100 {Choice(1, 2)}; wait 70; ");
+
+        Assert.Equal(before.Local.Planes.Count, after.Local.Planes.Count);
+        Assert.Equal(-500000, after.Local.Money);
     }
 
     // Five million in debt at night: at the next briefing the boss ends the game, and the game
