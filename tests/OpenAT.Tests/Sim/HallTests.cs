@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using OpenAT.Formats;
 using OpenAT.Sim;
 using OpenAT.Sim.Core;
@@ -27,12 +26,7 @@ public sealed class HallTests
         return data;
     });
 
-    private static GameInstall Install([CallerFilePath] string source = "")
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "OpenAT.sln"))) dir = dir.Parent;
-        return new GameInstall(Path.Combine(dir!.FullName, "stubs", "install"));
-    }
+    private static GameInstall Install() => new GameInstall(Repo.Install);
 
     /// <summary>A new game the way the program starts one: hall module registered, the hall
     /// data on the game data, then World.NewGame and its setup steps.</summary>

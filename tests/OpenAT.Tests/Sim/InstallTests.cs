@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using OpenAT.Formats;
 using OpenAT.Sim.Data;
@@ -13,20 +12,7 @@ public sealed class InstallTests : IDisposable
 
     public void Dispose() { if (Directory.Exists(_tmp)) Directory.Delete(_tmp, true); }
 
-    /// <summary>stubs/install, found from the folder that holds OpenAT.sln above the test output
-    /// (or above this source file, when the output is built elsewhere).</summary>
-    private static GameInstall MadeUp([CallerFilePath] string source = "")
-    {
-        DirectoryInfo Up(string from)
-        {
-            var dir = new DirectoryInfo(from);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "OpenAT.sln"))) dir = dir.Parent;
-            return dir;
-        }
-        DirectoryInfo root = Up(AppContext.BaseDirectory) ?? Up(Path.GetDirectoryName(source)!);
-        Assert.NotNull(root);
-        return new GameInstall(Path.Combine(root!.FullName, "stubs", "install"));
-    }
+    private static GameInstall MadeUp() => new GameInstall(Repo.Install);
 
     private GameInstall Tmp(params (string Rel, string Text)[] files)
     {

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using OpenAT.Formats;
 using OpenAT.Sim;
@@ -12,12 +11,7 @@ namespace OpenAT.Tests.Sim;
 
 public sealed class SaveTests
 {
-    private static GameData MadeUp([CallerFilePath] string source = "")
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "OpenAT.sln"))) dir = dir.Parent;
-        return GameData.Load(new GameInstall(Path.Combine(dir!.FullName, "stubs", "install")));
-    }
+    private static GameData MadeUp() => GameData.Load(new GameInstall(Repo.Install));
 
     private static byte[] Bytes(World w, string name)
     {
