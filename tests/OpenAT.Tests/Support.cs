@@ -21,6 +21,16 @@ public static class Repo
         throw new DirectoryNotFoundException("OpenAT.sln not found");
     }
 
+    private static readonly Lazy<OpenAT.Sim.Data.GameData> Data =
+        new(() => OpenAT.Sim.Data.GameData.Load(new OpenAT.Formats.GameInstall(Install)));
+
+    /// <summary>The world that the player saved to a slot under dataDir.</summary>
+    public static OpenAT.Sim.World ReadSlot(string dataDir, int slot)
+    {
+        using var f = File.OpenRead(Path.Combine(dataDir, "Saves", $"Slot{slot:00}.sav"));
+        return OpenAT.Sim.Save.SaveGame.Read(f, Data.Value);
+    }
+
     /// <summary>
     /// Runs the player (stubs/UnityPlayer, copied next to the tests) as its own process with the
     /// given arguments; its PlayerPrefs and saves go to dataDir. Returns the exit code and all it printed.

@@ -13,11 +13,7 @@ public sealed class PlannerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_data, true);
 
-    private World Save(int slot)
-    {
-        using var f = File.OpenRead(Path.Combine(_data, "Saves", $"Slot{slot:00}.sav"));
-        return SaveGame.Read(f, GameData.Load(new GameInstall(Repo.Install)));
-    }
+    private World Save(int slot) => Repo.ReadSlot(_data, slot);
 
     private static Plane Plane(World w, string name) => w.Local.Planes.Items.Single(p => p.Name == name);
 

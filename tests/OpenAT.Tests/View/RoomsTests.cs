@@ -15,7 +15,6 @@ namespace OpenAT.Tests.View;
 /// </summary>
 public sealed class RoomsTests : IDisposable
 {
-    private static readonly GameData Data = GameData.Load(new GameInstall(Repo.Install));
     private readonly string _data = Directory.CreateTempSubdirectory("openat-rooms-").FullName;
 
     public void Dispose() => Directory.Delete(_data, true);
@@ -43,11 +42,7 @@ public sealed class RoomsTests : IDisposable
         return (Read(2), Read(1), output);
     }
 
-    private World Read(int slot)
-    {
-        using var f = File.OpenRead(Path.Combine(_data, "Saves", $"Slot{slot:00}.sav"));
-        return SaveGame.Read(f, Data);
-    }
+    private World Read(int slot) => Repo.ReadSlot(_data, slot);
 
     private static int Hired(World w, Func<OpenAT.Sim.Staff.Worker, bool> kind) => w.Workers.Workers.Count(k => k.Employer == 0 && kind(k));
 
