@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (textures as pixel memory, PNG loading), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (textures as pixel memory, PNG encoding), written from the callers in 003_OpenATView.
 using System;
 using System.Buffers.Binary;
 using System.IO;
@@ -100,22 +100,8 @@ namespace UnityEngine
     {
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex);
 
-        /// <summary>Decodes a PNG (grey, RGB, palette, grey+alpha or RGBA; 8 or 16 bits; not interlaced)
-        /// into the texture, resized to the image, first image row at the top (the texture's last row).</summary>
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            try
-            {
-                if (!Png.Decode(data, out int w, out int h, out byte[] rgba)) return false;
-                tex.Resize(w, h);
-                for (int y = 0; y < h; y++) Buffer.BlockCopy(rgba, y * w * 4, tex.Pixels, (h - 1 - y) * w * 4, w * 4);
-                return true;
-            }
-            catch (Exception)   // not a PNG, or a broken one
-            {
-                return false;
-            }
-        }
+        /// <summary>The plain stand-in decodes nothing: no image is loaded.</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data) => false;
     }
 
     static class Png
@@ -161,78 +147,6 @@ namespace UnityEngine
                 for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
             }
             return c ^ 0xFFFFFFFFu;
-        }
-
-        internal static bool Decode(byte[] png, out int w, out int h, out byte[] rgba)
-        {
-            w = h = 0; rgba = null;
-            ReadOnlySpan<byte> sig = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 };
-            if (png.Length < 8 || !png.AsSpan(0, 8).SequenceEqual(sig)) return false;
-            int depth = 0, type = 0, interlace = 0;
-            byte[] palette = null, trns = null;
-            var idat = new MemoryStream();
-            for (int p = 8; p + 8 <= png.Length;)
-            {
-                int len = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(p));
-                string kind = System.Text.Encoding.ASCII.GetString(png, p + 4, 4);
-                var body = png.AsSpan(p + 8, len);
-                if (kind == "IHDR")
-                {
-                    w = BinaryPrimitives.ReadInt32BigEndian(body);
-                    h = BinaryPrimitives.ReadInt32BigEndian(body.Slice(4));
-                    depth = body[8]; type = body[9]; interlace = body[12];
-                }
-                else if (kind == "PLTE") palette = body.ToArray();
-                else if (kind == "tRNS") trns = body.ToArray();
-                else if (kind == "IDAT") idat.Write(body);
-                else if (kind == "IEND") break;
-                p += 12 + len;
-            }
-            int channels = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-            if (w <= 0 || h <= 0 || channels == 0 || interlace != 0 || !(depth == 8 || depth == 16 && type != 3)) return false;
-            int bps = depth / 8, bpp = channels * bps, stride = w * bpp;
-            var raw = new byte[h * (stride + 1)];
-            idat.Position = 0;
-            using (var z = new ZLibStream(idat, CompressionMode.Decompress)) z.ReadExactly(raw);
-
-            var cur = new byte[stride];
-            var prev = new byte[stride];
-            rgba = new byte[w * h * 4];
-            for (int y = 0; y < h; y++)
-            {
-                int filter = raw[y * (stride + 1)];
-                Array.Copy(raw, y * (stride + 1) + 1, cur, 0, stride);
-                for (int i = 0; i < stride; i++)
-                {
-                    int a = i >= bpp ? cur[i - bpp] : 0, b = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
-                    cur[i] += (byte)(filter switch { 1 => a, 2 => b, 3 => (a + b) / 2, 4 => Paeth(a, b, c), _ => 0 });
-                }
-                for (int x = 0; x < w; x++)
-                {
-                    int s = x * bpp, o = (y * w + x) * 4;
-                    byte S(int k) => cur[s + k * bps];     // the high byte of a 16-bit sample
-                    switch (type)
-                    {
-                        case 0: rgba[o] = rgba[o + 1] = rgba[o + 2] = S(0); rgba[o + 3] = 255; break;
-                        case 2: rgba[o] = S(0); rgba[o + 1] = S(1); rgba[o + 2] = S(2); rgba[o + 3] = 255; break;
-                        case 3:
-                            int idx = cur[s];
-                            rgba[o] = palette[idx * 3]; rgba[o + 1] = palette[idx * 3 + 1]; rgba[o + 2] = palette[idx * 3 + 2];
-                            rgba[o + 3] = trns != null && idx < trns.Length ? trns[idx] : (byte)255;
-                            break;
-                        case 4: rgba[o] = rgba[o + 1] = rgba[o + 2] = S(0); rgba[o + 3] = S(1); break;
-                        default: rgba[o] = S(0); rgba[o + 1] = S(1); rgba[o + 2] = S(2); rgba[o + 3] = S(3); break;
-                    }
-                }
-                (prev, cur) = (cur, prev);
-            }
-            return true;
-        }
-
-        static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
         }
     }
 }

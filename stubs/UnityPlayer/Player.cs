@@ -83,11 +83,11 @@ namespace UnityPlayer
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
-        /// <summary>Runs frames until Application.Quit (or until maxFrames), then quits.</summary>
-        public static void Run(int maxFrames = int.MaxValue)
+        /// <summary>Runs frames until Application.Quit, then quits.</summary>
+        public static void Run()
         {
-            for (int n = 0; n < maxFrames && !Application.QuitRequested; n++) Step();
-            if (Application.QuitRequested) Quit();
+            while (!Application.QuitRequested) Step();
+            Quit();
         }
 
         /// <summary>One frame: clock, input, sound positions, Start (first frame of a behaviour), Update in

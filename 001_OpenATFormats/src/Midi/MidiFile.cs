@@ -16,8 +16,6 @@ namespace OpenAT.Formats.Midi
         public double Seconds;
         public byte Status, Data1, Data2;
         public int Tempo;
-
-        public bool IsChannel => Status >= 0x80 && Status < 0xF0;
     }
 
     /// <summary>

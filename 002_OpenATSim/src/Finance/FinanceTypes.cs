@@ -109,9 +109,7 @@ namespace OpenAT.Sim.Finance
         Total = SumDiff,
         Money = Currency,
         Costs = SumCurrency,
-        SharePrice = ShareValue,
         Asking = ShareValue,
         Planes = Value,
-        Pax = Value,
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using OpenAT.Sim.Stats;
 using UnityEngine;
@@ -18,32 +17,15 @@ namespace OpenAT.View.Session
 
         public static HighscoreTable Table => _table ?? (_table = Read());
 
-        static HighscoreTable Read()
-        {
-            try
-            {
-                return File.Exists(FilePath) ? HighscoreTable.Parse(File.ReadAllText(FilePath)) : new HighscoreTable();
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                Debug.LogWarning("OpenAT: highscores unreadable: " + e.Message);
-                return new HighscoreTable();
-            }
-        }
+        static HighscoreTable Read() =>
+            File.Exists(FilePath) ? HighscoreTable.Parse(File.ReadAllText(FilePath)) : new HighscoreTable();
 
         /// <summary>A score the world offers; the table is written when it changed.</summary>
         public static void Offer(HighscoreOffered e)
         {
             if (e.Player == null || !Table.Offer(e.Player.Name, e.Session, e.Score)) return;
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, Table.Serialize());
-            }
-            catch (Exception x) when (x is IOException || x is UnauthorizedAccessException)
-            {
-                Debug.LogWarning("OpenAT: highscores not written: " + x.Message);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, Table.Serialize());
         }
     }
 }

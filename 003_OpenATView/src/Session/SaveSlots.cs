@@ -48,18 +48,14 @@ namespace OpenAT.View.Session
             if (hall != null) w.Extensions[CameraKey] = new[] { hall.ViewX, hall.ViewY };
             w.Extensions[RoomsKey] = new List<int>(app.Rooms.Locations).ToArray();
             string path = PathOf(slot);
-            string tmp = path + ".tmp";
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                // Written beside the slot first, so a failed write leaves the old save intact.
-                using (var fs = File.Create(tmp)) SaveGame.Write(w, fs, name);
-                File.Move(tmp, path, true);
+                using (var fs = File.Create(path)) SaveGame.Write(w, fs, name);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is SaveException)
             {
                 Debug.LogError("OpenAT: saving slot " + slot + " failed: " + e.Message);
-                try { File.Delete(tmp); } catch (IOException) { }
                 return false;
             }
             Debug.Log("OpenAT: saved slot " + slot + " \"" + name + "\" (day " + w.Clock.Date + " " + w.Clock.ClockText + ")");

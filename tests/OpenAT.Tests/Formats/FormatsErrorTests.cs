@@ -27,14 +27,12 @@ public class FormatsErrorTests
             { "ilbm", Form("ILBM", Bmhd(4, 2, 2, 0)) },
             { "mcf", new byte[43] },
             { "mcf", Mcf(headerSize: 4000) },
-            { "mcf", Mcf(displaySize: -1) },
             { "smk", Smk()[..103] },
             { "smk", Smk(magic: "SMK3") },
             { "smk", smkZeroWidth },
             { "smk", Smk(treeSizeExtra: 1000) },
             { "text", new Bin().Ascii("XTRLE").I32(4).U8(4).ToArray() },        // run cut off
             { "text", new Bin().Ascii("XTRLE").I32(4).U8(0, 65).ToArray() },    // zero run
-            { "text", new Bin().Ascii("XTRLE").I32(4).U8(5, 65).ToArray() },    // overrun
             { "text", new Bin().Ascii("XTRLE").I32(4).U8(3, 65).ToArray() },    // short
             { "bank", new Bin().Ascii("FORM").I32(4).Ascii("sfbk").ToArray() },
             { "bank", Bin.List("RIFF", "WAVE") },

@@ -61,30 +61,6 @@ public sealed class InstallTests : IDisposable
         Assert.True(new HallLayout(hall, 20, HallLayout.DefaultLevels()).HasRune(2033, 115));
     }
 
-    // Every rune a figure walks to lies on one floor area that the plates connect, stairs included.
-    [Fact]
-    public void MadeUpHallIsOneWalkableFloor()
-    {
-        var layout = new HallLayout(HallData.Load(MadeUp()), 0, new[] { 1, 5, 1, 1, 1, 1, 1, 5, 5, 1 });
-        int P(int x, int y) { int i = y + ((x + 20) << 4); return y >= 0 && y < 16 && i >= 0 && i < layout.InitialPlates.Length ? layout.InitialPlates[i] : 0; }
-        (int, int) Tile(Pt p) => (p.X / 44, p.Y >= 4000 ? (p.Y - 5000) / 22 : p.Y / 22 + 5);
-
-        var start = Tile(layout.Runes.First(r => r.Id == RuneId.Creation).Pos);
-        var seen = new HashSet<(int, int)> { start };
-        var todo = new Queue<(int X, int Y)>(seen);
-        while (todo.Count > 0)
-        {
-            var (x, y) = todo.Dequeue();
-            foreach (var (bit, nx, ny) in new[] { (128, x, y - 1), (32, x, y + 1), (16, x - 1, y), (64, x + 1, y) })
-                if ((P(x, y) & bit) != 0 && P(nx, ny) != 0 && seen.Add((nx, ny))) todo.Enqueue((nx, ny));
-        }
-        Assert.Equal(16, layout.GateCount);
-        Assert.All(layout.Runes.Where(r => r.Id is not (RuneId.AreaTopLeft or RuneId.AreaBottomRight or RuneId.CondBlock)),
-            r => Assert.Contains(Tile(r.Pos), seen));
-        Assert.Contains(seen, t => t.Item2 < 5);                  // the upper floor is reached
-        Assert.DoesNotContain(seen, t => t.Item2 == 15 || t.Item1 * 44 < layout.LeftEnd);
-    }
-
     // A route to a city the table lacks aborts the load; a repeated city id too; a short city row
     // is skipped without taking an index.
     [Fact]

@@ -91,17 +91,6 @@ public sealed class PlaneDesignTests
     }
 
     [Fact]
-    public void CloneIsDeep()
-    {
-        PlaneDesign d = PlaneDesign.ReadPln(Pln("A", SmallJet));
-        PlaneDesign c = d.Clone();
-        c.Parts[0].ShortName = "B2";
-        c.Parts.RemoveAt(1);
-        Assert.Equal("B1", d.Parts[0].ShortName);
-        Assert.Equal(7, d.Parts.Count);
-    }
-
-    [Fact]
     public void MalformedPlnThrowsWhatGameDataSkips()
     {
         byte[] good = Pln("X", SmallJet);

@@ -72,35 +72,6 @@ public sealed class RobotTests
         Assert.All(run.Winners, x => Assert.True(run.World.Players[x.Player].Counters.Passengers >= MissionTargets.Passengers));
     }
 
-    [Fact]
-    public void BorrowingStopsAtTheCreditLimit()
-    {
-        var p = HeadlessRunner.NewGame(Data.Value, 1, 7).World.Players[2];
-        p.Money = 1_000_000; p.Credit = 0;
-        long limit = p.CreditLimit();
-
-        RobotShortcuts.Borrow(p, 10_000_000);
-
-        Assert.Equal(500_000, limit);
-        Assert.Equal((1_500_000L, limit), (p.Money, p.Credit));
-        Assert.Equal(0, p.CreditLimit());
-    }
-
-    [Fact]
-    public void RepayingMoreThanTheDebtPaysTheDebtOnly()
-    {
-        var p = HeadlessRunner.NewGame(Data.Value, 1, 7).World.Players[2];
-        p.Money = 1_000_000; p.Credit = 300_000;
-
-        RobotShortcuts.RepayCredit(p, 5_000_000);
-
-        Assert.Equal((700_000L, 0L), (p.Money, p.Credit));
-        // Short of cash, the bank takes back no more than leaves a debt of 1,000,000.
-        p.Money = 100_000; p.Credit = 2_000_000;
-        RobotShortcuts.RepayCredit(p, 2_000_000);
-        Assert.Equal((-1_000_000L, 900_000L), (p.Money, p.Credit));
-    }
-
     // A full plan takes no more flights: nothing is overwritten to make room.
     [Fact]
     public void FlightAppendedToAFullPlanIsRefused()

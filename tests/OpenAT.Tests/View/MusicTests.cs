@@ -12,6 +12,10 @@ using Xunit;
 
 namespace OpenAT.Tests.View;
 
+/// <summary>The engine's state is global, so these run alone.</summary>
+[CollectionDefinition("Unity", DisableParallelization = true)]
+public sealed class UnityCollection { }
+
 /// <summary>
 /// The game in this process, as the player runs it, on a copy of the made-up install with music,
 /// a sound bank and sounds written into it. The music's samples are read the way the engine reads

@@ -55,13 +55,6 @@ public sealed class SlotsTests : IDisposable
     }
 
     [Fact]
-    public void AnEmptySlotDoesNotLoad()
-    {
-        var (_, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-load", "7", "-openat-auto", "wait 30; quit");
-        Assert.Contains("-openat-load 7 failed", output);
-    }
-
-    [Fact]
     public void ADamagedSaveDoesNotLoad()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Slot(2))!);

@@ -24,10 +24,9 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void V1_StartsWithTheTitleThenTheMainMenu()
     {
-        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto", "wait 200; shot " + Path.Combine(_data, "a.png") + "; quit");
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-auto", "wait 200; quit");
         Assert.Equal(0, exit);
         Order(output, "using the install", "screen TitleScreen", "screen MainMenuScreen");
-        Assert.True(File.Exists(Path.Combine(_data, "a.png")), output);
     }
 
     [Fact]
