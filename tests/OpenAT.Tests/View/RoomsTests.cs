@@ -133,6 +133,8 @@ public sealed class RoomsTests : IDisposable
         Assert.Equal(before.Local.Contracts.Count + 3, after.Local.Contracts.Count);
         Assert.Equal(before.Local.Freights.Count + 1, after.Local.Freights.Count);
         Assert.Contains("screen FreightRoom", output);
+        // The branch rung is Berlin (longitude 13), whose globe turn is (13 + 170) * 177 - 14700.
+        Assert.Contains("world globe turned to 17691", output);
     }
 
     // V11: a route rented at the route box and the smallest company campaign at the agency on

@@ -46,6 +46,14 @@ namespace OpenAT.View.Rooms.WorldPhone
 
         private World W => App.Session?.World;
 
+        protected override void OnCreate()
+        {
+            // The globe faces the target city, as the planner turns its globe to a city.
+            _globe = new GlobeView(Assets, "gli/EarthAll.lbm") { Alpha = GlobeView.TargetFor(W.Data.Cities.All[CityIndex(W)].GlobeX) };
+            Debug.Log("OpenAT: world globe turned to " + _globe.Alpha);
+            _sender = new FrameAnimation(Lib, "SENDER", 8, AnimMode.Repeat, 0, 2, 0, null, true, 1, 2);
+        }
+
         protected override void OnLeaveRoom()
         {
             _globe?.Dispose();
@@ -61,6 +69,15 @@ namespace OpenAT.View.Rooms.WorldPhone
                 _lightOn = !_lightOn;
                 _lightTimer = _lightOn ? 0.1f : 0.5f;       // 0.1 s on, 0.5 s off
             }
+        }
+
+        protected override void DrawRoom(Screen2D s)
+        {
+            int rx = RX;
+            var centre = GlobeOrigin + GlobeView.CentreOffset;
+            _globe.Draw(s, new Vector2Int(rx + centre.x, centre.y));
+            _sender.Draw(s, Assets, rx + 500, 40);
+            if (_lightOn) s.Draw(Assets.Texture(Lib, "LIGHT"), rx + 540, 20);
         }
     }
 }
