@@ -390,6 +390,18 @@ namespace OpenAT.View.Airport
             if (ticks > 0 && me != null)
                 FocusCamera(me.ScreenPos);
 
+            // The ambience follows what is near the view: the persons, the planes at the gates
+            // and those on the field (drawn at half the scroll); a plane 800 px away is silent.
+            int people = 0, gates = 0, field = 0, mid = ViewX + W / 2;
+            foreach (Person p in _h.Persons)
+                if (Math.Abs(p.ScreenPos.X - mid) < W) people++;
+            foreach (HallPlane p in _h.Planes)
+                if (p.Ort == -1 || p.Ort == -2) field = Math.Max(field, 100 - Math.Abs(p.Pos.X - ViewX / 2 - W / 2) / 8);
+                else gates = Math.Max(gates, 100 - Math.Abs(p.Pos.X - mid) / 8);
+            App.Audio.SetAmbientLevel(GameAudio.AmbientPeople, people * 5);
+            App.Audio.SetAmbientLevel(GameAudio.AmbientJetOutside, gates);
+            App.Audio.SetAmbientLevel(GameAudio.AmbientJetField, field);
+
             if (MotionProbe.Active)
                 MotionProbe.Frame(me, ViewX, ticks);
         }

@@ -23,6 +23,7 @@ public sealed class MusicTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("openat-music-").FullName;
     readonly string _oldData = Environment.GetEnvironmentVariable("OPENAT_DATA_DIR");
     readonly string _oldBank = Environment.GetEnvironmentVariable(SoundBank.EnvVar);
+    readonly TextWriter _oldOut = Console.Out;
 
     string Install => Path.Combine(_dir, "install");
 
@@ -32,6 +33,7 @@ public sealed class MusicTests : IDisposable
         PlayerPrefs.Unload();
         Environment.SetEnvironmentVariable("OPENAT_DATA_DIR", _oldData);
         Environment.SetEnvironmentVariable(SoundBank.EnvVar, _oldBank);
+        Console.SetOut(_oldOut);
         Directory.Delete(_dir, true);
     }
 
@@ -135,6 +137,24 @@ public sealed class MusicTests : IDisposable
         Frames(20, () => dialog.Update(app.InputNow, Player.FrameTime));
         Assert.False(app.Audio.VoicePlaying);
         Assert.False(dialog.BubbleShown);                   // the line ended with its clip
+    }
+
+    [Fact]
+    public void TheHallsAmbienceLoopsInTheHallAndStopsInARoom()
+    {
+        foreach (string f in new[] { "Raunen", "jetfield", "jetout" }) Write($"SOUND/{f}.raw", Pcm(2205));
+        var app = Start(Title);
+        var log = new StringWriter();
+        Console.SetOut(log);
+        app.StartNewGame(new OpenAT.Sim.NewGameSettings());
+        Frames(60);                                         // the figures walk in at the entrance
+        var loops = (AudioSource[])typeof(GameAudio).GetField("_ambient", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(app.Audio);
+        Assert.Contains("ambient loop SOUND/Raunen.raw", log.ToString());
+        Assert.True(loops[GameAudio.AmbientPeople].isPlaying);
+
+        app.Rooms.Enter(100);
+        Frames(2);
+        Assert.DoesNotContain(loops, s => s != null && s.isPlaying);
     }
 
     [Fact]
