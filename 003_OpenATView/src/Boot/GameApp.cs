@@ -137,6 +137,8 @@ namespace OpenAT.View.Boot
             Audio.Assets = assets;
             Music.Assets = assets;
             Ui.Init(assets);
+            Ui.Pad.PlannerKey = () => RoomHotkeys.KeyFor(RoomIds.Globe, RoomHotkeys.LayoutOf(Assets.Language));
+            Ui.Pad.OfficeKey = () => RoomHotkeys.KeyFor(RoomHotkeys.OwnOffice, RoomHotkeys.LayoutOf(Assets.Language));
             Debug.Log("OpenAT: using the install in " + root);
             Screens.Set(ScreenFactory.Create("title") ?? new TitleScreen());
             return true;

@@ -79,6 +79,17 @@ public sealed class HallViewTests : IDisposable
     }
 
     [Fact]
+    public void APadButtonBoundToWalkOfficeTakesTheFigureToItsOffice()
+    {
+        // WALK OFFICE on the square button, which WALK PLANNER gave up; "stop" keeps the figure
+        // from walking to its office by itself after the briefing.
+        File.WriteAllText(Path.Combine(_data, "PlayerPrefs.json"), """{"Int":{"OpenAT.Pad.WalkOffice":3,"OpenAT.Pad.WalkPlanner":0}}""");
+        var (exit, output) = Play("stop; wait 30; pad 0 0 0 0 x; pad; wait 1500", "-openat-option", "GamepadSupport");
+        Assert.Equal(0, exit);
+        Order(output, "back in the hall", "hotkey: walk to 10: ok", "hall requests room 10", "screen OfficeRoom");
+    }
+
+    [Fact]
     public void ClicksOffTheFloorAreIgnoredAndAClosedShopTurnsTheFigureBack()
     {
         // After the briefing the figure walks to its office; a click above the floors (right of

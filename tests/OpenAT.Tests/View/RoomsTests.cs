@@ -207,6 +207,21 @@ public sealed class RoomsTests : IDisposable
         Assert.Contains("screen InselRoom", output);
     }
 
+    // The pliers used in the second airline's office cut its power and are used up; tried
+    // again in the third airline's office, with no pliers left, they do nothing.
+    [Fact]
+    public void PliersCutARivalsOfficePower()
+    {
+        var (before, after, _) = Play(Begin
+            + "item 23; room 20; wait 10; click 270 455; wait 10; rclick 320 200; wait 10; "
+            + "room 30; wait 10; click 270 455; wait 10; ");
+
+        Assert.Equal(0, before.Players[1].OfficeState);
+        Assert.Equal(3, after.Players[1].OfficeState);
+        Assert.Equal(0, after.Players[2].OfficeState);
+        Assert.False(after.Local.HasItem(23));
+    }
+
     // V15: the boss's first briefing clicked through, the day called off, the evening, and the
     // next morning's briefing with its reviews heard again before the day starts.
     [Fact]

@@ -27,6 +27,12 @@ namespace OpenAT.View.Rooms.Items
             if (session == null) return;
             World w = session.World;
             Player p = session.Local;
+            // The pliers in a rival's office cut its power (the command refuses the own office).
+            if (item == ItemId.Pliers && RoomIds.IsOffice(room))
+            {
+                w.Execute(new CutOfficePowerCommand(p.Index, room / 10 - 1));
+                return;
+            }
 
             var ctx = new ItemUseContext
             {
