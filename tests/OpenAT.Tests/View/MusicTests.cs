@@ -144,7 +144,7 @@ public sealed class MusicTests : IDisposable
     }
 
     [Fact]
-    public void TheHallsAmbienceLoopsInTheHallAndStopsInARoom()
+    public void TheHallsAmbienceLoopsInTheHallAndIsTurnedDownInARoom()
     {
         foreach (string f in new[] { "Raunen", "jetfield", "jetout" }) Write($"SOUND/{f}.raw", Pcm(2205));
         var app = Start(Title);
@@ -156,9 +156,13 @@ public sealed class MusicTests : IDisposable
         Assert.Contains("ambient loop SOUND/Raunen.raw", log.ToString());
         Assert.True(loops[GameAudio.AmbientPeople].isPlaying);
 
-        app.Rooms.Enter(100);
+        // A room (the boss's, where the figure walks first) turns the murmur down to its share
+        // and silences the jets.
+        app.Rooms.Enter(RoomIds.Aufsicht);
         Frames(2);
-        Assert.DoesNotContain(loops, s => s != null && s.isPlaying);
+        Assert.Equal(RoomAmbience.For(RoomIds.Aufsicht), app.Audio.GlobalAmbientVolume);
+        Assert.True(loops[GameAudio.AmbientPeople].isPlaying);
+        Assert.DoesNotContain(loops.Skip(1), s => s != null && s.isPlaying);
     }
 
     [Fact]

@@ -73,8 +73,6 @@ public abstract class RoomScreen : GameScreen, IStatusBarHost, IDialogStage
         if (IsPhonePane) return;
         App.Rooms.Attach(this);
         App.Advisors.NoComments();
-        // The hall's ambience is not heard in a room; the hall sets its levels again on return.
-        for (int c = GameAudio.AmbientPeople; c <= GameAudio.AmbientJetField; c++) App.Audio.SetAmbientLevel(c, 0);
         if (AmbientVolume is { } vol) App.Audio.SetGlobalAmbientVolume(vol);
         // The first-visit help text, shown once per installation.
         SetRoomVisited();

@@ -27,12 +27,11 @@ namespace OpenAT.View.Rooms.Items
             if (session == null) return;
             World w = session.World;
             Player p = session.Local;
-            // The pliers in a rival's office cut its power (the command refuses the own office).
-            if (item == ItemId.Pliers && RoomIds.IsOffice(room))
-            {
-                w.Execute(new CutOfficePowerCommand(p.Index, room / 10 - 1));
+            // The pliers in a rival's office cut its power; where the command refuses (the own
+            // office, an office already dark) they are used as anywhere else.
+            if (item == ItemId.Pliers && RoomIds.IsOffice(room)
+                && w.Execute(new CutOfficePowerCommand(p.Index, room / 10 - 1)).Ok)
                 return;
-            }
 
             var ctx = new ItemUseContext
             {
