@@ -3,6 +3,7 @@ using OpenAT.Sim;
 using OpenAT.Sim.Data;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Save;
+using OpenAT.Sim.Stats;
 using Xunit;
 
 namespace OpenAT.Tests.View;
@@ -20,11 +21,12 @@ public sealed class PlannerTests : IDisposable
     private static IEnumerable<FlightEntry> Flights(Plane p, int kind) => p.Plan.Entries.Where(e => e.Kind == kind);
 
     /// <summary>The laptop with the made-up start: six routes rented from London, the plane
-    /// window (desk icon) open, and in its right pane the routes, of which row 5 is London - New York.</summary>
-    private string Laptop(string planeRow, string then)
+    /// window (desk icon) open, and in its right pane the routes, of which row 5 is London - New York;
+    /// <paramref name="more"/> adds fields to the scenario.</summary>
+    private string Laptop(string planeRow, string then, string more = "")
     {
         string scenario = Path.Combine(_data, "s.json");
-        File.WriteAllText(scenario, """{ "routes": 6, "skipBriefing": true, "room": "laptop" }""");
+        File.WriteAllText(scenario, """{ "routes": 6, "skipBriefing": true, "room": "laptop" """ + more + "}");
         var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-scenario", scenario, "-openat-auto",
             "wait 30; click 100 70; wait 90; " + planeRow + "; wait 5; click 409 41; wait 5; " + then + "; save 1; quit");
         Assert.Equal(0, exit);
@@ -81,5 +83,43 @@ public sealed class PlannerTests : IDisposable
         var legs = Flights(Plane(Save(1), "Kassiopeia"), 1).ToList();
         Assert.InRange(legs.Count, 2, 11);
         Assert.Equal(6, legs.Max(e => e.StartDate));
+    }
+
+    [Fact]
+    public void AnOrderAFreightJobAndABranchAreGivenBack()
+    {
+        // With the plane list on the left the orders (then the freight) on the right open their
+        // page; its action row asks, Enter answers yes. The branch in Paris (city 2) is given up
+        // on its page in the city window (desk icon).
+        Laptop("wait 1", "save 3; click 370 41; wait 5; click 391 60; wait 5; click 391 173; wait 5; key enter; wait 5; " +
+            "click 390 41; wait 5; click 391 60; wait 5; click 391 173; wait 5; key enter; wait 5; save 2; " +
+            "branch 2; click 80 140; wait 90; click 180 141; wait 5; click 180 232; wait 5; key enter; wait 5",
+            """, "orders": 1, "freight": 1""");
+        var before = Save(3).Local;
+        var order = before.Contracts.Items.First();
+        var freight = Assert.Single(before.Freights.Items);
+        var after = Save(2).Local;
+        Assert.Equal(before.Contracts.Count - 1, after.Contracts.Count);
+        Assert.Null(after.Contracts.Find(order.Id));
+        Assert.Empty(after.Freights.Items);
+        Assert.Equal(-(order.Penalty + freight.Penalty), after.Statistics.Today(StatId.Penalties) - before.Statistics.Today(StatId.Penalties));
+        Assert.Equal(0, Save(1).Local.RentCities[2].Rank);
+    }
+
+    [Fact]
+    public void APlaneIsRenamedAndItsPlanRepeatedThenCleared()
+    {
+        // A New York flight goes onto the second plane's week; on the plane's second page the
+        // action rows rename it (an emptied line is not taken), repeat its plan and clear it: the
+        // first question is answered no (Esc), the second yes.
+        string erase = string.Concat(Enumerable.Repeat("key backspace; ", 12));
+        Laptop("click 204 86", "click 391 190; click 300 76; wait 5; click 150 200; wait 5; click 220 173; wait 5; " + erase +
+            "key enter; wait 5; type Nordlicht; key enter; wait 5; click 220 186; wait 5; save 2; " +
+            "click 220 199; wait 5; key esc; wait 5; save 3; click 220 199; wait 5; key enter; wait 5");
+        var repeated = Plane(Save(2), "Nordlicht");
+        int legs = Flights(repeated, 1).Count();
+        Assert.True(legs > 1, "legs " + legs);
+        Assert.Equal(legs, Flights(Plane(Save(3), "Nordlicht"), 1).Count());
+        Assert.Empty(Flights(Plane(Save(1), "Nordlicht"), 1));
     }
 }

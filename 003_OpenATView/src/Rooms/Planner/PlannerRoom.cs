@@ -1,12 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
 using OpenAT.Sim;
+using OpenAT.Sim.Airport;
 using OpenAT.Sim.Contracts;
 using OpenAT.Sim.Data;
 using OpenAT.Sim.Fleet;
 using OpenAT.View.Render;
 using OpenAT.View.Rooms.Framework;
 using OpenAT.View.UI;
+using OpenAT.View.UI.Menus;
 using UnityEngine;
 using Plane = OpenAT.Sim.Fleet.Plane;
 
@@ -341,6 +343,7 @@ namespace OpenAT.View.Rooms.Planner
 
         private void DetailClick(Block b, Pane pane, Vector2Int d)
         {
+            if (ActionClick(b, pane, d)) return;
             switch (pane.Type)
             {
                 case BlockType.Planes:
@@ -499,6 +502,7 @@ namespace OpenAT.View.Rooms.Planner
                     if (key != _hoverKey || _hoverEntry.StartAbs != e.StartAbs) { _hoverKey = key; _hoverSince = Time.unscaledTime; }
                     _hoverEntry = e; _hoverPlane = plane.Id; _hoverOn = true;
                 }
+                else if (ActionAt(pane, d) >= 0) App.Ui.Cursor = CursorLook.Hot;
             }
         }
 
@@ -596,6 +600,7 @@ namespace OpenAT.View.Rooms.Planner
             if (pane.IsIndex) DrawList(s, b, pane, o, d, f);
             else if (pane.Type == BlockType.Planes) DrawPlane(s, pane, o, d, f);
             else DrawLines(s, o, DetailLines(pane), f);
+            if (!pane.IsIndex) DrawActions(s, pane, o, d, f);
         }
 
         private string Title(Pane pane)
@@ -736,6 +741,89 @@ namespace OpenAT.View.Rooms.Planner
                 }
             }
             DrawLines(s, o, lines, f);
+        }
+
+        // ------------------------------------------------------------------ giving back, branch, plan and name
+
+        /// <summary>Top of a detail page's actions, one 13 px row each.</summary>
+        private const int ActionY = 117;
+
+        /// <summary>The detail page's actions (text keys): an order or freight job is given back, a
+        /// branch given up; a plane's second page renames it, repeats its plan or clears it.</summary>
+        private List<string> Actions(Pane pane)
+        {
+            var list = new List<string>();
+            switch (pane.Type)
+            {
+                case BlockType.Orders: if (P.Contracts.Find(pane.SelectedId) != null) list.Add("act.giveback"); break;
+                case BlockType.Freight: if (P.Freights.Find(pane.SelectedId) != null) list.Add("act.giveback"); break;
+                case BlockType.Cities: if (pane.SelectedId != W.HomeCity && P.RentCities[W.CityIndex(pane.SelectedId)].Rank != 0) list.Add("act.dropbranch"); break;
+                case BlockType.Planes: if (pane.Page == 1) list.AddRange(new[] { "act.rename", "act.repeat", "act.clear" }); break;
+            }
+            return list;
+        }
+
+        /// <summary>The action row under a point of the detail page's client area, or -1.</summary>
+        private int ActionAt(Pane pane, Vector2Int d)
+        {
+            int row = d.y < ActionY ? -1 : (d.y - ActionY) / 13;
+            return d.x >= 0 && d.x < ClientW && row < Actions(pane).Count ? row : -1;
+        }
+
+        private void DrawActions(Screen2D s, Pane pane, Vector2Int o, Vector2Int d, PlannerFonts f)
+        {
+            var actions = Actions(pane);
+            int hot = ActionAt(pane, d);
+            for (int i = 0; i < actions.Count; i++)
+            {
+                int y = o.y + ActionY + 13 * i;
+                if (i == hot) s.FillRect(new RectInt(o.x, y, ClientW, 13), RowHighlight);
+                f.Black.Draw(s, o.x + 2, y + 1, PlannerTexts.Get(actions[i]), TextAlign.Left);
+            }
+        }
+
+        /// <summary>A press on an action row: the question first where there is one, then the
+        /// command; true when the press was on a row.</summary>
+        private bool ActionClick(Block b, Pane pane, Vector2Int d)
+        {
+            int action = ActionAt(pane, d);
+            if (action < 0) return false;
+            int id = pane.SelectedId;
+            var at = new Vector2Int(App.InputNow.Mouse.x - RX, App.InputNow.Mouse.y);
+            switch (pane.Type)
+            {
+                case BlockType.Orders:
+                    var o = P.Contracts.Find(id);
+                    Menus.Open(RequestMenu.Create(o.Penalty > 0 ? RequestMenu.KillAuftrag : RequestMenu.KillAuftrag0, new object[] { CityName(o.From), CityName(o.To), o.Penalty },
+                        () => Run(b, pane, new CancelContractCommand(P.Index, id), true)), at);
+                    break;
+                case BlockType.Freight:
+                    var fr = P.Freights.Find(id);
+                    Menus.Open(RequestMenu.Create(fr.Penalty > 0 ? RequestMenu.KillFAuftrag : RequestMenu.KillFAuftrag0, new object[] { CityName(fr.From), CityName(fr.To), fr.Penalty },
+                        () => Run(b, pane, new CancelContractCommand(P.Index, id, true), true)), at);
+                    break;
+                case BlockType.Cities:
+                    Menus.Open(RequestMenu.Create(RequestMenu.KillCity, new object[] { CityName(id) }, () => Run(b, pane, new DropBranchCommand(P.Index, W.CityIndex(id)))), at);
+                    break;
+                case BlockType.Planes:
+                    string name = P.Planes.Find(id).Name;
+                    if (action == 0) Menus.Open(new TextEntryMenu(MenuIds.RenamePlane, 3099, name, n => Run(b, pane, new RenamePlaneCommand(P.Index, id, n)), new object[] { name }), at);
+                    else if (action == 1) Run(b, pane, new ExtendPlanCommand(P.Index, id));
+                    else Menus.Open(RequestMenu.Create(RequestMenu.KillPlan, new object[] { name }, () => Run(b, pane, new ClearPlanCommand(P.Index, id))), at);
+                    break;
+            }
+            return true;
+        }
+
+        /// <summary>Runs an action's command; a refusal shows its reason beside the pointer. A page
+        /// whose order is given back turns back to its list.</summary>
+        private void Run(Block b, Pane pane, PlayerCommand cmd, bool backToIndex = false)
+        {
+            var result = W.Execute(cmd);
+            if (!result.Ok) { Note(FailTextFor(result.Reason)); return; }
+            if (backToIndex) BackToIndex(pane);
+            UpdatePages(pane, b);
+            PaperSound();
         }
 
         // ------------------------------------------------------------------ the globe
