@@ -82,4 +82,28 @@ public sealed class PlannerTests : IDisposable
         Assert.InRange(legs.Count, 2, 11);
         Assert.Equal(6, legs.Max(e => e.StartDate));
     }
+
+    [Fact]
+    public void TheFleetListBesideTheLaptopNarrowsOpensAPlaneAndArrangeSpreadsTheWindows()
+    {
+        // At 848 px the fleet list stands in the dock column beside the canvas: its client from
+        // (664, 26), 13 px rows: type 45, state 58, planes from 71, Reset 188; "arrange" at 804 15.
+        // The two bought NW 48 Prop lack crew; the plane list of the desk icon stays at (144, 16).
+        string scenario = Path.Combine(_data, "s.json");
+        File.WriteAllText(scenario, """{ "money": 100000000, "routes": 6, "skipBriefing": true, "room": "laptop", "planes": [{ "type": "101", "count": 2 }] }""");
+        var (exit, output) = Repo.Play(_data, "-openat-install", Repo.Install, "-openat-scenario", scenario, "-screen-width", "848", "-openat-auto",
+            // The type AV 500 leaves Kassiopeia alone (row 1 is empty): row 0 opens it in a second window at (156, 28).
+            "wait 30; click 100 70; wait 90; click 750 45; click 750 84; click 750 71; wait 90; " +
+            // Arranged, that window is the front one at (62, 49): routes on its right, the first onto its week.
+            "click 804 15; wait 5; click 327 61; wait 5; click 309 83; click 145 109; wait 5; " +
+            // Reset, then the state "nothing planned": Isarblick, Tante Ju, Windrose; row 2 is Windrose.
+            "click 700 188; click 750 58; click 750 58; click 750 97; wait 5; click 309 83; click 145 109; wait 5; save 1; quit");
+        Assert.Equal(0, exit);
+        Assert.DoesNotContain("Exception", output);
+        var w = Save(1);
+        Assert.Single(Flights(Plane(w, "Kassiopeia"), 1));
+        Assert.Single(Flights(Plane(w, "Windrose"), 1));
+        Assert.Empty(Flights(Plane(w, "Isarblick"), 1));
+        Assert.Empty(Flights(Plane(w, "Tante Ju"), 1));
+    }
 }

@@ -195,6 +195,7 @@ namespace OpenAT.View.Rooms.Planner
         public override void Update(InputState input, float dt)
         {
             if (Menus == null) Prepare();
+            PaneOriginX = FleetShown ? Mathf.Max(0, (App.Screen.Width - CanvasWidth - 3 - DockColW) / 2) : (int?)null;
             TurnDir = 0;
             _hoverOn = false;
             if (State != null && W != null && !Menus.IsOpen && !IsDialogOpen)
@@ -223,6 +224,7 @@ namespace OpenAT.View.Rooms.Planner
                 return;
             }
             if (input.Mouse.y >= CanvasHeight) return;
+            if (FleetInput(input)) return;
 
             Block b = HitBlock(input.Mouse);
             if (b != null)
@@ -736,6 +738,131 @@ namespace OpenAT.View.Rooms.Planner
                 }
             }
             DrawLines(s, o, lines, f);
+        }
+
+        // ------------------------------------------------------------------ the fleet list
+
+        /// <summary>The dock column beside the canvas that holds the fleet list (as it holds the
+        /// counters' plane panel); the list rows are 13 px, the planes take rows 3 to 11.</summary>
+        private const int DockColW = 205, FleetRows = 9;
+        private static readonly string[] StateKeys = { "status.all", "status.problem", "status.idle", "status.air", "status.ground" };
+
+        /// <summary>With the planner tools the fleet list stands beside the canvas, when the screen
+        /// is wide enough for it.</summary>
+        private bool FleetShown => Enhanced && App.Screen.Width - CanvasWidth - 3 >= DockColW;
+        /// <summary>The fleet window's top left on the screen.</summary>
+        private Vector2Int FleetOrigin => new Vector2Int(RX + CanvasWidth + 3, 4);
+
+        private static string TypeName(Plane plane) => plane.Maker + " " + plane.Model;
+
+        /// <summary>Whether the plane is in a state of <see cref="FleetFilter"/>, judged from its plan
+        /// (a flight the card shows in red, nothing planned from now on) and where it is.</summary>
+        private bool InState(Plane plane, int state)
+        {
+            int now = W.Clock.Date * 24 + W.Clock.Hour;
+            var coming = plane.Plan.Entries.Where(e => e.Kind != 0 && e.LandAbs >= now);
+            switch (state)
+            {
+                case FleetFilter.Problem:
+                    return plane.Problem > 0 || plane.CrewPilots < plane.Pilots || plane.CrewAttendants < plane.Attendants
+                        || coming.Any(e => e.GateWarning || e.Gate == FlightEntry.GateNone || e.Okay != 0);
+                case FleetFilter.Idle: return !coming.Any();
+                case FleetFilter.Airborne: return !PlaneLocation.IsOnGround(plane.Location);
+                case FleetFilter.Ground: return PlaneLocation.IsOnGround(plane.Location);
+            }
+            return true;
+        }
+
+        /// <summary>The player's planes that pass the fleet filter; its scroll (wheel, arrows) is
+        /// kept inside the list here.</summary>
+        private List<Plane> FleetList()
+        {
+            var f = State.Fleet;
+            var list = P.Planes.Items.Where(p => p.Name.IndexOf(f.Search, System.StringComparison.OrdinalIgnoreCase) >= 0
+                && (f.Type.Length == 0 || TypeName(p) == f.Type) && InState(p, f.State)).ToList();
+            f.Scroll = Mathf.Clamp(f.Scroll, 0, Mathf.Max(0, list.Count - FleetRows));
+            return list;
+        }
+
+        /// <summary>The fleet list under the pointer takes the typed letters (the search), the wheel
+        /// and the clicks: the type and state rows step their filter, a plane opens its schedule,
+        /// then Reset and, in the title, "arrange". True when the pointer is over it.</summary>
+        private bool FleetInput(InputState input)
+        {
+            var l = input.Mouse - FleetOrigin;
+            if (!FleetShown || l.x < 0 || l.y < 0 || l.x >= 199 || l.y >= 210) return false;
+            var f = State.Fleet;
+            foreach (char ch in input.Typed) if (!char.IsControl(ch)) f.Search += ch;
+            if (input.Backspace && f.Search.Length > 0) f.Search = f.Search.Substring(0, f.Search.Length - 1);
+            input.Typed.Clear();
+            f.Scroll -= System.Math.Sign(input.Wheel);
+            var list = FleetList();
+            var d = l - new Vector2Int(21, 22);
+            int row = d.x >= 0 && d.x < ClientW && d.y >= 0 ? d.y / 13 : -1;
+            var plane = row >= 3 && row < 3 + FleetRows ? list.ElementAtOrDefault(f.Scroll + row - 3) : null;
+            bool reset = row == 12 && f.Active, arrange = CanArrange && l.x >= 150 && l.x <= 172 && l.y >= 4 && l.y <= 18;
+            int step = l.x < 20 && l.y >= 23 && l.y <= 44 ? -FleetRows : l.x < 20 && l.y >= 165 && l.y <= 186 ? FleetRows : 0;
+            if (row == 1 || row == 2 || plane != null || reset || arrange || step != 0) App.Ui.Cursor = CursorLook.Hot;
+            if (row == 1) App.Ui.Tooltip.Set(PlannerTexts.Get("filter.type"));
+            if (row == 2) App.Ui.Tooltip.Set(PlannerTexts.Get("filter.status"));
+            if (arrange) App.Ui.Tooltip.Set(PlannerTexts.Get("arrange"));
+            if (!input.LeftDown || input.Consumed) return true;
+            input.Consume();
+            if (arrange) { ArrangeWindows(); return true; }
+            if (plane != null) { OpenPlaneFromFleet(plane); return true; }
+            if (step != 0) f.Scroll += step;
+            else if (reset) f.Reset();
+            else if (row == 1)
+            {
+                // The type steps through the fleet's types, then back to all.
+                var types = P.Planes.Items.Select(TypeName).Distinct().OrderBy(t => t, System.StringComparer.Ordinal).ToList();
+                int at = types.IndexOf(f.Type);
+                f.Type = at + 1 < types.Count ? types[at + 1] : "";
+            }
+            else if (row == 2) f.State = (f.State + 1) % FleetFilter.StateCount;
+            else return true;
+            App.Audio.Play("SOUND/click.raw", 1);
+            return true;
+        }
+
+        /// <summary>The fleet window in the dimmed dock column: the search, the type and state
+        /// filters, the planes, Reset, and the count under it.</summary>
+        private void DrawFleet(Screen2D s)
+        {
+            if (!FleetShown || State == null) return;
+            int col = RX + CanvasWidth;
+            s.FillRect(new RectInt(col, 0, s.Width - col, CanvasHeight), new Color32(0, 0, 0, 215));
+            var o = FleetOrigin;
+            var c = o + new Vector2Int(21, 22);
+            var f = _fonts ??= FineFonts(App.Ui.Kit, IsLaptop);
+            var ff = State.Fleet;
+            var list = FleetList();
+            s.Draw(Assets.Texture("room/globe_b.gli", "WINDOW"), o.x, o.y);
+            f.Title.Draw(s, o.x + 41, o.y + 7, PlannerTexts.Get("fleet"), TextAlign.Left);
+            if (CanArrange) f.Title.Draw(s, o.x + 161, o.y + 5, "#", TextAlign.Center);
+            var d = App.InputNow.Mouse - c;
+            int hot = d.x >= 0 && d.x < ClientW && d.y >= 0 ? d.y / 13 : -1;
+            if (hot == 1 || hot == 2 || hot >= 3 && hot < 3 + FleetRows && ff.Scroll + hot - 3 < list.Count || hot == 12 && ff.Active)
+                s.FillRect(new RectInt(c.x, c.y + hot * 13, ClientW, 13), RowHighlight);
+            void Line(int row, string text, IFont font, TextAlign align = TextAlign.Left)
+                => font.Draw(s, align == TextAlign.Left ? c.x + 2 : c.x + ClientW - 2, c.y + row * 13 + 1, text, align);
+            Line(0, ff.Search.Length > 0 ? ff.Search : PlannerTexts.Get("search"), ff.Search.Length > 0 ? f.Black : f.Grey);
+            Line(1, ff.Type.Length > 0 ? ff.Type : PlannerTexts.Get("type.all"), f.Black);
+            Line(2, PlannerTexts.Get(StateKeys[ff.State]), f.Black);
+            for (int r = 0; r < FleetRows && ff.Scroll + r < list.Count; r++)
+            {
+                Line(3 + r, list[ff.Scroll + r].Name, f.Black);
+                Line(3 + r, list[ff.Scroll + r].Model, f.Grey, TextAlign.Right);
+            }
+            if (list.Count == 0) Line(3, PlannerTexts.Get(P.Planes.Count == 0 ? "noplanes" : "none"), f.Grey);
+            if (ff.Active) Line(12, PlannerTexts.Get("clear"), f.Black);
+            f.Title.Draw(s, o.x + 104, o.y + 195, PlannerTexts.Get("count", list.Count, P.Planes.Count), TextAlign.Center);
+        }
+
+        public override void Draw(Screen2D s)
+        {
+            base.Draw(s);
+            DrawFleet(s);
         }
 
         // ------------------------------------------------------------------ the globe
