@@ -25,7 +25,7 @@ public sealed class IlbmImage
         bool pbm = d[8] == 'P' && d[9] == 'B' && d[10] == 'M';
 
         var img = new IlbmImage();
-        int planes = 8, compression = 0;
+        int planes = 8, compression = 0, masking = 0;
         byte[]? body = null;
 
         int p = 12;
@@ -40,6 +40,7 @@ public sealed class IlbmImage
                     img.Width = BE16(d, s);
                     img.Height = BE16(d, s + 2);
                     planes = d[s + 8];
+                    masking = d[s + 9];
                     compression = d[s + 10];
                     break;
                 case "CMAP":
@@ -58,7 +59,7 @@ public sealed class IlbmImage
             throw new InvalidDataException("IFF without BODY/BMHD");
 
         int rowBytes = ((img.Width + 15) / 16) * 2;          // padded to a word
-        int rowStride = pbm ? img.Width + (img.Width & 1) : rowBytes * planes;
+        int rowStride = pbm ? img.Width + (img.Width & 1) : rowBytes * (planes + (masking == 1 ? 1 : 0));
         var raw = compression == 1 ? Unpack(body, rowStride * img.Height) : body;
 
         img.Indices = new byte[img.Width * img.Height];
