@@ -174,7 +174,7 @@ namespace OpenAT.Formats.Midi
                     foreach (var v in _voices)
                         if (v.Active && v.Channel == c.Index) v.Active = false;
                     break;
-                case 121: c.ResetControllers(); break;
+                case 121: c.ResetControllers(); ControlChange(ch, 64, 0); break;
                 case 123: case 124: case 125: case 126: case 127:
                     AllNotesOff(c.Index);
                     break;
