@@ -8,7 +8,7 @@ namespace OpenAT.Formats.Midi
     {
         const int GenStartAddrs = 0, GenEndAddrs = 1, GenStartLoopAddrs = 2, GenEndLoopAddrs = 3,
             GenStartAddrsCoarse = 4, GenVibLfoToPitch = 6, GenEndAddrsCoarse = 12, GenPan = 17,
-            GenDelayVibLfo = 21, GenFreqVibLfo = 22, GenDelayVolEnv = 33, GenAttackVolEnv = 34,
+            GenDelayVibLfo = 23, GenFreqVibLfo = 24, GenDelayVolEnv = 33, GenAttackVolEnv = 34,
             GenHoldVolEnv = 35, GenDecayVolEnv = 36, GenSustainVolEnv = 37, GenReleaseVolEnv = 38,
             GenKeynumToVolEnvHold = 39, GenKeynumToVolEnvDecay = 40, GenInstrument = 41,
             GenKeyRange = 43, GenVelRange = 44, GenStartLoopAddrsCoarse = 45, GenInitialAttenuation = 48,
@@ -251,7 +251,7 @@ namespace OpenAT.Formats.Midi
             // modulation envelope delay, attack, hold, decay and release
             z.G[25] = z.G[26] = z.G[27] = z.G[28] = z.G[30] = (short)-12000;
             // LFO delays
-            z.G[GenDelayVibLfo] = z.G[23] = (short)-12000;
+            z.G[21] = z.G[GenDelayVibLfo] = (short)-12000;
             // fixed key and fixed velocity
             z.G[46] = z.G[47] = -1;
             z.G[GenScaleTuning] = 100;
