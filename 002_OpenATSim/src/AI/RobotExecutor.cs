@@ -1012,7 +1012,7 @@ public static class RobotExecutor
         int size = money <= 1800000 || date % 3 == 0 ? 0 : image > -20 ? 1 : image > -40 ? 2
             : image > -60 ? 3 : 4;
         // More than five planes add one tier, capped at 4.
-        return planes > 5 && date % 3 != 0 ? System.Math.Min(size + 1, 4) : size;
+        return planes > 5 && date % 3 != 0 && money > 1800000 ? System.Math.Min(size + 1, 4) : size;
     }
 
     static void Advertising(Ctx c)
