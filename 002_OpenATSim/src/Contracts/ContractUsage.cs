@@ -149,7 +149,7 @@ public static class ContractUsage
                     w.Events.Publish(new ContractExpired { Player = p, Contract = c, Penalty = c.Penalty > 0 ? c.Penalty : 0 });
                 }
             }
-            else if (c.LastDate == day - 2)
+            else if (c.LastDate <= day - 2)
             {
                 bool blocked = false;
                 foreach (var plane in p.Planes.ToList())
