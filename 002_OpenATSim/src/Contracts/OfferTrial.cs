@@ -98,7 +98,7 @@ namespace OpenAT.Sim.Contracts
                 foreach (var leg in Legs)
                     result.Legs.Add(PlaceLeg(w, p, leg, result.ObjectId));
             // The freight's total tonnage and what is still open after the trip.
-            if (Freight)
+            if (Offer != null && Freight)
             {
                 var fc = p.Freights.Find(result.ObjectId);
                 if (fc != null) { result.Tons = fc.Tons; result.TonsOpen = fc.TonsOpen; }
