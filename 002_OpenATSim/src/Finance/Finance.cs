@@ -115,8 +115,8 @@ namespace OpenAT.Sim.Finance
             // Up to 300,000 is added as the rival falls further behind the local player, then
             // scaled by the level's multiplier.
             if (player * sense > rival) p.Bonus += 100000;
-            if (player * sense * 2 / 3 > rival) p.Bonus += 100000;
-            if (player * sense / 2 > rival) p.Bonus += 100000;
+            if ((sense > 0 ? player * 2 / 3 : -player * 3 / 2) > rival) p.Bonus += 100000;
+            if ((sense > 0 ? player / 2 : -player * 2) > rival) p.Bonus += 100000;
             p.Bonus *= Missions.MissionTargets.BonusMultiplier(w.Difficulty);
         }
     }
