@@ -153,7 +153,8 @@ namespace OpenAT.Sim.Finance
                 }
 
                 // A follow-up story can cross over another paper's chain.
-                if (CurrentChain[(p + 1) % Papers] + 1 == lastChain || CurrentChain[(p + 2) % Papers] + 1 == lastChain)
+                if ((CurrentChain[(p + 1) % Papers] + 1 == lastChain || CurrentChain[(p + 2) % Papers] + 1 == lastChain)
+                    && filler[p] != ChainPlaced)
                 {
                     CurrentChain[p]++;
                     filler[p] = ChainPlaced;
