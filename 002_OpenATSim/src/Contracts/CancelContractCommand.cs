@@ -61,10 +61,9 @@ public sealed class CancelContractCommand : PlayerCommand
                 }
             if (touched)
             {
-                // The pointers are moved before Check runs, so the check sees the plan with the
-                // blocks already gone.
-                plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
+                // The pointers are moved after Check runs, so they point into the plan as checked.
                 FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
+                plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
             }
         }
 

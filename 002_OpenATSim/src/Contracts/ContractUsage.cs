@@ -166,8 +166,8 @@ public static class ContractUsage
                             // landed.
                             if (i == 0) plane.Plan.StartCity = e[i].To;
                             e[i].Kind = FlightKinds.Empty;
-                            plane.Plan.UpdatePointers(day, w.Clock.Hour);
                             FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
+                            plane.Plan.UpdatePointers(day, w.Clock.Hour);
                             UpdateContracts(w, p);
                         }
                         else blocked = true; // flight in progress: settled tomorrow normally
@@ -212,8 +212,8 @@ public static class ContractUsage
                             {
                                 if (i == 0) plane.Plan.StartCity = e[i].To;
                                 e[i].Kind = FlightKinds.Empty;
-                                plane.Plan.UpdatePointers(day, w.Clock.Hour);
                                 FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
+                                plane.Plan.UpdatePointers(day, w.Clock.Hour);
                                 UpdateFreight(w, p);
                                 removed = true;
                                 // Check and UpdateFreight may change the plan entries, so the scan

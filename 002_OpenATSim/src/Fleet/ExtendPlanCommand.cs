@@ -18,10 +18,10 @@ public sealed class ExtendPlanCommand : PlayerCommand
     protected override void Do(World w, Player p)
     {
         Plane plane = p.Planes.Find(PlaneId)!;
-        plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
         FlightPlanner.Extend(w, p, plane);
         ContractUsage.UpdateContracts(w, p);
         ContractUsage.UpdateFreight(w, p);
         FlightPlanner.Check(w, p, plane, sort: false, planGates: true);
+        plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
     }
 }

@@ -371,10 +371,11 @@ namespace OpenAT.Sim.Fleet
             // hours) give 31.
             int gap = last.LandAbs - first.StartAbs + 1;
             if (last.To != first.From) gap += Duration(w, plane, last.To, first.From) + 1;
+            int lastLand = last.LandAbs;
             // Stops when another copy would not fit in the array, or when the latest landing plus
             // one period reaches the end of day 6.
             while (gap > 0 && j + count <= n &&
-                   f[j - 1].LandDate * 24 + f[j - 1].LandHour + gap < (date + 7) * 24)
+                   lastLand + gap < (date + 7) * 24)
             {
                 for (rows = 0; rows < count; rows++)
                 {
@@ -393,6 +394,7 @@ namespace OpenAT.Sim.Fleet
                     while (e.LandHour > maxH) { e.LandHour -= 24; e.LandDate++; }
                     while (e.StartHour > maxH) { e.StartHour -= 24; e.StartDate++; }
                     f[j + rows] = e;
+                    lastLand = e.LandAbs;
                 }
                 j += count;
             }
@@ -518,10 +520,10 @@ namespace OpenAT.Sim.Fleet
         /// <summary>After any edit: update pointers, check the plan, then refresh contract and freight usage.</summary>
         public static void AfterEdit(World w, Player p, Plane plane, bool sort = true)
         {
-            // Pointers are refreshed before Check, so they reflect the plan as edited, not as
-            // checked.
-            plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
+            // Pointers are refreshed after Check, so they reflect the plan as checked, not as
+            // edited.
             Check(w, p, plane, sort);
+            plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
             ContractUsage.UpdateContracts(w, p);
             ContractUsage.UpdateFreight(w, p);
         }

@@ -437,8 +437,8 @@ public static class FlightOps
                         e.StartHour++;
                         if (e.StartHour >= 24) { e.StartHour -= 24; e.StartDate++; }
                         w.Events.Publish(new FlightDelayed { Player = p, Plane = plane, EntryIndex = i, ReasonTextId = reason });
-                        plane.Plan.UpdatePointers(date, hour);
                         FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
+                        plane.Plan.UpdatePointers(date, hour);
                         ContractUsage.UpdateContracts(w, p);
                     }
                 }

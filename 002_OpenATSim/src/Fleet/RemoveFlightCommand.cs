@@ -58,12 +58,12 @@ namespace OpenAT.Sim.Fleet
                 if (e.Kind != 0 && e.IsFuture(w.Clock.Date, w.Clock.Hour))
                     e.Kind = 0;
             }
-            // Pointers are updated before contract and freight usage is recounted, and the plan
-            // check runs last.
-            pl.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
+            // Contract and freight usage is recounted, then the plan is checked, and the pointers
+            // are updated last.
             ContractUsage.UpdateContracts(w, p);
             ContractUsage.UpdateFreight(w, p);
             FlightPlanner.Check(w, p, pl, false, true);
+            pl.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
         }
     }
 }

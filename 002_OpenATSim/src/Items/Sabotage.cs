@@ -94,8 +94,8 @@ public static class ItemSystems {
                             { Player = p, Plane = pl, EntryIndex = i, ReasonTextId = 2358 });
                         // Pointers and checks are refreshed after each moved entry, so the plan is
                         // consistent before the next slot is looked at.
-                        pl.Plan.UpdatePointers(now, hour);
                         OpenAT.Sim.Fleet.FlightPlanner.Check(w, p, pl, sort: true, planGates: true);
+                        pl.Plan.UpdatePointers(now, hour);
                         OpenAT.Sim.Contracts.ContractUsage.UpdateContracts(w, p);
                     }
             }

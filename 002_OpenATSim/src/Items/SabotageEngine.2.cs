@@ -258,12 +258,11 @@ namespace OpenAT.Sim.Items
                     // next date.
                     ne.StartHour++;
                     if (ne.StartHour >= 24) { ne.StartHour = 0; ne.StartDate++; }
-                    // Pointers must be recomputed before the plan check, because the start just
-                    // moved.
-                    plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
                     if (!foreign)
                         (w.Options.FixSabotageDelayStatistic ? v : s).Statistics.Add(14, 1);
                     FlightPlanner.Check(w, v, plane, true, true);
+                    // Pointers are recomputed after the plan check, because the start just moved.
+                    plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
                     Contracts.ContractUsage.UpdateContracts(w, v);
                 }
                 if (v.Owner == Owner.Human)

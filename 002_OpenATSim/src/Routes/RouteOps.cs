@@ -250,8 +250,8 @@ namespace OpenAT.Sim.Routes
                         // flight would have landed.
                         if (i == 0) pl.Plan.StartCity = e[i].To;
                         e[i].Kind = 0;
-                        pl.Plan.UpdatePointers(today, hour);
                         FlightPlanner.Check(w, p, pl, true, true);
+                        pl.Plan.UpdatePointers(today, hour);
                         GatePlanner.PlanGates(w, p);
                     }
                 }
