@@ -364,7 +364,7 @@ public static class FlightOps
             {
                 long price = p.RentRoutes[idx].TicketPrice;
                 long reference = w.ReferencePrice(e.From, e.To) * 3;
-                if (reference > 0 && price > reference) asked = (int)Math.Min(100, price * 100 / reference);
+                if (reference > 0 && price > reference) asked = (int)Math.Min(100, (price - reference) * 100 / reference);
             }
         }
 
@@ -631,7 +631,6 @@ public static class FlightOps
                     RentRoute rr = p.RentRoutes[idx];
                     rr.Image = rr.Image > 1 ? rr.Image - 2 : 0;
                 }
-                EvaluatePassengers(w, p, plane);
                 PublishLanded(w, p, plane, noGate: true);
             }
             else
