@@ -87,7 +87,7 @@ namespace OpenAT.Sim.Fleet
             int date = StartDate, hour = StartHour;
             Normalise(ref date, ref hour);
             // A flight today starts at least two hours from now.
-            if (date == w.Clock.Date && hour <= w.Clock.Hour + 1) hour = w.Clock.Hour + 2;
+            if (date == w.Clock.Date && hour <= w.Clock.Hour + 1) { hour = w.Clock.Hour + 2; if (w.Options.FixFlightHourWrap) Normalise(ref date, ref hour); }
 
             // The new flight overwrites the slot covering the click hour when
             // that flight is still in the future, reporting what it picked
