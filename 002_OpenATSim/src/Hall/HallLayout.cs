@@ -48,8 +48,8 @@ namespace OpenAT.Sim.Hall
                 {
                     rest -= WaitTimes[i];
                     // A remainder of 0 selects frame 0, since the first subtraction already
-                    // reaches zero or below.
-                    if (rest <= 0) { idx = i; break; }
+                    // goes below zero.
+                    if (rest < 0) { idx = i; break; }
                 }
             }
             // An index left negative by the earlier branches falls back to frame 0; the modulo

@@ -1007,14 +1007,14 @@ namespace OpenAT.View.Airport
                 else if (phase >= 100) frame = (int)((phase - 100 + Ticker / speed) % count);
             }
             // Type 90 steps through frames by their wait times: with times 3, 5 and a sum of 8, a
-            // tick position of 4 gives frame 1 (4 - 3 = 1, then 1 - 5 ≤ 0).
+            // tick position of 4 gives frame 1 (4 - 3 = 1, then 1 - 5 < 0).
             if (b.Triggered == 90 && b.WaitSum > 0)
             {
                 long pos = (Ticker / speed) % b.WaitSum;
                 for (int i = 0; i < count; i++)
                 {
                     pos -= b.WaitTimes[i];
-                    if (pos <= 0) { frame = i; break; }
+                    if (pos < 0) { frame = i; break; }
                 }
             }
             // The frame is always clamped into 0..count-1, so a phase past the end shows the last
