@@ -391,9 +391,9 @@ namespace OpenAT.Sim.Items
             // DirectPrice gives -1 for items that aren't sold directly; callers are expected to
             // pass only offered items.
             long price = w.Items.Catalog.DirectPrice(item);
-            // The item is handed over before money is booked, and the booking happens even if Give
+            // The item is handed over before money is booked, and nothing is booked if Give
             // refused.
-            Give(w, p, item, "shop");
+            if (!Give(w, p, item, "shop")) return;
             p.Book(-price, 9999, "Item:" + ItemCatalog.LedgerTextId(item));
             p.Statistics.Add(38, -price);
             p.BodyguardRebate(price, true);
@@ -430,9 +430,10 @@ namespace OpenAT.Sim.Items
             int slot = Math.Min(p.LaptopQuality, 3);
             long price = w.Items.Catalog.LaptopPrice[slot];
             // The old laptop is removed first so the new one takes its slot. Take on a player
-            // without a laptop just returns false.
+            // without a laptop just returns false. With FixLaptopFullInventory nothing is booked
+            // if Give refused.
             Take(w, p, ItemId.Laptop, "upgrade");
-            Give(w, p, ItemId.Laptop, "shop");
+            if (!Give(w, p, ItemId.Laptop, "shop") && w.Options.FixLaptopFullInventory) return;
             // A free laptop skips the booking, statistic and rebate but still counts as the day's
             // sale.
             if (!free)
