@@ -126,7 +126,7 @@ public sealed partial class Player
     {
         World w = World;
         // S is the price before the issue; the other holders' losses are measured against it.
-        long S = (long)SharePrice;
+        double S = SharePrice;
         long SS = (long)(SharePrice - discount);
         long takes = MarketTakes(n, discount);
         // The fee is charged on all n shares at the discounted price, not only on the part the
