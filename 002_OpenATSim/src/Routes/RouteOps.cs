@@ -75,7 +75,7 @@ namespace OpenAT.Sim.Routes
             // one makes it rentable.
             for (int i = table.Count - 1; i >= 0; i--)         // 2nd: existing line with ≥20% share
             {
-                if (p.RentRoutes[i].RouteShare < 20) continue;
+                if (p.RentRoutes[i].Rank == 0 || p.RentRoutes[i].RouteShare < 20) continue;
                 Route r = table[i];
                 if (r.From == route.From || r.From == route.To || r.To == route.From || r.To == route.To)
                     return true;
