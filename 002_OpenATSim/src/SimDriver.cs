@@ -85,9 +85,9 @@ namespace OpenAT.Sim
                 requested = 400;
 
             int perTick = Multipliers[EffectiveLevel] * Math.Max(1, ClockClickFactor);
-            // The loop runs at most one step's worth of ticks, so one call never runs more than
-            // perTick ticks.
-            int cap = Math.Min(requested * perTick, perTick);
+            // The loop runs one step's worth of ticks for every requested step, so one call never
+            // runs more than requested × perTick ticks.
+            int cap = requested * perTick;
 
             int ran = 0;
             for (int i = 0; i < cap; i++)
