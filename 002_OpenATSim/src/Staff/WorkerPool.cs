@@ -225,9 +225,9 @@ public sealed class WorkerPool
     }
     public int MaxHappiness(int player)
     {
-        int max = -1;
+        int max = int.MinValue;
         foreach (var w in Workers) if (w.Employer == player && w.Happiness > max) max = w.Happiness;
-        return max == -1 ? 100 : max;
+        return max == int.MinValue ? 100 : max;
     }
     /// <summary>
     /// Any worker below zero lowers the mood by a flat 10.
