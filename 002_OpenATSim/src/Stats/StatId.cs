@@ -77,7 +77,7 @@ namespace OpenAT.Sim.Stats
             Passengers or HomePassengers or Flights or Orders or LastMinuteOrders or Penalties
             or SatisfiedPassengers or UnsatisfiedPassengers or StaffSatisfaction or Delays
             or Accidents or Maintenance or Salaries => true,
-            _ => false,
+            _ => id >= IncomeRoutes && id <= ExpenseOther || id == FreightOrders,
         };
     }
 }
