@@ -72,7 +72,7 @@ namespace OpenAT.Sim.Tutorial
         /// </summary>
         public static void PassengerAtCheckIn(World w, int airline)
         {
-            if (airline == w.LocalPlayer && w.Tutorial.Step == 1602)
+            if (airline == w.LocalPlayer && At(w, 1602))
                 Advance(w, 1603, skipCurrent: true, null, 1603);
         }
 
