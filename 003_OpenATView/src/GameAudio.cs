@@ -150,7 +150,7 @@ namespace OpenAT.View
         /// Array order is the channel index: element 1 plays for channel 1 and element 2 for
         /// channel 2.
         /// </summary>
-        static readonly string[] AmbientFiles = { "SOUND/Raunen.raw", "SOUND/jetfield.raw", "SOUND/jetout.raw" };
+        static readonly string[] AmbientFiles = { "SOUND/Raunen.raw", "SOUND/jetout.raw", "SOUND/jetfield.raw" };
         readonly AudioSource[] _ambient = new AudioSource[3];
         readonly int[] _ambientLevel = new int[3];
         static readonly string[] FlyBySounds = { "prop", "flyby", "flyby2", "flyby3", "flyby4", "flyby5" };
