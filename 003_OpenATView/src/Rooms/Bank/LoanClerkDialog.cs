@@ -27,9 +27,9 @@ public sealed class LoanClerkDialog : DialogTree
 			else if (d.Par1 == 100) d.Say(160);
 			else if (d.Par1 == 102) d.Say(162);
 			else if (d.Medium == DialogMedium.Phone) d.Say(109);
-			else d.Choices(101, 103);
+			else d.Choices(100, 103);
 		});
-		On(109, d => d.Choices(101, 103));
+		On(109, d => d.Choices(100, 103));
 
 		On(101, Take);
 		On(102, Repay);
