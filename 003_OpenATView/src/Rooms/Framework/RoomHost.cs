@@ -114,10 +114,10 @@ namespace OpenAT.View.Rooms.Framework
             if (_stack.Contains(room) || _stack.Count >= MaxDepth) return false;
             // walking to the globe: the own office goes on the queue, then the globe opens above it
             var session = _app.Session;
-            // The globe detour needs room 6 to be registered; otherwise the office is entered as
-            // usual and WalkToGlobe stays set.
+            // The globe detour needs room 6 to be registered, not yet queued and room on the queue
+            // for both; otherwise the office is entered as usual and WalkToGlobe stays set.
             if (WalkToGlobe && session != null && room == RoomIds.OfficeOf(session.World.LocalPlayer)
-                && RoomRegistry.Has(6))
+                && RoomRegistry.Has(6) && !_stack.Contains(6) && _stack.Count + 1 < MaxDepth)
             {
                 WalkToGlobe = false;
                 // The office id is queued without creating its screen, so leaving the globe
@@ -125,8 +125,8 @@ namespace OpenAT.View.Rooms.Framework
                 if (Current != null) _app.Screens.Remove(Current);
                 Current = null;
                 _stack.Add(room);
-                // The recursive Enter(6) can still fail, which leaves the office on the queue with
-                // no screen shown.
+                // The checks above leave room 6 free and a place for it on the queue, so the
+                // recursive Enter(6) opens the globe.
                 return Enter(6);
             }
 
