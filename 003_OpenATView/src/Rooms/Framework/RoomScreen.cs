@@ -87,11 +87,16 @@ public abstract class RoomScreen : GameScreen, IStatusBarHost, IDialogStage
     /// <summary>Builds the room's controls and loads its art. The host app calls
     /// it before the first draw (so the cursor styling the pull-downs set on
     /// entry is already in effect that frame); <see cref="OnEnter"/> repeats it
-    /// as a no-op.</summary>
+    /// as a no-op, except that it reloads a background unloaded on exit.</summary>
     internal void Prepare()
     {
         // Menus doubles as the "already prepared" flag, which makes a second call harmless.
-        if (Menus != null) return;
+        if (Menus != null)
+        {
+            _bg ??= Library != null && Background != null
+                ? Assets.Texture(Library, Background) : null;
+            return;
+        }
         Menus = new MenuHost(App, () => CanvasX);
         Dialog = new DialogSession(this);
         _bg = Library != null && Background != null
@@ -114,9 +119,9 @@ public abstract class RoomScreen : GameScreen, IStatusBarHost, IDialogStage
         App.Audio.StopVoice();
         if (_ambientLoop != null) { App.Audio.StopLoop(_ambientLoop); _ambientLoop = null; }
         OnLeaveRoom();
-        // Library art is unloaded on exit, so a room re-entered on the same instance relies on
-        // Prepare having cached _bg only while the library stays loaded.
-        if (Library != null) Assets.Unload(Library);
+        // Library art is unloaded on exit, so the cached _bg is dropped and Prepare loads it again
+        // when the same instance is re-entered.
+        if (Library != null) { Assets.Unload(Library); _bg = null; }
     }
 
     protected virtual void OnLeaveRoom() { }
