@@ -91,8 +91,8 @@ namespace OpenAT.View.Rooms.Nasa
             On(8100, 8104, (d, id) => Buy(d, StationBit(id), 8302));
             On(8200, 8201, (d, id) => Buy(d, StationBit(id), 8302));
 
-            // 2003 → 6000.
-            On(2003, d => d.Say(6000));
+            // 2003/2103/2203/2303 → 6000.
+            On(new[] { 2003, 2103, 2203, 2303 }, d => d.Say(6000));
 
             // End: your own face goes back, then leave the room.
             On(9999, d => { d.End(); d.Stage.App.Advisors.HidePlayer = false; (d.Stage as NasaRoom)?.LeaveNow(); });
