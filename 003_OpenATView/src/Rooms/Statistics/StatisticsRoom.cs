@@ -345,7 +345,7 @@ namespace OpenAT.View.Rooms.Statistics
             int shown = Mathf.Min(days, w.Clock.Date + 1);
             // A monthly view with less than one whole month shown has no points.
             if (monthly && shown / 30 == 0) return;
-            int nDays = monthly ? Mathf.Min(11, shown) : Mathf.Min(shown, 30);
+            int nDays = monthly ? Mathf.Min(11, shown / 30) : Mathf.Min(shown, 30);
             int nMonths = monthly ? Mathf.Min(11, (days + 29) / 30) : nDays;
 
             // Pixels per point across the 433 px width. Example: 90 days monthly is 433/3 ≈ 144 px
