@@ -137,6 +137,8 @@ namespace OpenAT.View.UI
                     // speak over: replace the running line and keep its slide
                     // where it is
                     _current.Text = text;
+                    // it rises again unless the dialog has the stage
+                    if (!_playerShown) _leaving = false;
                     // Hold time is 10 ticks plus 2 per character, e.g. 40 characters give 90
                     // ticks, 4.5 s at 20 ticks a second.
                     _talkTicks = 10 + 2 * text.Length;
