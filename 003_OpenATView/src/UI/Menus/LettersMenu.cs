@@ -61,6 +61,7 @@ public sealed class LettersMenu : PopupMenu
         else if (yes && !letters.IsReadOnly)
         {
             App!.Audio.Play("SOUND/pap2.raw");
+            _page = Mathf.Min(_page, letters.Count - 1);
             letters.RemoveAt(_page);
             // Deleting the last letter closes the box; otherwise the page is clamped so it stays
             // within the list.
