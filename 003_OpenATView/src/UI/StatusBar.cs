@@ -57,7 +57,7 @@ namespace OpenAT.View.UI
             ui.Targets.AddBar(width - 30, top + 20, width - 1, top + Height - 1);
             // Below this point the pointer is known to be inside the bar; row is its offset from
             // the bar top, 0..39.
-            if (local.y < top) return false;
+            if (local.y < top) { session.Driver.ClockClickFactor = 1; return false; }
 
             bool modal = host.IsDialogOpen || host.Menus.IsOpen;
             int row = local.y - top;
