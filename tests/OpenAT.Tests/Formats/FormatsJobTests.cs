@@ -78,9 +78,9 @@ public class FormatsJobTests
     internal static byte[] Form(string type, params byte[][] chunks)
         => Iff("FORM", new Bin().Ascii(type).Raw(chunks.SelectMany(c => c).ToArray()).ToArray());
 
-    /// <summary>BMHD: width, height (big-endian), planes @8, compression @10.</summary>
-    internal static byte[] Bmhd(int w, int h, int planes, int compression)
-        => Iff("BMHD", 0, (byte)w, 0, (byte)h, 0, 0, 0, 0, (byte)planes, 0, (byte)compression, 0, 0, 0, 1, 1, 0, (byte)w, 0, (byte)h);
+    /// <summary>BMHD: width, height (big-endian), planes @8, masking @9, compression @10.</summary>
+    internal static byte[] Bmhd(int w, int h, int planes, int compression, int masking = 0)
+        => Iff("BMHD", 0, (byte)w, 0, (byte)h, 0, 0, 0, 0, (byte)planes, (byte)masking, (byte)compression, 0, 0, 0, 1, 1, 0, (byte)w, 0, (byte)h);
 
     [Fact]
     public void F3_Ilbm_UnpacksPlanarRows()
@@ -95,6 +95,11 @@ public class FormatsJobTests
 
         Assert.Equal(new byte[] { 0, 1, 2, 3, 0, 0, 0, 0 }, img.Indices);
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, img.ToRgba()[4..8]);
+
+        // masking 1: each row carries a mask plane after its bit planes (rows 0 1 2 3, then 3 2 1 0)
+        var masked = Form("ILBM", Bmhd(4, 2, 2, 0, masking: 1),
+            Iff("BODY", 0x50, 0x00, 0x30, 0x00, 0xF0, 0x00, 0xA0, 0x00, 0xC0, 0x00, 0xF0, 0x00));
+        Assert.Equal(new byte[] { 0, 1, 2, 3, 3, 2, 1, 0 }, IlbmImage.Parse(masked).Indices);
     }
 
     [Fact]
@@ -329,6 +334,12 @@ public class FormatsJobTests
         Assert.True(rms > 0.005f, "silent: " + rms);
         // 20050 frames at 44100 Hz hold 200 cycles of 440 Hz
         Assert.InRange(rises, 196, 204);
+        // a key released under the pedal stops once controllers are reset
+        synth.Process(0xB0, 64, 127);
+        synth.Process(0x80, 69, 0);
+        synth.Process(0xB0, 121, 0);
+        synth.Render(new float[2 * 44100], 44100);
+        Assert.Equal(0, synth.ActiveVoiceCount);
         if (kind == "builtin")
             Assert.True(Play(new MidiSynth(null, 44100), MidiSynth.DrumChannel, 38).Rms > 0.005f);
     }

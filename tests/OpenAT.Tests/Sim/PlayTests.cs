@@ -143,6 +143,11 @@ public sealed class PlayTests
         Assert.Equal(2, p.Statement.Count(l => l.Reason == Accounting.TakeOverLossPassenger && l.Amount < 0));
         // Gone is gone: a second cancel finds nothing, and a freight id is no passenger order.
         Refused(w, new CancelContractCommand(0, c.Id), "no-contract");
+        // An order whose last date is more than two days gone is still taken off the books.
+        Contract old = p.Contracts.Items.First();
+        old.LastDate = w.Clock.Date - 3;
+        ContractUsage.DailyUpdate(w, p);
+        Assert.Null(p.Contracts.Find(old.Id));
     }
 
     // Money: spending may take the account down to -1,000,000 and no further; the broker, the
@@ -183,6 +188,8 @@ public sealed class PlayTests
         Do(w, new RentRouteCommand(0, far));
         Refused(w, new PlaceFlightCommand(0, small.Id, FlightKinds.Route, w.RouteTable[far].Id, 0, 14), "too-far");
         Do(w, new PlaceFlightCommand(0, big.Id, FlightKinds.Route, w.RouteTable[far].Id, 1, 10));
+        // The plan's next flight and next start point at the flight just placed.
+        Assert.Equal((ny, ny), (big.Plan.Entries[big.Plan.NextFlight].To, big.Plan.Entries[big.Plan.NextStart].To));
         Refused(w, new PlaceFlightCommand(0, big.Id, FlightKinds.Route, w.RouteTable[far].Id, 7, 10), "outside-week");
         Refused(w, new PlaceFlightCommand(0, big.Id, FlightKinds.Order, 12345, 1, 10), "no-object");
 
@@ -291,6 +298,11 @@ public sealed class PlayTests
         Do(w, new SellSharesCommand(0, 1, 500));
         Refused(w, new SellSharesCommand(0, 1, 2000), "bad-amount");
         Assert.Equal(1500, p.SharesOwned[1]);
+        // A rival's issue at a price with cents compensates our holding, never charges it.
+        rival.SharePrice = 100.9;
+        long held = p.Money;
+        Do(w, new IssueSharesCommand(1, 10, 1));
+        Assert.True(p.Money >= held);
 
         int tank = p.Tank;
         Do(w, new BuyTankCommand(0, 1, 1));
@@ -394,6 +406,8 @@ public sealed class PlayTests
         World w = Start(Mission.FreeGame).World;
         Player p = w.Local;
         Assert.Equal(1500, p.Mail.Letters.Single().TextId);
+        // The first papers start each paper's story chain at its first row, once.
+        Assert.Equal(new[] { 1, 1, 1 }, w.Newspapers.CurrentChain);
         int Informer() => w.Workers.Workers.FindIndex(x => x.Employer == WorkerType.Jobless && x.Type == (int)AdvisorType.Informer);
         RunUntil(w, () => Informer() >= 0 && w.Clock.State == DayState.Playing, 9);   // he applies on day 6
         Do(w, new HireWorkerCommand(0, Informer()));
@@ -455,6 +469,11 @@ public sealed class PlayTests
         p = w.Local;
         over = Record<GameOver>(w);
         Assert.Equal(10_000_000, p.Credit);
+        // Less debt rates better here: a rival owing less than we do is ahead and gets no bonus.
+        Player rival = w.Players[1];
+        (rival.Credit, rival.Bonus) = (6_000_000, 0);
+        new AiBonusSystem().OnPlayerNewDay(w, rival);
+        Assert.Equal(0, rival.Bonus);
         Refused(w, new RepayLoanCommand(0, p.Credit), "bad-amount");           // only from cash down to the debt limit,
         Do(w, new SetOptionCommand(nameof(GameOptions.FixLoanRepayCash), false));   // unless the original rule is chosen
         Do(w, new RepayLoanCommand(0, p.Credit));

@@ -34,6 +34,7 @@ public sealed class RobotTests
         Assert.Equal(150, d.Advance(50));
         d.Warp = false;
         Assert.Equal(540000 + 158 * 30, w.Clock.Time);
+        Assert.Equal(16, d.Advance(100));               // two 50 ms steps at once run both
         while (w.Clock.State == DayState.Playing) d.Advance(50);
         Assert.Equal(DayState.Night, w.Clock.State);
         Assert.Equal(600, d.Advance(50));

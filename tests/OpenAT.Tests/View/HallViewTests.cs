@@ -76,6 +76,12 @@ public sealed class HallViewTests : IDisposable
         (exit, output) = Play("hallcam 2181; click 357 100; wait 120");
         Assert.Equal(0, exit);
         Order(output, "back in the hall", "screen RivalCallScreen");
+
+        // Holding the button on the bar's clock row runs the clock fast, but the pointer moved up
+        // out of the bar puts it back to normal: ten seconds from 9:00 are minutes, not half an hour.
+        (exit, output) = Play("down 150 450; move 150 200; up 150 200; wait 600; log");
+        Assert.Equal(0, exit);
+        Assert.Matches(@"OpenAT test: day 0  9:0[1-9]", output);
     }
 
     [Fact]

@@ -156,6 +156,11 @@ public sealed class MusicTests : IDisposable
         Assert.Contains("ambient loop SOUND/Raunen.raw", log.ToString());
         Assert.True(loops[GameAudio.AmbientPeople].isPlaying);
 
+        // A plane on the field loops the field jets on their channel.
+        app.Audio.SetAmbientLevel(GameAudio.AmbientJetField, 100);
+        Assert.Contains("ambient loop SOUND/jetfield.raw", log.ToString());
+        Assert.Equal("SOUND/jetfield.raw", loops[GameAudio.AmbientJetField].clip.name);
+
         // A room (the boss's, where the figure walks first) turns the murmur down to its share
         // and silences the jets.
         app.Rooms.Enter(RoomIds.Aufsicht);
