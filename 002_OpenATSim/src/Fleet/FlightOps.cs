@@ -364,7 +364,7 @@ public static class FlightOps
             {
                 long price = p.RentRoutes[idx].TicketPrice;
                 long reference = w.ReferencePrice(e.From, e.To) * 3;
-                if (reference > 0 && price > reference) asked = (int)Math.Min(100, price * 100 / reference);
+                if (reference > 0 && price > reference) asked = (int)Math.Min(100, (price - reference) * 100 / reference);
             }
         }
 
@@ -437,8 +437,8 @@ public static class FlightOps
                         e.StartHour++;
                         if (e.StartHour >= 24) { e.StartHour -= 24; e.StartDate++; }
                         w.Events.Publish(new FlightDelayed { Player = p, Plane = plane, EntryIndex = i, ReasonTextId = reason });
-                        plane.Plan.UpdatePointers(date, hour);
                         FlightPlanner.Check(w, p, plane, sort: true, planGates: true);
+                        plane.Plan.UpdatePointers(date, hour);
                         ContractUsage.UpdateContracts(w, p);
                     }
                 }
@@ -631,7 +631,6 @@ public static class FlightOps
                     RentRoute rr = p.RentRoutes[idx];
                     rr.Image = rr.Image > 1 ? rr.Image - 2 : 0;
                 }
-                EvaluatePassengers(w, p, plane);
                 PublishLanded(w, p, plane, noGate: true);
             }
             else
