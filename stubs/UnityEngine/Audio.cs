@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (audio: clips, sources, settings), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (audio: clips, sources, settings), written from the callers in OpenAT.View.
 using System;
 
 namespace UnityEngine

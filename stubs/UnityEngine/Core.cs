@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (object model, app, time, prefs, resources), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (object model, app, time, prefs, resources), written from the callers in OpenAT.View.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

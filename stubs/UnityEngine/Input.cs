@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Input System devices), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (Input System devices), written from the callers in OpenAT.View.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

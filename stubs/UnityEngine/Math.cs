@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (value types and maths), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (value types and maths), written from the callers in OpenAT.View.
 using System;
 using System.Globalization;
 

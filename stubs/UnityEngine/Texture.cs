@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (textures as pixel memory, PNG encoding), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (textures as pixel memory, PNG encoding), written from the callers in OpenAT.View.
 using System;
 using System.Buffers.Binary;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (the UI presenter's components: holders only), written from the callers in 003_OpenATView.
+// Stand-in for the Unity engine (the UI presenter's components: holders only), written from the callers in OpenAT.View.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay }

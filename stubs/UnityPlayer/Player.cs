@@ -1,4 +1,4 @@
-// Stand-in for the Unity player (the host program that runs the View's scripts), written from the callers in 003_OpenATView.
+// Stand-in for the Unity player (the host program that runs the View's scripts), written from the callers in OpenAT.View.
 using System;
 using System.Collections.Generic;
 using System.IO;
