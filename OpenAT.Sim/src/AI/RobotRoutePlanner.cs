@@ -247,7 +247,7 @@ namespace OpenAT.Sim.AI
                 // A fuel estimate for an 800-seat load scaled by 3/180; for an estimate of 60000
                 // this gives 1000.
                 int extra = w.FuelCost.Estimate(w, null, route.From, route.To, 800, 800) * 3 / 180;
-                // Twice the cost share times 0.3, rounded down to tens: 1000 gives 600.
+                // Twice the cost share times 3, rounded down to tens: 1000 gives 6000.
                 own.TicketPrice = extra * 2 * 3 / 10 * 10;
                 own.TicketPriceFC = own.TicketPrice * 2;
                 if (competitors > 1)

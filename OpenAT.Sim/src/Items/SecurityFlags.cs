@@ -43,7 +43,7 @@ namespace OpenAT.Sim.Items
         public const int AllMask = 0x3FF;
         public const int Base = 0, Tower = 1, Arm = 2, Airframe = 3, Wings = 4, Capsule = 5,
                          Boosters = 6, MainEngine = 7, Tail = 8, Cockpit = 9;
-        public const int RocketStage1 = Boosters | MainEngine;
+        public const int RocketStage1 = (1 << Base) | (1 << Tower) | (1 << Arm);
         public const int StationStage1 = (1 << Base) | (1 << Tower) | (1 << Arm);
         public const int StationStage2 = (1 << Airframe) | (1 << Wings) | (1 << Capsule) | (1 << Boosters) | (1 << MainEngine);
         public const int StationStage3 = (1 << Tail) | (1 << Cockpit);

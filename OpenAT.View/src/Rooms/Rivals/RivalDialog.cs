@@ -88,8 +88,8 @@ namespace OpenAT.View.Rooms.Rivals
                     return;
 
                 case 2200: case 2201: case 2202:
-                    // After a gift reply the turn flips back, so the side that offered the
-                    // chocolates also picks the next topic.
+                    // After a gift reply the turn flips back, so the partner who got the
+                    // chocolates picks the next topic.
                     d.Par2 ^= 1; me = d.Par2 == 1;
                     if (me) MainList(d, false); else PartnerTopic(d);
                     return;
@@ -128,7 +128,7 @@ namespace OpenAT.View.Rooms.Rivals
                     return;
                 case 20400: Effect(d, +30, true); if (me) MainList(d, false); else PartnerSays(d, 2003); return;
                 case 20401:
-                    // Turning down cooperation costs less sympathy when the player says it than
+                    // Turning down cooperation costs more sympathy when the player says it than
                     // when the partner does.
                     Effect(d, me ? -10 : -30);
                     if (me) MainList(d, false); else PartnerSays(d, 20402);
@@ -146,8 +146,9 @@ namespace OpenAT.View.Rooms.Rivals
                     if (!me) d.Par2 ^= 1; MainList(d, false); return;
 
                 case 1601:
-                    // A partner hanging up costs 10 sympathy, and it ends cooperation only if that
-                    // drops sympathy below -100; otherwise cooperation is left as it is.
+                    // The player hanging up costs 10 sympathy, and it ends cooperation only if that
+                    // drops sympathy below -100; the partner says it only below -100 and ends
+                    // cooperation at no cost.
                     if (!me) Effect(d, -10, sympathy - 10 < -100 ? false : (bool?)null); else Effect(d, 0, false);
                     d.End(); return;
                 case 1602:
