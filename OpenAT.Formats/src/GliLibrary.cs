@@ -59,9 +59,9 @@ public sealed class GliLibrary
     {
         if (!IsGli(_data))
             throw new InvalidDataException("Not a GLIB file: " + SourceName);
-        int headerSize = BitConverter.ToInt32(_data, 34);
+        int entryCount = BitConverter.ToInt32(_data, 34);
         int p = BitConverter.ToInt32(_data, 38);
-        for (int i = 0; i < headerSize && p + 5 <= _data.Length; i++)
+        for (int i = 0; i < entryCount && p + 5 <= _data.Length; i++)
         {
             int length = BitConverter.ToInt32(_data, p);
             int type = _data[p + 4];

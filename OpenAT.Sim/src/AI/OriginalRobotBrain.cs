@@ -95,11 +95,11 @@ public class OriginalRobotBrain : IRobotBrain, IRule
         }
         if (!p.IsComputer) return;
 
-        // inRoom is true when the robot is not in a room, that is, in the hall.
-        bool inRoom = r.InRoom == 0, moving = r.WalkTicksLeft >= 0;
+        // inHall is true when the robot is not in a room, that is, in the hall.
+        bool inHall = r.InRoom == 0, moving = r.WalkTicksLeft >= 0;
         // A robot that stands idle for too long drops what it is doing and
         // plans anew.
-        if ((inRoom && !IsMoving(w, p, r)) || w.CallItADay && r.WalkTicksLeft <= 0)
+        if ((inHall && !IsMoving(w, p, r)) || w.CallItADay && r.WalkTicksLeft <= 0)
         {
             // A robot past the limit drops its action and plans anew instead of counting further.
             if (r.StandStill > w.AI.Tuning.StandStillLimit)
@@ -111,7 +111,7 @@ public class OriginalRobotBrain : IRobotBrain, IRule
                 r.StandStill++;
         }
         else r.StandStill = 0;
-        if (r.Current != RobotAction.None && inRoom)
+        if (r.Current != RobotAction.None && inHall)
         {
             // Still walking.
             if (moving && r.WalkTicksLeft > 0 && --r.WalkTicksLeft == 0) Arrived(w, p, r.WalkTarget);
@@ -125,7 +125,7 @@ public class OriginalRobotBrain : IRobotBrain, IRule
             // SHIFT_UP_IN_QUEUE, then the walk to the next action's room.
             for (int i = 0; i < 4; i++) r.Queue[i] = r.Queue[i + 1];
             r.Queue[4] = RobotAction.None;
-            if (!inRoom) LeaveRoom(w, p);
+            if (!inHall) LeaveRoom(w, p);
             var prevLast = r.LastAction;
             r.LastAction = r.Current;
             var rules = w.Rules.Get<IRobotFeatures>();

@@ -231,7 +231,7 @@ namespace OpenAT.Sim.AI
         {
             var routes = w.RouteTable;
             var cfg = w.AI.Options;
-            var la = w.Rules.Get<IRobotFeatures>();
+            var features = w.Rules.Get<IRobotFeatures>();
             for (int i = 0; i < routes.Count; i++)
             {
                 RentRoute own = p.RentRoutes[i];
@@ -299,7 +299,7 @@ namespace OpenAT.Sim.AI
                     else own.DaysWithLoss--;
                     // Giving up moves every higher-ranked holder down one place and marks the
                     // route as low for 99 days.
-                    if (own.DaysWithLoss > 10 && !la.Has(w, RobotFeature.NeverGiveRouteUp))
+                    if (own.DaysWithLoss > 10 && !features.Has(w, RobotFeature.NeverGiveRouteUp))
                     {
                         foreach (Player o in w.Players)
                         {

@@ -18,11 +18,11 @@ namespace OpenAT.Sim.Finance
         {
             // Half of the net balance minus the credit already taken. Example: money 1,000,000 and
             // credit 100,000 give 450,000 - 100,000 = 350,000.
-            long boo = (p.Money - p.Credit) / 2 - p.Credit;
+            long limit = (p.Money - p.Credit) / 2 - p.Credit;
             if (p.Credit < 200000L)
-                boo = Math.Max(boo, 200000L - (fix ? p.Credit : boo));
+                limit = Math.Max(limit, 200000L - (fix ? p.Credit : limit));
             // The result is never negative and is capped to fit an int.
-            return Math.Min(int.MaxValue, Math.Max(0, boo));
+            return Math.Min(int.MaxValue, Math.Max(0, limit));
         }
     }
 
@@ -78,22 +78,22 @@ namespace OpenAT.Sim.Finance
             int h = w.Clock.Hour;
             int i = p.Index;
 
-            double tg = p.SharePrice;
+            double price = p.SharePrice;
             // The price moves a thirtieth of the way toward ten times the trusted dividend each
             // hour.
-            tg = ((tg * 29) + (10 * p.TrustedDividend)) / 30;
-            tg += Math.Sin((((d * 24) + h) / 50.0)) * tg / 180;
+            price = ((price * 29) + (10 * p.TrustedDividend)) / 30;
+            price += Math.Sin((((d * 24) + h) / 50.0)) * price / 180;
             // Each company uses its own period (index + 30), so the four prices do not move in
             // step.
-            tg += Math.Sin((((d * 24) + 100 + h) / (i + 30.0))) * tg / 150;
+            price += Math.Sin((((d * 24) + 100 + h) / (i + 30.0))) * price / 150;
 
-            tg += Math.Sin(noise) * tg / 50.0;
+            price += Math.Sin(noise) * price / 50.0;
 
             // NaN / +Inf force 0.
             // `!(x >= 0)` is true for NaN too, without comparing against NaN.
-            if (!(tg >= 0) || double.IsInfinity(tg)) tg = 0;
+            if (!(price >= 0) || double.IsInfinity(price)) price = 0;
 
-            p.SharePrice = tg;
+            p.SharePrice = price;
         }
 
         public void OvernightPenalty(World w, Player p)

@@ -368,7 +368,7 @@ public static class FlightOps
             }
         }
 
-        int krew = crew.Quality;
+        int crewQuality = crew.Quality;
         int total = e.Passengers + e.PassengersFC;
         int sat = 0, unsat = 0;
         for (int i = total / CustomersPerPerson; i >= 0; i--)
@@ -378,7 +378,7 @@ public static class FlightOps
             if (rnd.Rand(70) > plane.Condition) ok = false;
             else if (ec > 4 && rnd.Rand(100) < 40) ok = true;
             else if (ec > 8 && rnd.Rand(100) < 55) ok = true;
-            else if (rnd.Rand(65) > krew) ok = false;
+            else if (rnd.Rand(65) > crewQuality) ok = false;
             else if (asked != 0 && rnd.Rand(130) < asked) ok = false;
             else ok = true;
             if (ok) sat += n; else unsat += n;
@@ -572,8 +572,8 @@ public static class FlightOps
                                 plane.Unloaded = true;
                                 EvaluatePassengers(w, p, plane);
                             }
-                            bool out_ = now - plane.PhaseStartMinute >= 60;
-                            if (plane.Unloaded && (minute >= 50 || out_))
+                            bool waitedAnHour = now - plane.PhaseStartMinute >= 60;
+                            if (plane.Unloaded && (minute >= 50 || waitedAnHour))
                             {
                                 plane.Location = w.HomeCity;
                                 PublishLanded(w, p, plane, noGate: false);

@@ -30,12 +30,12 @@ namespace OpenAT.Sim.Fleet
 
         public int NextDemand(World w, Route r)
         {
-            int jury = (int)(Potential(w, r) * (w.Tunables?.Get("route.demandFactor", 4.27) ?? 4.27));
+            int target = (int)(Potential(w, r) * (w.Tunables?.Get("route.demandFactor", 4.27) ?? 4.27));
             // On day zero there is no previous demand to smooth, so the target is taken directly.
-            if (w.Clock.Date == 0) return jury;
+            if (w.Clock.Date == 0) return target;
             // Exponential smoothing: old demand 700 and target 1400 give (4200 + 1400) / 7 = 800,
             // so a gap closes by a seventh per day.
-            return (r.Demand * 6 + jury) / 7;
+            return (r.Demand * 6 + target) / 7;
         }
     }
 }

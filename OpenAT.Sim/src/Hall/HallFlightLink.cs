@@ -103,10 +103,10 @@ namespace OpenAT.Sim.Hall
                         {
                             Pt? seat = hall.RandomRune(2000, 0, r);
                             int type = r.Rand(2);
-                            int dude = hall.CustomerId(0, type, r);
+                            int clan = hall.CustomerId(0, type, r);
                             // A person is queued only when a rune and a customer id were found,
                             // but the arrived count grows even when neither was.
-                            if (seat != null && dude >= 0) hall.AddPersonToQueue(dude, seat.Value, 52, ai, pl.Id, idx, business ? 34 : 10, business);
+                            if (seat != null && clan >= 0) hall.AddPersonToQueue(clan, seat.Value, 52, ai, pl.Id, idx, business ? 34 : 10, business);
                         }
                         // One person counts 15 passengers until 100 have arrived, then 45; e.g. 90
                         // becomes 105, and 105 becomes 150.

@@ -103,14 +103,14 @@ namespace OpenAT.Sim.Hall
             int phase = 0;
             // The bits of the other figure's tile pick where to stand: 128 above (phase 0), 32
             // below (phase 2), 16 to the left (phase 3), 64 to the right (phase 1).
-            int owner = state.P(otherTile.X, otherTile.Y);
+            int plate = state.P(otherTile.X, otherTile.Y);
             // Later matches overwrite earlier ones, so a left or right stand tile wins over above
             // or below.
-            if ((owner & 128) != 0) { standTile = new Pt(otherTile.X, otherTile.Y - 1); phase = 0; }
-            if ((owner & 32) != 0) { standTile = new Pt(otherTile.X, otherTile.Y + 1); phase = 2; }
+            if ((plate & 128) != 0) { standTile = new Pt(otherTile.X, otherTile.Y - 1); phase = 0; }
+            if ((plate & 32) != 0) { standTile = new Pt(otherTile.X, otherTile.Y + 1); phase = 2; }
             if (other.Position.X > person.Position.X)
             {
-                if ((owner & 16) != 0)
+                if ((plate & 16) != 0)
                 {
                     // If the neighbouring tile carries the same bit, the walker stands one tile
                     // further out.
@@ -119,7 +119,7 @@ namespace OpenAT.Sim.Hall
                     phase = 3;
                 }
             }
-            else if ((owner & 64) != 0)
+            else if ((plate & 64) != 0)
             {
                 standTile = (state.P(otherTile.X + 1, otherTile.Y) & 64) != 0
                     ? new Pt(otherTile.X + 2, otherTile.Y) : new Pt(otherTile.X + 1, otherTile.Y);

@@ -790,24 +790,24 @@ namespace OpenAT.Sim.Items
             if (per.Dir != 8 || hp.NewDir != 8) return false;
             // Tiles are 44×22. Y is offset by 5000 on this floor, so X 880 and Y 5066 give tile
             // (20, 3).
-            int bf = per.Position.X / 44;
-            int fx = (per.Position.Y - 5000) / 22;
-            int code = h.P(bf, fx);
+            int tileX = per.Position.X / 44;
+            int tileY = (per.Position.Y - 5000) / 22;
+            int code = h.P(tileX, tileY);
             // Phase is the facing side. Bits 7..4 of the tile code allow placement toward that
             // side, and the target moves one tile.
             switch (per.Phase)
             {
-                case 0: if ((code & (1 << 7)) == 0) return false; fx -= 1; break;
-                case 1: if ((code & (1 << 6)) == 0) return false; bf += 1; break;
-                case 2: if ((code & (1 << 5)) == 0) return false; fx += 1; break;
-                case 3: if ((code & (1 << 4)) == 0) return false; bf -= 1; break;
+                case 0: if ((code & (1 << 7)) == 0) return false; tileY -= 1; break;
+                case 1: if ((code & (1 << 6)) == 0) return false; tileX += 1; break;
+                case 2: if ((code & (1 << 5)) == 0) return false; tileY += 1; break;
+                case 3: if ((code & (1 << 4)) == 0) return false; tileX -= 1; break;
                 default: return false;
             }
             int clan = AnimationClan(h, 10);
             // When no glue animation clan exists, the placement is still reported but nothing is
             // drawn.
-            if (clan >= 0) h.AddPerson(h.CreatePerson(clan, new Pt(bf * 44, fx * 22 + 5000), 50, -1, -1, -1, 18, false));
-            w.Events.Publish(new FloorSabotagePlaced(p, ItemId.Glue, bf, fx));
+            if (clan >= 0) h.AddPerson(h.CreatePerson(clan, new Pt(tileX * 44, tileY * 22 + 5000), 50, -1, -1, -1, 18, false));
+            w.Events.Publish(new FloorSabotagePlaced(p, ItemId.Glue, tileX, tileY));
             return true;
         }
 

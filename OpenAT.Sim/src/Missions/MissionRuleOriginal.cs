@@ -85,15 +85,15 @@ namespace OpenAT.Sim.Missions
                 case 43:                                                                   // quality
                 {
                     var s = p.Statistics;
-                    long lastw = 0;
+                    long passengers = 0;
                     // The two branches total the same past days differently, depending on whether
                     // the statistics day shift is corrected.
-                    if (w.Options.FixStatisticsDayShift) for (int day = 1; day <= 5; day++) lastw += s.PastDay(3, day);
-                    else lastw = s.PastDay(3, 1) - s.PastDay(3, 6);
+                    if (w.Options.FixStatisticsDayShift) for (int day = 1; day <= 5; day++) passengers += s.PastDay(3, day);
+                    else passengers = s.PastDay(3, 1) - s.PastDay(3, 6);
                     // Early in the game only the days played so far are summed, up to five.
                     long cur = 0; for (int day = 0; day < Math.Min(w.Clock.Date, 5); day++) cur += s.PastDay(2, day + 1);
                     // If no days are counted the rating is 0, which avoids dividing by zero.
-                    return cur == 0 ? 0 : lastw / cur;
+                    return cur == 0 ? 0 : passengers / cur;
                 }
                 case 44: case 46: return c.DaysWithoutSabotage;                            // big_boss
                 case 45:                                                                   // dynamic_city
