@@ -125,18 +125,18 @@ public sealed partial class Player
     public void IssueShares(long n, int discount)
     {
         World w = World;
-        // S is the price before the issue; the other holders' losses are measured against it.
-        double S = SharePrice;
-        long SS = (long)(SharePrice - discount);
+        // The other holders' losses are measured against oldPrice, the price before the issue.
+        double oldPrice = SharePrice;
+        long issuePrice = (long)(SharePrice - discount);
         long takes = MarketTakes(n, discount);
         // The fee is charged on all n shares at the discounted price, not only on the part the
         // market takes.
-        long fee = IssueFee(n, SS);
-        Book(takes * SS, 3162);
+        long fee = IssueFee(n, issuePrice);
+        Book(takes * issuePrice, 3162);
         Book(-fee, 3160);
-        Statistics.Add(33, takes * SS - fee);
+        Statistics.Add(33, takes * issuePrice - fee);
         // diluting the market
-        SharePrice = (SharePrice * SharesIssued + (double)SS * takes) / (SharesIssued + takes);
+        SharePrice = (SharePrice * SharesIssued + (double)issuePrice * takes) / (SharesIssued + takes);
         if (SharePrice < 0) SharePrice = 0;
         // By default, every share this player does not hold counts as diluted.
         long diluted = SharesIssued - SharesOwned[Index];
@@ -149,12 +149,12 @@ public sealed partial class Player
         }
         // The issuer pays out the value lost on the diluted shares, and each other player is
         // credited below with the loss on its own holding.
-        Book(-(long)(diluted * (S - SharePrice)), 3161);
+        Book(-(long)(diluted * (oldPrice - SharePrice)), 3161);
         if (w != null)
             foreach (Player p in w.Players)
                 if (p != this)
                 {
-                    long saved = (long)(p.SharesOwned[Index] * (S - SharePrice));
+                    long saved = (long)(p.SharesOwned[Index] * (oldPrice - SharePrice));
                     p.Book(saved, 3161);
                     p.Statistics.Add(33, saved);
                 }
