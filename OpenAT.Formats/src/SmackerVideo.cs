@@ -304,9 +304,8 @@ public sealed class SmackerVideo
         }
 
         int treeSize = BitConverter.ToInt32(data, 52);
-        long dataStart = HeaderSize + v.FrameCount * 4L + v.FrameCount
+        long trees = HeaderSize + v.FrameCount * 4L + v.FrameCount
                       + (v.HasRingFrame ? 5 : 0);
-        long trees = dataStart;
         if (trees + treeSize > data.Length || treeSize < 0)
             throw new InvalidDataException("smk truncated");
 
@@ -353,8 +352,7 @@ public sealed class SmackerVideo
 
     private void ResetPalette()
     {
-        uint grey = 0xFF000000;
-        for (int i = 0; i < 256; i++) Palette[i] = grey;
+        for (int i = 0; i < 256; i++) Palette[i] = 0xFF000000;   // opaque black
     }
 
     public bool IsKeyFrame(int frame) => _keyFrame[frame];

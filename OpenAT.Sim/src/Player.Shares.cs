@@ -106,8 +106,8 @@ public sealed partial class Player
     /// <summary>Shares for an issue — <c>MaxShares - SharesIssued</c> times the %.</summary>
     public long SharesForPercent(int percent) =>
         World != null && World.Options.FixShareIssueRounding
-            ? (long)percent * IssuableShares / 100
-            : (long)percent * (MaxShares - SharesIssued) / 100;
+            ? percent * IssuableShares / 100
+            : percent * (MaxShares - SharesIssued) / 100;
 
     // The part of an issue the market takes, by discount.
     public static long MarketTakes(long n, int discount) =>

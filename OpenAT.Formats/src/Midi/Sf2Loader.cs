@@ -247,11 +247,11 @@ namespace OpenAT.Formats.Midi
             z.G[8] = 13500; // initial filter cutoff
             // -12000 timecents is about 1 ms.
             z.G[GenDelayVolEnv] = z.G[GenAttackVolEnv] = z.G[GenHoldVolEnv] = z.G[GenDecayVolEnv] =
-                z.G[GenReleaseVolEnv] = (short)-12000;
+                z.G[GenReleaseVolEnv] = -12000;
             // modulation envelope delay, attack, hold, decay and release
-            z.G[25] = z.G[26] = z.G[27] = z.G[28] = z.G[30] = (short)-12000;
+            z.G[25] = z.G[26] = z.G[27] = z.G[28] = z.G[30] = -12000;
             // LFO delays
-            z.G[21] = z.G[GenDelayVibLfo] = (short)-12000;
+            z.G[21] = z.G[GenDelayVibLfo] = -12000;
             // fixed key and fixed velocity
             z.G[46] = z.G[47] = -1;
             z.G[GenScaleTuning] = 100;

@@ -317,7 +317,7 @@ public static class RobotExecutor
                         long trips = pick.Tons / seat + 1;
                         // The nearest-offer check adds the ferry leg from the free point and
                         // compares with the full premium plus the bonus.
-                        if ((long)w.ContractBasePrice(pick.From, pick.To, 100) * trips + w.ContractBasePrice(hv, pick.From, 100) > pick.Premium + extra
+                        if (w.ContractBasePrice(pick.From, pick.To, 100) * trips + w.ContractBasePrice(hv, pick.From, 100) > pick.Premium + extra
                             && (!free || pick.Premium != 0)) continue;
                         if (TakeFreight(c, board, cityIndex, best, plane, hourv) && w.AI.Options.FixCargoFreePoint)
                         {
@@ -774,7 +774,7 @@ public static class RobotExecutor
         if (c.Has(RobotFeature.RepairPlanes))
         {
             // Works on a local budget clamped to int range; Money itself is not charged here.
-            long m = System.Math.Min((long)int.MaxValue, p.Money);
+            long m = System.Math.Min(int.MaxValue, p.Money);
             foreach (Plane plane in p.Planes.ToList())
             {
                 // The target starts at most 19 above the worst condition; each 3000000 buys +15

@@ -42,7 +42,7 @@ namespace OpenAT.Sim.Finance
         {
             // The sign is dropped and each amount is capped at int.MaxValue. Whether a line counts
             // as income or expense depends only on the reason.
-            long a = Math.Min(amount < 0 ? -amount : amount, (long)int.MaxValue);
+            long a = Math.Min(amount < 0 ? -amount : amount, int.MaxValue);
             switch (reason)
             {
                 case 2000:

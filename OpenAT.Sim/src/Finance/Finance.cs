@@ -238,7 +238,7 @@ namespace OpenAT.Sim.Finance
             }
 
             if (!p.MaintenanceBookedToday)
-                p.BookMaintenance(0, ((IReadOnlyCollection<PlaneSnapshot>)w.OperationsBridge.Planes(w, p)).Count);
+                p.BookMaintenance(0, w.OperationsBridge.Planes(w, p).Count);
         }
     }
 

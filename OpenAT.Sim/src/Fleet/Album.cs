@@ -49,7 +49,7 @@ namespace OpenAT.Sim.Fleet
             // Grows before placing, so at least minFree slots stay free ahead of the new item.
             if (NumFree < _minFree)
                 for (int i = 0; i < _grow; i++) _slots.Add(null);
-            ((IAlbumItem)item).Id = ++_lastId;
+            item.Id = ++_lastId;
             for (int i = 0; i < _slots.Count; i++)
                 if (_slots[i] == null) { _slots[i] = item; return item.Id; }
             _slots.Add(item);

@@ -121,11 +121,10 @@ namespace OpenAT.Sim.Hall
 
         public void Apply(World w)
         {
-            var state = w.Hall;
-            var players = state.Players;
+            var players = w.Hall.Players;
             // PhonePartner stores index + 1, so 0 means no call. The old partner is only cleared
             // if they are still linked back to this player.
-            int p1 = (int)players[Player].PhonePartner - 1;
+            int p1 = players[Player].PhonePartner - 1;
             if (p1 >= 0 && players[p1].PhonePartner == Player + 1) players[p1].PhonePartner = 0;
             players[Player].PhonePartner = 0;
             if (Partner < 0) return;

@@ -35,8 +35,7 @@ namespace OpenAT.Sim.Missions
             if (p.IsOut) return -1;
             var c = p.Counters;
             var planes = w.OperationsBridge.Planes(w, p);
-            int d = w.Difficulty;
-            switch (d)
+            switch (w.Difficulty)
             {
                 case 0: return c.Orders;                                                   // tutorial_ready
                 case -1: case 1: return c.Passengers;                                      // people_first
@@ -139,8 +138,7 @@ namespace OpenAT.Sim.Missions
         {
             var c = p.Counters;
             int planeCount = w.OperationsBridge.Planes(w, p).Count;
-            int d = w.Difficulty;
-            switch (d)
+            switch (w.Difficulty)
             {
                 case 0: return c.Orders >= MissionTargets.TutorialOrders;
                 case 1: return c.Passengers >= MissionTargets.Passengers;

@@ -367,7 +367,7 @@ namespace OpenAT.Sim.Modding
             // followed by "base1": true leaves only base1 enabled.
             reg.WorldHooks.Add(w =>
             {
-                var tab = (IRobotFeatures)w.Rules.Get<IRobotFeatures>() as RobotFeatureTable;
+                var tab = w.Rules.Get<IRobotFeatures>() as RobotFeatureTable;
                 // Any other implementation of the rule cannot take cells, so the section is
                 // skipped with a log line instead of failing the world.
                 if (tab == null)
