@@ -22,11 +22,6 @@ namespace OpenAT.Sim
         public const int ITakeIt = 0;
     }
 
-    public static class BiProcGame
-    {
-        public const int PlayerCount = Player.Count;
-    }
-
     /// <summary>One line of the bank statement; a separator line only marks a break.</summary>
     public struct StatementLine
     {

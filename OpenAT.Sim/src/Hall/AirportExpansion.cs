@@ -72,7 +72,7 @@ namespace OpenAT.Sim.Hall
         public RequestAirportExpansionCommand(int player) { Player = player; }
         public CommandResult Validate(World w)
         {
-            if (Player < 0 || Player >= BiProcGame.PlayerCount || w.Players[Player].IsOut) return CommandResult.Fail("bad-player");
+            if (Player < 0 || Player >= OpenAT.Sim.Player.Count || w.Players[Player].IsOut) return CommandResult.Fail("bad-player");
             if (w.Hall == null) return CommandResult.Fail("hall.none");
             if (AirportExpansion.Decide(w) != AirportExpansion.OfferText) return CommandResult.Fail("expansion.refused");
             return CommandResult.Success;

@@ -37,7 +37,7 @@ namespace OpenAT.Sim.Items
             int target = -1, bool targetChosen = true)
         {
             if (s.Sabotage.Trust == 0) return 1021;
-            if (victim < 0 || victim >= BiProcGame.PlayerCount || victim == s.Index) return BadVictim;
+            if (victim < 0 || victim >= Player.Count || victim == s.Index) return BadVictim;
             Player v = w.Players[victim];
             if (v.IsOut) return 1045;
             if (s.Sabotage.AnyPending) return 1100;
@@ -119,7 +119,7 @@ namespace OpenAT.Sim.Items
         /// </summary>
         public static bool RobotOrder(World w, Player robot, int victim, PrankFamily f, int mode, int target = -1)
         {
-            if (victim < 0 || victim >= BiProcGame.PlayerCount || victim == robot.Index || mode < 1) return false;
+            if (victim < 0 || victim >= Player.Count || victim == robot.Index || mode < 1) return false;
             Player v = w.Players[victim];
             if (v.IsOut || robot.Sabotage.AnyPending) return false;
             if (f == PrankFamily.Person && mode == 2 && !v.HasItem(0)) return false;
@@ -152,7 +152,7 @@ namespace OpenAT.Sim.Items
             // The seed comes from the date and the local player's money, so the same state repeats
             // the same robot choices.
             var r = new TeakRand((int)(w.Clock.Date + w.Players[w.LocalPlayer].Money));
-            for (int k = 0; k < BiProcGame.PlayerCount; k++)
+            for (int k = 0; k < Player.Count; k++)
             {
                 if (k == w.LocalPlayer) continue;
                 Player s = w.Players[k];
@@ -160,7 +160,7 @@ namespace OpenAT.Sim.Items
                 // Robots with 90 or more hints, or with a prank already pending, stay quiet.
                 if (s.IsOut || st.Hints >= 90 || st.AnyPending) continue;
                 // The drawn victim can be the robot itself; the next check discards that draw.
-                Player v = w.Players[r.Rand(BiProcGame.PlayerCount)];
+                Player v = w.Players[r.Rand(Player.Count)];
                 if (v.IsOut || v.Index == s.Index || v.Planes.Count == 0) continue;
                 int famIdx = r.Rand(3);
                 // Special modes are drawn from 1 to 5 and the others from 1 to 4, so random pranks
@@ -190,7 +190,7 @@ namespace OpenAT.Sim.Items
 
         public static void HourlyPlanePranks(World w)
         {
-            for (int k = 0; k < BiProcGame.PlayerCount; k++)
+            for (int k = 0; k < Player.Count; k++)
             {
                 Player s = w.Players[k];
                 SabotageState st = s.Sabotage;
@@ -295,7 +295,7 @@ namespace OpenAT.Sim.Items
             int seg = 0, lastVictim = -1;
             foreach (SabotageAct act in w.Items.Acts)
             {
-                if (act.Victim >= 0 && act.Victim < BiProcGame.PlayerCount)
+                if (act.Victim >= 0 && act.Victim < Player.Count)
                     w.Players[act.Victim].Counters.DaysWithoutSabotage = 0;
                 var line = new SabotageReportLine { Act = act };
                 // New victims get intros 2050, 2051, 2052, then 2053 from then on. A victim
@@ -336,7 +336,7 @@ namespace OpenAT.Sim.Items
             if (wi.MorningExecutedDate == w.Clock.Date) return;
             wi.MorningExecutedDate = w.Clock.Date;
             wi.Acts.Clear();
-            for (int k = 0; k < BiProcGame.PlayerCount; k++)
+            for (int k = 0; k < Player.Count; k++)
             {
                 Player s = w.Players[k];
                 if (s.IsOut) continue;

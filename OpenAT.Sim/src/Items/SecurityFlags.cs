@@ -182,7 +182,7 @@ namespace OpenAT.Sim.Items
         /// <summary>
         /// Indexed by player on both axes.
         /// </summary>
-        public readonly int[,] Sympathy = new int[BiProcGame.PlayerCount, BiProcGame.PlayerCount];
+        public readonly int[,] Sympathy = new int[Player.Count, Player.Count];
 
         public readonly System.Collections.Generic.List<SabotageAct> Acts = new System.Collections.Generic.List<SabotageAct>();
         public SabotageReport Report = new SabotageReport();

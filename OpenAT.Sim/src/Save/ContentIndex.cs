@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Reflection;
-using W = OpenAT.Sim.Save.Tag;
 
 namespace OpenAT.Sim.Save;
 
@@ -94,7 +93,7 @@ internal sealed class GraphWriter
     public void WriteRoot()
     {
         var st = SaveTypes.Get(_root.GetType(), _machinery);
-        _o.Byte((byte)W.Object);
+        _o.Byte((byte)Tag.Object);
         WriteType(st);                   // the file IS the World, written inline
         ((ISaveHooks)_root).OnBeforeSave(_root);
         WriteFields(st, _root);
@@ -127,9 +126,9 @@ internal sealed class GraphWriter
     /// <summary>Encode a dynamically-typed value (object field or collection member).</summary>
     public void WriteValue(object? v)
     {
-        if (v == null) { _o.Byte((byte)W.Null); return; }
+        if (v == null) { _o.Byte((byte)Tag.Null); return; }
         // Checked before the type switch so a back reference to the World is never re-serialized.
-        if (ReferenceEquals(v, _root)) { _o.Byte((byte)W.Ref); _o.UVar(0); return; }
+        if (ReferenceEquals(v, _root)) { _o.Byte((byte)Tag.Ref); _o.UVar(0); return; }
 
         var t = v.GetType();
 
@@ -137,8 +136,8 @@ internal sealed class GraphWriter
         {
             // The enum's own type is recorded, so a *changed* underlying type (int↔
             // ushort↔long) widens/narrows on read instead of reading stale bytes.
-            if (SaveTypes.IsSkipped(t, _machinery)) { _o.Byte((byte)W.Null); return; }
-            _o.Byte((byte)W.Enum);
+            if (SaveTypes.IsSkipped(t, _machinery)) { _o.Byte((byte)Tag.Null); return; }
+            _o.Byte((byte)Tag.Enum);
             WriteType(SaveTypes.Get(t, _machinery));
             var ut = Enum.GetUnderlyingType(t);
             // ulong enums are reinterpreted bit for bit so values above long.MaxValue survive.
@@ -148,23 +147,23 @@ internal sealed class GraphWriter
 
         switch (Type.GetTypeCode(t))
         {
-            case TypeCode.Boolean: _o.Byte((byte)((bool)v ? W.True : W.False)); return;
-            case TypeCode.SByte:   _o.Byte((byte)W.I8);  _o.Var((sbyte)v);   return;
-            case TypeCode.Byte:    _o.Byte((byte)W.U8);  _o.UVar((byte)v);   return;
-            case TypeCode.Int16:   _o.Byte((byte)W.I16); _o.Var((short)v);   return;
-            case TypeCode.UInt16:  _o.Byte((byte)W.U16); _o.UVar((ushort)v); return;
-            case TypeCode.Int32:   _o.Byte((byte)W.I32); _o.Var((int)v);     return;
-            case TypeCode.UInt32:  _o.Byte((byte)W.U32); _o.UVar((uint)v);   return;
-            case TypeCode.Int64:   _o.Byte((byte)W.I64); _o.Var((long)v);    return;
-            case TypeCode.UInt64:  _o.Byte((byte)W.U64); _o.UVar((ulong)v);  return;
-            case TypeCode.Char:    _o.Byte((byte)W.Char); _o.UVar((char)v);   return;
+            case TypeCode.Boolean: _o.Byte((byte)((bool)v ? Tag.True : Tag.False)); return;
+            case TypeCode.SByte:   _o.Byte((byte)Tag.I8);  _o.Var((sbyte)v);   return;
+            case TypeCode.Byte:    _o.Byte((byte)Tag.U8);  _o.UVar((byte)v);   return;
+            case TypeCode.Int16:   _o.Byte((byte)Tag.I16); _o.Var((short)v);   return;
+            case TypeCode.UInt16:  _o.Byte((byte)Tag.U16); _o.UVar((ushort)v); return;
+            case TypeCode.Int32:   _o.Byte((byte)Tag.I32); _o.Var((int)v);     return;
+            case TypeCode.UInt32:  _o.Byte((byte)Tag.U32); _o.UVar((uint)v);   return;
+            case TypeCode.Int64:   _o.Byte((byte)Tag.I64); _o.Var((long)v);    return;
+            case TypeCode.UInt64:  _o.Byte((byte)Tag.U64); _o.UVar((ulong)v);  return;
+            case TypeCode.Char:    _o.Byte((byte)Tag.Char); _o.UVar((char)v);   return;
             // Floats are stored as raw bits, so NaN and negative zero round-trip exactly.
-            case TypeCode.Single: _o.Byte((byte)W.F32); _o.Fixed32(BitConverter.ToUInt32(BitConverter.GetBytes((float)v), 0)); return;
-            case TypeCode.Double: _o.Byte((byte)W.F64); _o.Fixed64(unchecked((ulong)BitConverter.DoubleToInt64Bits((double)v))); return;
-            case TypeCode.String: _o.Byte((byte)W.String); _o.Str((string)v); return;
+            case TypeCode.Single: _o.Byte((byte)Tag.F32); _o.Fixed32(BitConverter.ToUInt32(BitConverter.GetBytes((float)v), 0)); return;
+            case TypeCode.Double: _o.Byte((byte)Tag.F64); _o.Fixed64(unchecked((ulong)BitConverter.DoubleToInt64Bits((double)v))); return;
+            case TypeCode.String: _o.Byte((byte)Tag.String); _o.Str((string)v); return;
             case TypeCode.Decimal:
             {
-                _o.Byte((byte)W.Decimal);
+                _o.Byte((byte)Tag.Decimal);
                 var bits = decimal.GetBits((decimal)v);
                 for (int i = 0; i < bits.Length; i++) _o.Fixed32(unchecked((uint)bits[i]));
                 return;
@@ -174,7 +173,7 @@ internal sealed class GraphWriter
                 var d = (DateTime)v;
                 // Kind is stored alongside Ticks because Ticks alone does not say whether the time
                 // is UTC, local or unspecified.
-                _o.Byte((byte)W.DateTime); _o.Var(d.Ticks); _o.Byte((byte)d.Kind);
+                _o.Byte((byte)Tag.DateTime); _o.Var(d.Ticks); _o.Byte((byte)d.Kind);
                 return;
             }
         }
@@ -183,15 +182,15 @@ internal sealed class GraphWriter
 
         switch (st.Kind)
         {
-            case TypeKind.Skip:       _o.Byte((byte)W.Null); return;
-            case TypeKind.TypeValue:  _o.Byte((byte)W.TypeValue); _o.Str(TypeNames.Of((Type)v)); return;
+            case TypeKind.Skip:       _o.Byte((byte)Tag.Null); return;
+            case TypeKind.TypeValue:  _o.Byte((byte)Tag.TypeValue); _o.Str(TypeNames.Of((Type)v)); return;
             case TypeKind.Unsupported:
                 // Refusing names the field that needs attention instead of silently dropping it.
                 throw new SaveException($" type {TypeNames.Of(t)} cannot be saved; mark the field or type [NotSaved] (and rebuild it in " + nameof(ISaveHooks) + ".OnAfterLoad), or use a supported collection");
             case TypeKind.Struct:
                 // Inline, NO object-table id: a value type has no identity and a boxed copy
                 // aliases nothing.
-                _o.Byte((byte)W.Struct);
+                _o.Byte((byte)Tag.Struct);
                 WriteType(st);
                 WriteFields(st, v!);
                 return;
@@ -199,12 +198,12 @@ internal sealed class GraphWriter
 
         // The seen-object check precedes content handling, so an object already written in full
         // stays a Ref.
-        if (_ids.TryGetValue(v, out int id)) { _o.Byte((byte)W.Ref); _o.UVar((ulong)id); return; }
+        if (_ids.TryGetValue(v, out int id)) { _o.Byte((byte)Tag.Ref); _o.UVar((ulong)id); return; }
 
         // Registered content is written as (type, id) and re-resolved.
         if (v is Core.IContent ci && _content.IsRegistered(v))
         {
-            _o.Byte((byte)W.Content);
+            _o.Byte((byte)Tag.Content);
             WriteType(st);
             _o.Var(ci.Id);
             return;
@@ -217,7 +216,7 @@ internal sealed class GraphWriter
         {
             case TypeKind.Object:
             {
-                _o.Byte((byte)W.Object);
+                _o.Byte((byte)Tag.Object);
                 WriteType(st);
                 if (v is ISaveHooks hooks) hooks.OnBeforeSave(_root);
                 WriteFields(st, v);
@@ -227,7 +226,7 @@ internal sealed class GraphWriter
             case TypeKind.List:
             {
                 var l = (IList)v;
-                _o.Byte((byte)W.List); WriteType(st);
+                _o.Byte((byte)Tag.List); WriteType(st);
                 _o.UVar((ulong)l.Count);
                 for (int i = 0; i < l.Count; i++)
                     try { WriteValue(l[i]); }
@@ -237,7 +236,7 @@ internal sealed class GraphWriter
             case TypeKind.Dictionary:
             {
                 var d = (IDictionary)v;
-                _o.Byte((byte)W.Dictionary); WriteType(st);
+                _o.Byte((byte)Tag.Dictionary); WriteType(st);
                 _o.UVar((ulong)d.Count);
                 var keys = new List<object?>(d.Count);
                 foreach (DictionaryEntry e in d) keys.Add(e.Key);
@@ -256,8 +255,8 @@ internal sealed class GraphWriter
                 // Queue and Stack keep enumeration order, which is meaningful; only set order is
                 // arbitrary.
                 if (_canonical && st.Kind == TypeKind.HashSet) SortCanonical(items);
-                _o.Byte((byte)(st.Kind == TypeKind.HashSet ? W.HashSet
-                            : st.Kind == TypeKind.Queue ? W.Queue : W.Stack));
+                _o.Byte((byte)(st.Kind == TypeKind.HashSet ? Tag.HashSet
+                            : st.Kind == TypeKind.Queue ? Tag.Queue : Tag.Stack));
                 WriteType(st);
                 _o.UVar((ulong)items.Count);
                 for (int i = 0; i < items.Count; i++)
@@ -271,7 +270,7 @@ internal sealed class GraphWriter
 
     private void WriteArray(SaveType st, Array a)
     {
-        _o.Byte((byte)W.Array);
+        _o.Byte((byte)Tag.Array);
         WriteType(st);
         int rank = a.Rank;
         _o.UVar((ulong)rank);

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
-using W = OpenAT.Sim.Save.Tag;
 
 namespace OpenAT.Sim.Save;
 
@@ -44,7 +43,7 @@ internal sealed class GraphReader
 
     public void ReadRoot()
     {
-        if ((W)_in.Byte() != W.Object) throw new SaveException("no world in the save");
+        if ((Tag)_in.Byte() != Tag.Object) throw new SaveException("no world in the save");
         var e = ReadType();
         if (e.Type != _root.GetType()) throw new SaveException("the save holds a " + e.Name + ", not a world");
         ReadFields(e, _root);
@@ -135,55 +134,55 @@ internal sealed class GraphReader
     /// <summary>Decode one value; <paramref name="existing"/> is what its place holds now.</summary>
     private object? ReadValue(object? existing)
     {
-        var tag = (W)_in.Byte();
+        var tag = (Tag)_in.Byte();
         switch (tag)
         {
-            case W.Null:    return null;
-            case W.False:   return false;
-            case W.True:    return true;
-            case W.I8:      return (sbyte)_in.Var();
-            case W.U8:      return (byte)_in.UVar();
-            case W.I16:     return (short)_in.Var();
-            case W.U16:     return (ushort)_in.UVar();
-            case W.I32:     return (int)_in.Var();
-            case W.U32:     return (uint)_in.UVar();
-            case W.I64:     return _in.Var();
-            case W.U64:     return _in.UVar();
-            case W.Char:    return (char)_in.UVar();
-            case W.F32:     return BitConverter.Int32BitsToSingle(unchecked((int)_in.Fixed32()));
-            case W.F64:     return BitConverter.Int64BitsToDouble(unchecked((long)_in.Fixed64()));
-            case W.String:  return _in.Str();
-            case W.Decimal:
+            case Tag.Null:    return null;
+            case Tag.False:   return false;
+            case Tag.True:    return true;
+            case Tag.I8:      return (sbyte)_in.Var();
+            case Tag.U8:      return (byte)_in.UVar();
+            case Tag.I16:     return (short)_in.Var();
+            case Tag.U16:     return (ushort)_in.UVar();
+            case Tag.I32:     return (int)_in.Var();
+            case Tag.U32:     return (uint)_in.UVar();
+            case Tag.I64:     return _in.Var();
+            case Tag.U64:     return _in.UVar();
+            case Tag.Char:    return (char)_in.UVar();
+            case Tag.F32:     return BitConverter.Int32BitsToSingle(unchecked((int)_in.Fixed32()));
+            case Tag.F64:     return BitConverter.Int64BitsToDouble(unchecked((long)_in.Fixed64()));
+            case Tag.String:  return _in.Str();
+            case Tag.Decimal:
             {
                 var bits = new int[4];
                 for (int i = 0; i < bits.Length; i++) bits[i] = unchecked((int)_in.Fixed32());
                 return new decimal(bits);
             }
-            case W.DateTime:
+            case Tag.DateTime:
             {
                 long ticks = _in.Var();
                 return new DateTime(ticks, (DateTimeKind)_in.Byte());
             }
-            case W.Enum:
+            case Tag.Enum:
             {
                 var e = ReadType();
                 long v = _in.Var();
                 return e.Type != null ? Enum.ToObject(e.Type, v) : null;
             }
-            case W.TypeValue: return TypeNames.Resolve(_in.Str());
-            case W.Ref:
+            case Tag.TypeValue: return TypeNames.Resolve(_in.Str());
+            case Tag.Ref:
             {
                 int id = _in.Int();
                 if (id >= _objects.Count) throw new SaveException(" bad reference #" + id);
                 return _objects[id];
             }
-            case W.Content:
+            case Tag.Content:
             {
                 var e = ReadType();
                 int id = checked((int)_in.Var());
                 return e.Type != null ? _content.Resolve(e.Type, id) : null;
             }
-            case W.Struct:
+            case Tag.Struct:
             {
                 // Inline and without an id, like the writer.
                 var e = ReadType();
@@ -191,7 +190,7 @@ internal sealed class GraphReader
                 ReadFields(e, o);
                 return o;
             }
-            case W.Object:
+            case Tag.Object:
             {
                 var e = ReadType();
                 object? o = e.Type == null ? null : Reuse(existing, e.Type) ?? Create(e.Type);
@@ -200,8 +199,8 @@ internal sealed class GraphReader
                 ReadFields(e, o);
                 return o;
             }
-            case W.Array: return ReadArray(existing);
-            case W.List:
+            case Tag.Array: return ReadArray(existing);
+            case Tag.List:
             {
                 var e = ReadType();
                 int n = _in.Int();
@@ -218,7 +217,7 @@ internal sealed class GraphReader
                     catch (SaveException ex) { throw new SaveException("[" + i + "]." + ex.Message, ex.InnerException); }
                 return l;
             }
-            case W.Dictionary:
+            case Tag.Dictionary:
             {
                 var e = ReadType();
                 int n = _in.Int();
@@ -239,9 +238,9 @@ internal sealed class GraphReader
                 }
                 return d;
             }
-            case W.HashSet:
-            case W.Queue:
-            case W.Stack:
+            case Tag.HashSet:
+            case Tag.Queue:
+            case Tag.Stack:
             {
                 var e = ReadType();
                 int n = _in.Int();
@@ -256,8 +255,8 @@ internal sealed class GraphReader
                 var et = t.GetGenericArguments()[0];
                 t.GetMethod("Clear", Type.EmptyTypes)!.Invoke(o, null);
                 // A stack enumerates from its top, so it is pushed back bottom first.
-                if (tag == W.Stack) items.Reverse();
-                var add = t.GetMethod(tag == W.HashSet ? "Add" : tag == W.Queue ? "Enqueue" : "Push", new[] { et })!;
+                if (tag == Tag.Stack) items.Reverse();
+                var add = t.GetMethod(tag == Tag.HashSet ? "Add" : tag == Tag.Queue ? "Enqueue" : "Push", new[] { et })!;
                 foreach (var x in items) add.Invoke(o, new[] { Fit(x, et, out var c) ? c : Default(et) });
                 return o;
             }
