@@ -172,7 +172,7 @@ namespace OpenAT.Sim.AI
                 if (pick == st.LastAction) continue;
                 // Travel agents are skipped in route mode once routes have been flown, unless the time's low four bits are zero.
                 bool rejected = (pick == RobotAction.Office && c.R.LaptopQuality(w, p) > 2)
-                    || (IsAgent12(pick) && st.RouteMode && p.HasFlownRoutes && (w.Clock.Time & 15) != 0)
+                    || (IsPassengerAgency(pick) && st.RouteMode && p.HasFlownRoutes && (w.Clock.Time & 15) != 0)
                     || !PassesWorldFilters(c, pick);
                 if (!rejected) return pick;
                 more = rolls-- > 0;
@@ -211,7 +211,7 @@ namespace OpenAT.Sim.AI
         private static bool PassesWorldFilters(Ctx c, RobotAction a)
         {
             World w = c.W;
-            if (IsAgent12(a) && !c.Has(RobotFeature.TravelHolding)) return false;
+            if (IsPassengerAgency(a) && !c.Has(RobotFeature.TravelHolding)) return false;
             if (a == RobotAction.Cargo && !c.Has(RobotFeature.Freight)) return false;
             if (a == RobotAction.Advertising && !c.Has(RobotFeature.Advertising)) return false;
             // Room ids are checked against the world's rooms; the Telescope needs either of its
@@ -254,7 +254,7 @@ namespace OpenAT.Sim.AI
             return false;
         }
 
-        private static bool IsAgent12(RobotAction a) => a is RobotAction.LastMinute or RobotAction.TravelAgency;
+        private static bool IsPassengerAgency(RobotAction a) => a is RobotAction.LastMinute or RobotAction.TravelAgency;
 
         private static bool PlaneCapReached(Ctx c, bool includeHoard) => PlaneCapReached(c.W, c.P, includeHoard);
 

@@ -79,7 +79,7 @@ public static class ContractAdvisor
     {
         var e = pl.Plan.Entries;
         for (int i = 0; i < FlightPlan.Size; i++)
-            if (e[i].Kind == FlightKinds.SightSeeing && e[i].IsFuture(w.Clock.Date, w.Clock.Hour)
+            if (e[i].Kind == FlightKinds.Transit && e[i].IsFuture(w.Clock.Date, w.Clock.Hour)
                 && e[i].From == from && e[i].To == to && e[i].StartDate >= first && e[i].StartDate <= last)
                 return true;
         return false;

@@ -318,9 +318,7 @@ namespace OpenAT.Sim.Finance
                         break;
                     case 4: case 5:
                         bool pilot = pick == 4;
-                        // Worker type 10 is a pilot and 11 a flight attendant, matching the two
-                        // catalogue keys.
-                        int prof = pilot ? Slots : 11, wanted = pilot ? 2080 : 2081;
+                        int prof = pilot ? WorkerType.Pilot : WorkerType.Attendant, wanted = pilot ? 2080 : 2081;
                         string picture = pilot ? "PILOT" : "STEWARD";
                         for (int i = w.Workers.Workers.Count - 1; i >= 0; i--)
                         {

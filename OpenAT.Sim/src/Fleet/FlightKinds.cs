@@ -9,7 +9,7 @@ namespace OpenAT.Sim.Fleet
         /// <summary>A passenger contract.</summary>
         public const int Order = 2;
         /// <summary>A flight without an order (a transit leg).</summary>
-        public const int SightSeeing = 3;
+        public const int Transit = 3;
         public const int Freight = 4;
     }
 

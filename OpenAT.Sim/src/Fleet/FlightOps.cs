@@ -131,7 +131,7 @@ public static class FlightOps
         long bonusSpent = w.Options.FixHiddenBonusDeduction ? bonus : Math.Min(p.Bonus, Math.Abs(saldo) / 10);
         p.Bonus -= bonusSpent;
 
-        if (e.Kind != FlightKinds.SightSeeing)
+        if (e.Kind != FlightKinds.Transit)
         {
             bool freightSeats = e.Kind == FlightKinds.Freight;
             if (plane.SeatsRemoved != freightSeats)
@@ -226,7 +226,7 @@ public static class FlightOps
         {
             FlightKinds.Route => (long)e.TicketPrice * e.Passengers + (long)e.TicketPriceFC * e.PassengersFC,
             FlightKinds.Order => contract?.Premium ?? 0,
-            FlightKinds.SightSeeing =>
+            FlightKinds.Transit =>
                 (long)plane.Seats * w.Distance(e.From, e.To) / 1000
                 / 40,
             FlightKinds.Freight => p.Freights.Find(e.ObjectId)?.Premium ?? 0,
@@ -255,7 +255,7 @@ public static class FlightOps
             case FlightKinds.Freight when p.Freights.Find(e.ObjectId) is { Tons: > 0 } fr:
                 income = (long)fr.Premium * Math.Min(Math.Max(0, Math.Min(e.Passengers, plane.Seats / 10)), fr.Tons) / fr.Tons;
                 break;
-            case FlightKinds.SightSeeing:
+            case FlightKinds.Transit:
                 income = (long)plane.Seats * w.Distance(e.From, e.To) / 1000
                        / 40;
                 break;

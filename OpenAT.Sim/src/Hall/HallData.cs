@@ -184,9 +184,9 @@ namespace OpenAT.Sim.Hall
                     string name = tok.Trim('"', ';', '\b');
                     if (name.Length == 0) continue;
                     int colon = name.IndexOf(':');
-                    // A wait time forces Triggered to 90 (the value of MaxClans), which LoopFrame
-                    // treats as a triggered brick.
-                    if (colon >= 0) { b.Triggered = MaxClans; times.Add(CsvTable.Atoi(name.Substring(colon + 1))); name = name.Substring(0, colon); }
+                    // A wait time forces Triggered to 90, which LoopFrame treats as a triggered
+                    // brick.
+                    if (colon >= 0) { b.Triggered = 90; times.Add(CsvTable.Atoi(name.Substring(colon + 1))); name = name.Substring(0, colon); }
                     else times.Add(1);
                     frames.Add(name);
                 }
