@@ -25,7 +25,7 @@ namespace OpenAT.Formats.Midi
         struct Header
         {
             public string Name;
-            public int A, B, BagIndex;
+            public int Preset, Bank, BagIndex;
         }
 
         /// <summary>Accumulated generators for one zone. Instrument zones start from the
@@ -43,7 +43,7 @@ namespace OpenAT.Formats.Midi
                 throw new InvalidDataException("Not a SoundFont 2 file");
             var bank = new SoundBank { Kind = "SF2" };
             short[] pool = null;
-            (int, int)? pchunk = null, phbag = null, phgen = null, ihdr = null, ibag = null, igen = null, shdr = null;
+            (int, int)? phdr = null, pbag = null, pgen = null, inst = null, ibag = null, igen = null, shdr = null;
 
             // The top-level walk is bounded by the RIFF size field, which counts the bytes after
             // the first eight.
@@ -73,10 +73,10 @@ namespace OpenAT.Formats.Midi
                     foreach (var c in Riff.Children(d, top.Offset, top.End))
                         switch (c.Id)
                         {
-                            case "phdr": pchunk = (c.Offset, c.Size); break;
-                            case "pbag": phbag = (c.Offset, c.Size); break;
-                            case "pgen": phgen = (c.Offset, c.Size); break;
-                            case "inst": ihdr = (c.Offset, c.Size); break;
+                            case "phdr": phdr = (c.Offset, c.Size); break;
+                            case "pbag": pbag = (c.Offset, c.Size); break;
+                            case "pgen": pgen = (c.Offset, c.Size); break;
+                            case "inst": inst = (c.Offset, c.Size); break;
                             case "ibag": ibag = (c.Offset, c.Size); break;
                             case "igen": igen = (c.Offset, c.Size); break;
                             case "shdr": shdr = (c.Offset, c.Size); break;
@@ -85,15 +85,15 @@ namespace OpenAT.Formats.Midi
             }
             // Every pdta sub-chunk and the sample data are required; a partial bank is rejected as
             // a whole.
-            if (pool == null || pchunk == null || phbag == null || phgen == null
-                || ihdr == null || ibag == null || igen == null || shdr == null)
+            if (pool == null || phdr == null || pbag == null || pgen == null
+                || inst == null || ibag == null || igen == null || shdr == null)
                 throw new InvalidDataException("SoundFont is missing sdta/pdta chunks");
 
-            var presets = ReadHeaders(d, pchunk.Value, 38, true);
-            var insts = ReadHeaders(d, ihdr.Value, 22, false);
-            var pbags = ReadBags(d, phbag.Value);
+            var presets = ReadHeaders(d, phdr.Value, 38, true);
+            var insts = ReadHeaders(d, inst.Value, 22, false);
+            var pbags = ReadBags(d, pbag.Value);
             var ibags = ReadBags(d, ibag.Value);
-            var pgens = ReadGens(d, phgen.Value);
+            var pgens = ReadGens(d, pgen.Value);
             var igens = ReadGens(d, igen.Value);
             var shs = ReadSamples(d, shdr.Value);
 
@@ -135,10 +135,10 @@ namespace OpenAT.Formats.Midi
                 }
                 // Bank 128 marks drum kits, which are all stored under bank 0. A melodic bank
                 // number is taken as the MSB and shifted by 7, so bank 1 becomes 128.
-                bool drums = ph.B == 128;
+                bool drums = ph.Bank == 128;
                 bank.Add(new Instrument
                 {
-                    Name = ph.Name, Program = ph.A & 127, Bank = drums ? 0 : ph.B * 128,
+                    Name = ph.Name, Program = ph.Preset & 127, Bank = drums ? 0 : ph.Bank * 128,
                     IsDrumKit = drums, Regions = regions.ToArray()
                 });
             }
@@ -268,7 +268,7 @@ namespace OpenAT.Formats.Midi
                 var h = new Header { Name = Riff.ZString(d, p, 20) };
                 if (preset)
                 {
-                    h.A = Riff.U16(d, p + 20); h.B = Riff.U16(d, p + 22); h.BagIndex = Riff.U16(d, p + 24);
+                    h.Preset = Riff.U16(d, p + 20); h.Bank = Riff.U16(d, p + 22); h.BagIndex = Riff.U16(d, p + 24);
                 }
                 else
                 {
