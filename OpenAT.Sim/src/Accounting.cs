@@ -6,8 +6,8 @@ namespace OpenAT.Sim
     /// </summary>
     public static class Accounting
     {
-        public const int TakeOverLossPassenger = 2060;
-        public const int TakeOverLossFreight = 2060;
+        public const int ContractPenalty = 2060;
+        public const int FreightPenalty = 2060;
         public const int SabotageCost = 3502;
         public const int EmergencyCost = 3504;
         public const int FinesPaid = 3505;

@@ -40,7 +40,7 @@ public sealed class CancelContractCommand : PlayerCommand
         // are.
         if (penalty > 0)
         {
-            p.Book(-penalty, Freight ? Accounting.TakeOverLossFreight : Accounting.TakeOverLossPassenger,
+            p.Book(-penalty, Freight ? Accounting.FreightPenalty : Accounting.ContractPenalty,
                 ContractUsage.CityPair(w, from, to));
             p.Statistics.Add(Stats.StatId.Penalties, -penalty);
             p.Profit -= penalty;

@@ -139,7 +139,7 @@ public static class ContractUsage
                 {
                     if (c.Penalty > 0)
                     {
-                        p.Book(-c.Penalty, Accounting.TakeOverLossPassenger, CityPair(w, c.From, c.To));
+                        p.Book(-c.Penalty, Accounting.ContractPenalty, CityPair(w, c.From, c.To));
                         p.Profit -= c.Penalty;
                         if (p.Owner == PlayerType.One && !p.IsOut)
                             w.Events.Publish(new LetterSent(p, "Lett", 1000, w.City(c.From).Name, w.City(c.To).Name, c.Penalty));
@@ -185,7 +185,7 @@ public static class ContractUsage
                 {
                     if (c.Penalty > 0)
                     {
-                        p.Book(-c.Penalty, Accounting.TakeOverLossFreight, CityPair(w, c.From, c.To));
+                        p.Book(-c.Penalty, Accounting.FreightPenalty, CityPair(w, c.From, c.To));
                         p.Profit -= c.Penalty;
                         if (p.Owner == PlayerType.One && !p.IsOut)
                             w.Events.Publish(new LetterSent(p, "Lett", 1005, w.City(c.From).Name, w.City(c.To).Name, c.Penalty));

@@ -140,7 +140,7 @@ public sealed class PlayTests
         Assert.DoesNotContain(big.Plan.Entries, e => e.Kind == FlightKinds.Order && e.ObjectId == c.Id);
         Assert.Null(p.Contracts.Find(c.Id));
         Assert.Null(p.Freights.Find(f.Id));
-        Assert.Equal(2, p.Statement.Count(l => l.Reason == Accounting.TakeOverLossPassenger && l.Amount < 0));
+        Assert.Equal(2, p.Statement.Count(l => l.Reason == Accounting.ContractPenalty && l.Amount < 0));
         // Gone is gone: a second cancel finds nothing, and a freight id is no passenger order.
         Refused(w, new CancelContractCommand(0, c.Id), "no-contract");
         // An order whose last date is more than two days gone is still taken off the books.
