@@ -55,10 +55,10 @@ namespace OpenAT.Sim
                 }
 
                 // Calling it a day, or any time before 540000, forces the night speed.
-                if (w.CallItADay || c.Time < 540000) level = 5;
-                if (c.Time < Core.GameClock.At(8, 0) || c.Time >= 1080000)
+                if (w.CallItADay || c.Time < Core.GameClock.DayStart) level = NightLevel;
+                if (c.Time < Core.GameClock.At(8, 0) || c.Time >= Core.GameClock.DayEnd)
                 {
-                    if (c.State == Core.DayState.Night) level = 5;
+                    if (c.State == Core.DayState.Night) level = NightLevel;
                 }
 
                 // Warp is checked last, so it overrides even the night speed.
@@ -106,7 +106,7 @@ namespace OpenAT.Sim
                 // new part of the day.
                 if (!wasFrozen && _world.Clock.Frozen) break;
                 if (before < Core.GameClock.At(8, 0) && now >= Core.GameClock.At(8, 0)) break;
-                if (before < 540000 && now >= 540000) break;
+                if (before < Core.GameClock.DayStart && now >= Core.GameClock.DayStart) break;
             }
             LastRun = ran;
             return ran;

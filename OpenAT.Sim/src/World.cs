@@ -781,7 +781,7 @@ namespace OpenAT.Sim
             RestoreCount++;
             // A save taken before time 1080000 on a day clears the Call it a day flags, so the day
             // can be played on after loading.
-            if (Clock.Time < 1080000)
+            if (Clock.Time < GameClock.DayEnd)
             {
                 CallItADay = false;
                 foreach (Player p in Players) p.CalledItADay = false;
@@ -860,7 +860,7 @@ namespace OpenAT.Sim
 
             // TimeSlice restarts when Time lands exactly on 540000, the start time CoreSetup sets;
             // other times only count it up.
-            if (Clock.Time == 540000) Clock.TimeSlice = 0;
+            if (Clock.Time == GameClock.DayStart) Clock.TimeSlice = 0;
             else Clock.TimeSlice++;
         }
 
@@ -922,7 +922,7 @@ namespace OpenAT.Sim
                     ?? (w.Options.RandomStartDay ? new TeakRand(s.Seed).Rand(365) * 86400L : 0L);
                 w.Clock.InitCalendar(start);
                 w.Clock.Date = 0;
-                w.Clock.Time = 540000;
+                w.Clock.Time = GameClock.DayStart;
                 w.Clock.Frozen = true;
                 w.Clock.State = DayState.Morning;
                 // A home city of 0 means none was chosen.

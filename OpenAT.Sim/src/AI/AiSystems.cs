@@ -59,7 +59,7 @@ public static class AiSystems
             var clock = w.Clock;
             // The window is exclusive at 540000 and inclusive at 1080000, so no pump runs on the
             // opening tick itself.
-            if (clock.Frozen || clock.Time <= 540000 || clock.Time > 1080000)
+            if (clock.Frozen || clock.Time <= GameClock.DayStart || clock.Time > GameClock.DayEnd)
                 return;
             // While the tutorial holds the figures still, no robot moves or plans.
             if (!TutorialEngine.FiguresMayMove(w)) return;
@@ -76,7 +76,7 @@ public static class AiSystems
             var hall = w.Hall;
             if (hall == null || w.Clock.Minute % 10 != 0) return;
             var t = w.Clock.Time;
-            if (t <= 540000 || t > 1080000) return;
+            if (t <= GameClock.DayStart || t > GameClock.DayEnd) return;
             foreach (var p in hall.Players)
                 if (!p.InHall) return;
             Array.Clear(hall.RoomBusy, 0, hall.RoomBusy.Length);

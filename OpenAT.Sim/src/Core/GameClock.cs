@@ -33,7 +33,7 @@ public sealed class GameClock
     /// <summary>
     /// Starts at 09:00, equal to DayStart.
     /// </summary>
-    public int Time = 540_000;
+    public int Time = DayStart;
     public DayState State = DayState.Morning;
     public bool Frozen = true;
 

@@ -107,7 +107,7 @@ namespace OpenAT.Sim.Hall
         /// <summary>
         /// Due at half past each even hour, within the 540000 to 1080000 time window.
         /// </summary>
-        public static bool NoticeDue(GameClock c) => c.Time >= 540000 && c.Time <= 1080000
+        public static bool NoticeDue(GameClock c) => c.Time >= GameClock.DayStart && c.Time <= GameClock.DayEnd
             && c.Minute == 30 && (c.Hour & 1) == 0;
         public static string NoticeSample(GameClock c)
         {

@@ -16,7 +16,7 @@ namespace OpenAT.Sim.Hall
             if (w.Hall == null) return CommandResult.Fail("hall.none");
             if (Player < 0 || Player >= 4 || w.Players[Player].IsOut) return CommandResult.Fail("hall.player");
             // 540000 in Clock.Time is treated as nine o'clock. Clicks before then are refused.
-            if (w.Clock.Time < 540000) return CommandResult.Fail("hall.before-nine");
+            if (w.Clock.Time < GameClock.DayStart) return CommandResult.Fail("hall.before-nine");
             if (w.Clock.Frozen) return CommandResult.Fail("hall.no-time");
             if (Tutorial.TutorialEngine.HallClicksBlocked(w))
                 return CommandResult.Fail("hall.tutorial");

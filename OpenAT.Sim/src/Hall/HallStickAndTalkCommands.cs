@@ -42,9 +42,9 @@ namespace OpenAT.Sim.Hall
             // actually moving; otherwise it would be a no-op.
             if (Tilt == 0 || (X == 0 && Y == 0))
                 return hp.StickPace == 0 ? CommandResult.Fail("hall.stick-idle") : CommandResult.Success;
-            // The clock counts milliseconds of the game day; 9 * 60000 is the earliest moment the
+            // The clock counts milliseconds of the game day; DayStart is the earliest moment the
             // stick may move a figure.
-            if (w.Clock.Time < 9 * 60000) return CommandResult.Fail("hall.before-nine");
+            if (w.Clock.Time < GameClock.DayStart) return CommandResult.Fail("hall.before-nine");
             if (w.Clock.Frozen) return CommandResult.Fail("hall.no-time");
             if (Tutorial.TutorialEngine.HallClicksBlocked(w)) return CommandResult.Fail("hall.tutorial");
             if (!hp.InHall) return CommandResult.Fail("hall.in-room");

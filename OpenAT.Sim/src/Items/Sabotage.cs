@@ -111,7 +111,7 @@ public static class ItemSystems {
             SabotageEngine.ExecuteMorningPranks(w);
         // Time runs in thousandths of an hour here: 540_000 is 9:00 and 1_080_000 is 18:00, so
         // caffeine only wears off in that window.
-        bool work = c.Time >= 540_000 && c.Time < 1_080_000;
+        bool work = c.Time >= Core.GameClock.DayStart && c.Time < Core.GameClock.DayEnd;
         foreach (var p in w.Players) {
             if (p.IsOut) continue;
             if (p.Drunk > 0) p.Drunk--;
@@ -321,7 +321,7 @@ public sealed class ItemsRivalActions : OpenAT.Sim.AI.IRivalActions, OpenAT.Sim.
     {
         if (human.IsOut || !human.HasItem(1) || human.PhonesDown) return false;
         int time = w.Clock.Time;
-        if (time < 540_000 || time >= 1_080_000) return false;
+        if (time < Core.GameClock.DayStart || time >= Core.GameClock.DayEnd) return false;
         var hall = w.Hall; if (hall is not null) { var hp = hall.Players[human.Index];
             if (hp.IsStuck > 0 || hp.RunningToToilet) return false; }
         return true;

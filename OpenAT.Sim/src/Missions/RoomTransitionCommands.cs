@@ -19,7 +19,7 @@ namespace OpenAT.Sim.Missions
             if (Player < 0 || Player >= 4 || w.Players[Player].IsOut) return CommandResult.Fail("bad-player");
             if (w.Clock.State != DayState.Playing) return CommandResult.Fail("not-playing");
             // 540000 is treated as nine o'clock; a time exactly equal to it is still refused.
-            if (w.Clock.Time <= 540000) return CommandResult.Fail("before-nine");
+            if (w.Clock.Time <= GameClock.DayStart) return CommandResult.Fail("before-nine");
             return CommandResult.Success;
         }
 

@@ -54,7 +54,7 @@ namespace OpenAT.Sim.Staff
             GameClock c = w.Clock;
             // Time counts 60000 units per hour, so 540000 is 09:00 and 1080000 is 18:00, excluded.
             return c.State == DayState.Playing && !c.Frozen && !w.CallItADay
-                && c.Time >= 540000 && c.Time < 1080000     // between 09:00 and 18:00
+                && c.Time >= GameClock.DayStart && c.Time < GameClock.DayEnd     // between 09:00 and 18:00
                 && c.Time % IntervalUnits == 0;
         }
 

@@ -25,7 +25,7 @@ namespace OpenAT.Sim.Systems
             // Evening runs in one tick and goes straight on to night; the Evening state is only
             // seen by the evening hooks.
             if (c.State == DayState.Playing && !c.Frozen)
-                if (c.Time >= 1080000 || w.CallItADay)
+                if (c.Time >= GameClock.DayEnd || w.CallItADay)
                 {
                     c.State = DayState.Evening;
                     w.Systems.RunEvening(w);
@@ -34,7 +34,7 @@ namespace OpenAT.Sim.Systems
                 }
 
             // Needs an exact match with 540000, so the clock must land on that value exactly.
-            if (c.State == DayState.Night && c.Time == 540000)
+            if (c.State == DayState.Night && c.Time == GameClock.DayStart)
             {
                 c.State = DayState.Morning;
                 // The morning stays frozen until something starts the working day.
