@@ -285,8 +285,8 @@ public sealed class SmackerVideo
         int mpf = v.FrameRateRaw;
         v.FrameRate = mpf > 0 ? 1000.0 / mpf : mpf < 0 ? 100000.0 / -(double)mpf : 10.0;
 
-        v.AudioTracks = new SmackerAudioTrack[7];
-        for (int i = 0; i < 7; i++)
+        v.AudioTracks = new SmackerAudioTrack[MaxAudioTracks];
+        for (int i = 0; i < MaxAudioTracks; i++)
         {
             uint info = BitConverter.ToUInt32(data, 72 + i * 4);
             v.AudioTracks[i] = new SmackerAudioTrack
@@ -347,7 +347,7 @@ public sealed class SmackerVideo
         ResetPalette();
         CurrentFrame = -1;
         PaletteChanged = false;
-        for (int i = 0; i < 7; i++) _audio[i] = Array.Empty<short>();
+        for (int i = 0; i < MaxAudioTracks; i++) _audio[i] = Array.Empty<short>();
     }
 
     private void ResetPalette()

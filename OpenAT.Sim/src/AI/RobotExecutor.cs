@@ -22,14 +22,14 @@ public static class RobotExecutor
         World w = c.W; Player p = c.P; RobotState r = c.S; int slot = c.Slot; int date = w.Clock.Date;
         // --- Dividend: slot 1 or HighSharePrice sets 25 %, otherwise an occasional random raise.
         if (slot == 1 || c.Has(RobotFeature.HighSharePrice))
-            w.Execute(new SetDividendCommand(p.Index, 25, false));
+            w.Execute(new SetDividendCommand(p.Index, Player.MaxDividend, false));
         else if (c.Rnd.Rand(10) == 0)
         {
             int d = p.Dividend;
             if (c.Rnd.Rand(5) == 0) d++;
             if (c.Rnd.Rand(10) == 0) d++;
             // The random raise adds at most two points and is clamped to 5..25.
-            w.Execute(new SetDividendCommand(p.Index, System.Math.Max(5, System.Math.Min(25, d)), false));
+            w.Execute(new SetDividendCommand(p.Index, System.Math.Max(5, System.Math.Min(Player.MaxDividend, d)), false));
         }
         // --- Credit management
         bool payback = c.Has(RobotFeature.PaybackCredit);

@@ -107,7 +107,7 @@ namespace OpenAT.Sim.Airport
                     bool isFuture = e.IsFuture(date, hour);
                     // Past flights keep the gate they already had; only future ones are reset and
                     // reassigned.
-                    if (isFuture) e.Gate = -1;   // default: no gate
+                    if (isFuture) e.Gate = FlightEntry.GateNone;   // default: no gate
                     bool isLocalDep = e.From == home;
                     int tmp = isLocalDep
                         ? e.StartHour + (e.StartDate - date) * 24
@@ -129,7 +129,7 @@ namespace OpenAT.Sim.Airport
                         }
                         else
                         {
-                            if (isFuture) e.Gate = -1;
+                            if (isFuture) e.Gate = FlightEntry.GateNone;
                             // Setting the counter above NumRented marks the hour as full, so every
                             // later flight in the same hour fails as well.
                             g.Occupancy[tmp] = g.Occupancy[tmp - 1] = (g.NumRented + 1) & 0xFF;
@@ -145,7 +145,7 @@ namespace OpenAT.Sim.Airport
                         }
                         else
                         {
-                            if (isFuture) e.Gate = -1;
+                            if (isFuture) e.Gate = FlightEntry.GateNone;
                             g.Occupancy[tmp] = (g.NumRented + 1) & 0xFF;
                             if (p.Owner == PlayerKind.Local) WarnArrival(w, p, tmp);
                         }

@@ -144,7 +144,7 @@ namespace OpenAT.Sim.Finance
         protected override CommandResult Check(World w, Player p)
         {
             if (ByPhone) return CommandResult.Fail("by-phone");
-            return Dividend >= 0 && Dividend <= 25 ? CommandResult.Success : CommandResult.Fail("bad-dividend");
+            return Dividend >= 0 && Dividend <= Player.MaxDividend ? CommandResult.Success : CommandResult.Fail("bad-dividend");
         }
 
         protected override void Run(World w, Player p) { p.Dividend = Dividend; }

@@ -29,7 +29,7 @@ namespace OpenAT.Sim.Fleet
 
         public static FlightEntry Empty => new FlightEntry
         {
-            Kind = 0, ObjectId = -1, Gate = -1,
+            Kind = 0, ObjectId = -1, Gate = GateNone,
         };
 
         public bool IsEmpty => Kind == 0;
