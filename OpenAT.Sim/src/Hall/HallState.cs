@@ -179,7 +179,7 @@ namespace OpenAT.Sim.Hall
         private static Pt Step(Pt t, int dir) => new Pt(t.X + DX[dir], t.Y + DY[dir]);
 
         /// <summary>The plate code of a tile; 0 outside the grid.</summary>
-        public int P(int x, int y)
+        public int PlateAt(int x, int y)
         {
             int i = y + ((x + Plate.SpareColumns) << 4);
             return y >= 0 && y < Plate.Rows && i >= 0 && i < Plates.Length ? Plates[i] : 0;

@@ -103,7 +103,7 @@ namespace OpenAT.Sim.Hall
             int phase = 0;
             // The bits of the other figure's tile pick where to stand: 128 above (phase 0), 32
             // below (phase 2), 16 to the left (phase 3), 64 to the right (phase 1).
-            int plate = state.P(otherTile.X, otherTile.Y);
+            int plate = state.PlateAt(otherTile.X, otherTile.Y);
             // Later matches overwrite earlier ones, so a left or right stand tile wins over above
             // or below.
             if ((plate & 128) != 0) { standTile = new Pt(otherTile.X, otherTile.Y - 1); phase = 0; }
@@ -114,14 +114,14 @@ namespace OpenAT.Sim.Hall
                 {
                     // If the neighbouring tile carries the same bit, the walker stands one tile
                     // further out.
-                    standTile = (state.P(otherTile.X - 1, otherTile.Y) & 16) != 0
+                    standTile = (state.PlateAt(otherTile.X - 1, otherTile.Y) & 16) != 0
                         ? new Pt(otherTile.X - 2, otherTile.Y) : new Pt(otherTile.X - 1, otherTile.Y);
                     phase = 3;
                 }
             }
             else if ((plate & 64) != 0)
             {
-                standTile = (state.P(otherTile.X + 1, otherTile.Y) & 64) != 0
+                standTile = (state.PlateAt(otherTile.X + 1, otherTile.Y) & 64) != 0
                     ? new Pt(otherTile.X + 2, otherTile.Y) : new Pt(otherTile.X + 1, otherTile.Y);
                 phase = 1;
             }

@@ -792,7 +792,7 @@ namespace OpenAT.Sim.Items
             // (20, 3).
             int tileX = per.Position.X / 44;
             int tileY = (per.Position.Y - 5000) / 22;
-            int code = h.P(tileX, tileY);
+            int code = h.PlateAt(tileX, tileY);
             // Phase is the facing side. Bits 7..4 of the tile code allow placement toward that
             // side, and the target moves one tile.
             switch (per.Phase)

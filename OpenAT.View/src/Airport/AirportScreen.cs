@@ -1246,7 +1246,7 @@ namespace OpenAT.View.Airport
             int dir = p.LookDir;
             // a player does not run on this spot
             bool runStop = p.Position.Y / 22 + 5 == 13
-                && (_h.P(p.Position.X / 44, p.Position.Y / 22 + 5) & 240) == 80;
+                && (_h.PlateAt(p.Position.X / 44, p.Position.Y / 22 + 5) & 240) == 80;
             bool run = k.IsPlayer ? p.Running && !runStop : p.Running;
 
             if (dir == 4)
