@@ -3,7 +3,7 @@ using OpenAT.View.Rooms.Framework;
 
 namespace OpenAT.View.Rooms.Counters
 {
-    [DialogScript(24)]
+    [DialogScript(Talkers.Fracht)]
     public sealed class FreightDialog : DialogTree
     {
         /// <summary>

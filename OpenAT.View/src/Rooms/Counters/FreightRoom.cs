@@ -38,7 +38,7 @@ namespace OpenAT.View.Rooms.Counters
         protected override string Background => "FRACHT";
         protected override OfferBoard Board => OfferBoard.FreightOffice;
         protected override bool FreightBoard => true;
-        protected override int DefaultDialogPartner => 24;
+        protected override int DefaultDialogPartner => Talkers.Fracht;
 
         private static Vector2Int V(int x, int y) => new Vector2Int(x, y);
 
@@ -64,7 +64,7 @@ namespace OpenAT.View.Rooms.Counters
             // The tab sits 30 pixels right of the crate's centre, offset like the card text, and
             // is 14 wide and 12 high.
             return new RectInt(p.x + TextOff[slot].x + tex.width / 2 + 30,
-                p.y + TextOff[slot].y + 1, 14, ClickGlue);
+                p.y + TextOff[slot].y + 1, 14, 12);
         }
 
         protected override void OnCreate()
@@ -109,7 +109,7 @@ namespace OpenAT.View.Rooms.Counters
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) =>
-            talker == 24 ? _master : null;
+            talker == Talkers.Fracht ? _master : null;
 
         private void DropTaken()
         {
@@ -155,7 +155,7 @@ namespace OpenAT.View.Rooms.Counters
             if (PanelBlocksHotspots()) return;
             Hot(465, 0, 639, 309, ClickMaster, 0, CursorLook.Hot);
             Exit(620, 0, 639, 439);
-            Exit(CanvasHeight, 357, 639, 430);
+            Exit(440, 357, 639, 430);
             CardHotspots();
             TabHotspots();
             if (GlueThere) Hot(567, 386, 630, 429, ClickGlue, 0, CursorLook.Hot);
@@ -165,7 +165,7 @@ namespace OpenAT.View.Rooms.Counters
         {
             if (id == ClickMaster)
             {
-                StartDialog(24, DialogMedium.Air, 1000);
+                StartDialog(Talkers.Fracht, DialogMedium.Air, 1000);
                 return;
             }
             if (id == ClickGlue)
@@ -174,7 +174,7 @@ namespace OpenAT.View.Rooms.Counters
                 // In glue state 0 the master only talks instead of handing the bottle over.
                 if (s.World.Items.GlueState == 0)
                 {
-                    StartDialog(24, DialogMedium.Air, 1010);
+                    StartDialog(Talkers.Fracht, DialogMedium.Air, 1010);
                     return;
                 }
                 s.World.Execute(new PickUpItemCommand(s.Local.Index, ItemId.Glue));
@@ -209,9 +209,9 @@ namespace OpenAT.View.Rooms.Counters
                     var p = Pos[i];
                     // Fall distance grows with the square of the flight progress: at 0.5 the crate
                     // is 150 pixels down, at 1.0 it is 600.
-                    float s4 = Fly[i] >= 0 ? Fly[i] * Fly[i] * 600f : 0f;
-                    int y = p.y + (int)s4;
-                    if (s4 <= 0)
+                    float fall = Fly[i] >= 0 ? Fly[i] * Fly[i] * 600f : 0f;
+                    int y = p.y + (int)fall;
+                    if (fall <= 0)
                     {
                         // The rope is tiled upwards from the crate until it leaves the screen.
                         var seil = Assets.Texture(Lib, "SEIL0" + (i / 2 + 1));

@@ -154,14 +154,14 @@ public abstract class OrderCounterRoom : RoomScreen {
     // the planes the plan can be tried on: those able to fly the offer, the ones on the ground in the
     // origin city first, then the rest in the picker's own order
     List<P> Eligible() {
-        var able = Planes().FindAll(CanFly);
-        if (_tryOffer == null) return able;
+        var flyable = Planes().FindAll(CanFly);
+        if (_tryOffer == null) return flyable;
         int from = _tryOffer.From;
         // Only planes on the ground in the offer's origin city move up front. Both lists keep the
         // Planes() order.
-        var near = able.FindAll(p => PlaneLocation.IsOnGround(p.Location) && p.Location == from);
-        able.RemoveAll(p => near.Contains(p));
-        near.AddRange(able);
+        var near = flyable.FindAll(p => PlaneLocation.IsOnGround(p.Location) && p.Location == from);
+        flyable.RemoveAll(p => near.Contains(p));
+        near.AddRange(flyable);
         return near;
     }
     // the plane list replacing the schedule; _pickScroll keeps the plane on show on screen
@@ -178,7 +178,7 @@ public abstract class OrderCounterRoom : RoomScreen {
     /// <summary>
     /// Only rows of full pages count. Callers still check the row against the list length.
     /// </summary>
-    int PickRowAt(Vector2Int l) { var d = l - new Vector2Int(21, 22); if (d.x < 0 || d.x >= PickRows * 0 + 172 || d.y < 0 || d.y >= PickRows * PickRowH) return -1; return d.y / PickRowH; }
+    int PickRowAt(Vector2Int l) { var d = l - new Vector2Int(21, 22); if (d.x < 0 || d.x >= 172 || d.y < 0 || d.y >= PickRows * PickRowH) return -1; return d.y / PickRowH; }
     bool PickerInput(InputState input, Vector2Int l) {
         if (!_picking) return false;
         var eligible = Eligible();
@@ -215,32 +215,32 @@ public abstract class OrderCounterRoom : RoomScreen {
     // up to PickRows rows; a row is the plane's name and capacity, then where it is and its condition;
     // a red name is not crew-complete
     void DrawPicker(Screen2D s, Vector2Int client, Vector2Int cm) {
-        var F = PanelFonts; var eligible = Eligible();
+        var fonts = PanelFonts; var eligible = Eligible();
         int rowH = PickRowH, rows = PickRows;
         // Clamps after the list may have shrunk since the last scroll. The Max keeps it at 0 on
         // short lists.
         _pickScroll = Math.Max(0, Math.Min(_pickScroll, eligible.Count - rows));
-        if (eligible.Count == 0) { F.Red.DrawBlock(s, new RectInt(client.x + 2, client.y + 4, 168, 60),
+        if (eligible.Count == 0) { fonts.Red.DrawBlock(s, new RectInt(client.x + 2, client.y + 4, 168, 60),
             PlannerTexts.Get("pick.none"), Color.white, TextAlign.Left, false); return; }
         // Index of the hovered row in client coordinates. A negative y or a pointer outside 172 px
         // gives -1.
-        int pi = cm.x >= 0 && cm.x < 172 && cm.y >= 0 ? cm.y / rowH : -1;
+        int hoverRow = cm.x >= 0 && cm.x < 172 && cm.y >= 0 ? cm.y / rowH : -1;
         bool fine = PanelFine;
         for (int i = 0; i < rows && _pickScroll + i < eligible.Count; i++) {
             var pl = eligible[_pickScroll + i]; int y = client.y + i * rowH;
-            if (i == pi) s.FillRect(new RectInt(client.x, y, 172, rowH), Highlight);
+            if (i == hoverRow) s.FillRect(new RectInt(client.x, y, 172, rowH), Highlight);
             bool ground = PlaneLocation.IsOnGround(pl.Location) && pl.Location == _tryOffer?.From;
-            var nameF = PlaneRed(pl) ? F.Red : F.Black;
+            var nameFont = PlaneRed(pl) ? fonts.Red : fonts.Black;
             // Freight shows tons from Seats / 10. Passengers show both cabin classes together.
             string right = _tryOffer != null && _tryOffer.Freight
-                ? UiKit.Unit(11, pl.Seats / 10) : (pl.MaxPassengers + pl.MaxPassengersFC).ToString();
-            int rw = nameF.Measure(right);
-            nameF.Draw(s, client.x, y + 1, ClipF(nameF, pl.Name, 165 - rw), TextAlign.Left);
-            nameF.Draw(s, client.x + 168, y + 1, right, TextAlign.Right);
-            var F2 = ground ? F.Black : F.Grey;
-            string rcond = UiKit.Unit(7, pl.Condition);
-            F2.Draw(s, client.x, y + (fine ? 9 : 11), ClipF(F2, WhereText(pl), 160 - F2.Measure(rcond)), TextAlign.Left);
-            F2.Draw(s, client.x + 168, y + (fine ? 9 : 11), rcond, TextAlign.Right);
+                ? UiKit.Unit(UiKit.UnitT, pl.Seats / 10) : (pl.MaxPassengers + pl.MaxPassengersFC).ToString();
+            int rw = nameFont.Measure(right);
+            nameFont.Draw(s, client.x, y + 1, ClipF(nameFont, pl.Name, 165 - rw), TextAlign.Left);
+            nameFont.Draw(s, client.x + 168, y + 1, right, TextAlign.Right);
+            var whereFont = ground ? fonts.Black : fonts.Grey;
+            string condition = UiKit.Unit(UiKit.UnitPercent, pl.Condition);
+            whereFont.Draw(s, client.x, y + (fine ? 9 : 11), ClipF(whereFont, WhereText(pl), 160 - whereFont.Measure(condition)), TextAlign.Left);
+            whereFont.Draw(s, client.x + 168, y + (fine ? 9 : 11), condition, TextAlign.Right);
         }
     }
     /// <summary>
@@ -269,7 +269,7 @@ public abstract class OrderCounterRoom : RoomScreen {
         // Turning the enhancements off closes an open panel on the next update.
         if (!Enhanced) _panelOpen = false;
         PaneOriginX = _panelOpen && PanelExpanded
-            ? Math.Max(0, (App.Screen.Width - CanvasWidth - 3 - DockColW) / 2) : (int?)null;
+            ? Math.Max(0, (App.Screen.Width - CanvasWidth - 3 - DockColW) / 2) : null;
     }
     int CardH { get { return PanelExpanded ? 218 : 170; } }
     /// <summary>
@@ -445,14 +445,14 @@ public abstract class OrderCounterRoom : RoomScreen {
         s.SmoothArt = PanelFine;
         s.Draw(Assets.Texture("room/globe_b.gli", "WINDOW"), c.x, c.y);
         var plan = P.Planes.Find(_panelPlane);
-        var F = PanelFonts;
-        if (_picking) F.Title.Draw(s, c.x + 41, c.y + 7, ClipF(F.Title, PlannerTexts.Get("pick"), 104), TextAlign.Left);
+        var fonts = PanelFonts;
+        if (_picking) fonts.Title.Draw(s, c.x + 41, c.y + 7, ClipF(fonts.Title, PlannerTexts.Get("pick"), 104), TextAlign.Left);
         else {
             if (TitleName(mouse)) s.FillRect(new RectInt(c.x + 39, c.y + 4, 108, 14), Highlight);
-            F.Title.Draw(s, c.x + 41, c.y + 7, ClipF(F.Title, plan?.Name ?? PlannerTexts.Get("noplanes"), 104), TextAlign.Left);
+            fonts.Title.Draw(s, c.x + 41, c.y + 7, ClipF(fonts.Title, plan?.Name ?? PlannerTexts.Get("noplanes"), 104), TextAlign.Left);
             foreach (var (x, t) in new[] { (150, "<"), (161, ">") }) {
                 if (InL(mouse, x, 4, x + 10, 18)) s.FillRect(new RectInt(c.x + x, c.y + 4, 11, 14), Highlight);
-                F.Title.Draw(s, c.x + x + 5, c.y + 5, t, TextAlign.Center);
+                fonts.Title.Draw(s, c.x + x + 5, c.y + 5, t, TextAlign.Center);
             }
         }
         if (InL(mouse, 173, 3, 191, 19)) s.Draw(Assets.Texture("room/globe_b.gli", held ? "CLOSE2" : "CLOSE1"), c.x + 174, c.y);
@@ -465,24 +465,24 @@ public abstract class OrderCounterRoom : RoomScreen {
             s.PopClip();
             // Rounds up, with at least one page on an empty list.
             int pages = Math.Max(1, (Eligible().Count + PickRows - 1) / PickRows);
-            F.Title.Draw(s, c.x + 104, c.y + 195, _pickScroll / PickRows + 1 + "/" + pages, TextAlign.Center);
+            fonts.Title.Draw(s, c.x + 104, c.y + 195, _pickScroll / PickRows + 1 + "/" + pages, TextAlign.Center);
         } else if (plan != null) {
-            var gw0 = TrialWorld ?? W;
+            var shownWorld = TrialWorld ?? W;
             // The trial's flights are only in the sandbox clone, and the real plane is the
             // fallback when there is no sandbox.
-            var shown = gw0.Players[P.Index].Planes.Find(plan.Id) ?? plan;   // the trial's flights land in the sandbox's clone
+            var shown = shownWorld.Players[P.Index].Planes.Find(plan.Id) ?? plan;   // the trial's flights land in the sandbox's clone
             var ghostCell = mouse - new Vector2Int(21, 22);
             // The grid spans 144 px across (24 h × 6) and 133 px down (7 days × 19).
             int hoverRow = ghostCell.x >= 24 && ghostCell.x < 24 + 144 && ghostCell.y >= 17 && ghostCell.y < 17 + 133
                 ? (ghostCell.y - 17) / 19 : -1;
             s.PushClip(new RectInt(grid.x - 2, grid.y - 2, 176, 172));
-            WeekGrid.DrawBackground(s, Assets, App.Ui.Kit, gw0, grid, hoverRow, true);
+            WeekGrid.DrawBackground(s, Assets, App.Ui.Kit, shownWorld, grid, hoverRow, true);
             DrawOfferWindow(s, grid);
-            WeekGrid.DrawEntries(s, Assets, App.Ui.Kit, gw0, shown.Plan.Entries, grid, true, PanelCodes);
-            DrawTrialOverlay(s, gw0, shown, grid, ghostCell);
+            WeekGrid.DrawEntries(s, Assets, App.Ui.Kit, shownWorld, shown.Plan.Entries, grid, true, PanelCodes);
+            DrawTrialOverlay(s, shownWorld, shown, grid, ghostCell);
             s.PopClip();
             // The position counts in Planes(), not in the eligible list that the steps walk.
-            F.Title.Draw(s, c.x + 104, c.y + 195, (Planes().FindIndex(p => p.Id == plan.Id) + 1) + "/" + Planes().Count, TextAlign.Center);
+            fonts.Title.Draw(s, c.x + 104, c.y + 195, (Planes().FindIndex(p => p.Id == plan.Id) + 1) + "/" + Planes().Count, TextAlign.Center);
         }
         s.SmoothArt = false;
         DrawPanelCard(s, plan);
@@ -516,10 +516,10 @@ public abstract class OrderCounterRoom : RoomScreen {
             y += (font ?? f).DrawBlock(s, new RectInt(c.x + 5, y, c.width - 10, 60), t ?? "", Color.white, TextAlign.Left, false) + 1;
         }
         if (_tryOffer != null) {     // route, then amount, last day and premium
-            var og = W.City(_tryOffer.From); var dg = W.City(_tryOffer.To);
-            Line(Clip(f, (og?.Name ?? "?") + " - " + (dg?.Name ?? "?"), c.width - 10));
+            var fromCity = W.City(_tryOffer.From); var toCity = W.City(_tryOffer.To);
+            Line(Clip(f, (fromCity?.Name ?? "?") + " - " + (toCity?.Name ?? "?"), c.width - 10));
             // The trailing colon of the label is dropped before it is used after the amount.
-            string persons = _tryOffer.Freight ? UiKit.Unit(11, _tryOffer.Amount) : _tryOffer.Amount + " " + Std("Auft", 1000).TrimEnd(':');
+            string persons = _tryOffer.Freight ? UiKit.Unit(UiKit.UnitT, _tryOffer.Amount) : _tryOffer.Amount + " " + Std("Auft", 1000).TrimEnd(':');
             string until = _tryOffer.Date == _tryOffer.LastDate ? Day(_tryOffer.LastDate) : Std("Schd", 3009) + " " + Day(_tryOffer.LastDate);
             Line(persons + ", " + until + ", " + UiKit.Money(_tryOffer.Premium));
         }
@@ -553,7 +553,7 @@ public abstract class OrderCounterRoom : RoomScreen {
     long _stamp;               // the world state _result was computed for
     static readonly Color32 Paper = new Color32(236, 228, 204, 255), PaperDark = new Color32(206, 196, 166, 255),
         Ink = new Color32(40, 40, 40, 255), Highlight = new Color32(32, 160, 255, 60),
-        TrialFrame = new Color32(255, 255, 255, 255), TrialFrame2 = new Color32(220, 40, 160, 255),
+        TrialFrame = new Color32(255, 255, 255, 255), TrialFrameOuter = new Color32(220, 40, 160, 255),
         ShiftFrame = new Color32(255, 150, 0, 255),       // moved flights
         Ghost = new Color32(255, 255, 255, 110);
     bool _hoverOn; int _hoverPlane; float _hoverSince; int _hoverKey = -1;
@@ -681,8 +681,8 @@ public abstract class OrderCounterRoom : RoomScreen {
             return true;
         }
         // taking one up: only a leg of this trial on this plane, under the clicked hour
-        if (TrialWorld?.Players[P.Index].Planes.Find(pl.Id) == null || !Cell(l, out int starth, out int cellhour)) return true;
-        int abs = (W.Clock.Date + starth) * 24 + cellhour;
+        if (TrialWorld?.Players[P.Index].Planes.Find(pl.Id) == null || !Cell(l, out int dayRow, out int hour)) return true;
+        int abs = (W.Clock.Date + dayRow) * 24 + hour;
         // Result legs pair with trial legs by index, so removing index i takes up that leg.
         for (int i = 0; i < _result.Legs.Count && i < _trial.Legs.Count; i++) {
             var r = _result.Legs[i];
@@ -754,8 +754,8 @@ public abstract class OrderCounterRoom : RoomScreen {
         var kit = App.Ui.Kit;
         var e = _hoverEntry;
         var gw = TrialWorld ?? W;
-        var cp0 = gw.Players[P.Index];
-        var lines = OpenAT.View.Rooms.Planner.FlightCard.Lines(gw, Assets, kit, cp0, cp0.Planes.Find(_hoverPlane), e);
+        var trialPlayer = gw.Players[P.Index];
+        var lines = OpenAT.View.Rooms.Planner.FlightCard.Lines(gw, Assets, kit, trialPlayer, trialPlayer.Planes.Find(_hoverPlane), e);
         bool ours = TrialWorld != null && !_applied;
         bool isTrial = ours && e.Kind == TrialKind && e.ObjectId == _result.ObjectId;
         var plan = P.Planes.Find(_hoverPlane);
@@ -783,19 +783,19 @@ public abstract class OrderCounterRoom : RoomScreen {
         s.FrameRect(new RectInt(r.x - 2, r.y - 2, r.width + 4, r.height + 3), b);
     }
     // the trial's flight outlined, moved flights framed, and the carried throw as a ghost bar under the pointer
-    void DrawTrialOverlay(Screen2D s, World gw, P gpl, Vector2Int client, Vector2Int cm) {
+    void DrawTrialOverlay(Screen2D s, World gw, P trialPlane, Vector2Int client, Vector2Int cm) {
         if (_trial == null) return;
         if (TrialWorld != null && !_applied) {
-            var gp = P.Planes.Find(gpl.Id);
-            foreach (var e in gpl.Plan.Entries) {
+            var realPlane = P.Planes.Find(trialPlane.Id);
+            foreach (var e in trialPlane.Plan.Entries) {
                 if (e.Kind == 0) continue;
                 if (e.Kind == TrialKind && e.ObjectId == _result.ObjectId)          // the try's own flight
-                    WeekGrid.Segments(gw, e, client, r => Outline(s, r, TrialFrame, TrialFrame2));
-                else if (e.Kind != 3 && gp != null) {
+                    WeekGrid.Segments(gw, e, client, r => Outline(s, r, TrialFrame, TrialFrameOuter));
+                else if (e.Kind != 3 && realPlane != null) {
                     // A flight is framed as moved when the real plan has its object but never at
                     // this start hour.
                     bool same = false, others = false;   // a ferry never draws the orange frame
-                    foreach (var n in gp.Plan.Entries)
+                    foreach (var n in realPlane.Plan.Entries)
                         if (n.Kind == e.Kind && n.ObjectId == e.ObjectId) { others = true; same |= n.StartAbs == e.StartAbs; }
                     if (others && !same) WeekGrid.Segments(gw, e, client, r => s.FrameRect(r, ShiftFrame));
                 }
@@ -813,7 +813,7 @@ public abstract class OrderCounterRoom : RoomScreen {
         WeekGrid.DrawBar(s, Assets, App.Ui.Kit, x, y, TrialKind, cells, CityOf(_tryOffer.From), CityOf(_tryOffer.To), 0, false, 0, int.MaxValue, PanelCodes);
         // Drawn after the bar, the translucent white marks it as not placed yet.
         s.FillRect(new RectInt(x, y, cells * 6, 19), Ghost);
-        Outline(s, new RectInt(x, y, cells * 6, 19), TrialFrame, TrialFrame2);
+        Outline(s, new RectInt(x, y, cells * 6, 19), TrialFrame, TrialFrameOuter);
     }
     // the review block: the message, each leg's verdict and side effects, the tons, the gate warnings and the hint
     void DrawTrialLines(System.Action<string, BitmapFont> line) {
@@ -833,7 +833,7 @@ public abstract class OrderCounterRoom : RoomScreen {
                 string when = DayHour(rs.StartAbs) + "-" + (rs.LandAbs % 24).ToString("00") + ":00";
                 // a leg moved from the hour it was dropped on says so
                 if (rs.StartAbs != rs.Leg.RequestedAbs) when += " " + PlannerTexts.Get("try.wanted", DayHour(rs.Leg.RequestedAbs));
-                line(plane + ": " + when + (TrialKind == 4 ? ", " + UiKit.Unit(11, rs.Tons) : ""), kit.SmallBlack);
+                line(plane + ": " + when + (TrialKind == 4 ? ", " + UiKit.Unit(UiKit.UnitT, rs.Tons) : ""), kit.SmallBlack);
                 var adds = new List<string>();
                 if (rs.FerriesAdded > 0) adds.Add(PlannerTexts.Get("res.ferry", rs.FerriesAdded));
                 if (rs.FerriesRemoved > 0) adds.Add(PlannerTexts.Get("res.ferrygone", rs.FerriesRemoved));
@@ -969,12 +969,12 @@ public abstract class OrderCounterRoom : RoomScreen {
     // the codes, then the two city names, all centred on the card
     protected void DrawCardText(Screen2D s, int x, int y, int w, int from, int to) {
         var f = App.Ui.Kit.SmallBlack;
-        var og = W.City(from); var dg = W.City(to);
+        var fromCity = W.City(from); var toCity = W.City(to);
         int cx = x + w / 2;
-        f.Draw(s, cx, y + 14, (og?.ShortCode ?? "?") + "-" + (dg?.ShortCode ?? "?"), TextAlign.Center);
-        f.Draw(s, cx, y + 31, Clip(f, Short(og?.Name), w - 4), TextAlign.Center);
+        f.Draw(s, cx, y + 14, (fromCity?.ShortCode ?? "?") + "-" + (toCity?.ShortCode ?? "?"), TextAlign.Center);
+        f.Draw(s, cx, y + 31, Clip(f, Short(fromCity?.Name), w - 4), TextAlign.Center);
         f.Draw(s, cx, y + 41, "-", TextAlign.Center);
-        f.Draw(s, cx, y + 52, Clip(f, Short(dg?.Name), w - 4), TextAlign.Center);
+        f.Draw(s, cx, y + 52, Clip(f, Short(toCity?.Name), w - 4), TextAlign.Center);
     }
     protected static string Clip(BitmapFont f, string t, int w) { if (t == null) return ""; while (t.Length > 1 && f.Measure(t) > w) t = t.Substring(0, t.Length - 1); return t; }
     protected void DrawCard(Screen2D s, int slot, int from, int to, Vector2Int target = default) {
@@ -999,37 +999,35 @@ public abstract class OrderCounterRoom : RoomScreen {
         var f = App.Ui.Kit.SmallBlack;
         int lx = x + 28, rx = x + 222;
         int ly = y + 12;
-        string Std(string g, int id) => Assets.StdText.Get(g, id) ?? "";
         void Row(string label, string value) { f.Draw(s, lx, ly, label, TextAlign.Left); f.Draw(s, rx, ly, value, TextAlign.Right); ly += 12; }
-        string wd(int t) => Std("Schd", 3010 + PlannerRoom.Weekday(W, t));
-        var og = W.City(from); var dg = W.City(to);
+        var fromCity = W.City(from); var toCity = W.City(to);
         if (!freight) {
             int cx = x + 32, cy = y + 20;
             void Line(int dy, string label, string value) { f.Draw(s, cx, cy + dy, label, TextAlign.Left); f.Draw(s, cx + 85, cy + dy, value, TextAlign.Left); }
             f.Draw(s, cx, y + 3, Std("Auft", 900), TextAlign.Left);
-            string route = og?.Name + " - " + dg?.Name;
+            string route = fromCity?.Name + " - " + toCity?.Name;
             // The long route falls back step by step to codes until it fits in 170 px.
-            if (f.Measure(route) > 170) route = og?.Name + " - " + dg?.ShortCode;
-            if (f.Measure(route) > 170) route = og?.ShortCode + " - " + dg?.ShortCode;
+            if (f.Measure(route) > 170) route = fromCity?.Name + " - " + toCity?.ShortCode;
+            if (f.Measure(route) > 170) route = fromCity?.ShortCode + " - " + toCity?.ShortCode;
             f.Draw(s, cx, cy, route, TextAlign.Left);
             // Today is checked before the day range.
-            string when = W.Clock.Date == last ? Std("Auft", 2002) : date == last ? wd(date) : Std("Schd", 3009) + " " + wd(last);
+            string when = W.Clock.Date == last ? Std("Auft", 2002) : date == last ? Day(date) : Std("Schd", 3009) + " " + Day(last);
             Line(22, Std("Auft", 1003), when);
-            Line(44, Std("Auft", 1007), UiKit.Unit(0, W.Distance(from, to) / 1000));
+            Line(44, Std("Auft", 1007), UiKit.Unit(UiKit.UnitKm, W.Distance(from, to) / 1000));
             Line(55, Std("Auft", 1000), persons.ToString());
             Line(66, Std("Auft", 1002), UiKit.Money(penalty));
             Line(88, Std("Auft", 1001), UiKit.Money(premium));
-            DrawRouteOnMap(s, x, y, og, dg);     // the red route between the two cities
+            DrawRouteOnMap(s, x, y, fromCity, toCity);     // the red route between the two cities
             return;
         }
         f.Draw(s, lx, ly, Std("Auft", freight ? 902 : 900), TextAlign.Left); ly += 14;
-        f.Draw(s, lx, ly, Clip(f, og?.Name, 190), TextAlign.Left); ly += 11;
-        f.Draw(s, lx, ly, Clip(f, "- " + dg?.Name, 190), TextAlign.Left); ly += 16;
-        if (freight) Row(Std("Auft", 1008), UiKit.Unit(11, tons)); else Row(Std("Auft", 1000), persons.ToString());
+        f.Draw(s, lx, ly, Clip(f, fromCity?.Name, 190), TextAlign.Left); ly += 11;
+        f.Draw(s, lx, ly, Clip(f, "- " + toCity?.Name, 190), TextAlign.Left); ly += 16;
+        if (freight) Row(Std("Auft", 1008), UiKit.Unit(UiKit.UnitT, tons)); else Row(Std("Auft", 1000), persons.ToString());
         Row(Std("Auft", 1003), DateRange(date, last));
         Row(Std("Auft", 1001), UiKit.Money(premium));
         Row(Std("Auft", 1002), UiKit.Money(penalty));
-        Row(Std("Auft", 1007), UiKit.Unit(0, W.Distance(from, to) / 1000));
+        Row(Std("Auft", 1007), UiKit.Unit(UiKit.UnitKm, W.Distance(from, to) / 1000));
         int i = 0, px = lx, py = ly + 4;
         foreach (var pl in P.Planes.Items) {
             if (W.Distance(from, to) > pl.Range * 1000 || W.FlightHours(from, to, pl.Speed) >= 24) continue;
@@ -1041,14 +1039,13 @@ public abstract class OrderCounterRoom : RoomScreen {
             px += 20;
         }
         if (i == 0) s.Draw(Assets.Texture("gli/tipau.gli", "PL_SW00"), px, py);   // no plane can fly it
-        DrawRouteOnMap(s, x, y, og, dg);
+        DrawRouteOnMap(s, x, y, fromCity, toCity);
     }
     void DrawRouteOnMap(Screen2D s, int x, int y, City a, City b) {
         // Maps globe coordinates into the tip's map inset.
         Vector2 M(City c) => new Vector2(x + 42 + (c.GlobeX + 170) * 178f / 345f, y + 188 + c.GlobeY * 0.62f);
         if (a != null && b != null) {
-            // The red level is TabId, which is 200.
-            var fg = new Color32(TabId, 0, 0, 255);
+            var fg = new Color32(200, 0, 0, 255);
             Vector2 p = M(a), q = M(b);
             // One pixel per step of length, so the line has no gaps.
             int steps = Mathf.Max(1, Mathf.CeilToInt((q - p).magnitude));

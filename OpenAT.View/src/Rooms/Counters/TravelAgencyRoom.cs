@@ -74,7 +74,7 @@ namespace OpenAT.View.Rooms.Counters
             // A player who already holds the spider sees no jar or spider on this visit.
             if (HasSpider) return;
             _spider = new SmackerPerson(Assets, App.Audio);
-            _spider.Clip(0, "BLASEW.smk", 380, 320, Mood.Idle, "A9:0 A1:1 A2:2", 3, 3, ClickSpider, 60, true);
+            _spider.Clip(0, "BLASEW.smk", 380, 320, Mood.Idle, "A9:0 A1:1 A2:2", 3, 3, 20, 60, true);
             _spider.Clip(1, "Spider.smk", 380, 320, Mood.Idle, "A1:2", 1, 1, 0, 0, true)
                 .OnFrame = f => { if (f == 11 && _snake != null) { _snakeStrikes = true; _snake.Decision = 2; } };
             _spider.Clip(2, "BLASEW.smk", 380, 320, Mood.Idle, "A9:0 A2:1 A1:2", 9, 9, 198, 198, true);

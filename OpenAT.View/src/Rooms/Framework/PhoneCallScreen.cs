@@ -105,7 +105,7 @@ namespace OpenAT.View.Rooms.Framework
             int leftX = CanvasX + Mathf.RoundToInt(_x);
             // When the talker is unknown, 160 is used as the offset of the room drawn in the
             // slice.
-            int balk = Talkers.Get(_talker)?.HandyOffset ?? 160; // native handy offset
+            int handyOffset = Talkers.Get(_talker)?.HandyOffset ?? 160; // native handy offset
             var clipFrame = App.Ui.Kit.WhiteTrans("gli/glstd.gli", "DIALOG");
             // 9 strips of 52 px, each one 13 px further left than the one above
             for (int k = 0; k < 9; k++)
@@ -121,7 +121,7 @@ namespace OpenAT.View.Rooms.Framework
                 if (x1 <= x0) continue;
                 s.PushClip(new RectInt(x0, Mathf.Max(0, t), x1 - x0, Mathf.Min(440, t + 52) - Mathf.Max(0, t)));
                 // The whole room canvas is redrawn once per strip; only the clip differs.
-                _pane.PaneOriginX = leftX - balk;
+                _pane.PaneOriginX = leftX - handyOffset;
                 _pane.DrawCanvas(s, false);
                 s.PopClip();
                 // The frame for each strip is drawn 6px left of the strip, clipped to the scene

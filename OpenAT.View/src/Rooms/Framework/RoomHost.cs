@@ -117,7 +117,7 @@ namespace OpenAT.View.Rooms.Framework
             // The globe detour needs room 6 to be registered, not yet queued and room on the queue
             // for both; otherwise the office is entered as usual and WalkToGlobe stays set.
             if (WalkToGlobe && session != null && room == RoomIds.OfficeOf(session.World.LocalPlayer)
-                && RoomRegistry.Has(6) && !_stack.Contains(6) && _stack.Count + 1 < MaxDepth)
+                && RoomRegistry.Has(RoomIds.Globe) && !_stack.Contains(RoomIds.Globe) && _stack.Count + 1 < MaxDepth)
             {
                 WalkToGlobe = false;
                 // The office id is queued without creating its screen, so leaving the globe
@@ -126,8 +126,8 @@ namespace OpenAT.View.Rooms.Framework
                 Current = null;
                 _stack.Add(room);
                 // The checks above leave room 6 free and a place for it on the queue, so the
-                // recursive Enter(6) opens the globe.
-                return Enter(6);
+                // recursive Enter(RoomIds.Globe) opens the globe.
+                return Enter(RoomIds.Globe);
             }
 
             var screen = RoomRegistry.Create(room);

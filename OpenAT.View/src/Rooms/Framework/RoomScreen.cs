@@ -341,7 +341,7 @@ public abstract class RoomScreen : GameScreen, IStatusBarHost, IDialogStage
         // Tab opens the request menu on its end-of-day item.
         if (input.Tab && RoomHotkeys.GlobalKeysAllowed(App, session.World, IsDialogOpen))
         {
-            Menus.Open(RequestMenu.Create(1, null,
+            Menus.Open(RequestMenu.Create(RequestMenu.CallItADay, null,
                 () => GameFlow.CallItADay(App), null),
                 new Vector2Int(320, 220), 0.17f, false);
             return true;

@@ -54,7 +54,7 @@ namespace OpenAT.View.Rooms.Planner
                 list.Add((PlannerTexts.Get("money.inout", UiKit.Money(income), UiKit.Money(cost)), kit.SmallBlack));
                 // The loss or profit line shows the absolute amount, with the sign given by the
                 // label and the red font.
-                long net = income - cost; list.Add((PlannerTexts.Get(net < 0 ? "money.loss" : "money.profit", UiKit.Money(System.Math.Abs(net))), net < 0 ? (IFont)kit.SmallRed : kit.SmallBlack));
+                long net = income - cost; list.Add((PlannerTexts.Get(net < 0 ? "money.loss" : "money.profit", UiKit.Money(System.Math.Abs(net))), net < 0 ? kit.SmallRed : kit.SmallBlack));
             }
             return list;
         }

@@ -28,7 +28,7 @@ namespace OpenAT.View.Rooms.Planner
         /// The Filofax chrome, the corner and the tabs always come from this shared kit, whichever
         /// player is local.
         /// </summary>
-        private const string Kit0 = "room/globe_a.gli";
+        private const string SharedLib = "room/globe_a.gli";
         protected override string Background => "GLOBE";
         protected override bool IsLaptop => false;
         protected override Vector2Int GlobeOrigin => new Vector2Int(141, 16);
@@ -55,7 +55,7 @@ namespace OpenAT.View.Rooms.Planner
             // block keeps its tabs and is only made visible.
             if (TutorialView.InitialFilofax(out int left, out int right)) { State.FilofaxVisible = true; if (fresh) { block.Left.Type = left; block.Right.Type = right; } }
         }
-        protected override Vector2Int? TutorialBlockOrigin => State != null && State.FilofaxVisible && State.Filofax != null ? State.Filofax.Pos : (Vector2Int?)null;
+        protected override Vector2Int? TutorialBlockOrigin => State != null && State.FilofaxVisible && State.Filofax != null ? State.Filofax.Pos : null;
         /// <summary>On entering, a Transfer detail on the left goes back to the index.</summary>
         protected override void OnRoomEnter()
         {
@@ -144,7 +144,7 @@ namespace OpenAT.View.Rooms.Planner
         {
             if (!State.FilofaxVisible)
             {
-                var t0 = Assets.Texture(Kit0, "FILOECKE");
+                var t0 = Assets.Texture(SharedLib, "FILOECKE");
                 // The rect starts one pixel lower and is one pixel shorter than the texture, so it
                 // ends at CanvasHeight.
                 t.Add(new RectInt(RX, CanvasHeight - t0.height + 1, t0.width, t0.height - 1)); // the folded corner
@@ -156,7 +156,7 @@ namespace OpenAT.View.Rooms.Planner
         protected override Vector2Int? RoomHome()
         {
             if (State.FilofaxVisible) return null;
-            var t = Assets.Texture(Kit0, "FILOECKE");
+            var t = Assets.Texture(SharedLib, "FILOECKE");
             return new Vector2Int(RX + t.width / 2, CanvasHeight - t.height / 2);
         }
         protected override void AddChromeTargets(Block b, Vector2Int bs, PadTargets t)
@@ -218,12 +218,12 @@ namespace OpenAT.View.Rooms.Planner
         private static int RightTabIndex(int t) => t == BookType.Fleet ? 2 : t == BookType.Longitude ? 1 : t == BookType.Position ? 3 : 0;
         protected override void DrawBlockChrome(Screen2D s, Block b, int x, int y, Vector2Int l)
         {
-            s.Draw(Assets.Texture(Kit0, "FILOFAX"), x, y);
+            s.Draw(Assets.Texture(SharedLib, "FILOFAX"), x, y);
             // When the left type is none of the three tabs, LeftTabIndex gives 0 and "INDEX0" is
             // drawn.
-            s.Draw(Assets.Texture(Kit0, "INDEX" + LeftTabIndex(b.Left.Type)), x + 36, y + 256);
+            s.Draw(Assets.Texture(SharedLib, "INDEX" + LeftTabIndex(b.Left.Type)), x + 36, y + 256);
             int ri = RightTabIndex(b.Right.Type);
-            if (b.Left.Type == BookType.Flight && ri > 0) s.Draw(Assets.Texture(Kit0, "INDEXR_" + ri), x + 268, y + 256);
+            if (b.Left.Type == BookType.Flight && ri > 0) s.Draw(Assets.Texture(SharedLib, "INDEXR_" + ri), x + 268, y + 256);
         }
         protected override void DrawBlockOverlay(Screen2D s, Block b, int x, int y, Vector2Int l)
         {
@@ -232,15 +232,15 @@ namespace OpenAT.View.Rooms.Planner
                 var p = b.PaneOf(pi == 1);
                 if (p.Type == BookType.No) continue;
                 int dx = pi * 232;
-                if (!p.IsIndex) s.Draw(Assets.Texture(Kit0, "INHALT"), x + dx, y + 78);
-                if (p.Page > 0) s.Draw(Assets.Texture(Kit0, "BACK"), x + 40 + dx, y + 237);
-                if (p.Page < p.Pages - 1) s.Draw(Assets.Texture(Kit0, "NEXT"), x + 208 + dx, y + 233);
-                if (pi == 1 && p.IsDetail(BookType.Position)) s.Draw(Assets.Texture(Kit0, "LOCK"), x + 441, y + 55);
+                if (!p.IsIndex) s.Draw(Assets.Texture(SharedLib, "INHALT"), x + dx, y + 78);
+                if (p.Page > 0) s.Draw(Assets.Texture(SharedLib, "BACK"), x + 40 + dx, y + 237);
+                if (p.Page < p.Pages - 1) s.Draw(Assets.Texture(SharedLib, "NEXT"), x + 208 + dx, y + 233);
+                if (pi == 1 && p.IsDetail(BookType.Position)) s.Draw(Assets.Texture(SharedLib, "LOCK"), x + 441, y + 55);
             }
         }
         private bool OverCorner(Vector2Int c)
         {
-            var t = Assets.Texture(Kit0, "FILOECKE");
+            var t = Assets.Texture(SharedLib, "FILOECKE");
             return !State.FilofaxVisible && c.x >= 0 && c.x < t.width && c.y > CanvasHeight - t.height && c.y < CanvasHeight;
         }
         protected override bool WorldLeftDown(Vector2Int c, InputState input)

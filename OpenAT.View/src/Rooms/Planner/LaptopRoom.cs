@@ -21,7 +21,7 @@ namespace OpenAT.View.Rooms.Planner
     /// window opens under the virus, and the whole desktop gives way to a dead screen when the
     /// battery runs out.
     /// </summary>
-    [Room(7), Screens.ScreenName("laptop")]
+    [Room(RoomIds.Laptop), Screens.ScreenName("laptop")]
     public sealed class LaptopRoom : PlannerRoom
     {
         private const string Lib = "room/globe_b.gli";
@@ -85,15 +85,15 @@ namespace OpenAT.View.Rooms.Planner
 
             if (!Virus) return;
             _virus = new SmackerPerson[6];
-            void lj(int i, string idle, string touch, int x, int y, int wait, string sound = null)
+            void AddVirusClip(int i, string idle, string touch, int x, int y, int wait, string sound = null)
             { var p = new SmackerPerson(Assets, App.Audio, 0); p.Clip(0, idle, x, y, Mood.Idle, "A1:0", 1, 1, wait, wait, true, null).Decide = () => _virusTrigger[i];
               if (touch != null) p.Clip(1, touch, x, y, Mood.Idle, "A1:0", 1, 1, 0, 0, false, sound).OnStart = () => _virusTrigger[i] = -1; _virus[i] = p; }
-            lj(0, "TDMStand.smk", "TDM.smk", 67, 128, 30, "tdm.raw");
-            lj(1, "TDMStand.smk", "TDM.smk", 88, 53, 30, "tdm.raw");
-            lj(2, "VirR_GLU.smk", "VirR_TOU.smk", 94, 349, 0);
-            lj(3, "VirF_GLU.smk", "VirF_TOU.smk", 68, 278, 0);
-            lj(4, "TDMStand.smk", "TDM.smk", 58, 207, 30, "tdm.raw");
-            lj(5, "ok.smk", null, 545, 359, 30);
+            AddVirusClip(0, "TDMStand.smk", "TDM.smk", 67, 128, 30, "tdm.raw");
+            AddVirusClip(1, "TDMStand.smk", "TDM.smk", 88, 53, 30, "tdm.raw");
+            AddVirusClip(2, "VirR_GLU.smk", "VirR_TOU.smk", 94, 349, 0);
+            AddVirusClip(3, "VirF_GLU.smk", "VirF_TOU.smk", 68, 278, 0);
+            AddVirusClip(4, "TDMStand.smk", "TDM.smk", 58, 207, 30, "tdm.raw");
+            AddVirusClip(5, "ok.smk", null, 545, 359, 30);
         }
         private readonly float[] _rot = new float[4];
         private readonly float[] _speed = new float[4];
@@ -593,7 +593,7 @@ namespace OpenAT.View.Rooms.Planner
         protected override void DrawBlockOverlay(Screen2D s, Block b, int x, int y, Vector2Int l)
         {
             bool held = App.InputNow.LeftHeld;
-            void Hov(string name, int hx, int hy, bool cond)
+            void HoverButton(string name, int hx, int hy, bool cond)
             {
                 if (cond) s.Draw(Assets.Texture(Lib, name + (held ? "2" : "1")), x + hx, y + hy);
             }
@@ -603,8 +603,8 @@ namespace OpenAT.View.Rooms.Planner
                 if (side == 1 && !b.Double) continue;
                 var pane = b.PaneOf(side == 1);
                 var g = Geom(b, side == 1);
-                Hov(side == 0 ? "UPLEFT" : "UPRIGHT", side == 0 ? 0 : 376, 22, pane.Page > 0 && PaneGeom.In(g.Prev, l));
-                Hov(side == 0 ? "DWNLEFT" : "DWNRIGT", side == 0 ? 0 : 376, side == 0 ? 168 : 169, pane.Page < pane.Pages - 1 && PaneGeom.In(g.Next, l));
+                HoverButton(side == 0 ? "UPLEFT" : "UPRIGHT", side == 0 ? 0 : 376, 22, pane.Page > 0 && PaneGeom.In(g.Prev, l));
+                HoverButton(side == 0 ? "DWNLEFT" : "DWNRIGT", side == 0 ? 0 : 376, side == 0 ? 168 : 169, pane.Page < pane.Pages - 1 && PaneGeom.In(g.Next, l));
                 if (!pane.IsIndex && PaneGeom.In(g.Index, l))
                     s.Draw(Assets.Texture(Lib, held ? "INHALT2" : "INHALT1"), x + (side == 0 ? 16 : 203), y);
                 if (!pane.IsIndex && pane.Type != 5)

@@ -197,7 +197,7 @@ namespace OpenAT.View.Rooms.Planner
         public override void Update(InputState input, float dt)
         {
             if (Menus == null) Prepare();
-            PaneOriginX = FleetShown ? Mathf.Max(0, (App.Screen.Width - CanvasWidth - 3 - DockColW) / 2) : (int?)null;
+            PaneOriginX = FleetShown ? Mathf.Max(0, (App.Screen.Width - CanvasWidth - 3 - DockColW) / 2) : null;
             TurnDir = 0;
             _hoverOn = false;
             if (State != null && W != null && !Menus.IsOpen && !IsDialogOpen)
@@ -612,15 +612,15 @@ namespace OpenAT.View.Rooms.Planner
             {
                 case BlockType.Planes: return P.Planes.Find(pane.SelectedId)?.Name ?? "";
                 case BlockType.Cities: return W.Data.Cities.All.FirstOrDefault(c => c.Id == pane.SelectedId)?.Name ?? "";
-                case BlockType.Orders: var o = P.Contracts.Find(pane.SelectedId); return o == null ? "" : Codes2(o.From, o.To);
-                case BlockType.Freight: var fr = P.Freights.Find(pane.SelectedId); return fr == null ? "" : Codes2(fr.From, fr.To);
-                case BlockType.Routes: var r = W.RouteById(pane.SelectedId); return r == null ? "" : Codes2(r.From, r.To);
+                case BlockType.Orders: var o = P.Contracts.Find(pane.SelectedId); return o == null ? "" : RouteCodes(o.From, o.To);
+                case BlockType.Freight: var fr = P.Freights.Find(pane.SelectedId); return fr == null ? "" : RouteCodes(fr.From, fr.To);
+                case BlockType.Routes: var r = W.RouteById(pane.SelectedId); return r == null ? "" : RouteCodes(r.From, r.To);
             }
             return "";
         }
 
         private string Code(int city) => W.City(city)?.ShortCode ?? "?";
-        private string Codes2(int from, int to) => Code(from) + "-" + Code(to);
+        private string RouteCodes(int from, int to) => Code(from) + "-" + Code(to);
         private string CityName(int city) => W.City(city)?.Name ?? "?";
         private string Day(int date) => Std("Schd", 3010 + Weekday(W, date));
 
@@ -633,9 +633,9 @@ namespace OpenAT.View.Rooms.Planner
             {
                 case BlockType.Cities: rows.AddRange(CityList().Select(c => (c.Name, c.ShortCode))); break;
                 case BlockType.Planes: rows.AddRange(PlaneList(b).Select(p => (p.Name, p.Maker + " " + p.Model))); break;
-                case BlockType.Orders: rows.AddRange(OrderList().Select(c => (Codes2(c.From, c.To) + "  " + c.Persons, Day(c.Date) + " - " + Day(c.LastDate)))); break;
-                case BlockType.Freight: rows.AddRange(FreightList().Select(c => (Codes2(c.From, c.To) + "  " + UiKit.Unit(UiKit.UnitT, c.Tons), Day(c.Date) + " - " + Day(c.LastDate)))); break;
-                case BlockType.Routes: rows.AddRange(RouteList().Select(W.RouteById).Where(r => r != null).Select(r => (Codes2(r.From, r.To), CityName(r.From) + " - " + CityName(r.To)))); break;
+                case BlockType.Orders: rows.AddRange(OrderList().Select(c => (RouteCodes(c.From, c.To) + "  " + c.Persons, Day(c.Date) + " - " + Day(c.LastDate)))); break;
+                case BlockType.Freight: rows.AddRange(FreightList().Select(c => (RouteCodes(c.From, c.To) + "  " + UiKit.Unit(UiKit.UnitT, c.Tons), Day(c.Date) + " - " + Day(c.LastDate)))); break;
+                case BlockType.Routes: rows.AddRange(RouteList().Select(W.RouteById).Where(r => r != null).Select(r => (RouteCodes(r.From, r.To), CityName(r.From) + " - " + CityName(r.To)))); break;
             }
             int hot = d.x >= 0 && d.x < ClientW && d.y >= 0 ? d.y / h : -1;
             for (int r = 0; r < size; r++)
@@ -738,7 +738,7 @@ namespace OpenAT.View.Rooms.Planner
                 int first = (pane.Page - 2) * BlockType.ListPageSize(BlockType.Planes);
                 foreach (var e in plane.Plan.Entries.Where(e => e.Kind != 0).Skip(first).Take(BlockType.ListPageSize(BlockType.Planes)))
                 {
-                    lines.Add(FlightCard.DayHour(W, Assets, e.StartAbs) + "  " + Codes2(e.From, e.To));
+                    lines.Add(FlightCard.DayHour(W, Assets, e.StartAbs) + "  " + RouteCodes(e.From, e.To));
                     lines.Add(FlightCard.KindName(e.Kind));
                 }
             }
@@ -1164,7 +1164,7 @@ namespace OpenAT.View.Rooms.Planner
             var tex = kit.Std("ZETTEL01");
             var box = new Rect(mouse.x - tex.width * .15f, mouse.y - tex.height * .15f, tex.width * .3f, tex.height * .3f);
             s.DrawScaled(tex, box, new Rect(0, 0, tex.width, tex.height), Color.white, false);
-            kit.VerySmall.Draw(s, mouse.x, mouse.y + (int)(tex.height * .15f) + 1, Codes2(from, to), TextAlign.Center);
+            kit.VerySmall.Draw(s, mouse.x, mouse.y + (int)(tex.height * .15f) + 1, RouteCodes(from, to), TextAlign.Center);
         }
 
         protected IEnumerable<City> CityList() => W?.Data.Cities.All ?? Enumerable.Empty<City>();

@@ -137,9 +137,9 @@ namespace OpenAT.View.Rooms.Planner {
                                    int lastCell = int.MaxValue, IFont codes = null) {
             // First frame of the five-frame set for each kind: start, second, middle,
             // second-to-last, end. Kind 3 uses its own frames instead.
-            int s0 = kind == 4 ? 20 :
-                     kind == 2 ? 6 :
-                     kind == 1 ? 1 : 11;
+            int firstFrame = kind == 4 ? 20 :
+                             kind == 2 ? 6 :
+                             kind == 1 ? 1 : 11;
             // Only cells from firstCell to lastCell are drawn, so one call can draw a single day's
             // piece of a longer bar.
             for (int c = 0; c < cells; c++) {
@@ -156,8 +156,8 @@ namespace OpenAT.View.Rooms.Planner {
                 } else {
                     // The checks run in this order, so a one-cell bar shows only its start frame
                     // and a two-cell bar shows start and end.
-                    frame = s0 + (c == 0 ? 0 : c == cells - 1 ? 4 :
-                                  c == 1 ? 1 : c == cells - 2 ? 3 : 2);
+                    frame = firstFrame + (c == 0 ? 0 : c == cells - 1 ? 4 :
+                                          c == 1 ? 1 : c == cells - 2 ? 3 : 2);
                 }
                 s.Draw(Sched(a, frame), x + c * CellW, y);
                 if (okay != 0) {

@@ -21,7 +21,7 @@ namespace OpenAT.View.Rooms.RouteBox
     /// the colours of the players holding them (blue/green/red/yellow), a
     /// route list with filter tabs, and a 'HERE' marker on each mission city.
     /// </summary>
-    [Room(85)]
+    [Room(RoomIds.RouteBox)]
     [ScreenName("routebox")]
     public sealed class RouteBoxRoom : RoomScreen
     {
@@ -101,8 +101,8 @@ namespace OpenAT.View.Rooms.RouteBox
             var c = W!.City(cityId);
             // Scales city map coordinates to screen pixels; the 19/28 offset matches the map clip
             // rectangle drawn in DrawRoom.
-            float a = (float)c.MapX * 1.925f * 42f / 60f + 198f;
-            float b = (float)c.MapY * 1.925f * 95f / 90f + 150f;
+            float a = c.MapX * 1.925f * 42f / 60f + 198f;
+            float b = c.MapY * 1.925f * 95f / 90f + 150f;
             return new Vector2(19f + a, 28f + b);
         }
 
@@ -223,8 +223,8 @@ namespace OpenAT.View.Rooms.RouteBox
             }
 
             // The clip hotspots exist only while clips are on the map and the player does not hold
-            // item 16.
-            if (Clips && !P!.HasItem(16))
+            // the paper clip.
+            if (Clips && !P!.HasItem(ItemId.PaperClip))
             {
                 Hot(0, 245, 36, 287, ClickClips, 0, CursorLook.Hot);
                 Hot(186, 276, 214, 322, ClickClips, 0, CursorLook.Hot);
@@ -282,10 +282,10 @@ namespace OpenAT.View.Rooms.RouteBox
             if (id == ClickRoute && _clickRoute >= 0) RouteClicked(_clickRoute);
             if (id == ClickClips)
             {
-                var r = W!.Execute(new PickUpItemCommand(P!.Index, 16));
+                var r = W!.Execute(new PickUpItemCommand(P!.Index, ItemId.PaperClip));
                 // Only a full inventory opens a menu; other pickup failures are silent.
                 if (!r.Ok && r.Reason == "inventory-full")
-                    Menus.Open(RequestMenu.Create(19), new Vector2Int(App.InputNow.Mouse.x - RX, App.InputNow.Mouse.y));
+                    Menus.Open(RequestMenu.Create(RequestMenu.Items), new Vector2Int(App.InputNow.Mouse.x - RX, App.InputNow.Mouse.y));
             }
         }
 
@@ -306,7 +306,7 @@ namespace OpenAT.View.Rooms.RouteBox
                 {
                     args[2] = rr.Rent / 30L;
                     args[3] = (long)rr.Rent;
-                    Menus.Open(RequestMenu.Create(4, args,
+                    Menus.Open(RequestMenu.Create(RequestMenu.KillRoute, args,
                         () => { w.Execute(new DropRouteCommand(P.Index, ri)); Refresh(); }), anchor);
                 }
             }
@@ -321,9 +321,9 @@ namespace OpenAT.View.Rooms.RouteBox
                 // Rank is checked on the reverse half when one exists; a rank above 3 refuses the
                 // rental.
                 if (RouteOps.NextRank(w, rev >= 0 ? rev : ri) > 3)
-                    Menus.Open(RequestMenu.Create(13), anchor);
+                    Menus.Open(RequestMenu.Create(RequestMenu.NoRentRoute1), anchor);
                 else
-                    Menus.Open(RequestMenu.Create(12, args,
+                    Menus.Open(RequestMenu.Create(RequestMenu.RentRoute, args,
                         () => { var res = w.Execute(new RentRouteCommand(P!.Index, ri)); if (res.Ok) App.Audio.Play("SOUND/paptake.raw", 1f); Refresh(); }), anchor);
             }
         }
@@ -453,9 +453,9 @@ namespace OpenAT.View.Rooms.RouteBox
             string S(string m, int id) => Assets.StdText.Get(m, id) ?? "";
             void Row(string n, string v) { f.Draw(s, x0, y, n, TextAlign.Left); f.Draw(s, x1, y, v, TextAlign.Right); y += 11; }
             f.Draw(s, x0, y, w.City(r.From).Name + " - " + w.City(r.To).Name, TextAlign.Left); y += 14;
-            Row(S("Auft", 1007), UiKit.Unit(0, w.Distance(r.From, r.To) / 1000));
+            Row(S("Auft", 1007), UiKit.Unit(UiKit.UnitKm, w.Distance(r.From, r.To) / 1000));
             Row(S("Rout", 998), UiKit.Thousands((long)(r.Factor * 100)));
-            Row(S("Rout", ExitId), UiKit.Thousands(r.Demand));
+            Row(S("Rout", 999), UiKit.Thousands(r.Demand));
             Row(S("Rout", 1006), UiKit.Money(rr.Licensed ? rr.Rent : r.Rent));
             if (rr.Licensed) Row(S("Rout", 1003), $"{rr.RouteShare}%");
             bool any = false;
@@ -465,14 +465,14 @@ namespace OpenAT.View.Rooms.RouteBox
             f.Draw(s, x0, y, S("Rout", 1016), TextAlign.Left); y += 11;
             foreach (var p in w.Players)
             {
-                var rr2 = p.RentRoutes[_hover];
+                var rent = p.RentRoutes[_hover];
                 // Rows stop once y passes 425, the bottom of the sheet.
-                if (p.IsOut || !rr2.Licensed || y > 425) continue; // box bottom
+                if (p.IsOut || !rent.Licensed || y > 425) continue; // box bottom
                 bool owner = p == P || InfoAdvisor;
                 string who = owner ? p.Airline : S("Rout", 997);
                 // Route share is shown only with the information advisor; other airlines' names
                 // are hidden without it.
-                Row($"{rr2.Rank}. {who}", owner && InfoAdvisor ? $"{rr2.RouteShare}%" : "");
+                Row($"{rent.Rank}. {who}", owner && InfoAdvisor ? $"{rent.RouteShare}%" : "");
             }
         }
     }

@@ -13,7 +13,7 @@ namespace OpenAT.View.Rooms.Statistics
     /// Statistics room: figures per airline as a table, or on a sheet that slides down with a line
     /// graph.
     /// </summary>
-    [Room(119)]
+    [Room(RoomIds.Statistics)]
     [ScreenName("statistics")]
     public sealed class StatisticsRoom : RoomScreen
     {
@@ -306,7 +306,7 @@ namespace OpenAT.View.Rooms.Statistics
                 case StatRowKind.Costs:
                     return UiKit.Money(v);
                 case StatRowKind.Planes:
-                    return UiKit.Unit(7, v);
+                    return UiKit.Unit(UiKit.UnitPercent, v);
                 default:
                     return v.ToString(CultureInfo.InvariantCulture);
             }
@@ -316,7 +316,7 @@ namespace OpenAT.View.Rooms.Statistics
         {
             int topOff = -320 + (int)_sheetY;
             // Clip keeps the sheet from drawing over the counter below y 370.
-            s.PushClip(new RectInt(ox + 190, 10, CanvasHeight, 360));
+            s.PushClip(new RectInt(ox + 190, 10, 440, 360));
             s.Draw(Assets.Texture(Lib, "DECKEL"), ox + 190, topOff);
 
             int days = Mathf.Max(1, Mathf.RoundToInt(_days));

@@ -15,7 +15,7 @@ using UnityEngine;
 namespace OpenAT.View.Rooms.WorldPhone {
 
     /// Register list 19 of FILOFAX.GLI: "Welt" - the world phone
-    [DialogScript(19)]
+    [DialogScript(Talkers.World)]
     public sealed class WorldDialog : DialogTree {
         private static int CityOf (DialogSession d) { return WorldRoom.CityIndex(d.World); }
         private static string CityName (DialogSession d) { int c = CityOf(d); return c >= 0 ? d.World.Data.Cities.All[c].Name : ""; }
@@ -150,7 +150,7 @@ namespace OpenAT.View.Rooms.WorldPhone {
                 FreightContract c = Cargo(_hover - 7);
                 if (c == null) return;
                 from = c.From; to = c.To; date = c.Date; last = c.LastDate; premium = c.Premium; penalty = c.Penalty;
-                value = Std("Auft", 1008) + "|" + UiKit.Unit(11, c.Tons);
+                value = Std("Auft", 1008) + "|" + UiKit.Unit(UiKit.UnitT, c.Tons);
             } else {
                 Contract c = Pass(_hover);
                 if (c == null) return;
@@ -170,7 +170,7 @@ namespace OpenAT.View.Rooms.WorldPhone {
             Row(Std("Auft", 1001), UiKit.Money(premium));
             Row(Std("Auft", 1002), UiKit.Money(penalty));
             // Distance is divided by 1000 before display. For example, 5,500,000 shows as 5500.
-            Row(Std("Auft", 1007), UiKit.Unit(0, W.Distance(from, to) / 1000));
+            Row(Std("Auft", 1007), UiKit.Unit(UiKit.UnitKm, W.Distance(from, to) / 1000));
         }
     }
 
@@ -339,7 +339,7 @@ namespace OpenAT.View.Rooms.WorldPhone {
             // WorldRoom.City and Owner must be set before PhoneCall, because WorldDialog reads
             // them through CityIndex and Owner.
             WorldRoom.City = city; WorldRoom.Owner = owner;
-            return app.Rooms.PhoneCall(19, city);
+            return app.Rooms.PhoneCall(Talkers.World, city);
         }
 
         /// Reopen the interrupted branch list in the caller

@@ -12,7 +12,7 @@ namespace OpenAT.View.Rooms.WorldPhone
     /// The world network room - "room/world.gli", background "WORLD", room 117,
     /// with a globe view, a rotating sender animation and a blinking light.
     /// </summary>
-    [Room(117)]
+    [Room(RoomIds.World)]
     [ScreenName("world")]
     public sealed class WorldRoom : RoomScreen
     {
