@@ -12,7 +12,7 @@ namespace OpenAT.View.Rooms.DutyFree
     /// <summary>
     /// The duty-free shop (room 80, <c>room/dutyfree.gli</c>).
     /// </summary>
-    [Room(80)]
+    [Room(RoomIds.DutyFree)]
     [Screens.ScreenName("dutyfree")]
     public sealed class DutyFreeRoom : RoomScreen
     {
@@ -39,7 +39,7 @@ namespace OpenAT.View.Rooms.DutyFree
         protected override string Background => "DUTYFREE";
 
         /// <summary>The Woman serves the trader clerks.</summary>
-        protected override int DefaultDialogPartner => 16;
+        protected override int DefaultDialogPartner => Talkers.DutyFree;
 
         private World W => App.Session?.World;
         private Player P => App.Session?.Local;
@@ -66,14 +66,14 @@ namespace OpenAT.View.Rooms.DutyFree
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium)
-            => talker == 16 ? _woman : null;
+            => talker == Talkers.DutyFree ? _woman : null;
 
         public override void Animate(float dt) => _woman.Update(dt);
 
         private bool Offered(int item) => W != null && ItemEngine.Offered(W, P, item);
 
-        private bool HorseshoeOnHook => P != null && !P.HasItem(13) && !P.TrinkerTrust;
-        private bool LaptopForSale => P != null && (P.LaptopQuality < 4 || !P.HasItem(0));
+        private bool HorseshoeOnHook => P != null && !P.HasItem(ItemId.Horseshoe) && !P.TrinkerTrust;
+        private bool LaptopForSale => P != null && (P.LaptopQuality < 4 || !P.HasItem(ItemId.Laptop));
 
         protected override void Hotspots(InputState input)
         {
@@ -118,30 +118,30 @@ namespace OpenAT.View.Rooms.DutyFree
                     // 2020, ten apart because ClickLaptop is 10.
                     int virus = pl.LaptopVirus;
                     if (virus >= 1 && virus <= 3)
-                        StartDialog(16, DialogMedium.Air, 2000 + ClickLaptop * (virus - 1));
+                        StartDialog(Talkers.DutyFree, DialogMedium.Air, 2000 + ClickLaptop * (virus - 1));
                     else
-                        StartDialog(16, DialogMedium.Air, 2);
+                        StartDialog(Talkers.DutyFree, DialogMedium.Air, 2);
                     break;
                 }
-                case ClickHorseshoe: StartDialog(16, DialogMedium.Air, 800); break;
-                case ClickCandy: StartDialog(16, DialogMedium.Air, 3000); break;
-                case ClickGun: Buy(3); break;
-                case ClickFilofax: Buy(2); break;
-                case ClickPhone: Buy(1); break;
-                case ClickBeer: Buy(4); break;
+                case ClickHorseshoe: StartDialog(Talkers.DutyFree, DialogMedium.Air, 800); break;
+                case ClickCandy: StartDialog(Talkers.DutyFree, DialogMedium.Air, 3000); break;
+                case ClickGun: Buy(ItemId.MachineGun); break;
+                case ClickFilofax: Buy(ItemId.Filofax); break;
+                case ClickPhone: Buy(ItemId.Phone); break;
+                case ClickBeer: Buy(ItemId.Beer); break;
                 case ClickLaptop:
                     switch (ItemEngine.LaptopState(w, pl))
                     {
                         // Uses the same 2000/2010/2020 branches as a click on the woman.
                         case ItemEngine.LaptopOffer.DayLimit:
-                            StartDialog(16, DialogMedium.Air,
+                            StartDialog(Talkers.DutyFree, DialogMedium.Air,
                                 2000 + ClickLaptop * (pl.LaptopVirus - 1));
                             break;
                         case ItemEngine.LaptopOffer.Owned:
-                            StartDialog(16, DialogMedium.Air, 3);
+                            StartDialog(Talkers.DutyFree, DialogMedium.Air, 3);
                             break;
                         case ItemEngine.LaptopOffer.TooSoon:
-                            StartDialog(16, DialogMedium.Air, 1);
+                            StartDialog(Talkers.DutyFree, DialogMedium.Air, 1);
                             break;
                         case ItemEngine.LaptopOffer.Empty:
                             break;
@@ -152,7 +152,7 @@ namespace OpenAT.View.Rooms.DutyFree
                                 // Only a laptop still below quality 4 gets the follow-up line; the
                                 // best model is bought silently.
                                 if (pl.LaptopQuality < 4)
-                                    StartDialog(16, DialogMedium.Air, 4);
+                                    StartDialog(Talkers.DutyFree, DialogMedium.Air, 4);
                             }
                             break;
                     }
@@ -169,10 +169,10 @@ namespace OpenAT.View.Rooms.DutyFree
         protected override void DrawRoom(Screen2D s)
         {
             int ox = RX;
-            if (Offered(3)) s.Draw(Assets.Texture(Lib, "KONTRA"), ox + 275, 197);
+            if (Offered(ItemId.MachineGun)) s.Draw(Assets.Texture(Lib, "KONTRA"), ox + 275, 197);
             // The empty-hook picture replaces the horseshoe once the player owns item 13 or has
             // TrinkerTrust, the reverse of HorseshoeOnHook.
-            if (P != null && (P.HasItem(13) || P.TrinkerTrust))
+            if (P != null && (P.HasItem(ItemId.Horseshoe) || P.TrinkerTrust))
                 s.Draw(Assets.Texture(Lib, "OHNEHUF"), ox + 14, 36);
             s.Draw(Assets.Texture(Lib, "TRANS"), ox + 432, 70, new Color32(255, 255, 255, 90));
             s.Draw(Assets.Texture(Lib, "OPAQUE"), ox + 432, 70);
@@ -208,7 +208,7 @@ namespace OpenAT.View.Rooms.DutyFree
     /// <summary>
     /// The trader-club clerks (script file 16).
     /// </summary>
-    [DialogScript(16)]
+    [DialogScript(Talkers.DutyFree)]
     public sealed class DutyFreeDialog : DialogTree
     {
         public DutyFreeDialog() : base("Duty")
@@ -277,7 +277,7 @@ namespace OpenAT.View.Rooms.DutyFree
             On(802, d =>
             {
                 // The reward is given only after line 802 has been spoken, then the dialog closes.
-                d.World.Execute(new ReceiveRewardCommand(d.Player.Index, 13));
+                d.World.Execute(new ReceiveRewardCommand(d.Player.Index, ItemId.Horseshoe));
                 d.End();
             });
             On(2000, d =>
@@ -291,13 +291,13 @@ namespace OpenAT.View.Rooms.DutyFree
             On(3000, d => d.Choices(3001, 3003, ChoiceArgs.Same));
             On(3001, d =>
             {
-                if (d.World.Execute(new BuyDutyFreeCommand(d.Player.Index, 15)).Ok)
+                if (d.World.Execute(new BuyDutyFreeCommand(d.Player.Index, ItemId.SpikedChocolates)).Ok)
                     d.Stage.App.Audio.Play("SOUND/pay.raw");
                 d.End();
             });
             On(3002, d =>
             {
-                if (d.World.Execute(new BuyDutyFreeCommand(d.Player.Index, 14)).Ok)
+                if (d.World.Execute(new BuyDutyFreeCommand(d.Player.Index, ItemId.Chocolates)).Ok)
                     d.Stage.App.Audio.Play("SOUND/pay.raw");
                 d.End();
             });

@@ -23,7 +23,7 @@ namespace OpenAT.View.Rooms.Items
         [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Install()
         {
-            DialogActions.OnOpen(12, d =>
+            DialogActions.OnOpen(Talkers.Boss, d =>
             {
                 _active = false;
                 World? w = d.World;
@@ -44,11 +44,11 @@ namespace OpenAT.View.Rooms.Items
             });
 
             // ---------------- العرض ----------------
-            DialogActions.On(12, 2004, d => Guard(d, Step));
+            DialogActions.On(Talkers.Boss, 2004, d => Guard(d, Step));
 
             // ---------------- التمهيد ----------------
             foreach (int id in new[] { 2050, 2051, 2052, 2053, 2055 })
-                DialogActions.On(12, id, d => Guard(d, s =>
+                DialogActions.On(Talkers.Boss, id, d => Guard(d, s =>
                 {
                     SabotageReportLine line = Line(s);
                     int code = line.Act.ActCode;
@@ -59,19 +59,19 @@ namespace OpenAT.View.Rooms.Items
 
             // ---------------- الحكم ----------------
             for (int id = 2061; id <= 2065; id++)
-                DialogActions.On(12, id, d => Guard(d, Verdict));
+                DialogActions.On(Talkers.Boss, id, d => Guard(d, Verdict));
 
             for (int id = 2075; id <= 2078; id++)
-                DialogActions.On(12, id, d => Guard(d, Verdict));
+                DialogActions.On(Talkers.Boss, id, d => Guard(d, Verdict));
 
             for (int id = 2091; id <= 2096; id++)
-                DialogActions.On(12, id, d => Guard(d, Verdict));
+                DialogActions.On(Talkers.Boss, id, d => Guard(d, Verdict));
 
             foreach (int id in new[] { 2070, 2071, 2072, 2074 })
-                DialogActions.On(12, id, d => Guard(d, s => { _index++; Step(s); }));
+                DialogActions.On(Talkers.Boss, id, d => Guard(d, s => { _index++; Step(s); }));
 
             // ---------------- الغرامة ----------------
-            DialogActions.On(12, 2073, d => Guard(d, s =>
+            DialogActions.On(Talkers.Boss, 2073, d => Guard(d, s =>
             {
                 SabotageReportLine line = Line(s);
                 s.Say(2074, Airline(s, line.Act.Victim));

@@ -54,8 +54,8 @@ namespace OpenAT.View.Rooms.Items
             switch (u.Outcome)
             {
                 case ItemUseOutcome.Dialog:
-                    if (host is RoomScreen urs)
-                        urs.StartDialog(partner, DialogMedium.Air, u.DialogPar);
+                    if (host is RoomScreen roomScreen)
+                        roomScreen.StartDialog(partner, DialogMedium.Air, u.DialogPar);
                     break;
 
                 case ItemUseOutcome.Processing:
@@ -68,7 +68,7 @@ namespace OpenAT.View.Rooms.Items
                             rs.StartDialog(dialogPartner, DialogMedium.Air, u.DialogPar);
                     }
                     // The laptop is room 7, so using it up while it is open closes it.
-                    if (u.Screen == "leave-laptop" && host.App.Rooms.CurrentRoom == 7)
+                    if (u.Screen == "leave-laptop" && host.App.Rooms.CurrentRoom == RoomIds.Laptop)
                         host.App.Rooms.Leave();
                     break;
 
@@ -80,7 +80,7 @@ namespace OpenAT.View.Rooms.Items
                     switch (u.Screen)
                     {
                         case "laptop":
-                            host.App.Rooms.Enter(7);
+                            host.App.Rooms.Enter(RoomIds.Laptop);
                             break;
                         case "phonebook":
                         case "office-phone":
@@ -97,14 +97,14 @@ namespace OpenAT.View.Rooms.Items
         /// <summary>المُحاور الذي يتلقى البند في كل غرفة.</summary>
         static int AppliedTalker(int par, int room, int partner) => room switch
         {
-            84 => par == 800 ? 23 : partner,
-            101 => 21,
-            104 => 11,
-            110 => 14,
-            80 => 16,
-            121 => 24,
-            112 => 17,
-            109 => 15,
+            RoomIds.Ricks => par == 800 ? Talkers.Trinker : partner,
+            RoomIds.Kiosk => Talkers.Kiosk,
+            RoomIds.ArabAir => Talkers.Arab,
+            RoomIds.Werkstatt => Talkers.Mechaniker,
+            RoomIds.DutyFree => Talkers.DutyFree,
+            RoomIds.Fracht => Talkers.Fracht,
+            RoomIds.Sabotage => Talkers.Sabotage,
+            RoomIds.Werbung => Talkers.Werbung,
             _ => partner,
         };
 
@@ -118,7 +118,7 @@ namespace OpenAT.View.Rooms.Items
             var cmd = new DropItemCommand(p.Index, slot);
             if (!w.Execute(cmd).Ok) return;
             // Item 0 in room 7 leaves the laptop screen once the drop succeeds.
-            if (item == 0 && app.Rooms.CurrentRoom == 7)
+            if (item == ItemId.Laptop && app.Rooms.CurrentRoom == RoomIds.Laptop)
                 app.Rooms.Leave();
         }
     }

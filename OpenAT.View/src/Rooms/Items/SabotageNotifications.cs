@@ -117,7 +117,7 @@ namespace OpenAT.View.Rooms.Items
 
             // Faxes are queued here and shown later from Update, one per frame, when no menu is
             // busy and the day is in planning.
-            _faxes.Enqueue((e.TextId, (object[])e.Args));
+            _faxes.Enqueue((e.TextId, e.Args));
         }
 
         private void OnHallRequest(HallRequest e)
@@ -182,7 +182,7 @@ namespace OpenAT.View.Rooms.Items
 
             if (_destroyed && host?.Menus != null && !host.Menus.IsOpen)
             {
-                host.Menus.Open(RequestMenu.Create(18, null), new Vector2Int(320, 220), 0.17f);
+                host.Menus.Open(RequestMenu.Create(RequestMenu.Destroyed, null), new Vector2Int(320, 220), 0.17f);
                 _destroyed = false;
             }
 
@@ -228,21 +228,21 @@ namespace OpenAT.View.Rooms.Items
             {
                 // In room 112 the call waits until no dialog or menu is open there; until then the
                 // flag stays set and it is tried again next frame.
-                if (app.Rooms.CurrentRoom == 112)
+                if (app.Rooms.CurrentRoom == Framework.RoomIds.Sabotage)
                 {
-                    RoomScreen executive = app.Rooms.Current;
-                    if (executive != null && !executive.IsDialogOpen && !executive.Menus.IsOpen)
+                    RoomScreen room = app.Rooms.Current;
+                    if (room != null && !room.IsDialogOpen && !room.Menus.IsOpen)
                     {
                         _callPending = false;
                         app.Session.Local.GameSpeed = 0;
-                        executive.StartDialog(17, DialogMedium.Air, 2000);
+                        room.StartDialog(Talkers.Sabotage, DialogMedium.Air, 2000);
                     }
                 }
                 else
                 {
                     // If room 112 cannot be created, the call is dropped instead of being retried
                     // every frame.
-                    RoomScreen room = RoomRegistry.Create(112);
+                    RoomScreen room = RoomRegistry.Create(Framework.RoomIds.Sabotage);
                     if (room == null)
                     {
                         _callPending = false;
@@ -252,7 +252,7 @@ namespace OpenAT.View.Rooms.Items
                         _callPending = false;
                         app.Session.Local.GameSpeed = 0;
                         app.Audio.Play("SOUND/Phone.raw");
-                        var phone = new PhoneCallScreen(room, 17, 2000);
+                        var phone = new PhoneCallScreen(room, Talkers.Sabotage, 2000);
                         app.Rooms.Phone = phone;
                         app.Screens.Push(phone);
                     }
@@ -299,7 +299,7 @@ namespace OpenAT.View.Rooms.Items
             _args = args ?? Array.Empty<object>();
         }
 
-        public override int Type => 30;
+        public override int Type => MenuIds.SabotageFax;
 
         public override Vector2Int Size => new Vector2Int(268, 388);
 
@@ -360,7 +360,7 @@ namespace OpenAT.View.Rooms.Items
         /// <summary>
         /// Room 113 uses popup type 14 and any other toilet uses type 15.
         /// </summary>
-        public override int Type => _room == 113 ? 14 : 15;
+        public override int Type => _room == Framework.RoomIds.WcF ? MenuIds.WcF : MenuIds.WcM;
 
         public override Vector2Int Size => new Vector2Int(1, 1);
 
@@ -383,7 +383,7 @@ namespace OpenAT.View.Rooms.Items
             }
 
             int player = e.Player;
-            bool home = e.Room == 113;
+            bool home = e.Room == Framework.RoomIds.WcF;
             string sample;
             if (!home)
             {
@@ -404,7 +404,7 @@ namespace OpenAT.View.Rooms.Items
             App.Audio.Play("SOUND/" + sample);
             if (home && player != 0 && session.World.Items.Perfume)
             {
-                session.World.Execute(new PickUpItemCommand(player, 24));
+                session.World.Execute(new PickUpItemCommand(player, ItemId.Perfume));
             }
         }
 

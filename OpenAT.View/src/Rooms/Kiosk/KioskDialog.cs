@@ -7,7 +7,7 @@ namespace OpenAT.View.Rooms.Kiosk
     /// <summary>
     /// حوار بائع الكيوسك.
     /// </summary>
-    [DialogScript(new[] { 21 })]
+    [DialogScript(new[] { Talkers.Kiosk })]
     public sealed class KioskDialog : DialogTree
     {
         public KioskDialog() : base("Kios")
@@ -31,7 +31,7 @@ Open(d =>
             {
                 // Item 20 is the stink bomb, so once it is received the tin disappears from the
                 // kiosk counter.
-                d.World.Execute(new ReceiveRewardCommand(d.Player.Index, 20));
+                d.World.Execute(new ReceiveRewardCommand(d.Player.Index, ItemId.StinkBomb));
                 d.End();
             });
         }

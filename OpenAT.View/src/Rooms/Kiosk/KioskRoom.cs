@@ -6,6 +6,7 @@ using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
 using OpenAT.Sim;
 using OpenAT.Sim.Core;
+using OpenAT.Sim.Items;
 using UnityEngine;
 
 namespace OpenAT.View.Rooms.Kiosk
@@ -14,7 +15,7 @@ namespace OpenAT.View.Rooms.Kiosk
     /// الغرفة 101 — الكيوسك: البائع نائم أو يقرأ جريدته، وعلبة السخام على
     /// المنضدة، والمرور فوق إحدى الجرائد الثلاث يكبّرها.
     /// </summary>
-    [Room(101)]
+    [Room(RoomIds.Kiosk)]
     [ScreenName("kiosk")]
     public sealed class KioskRoom : RoomScreen
     {
@@ -57,7 +58,7 @@ namespace OpenAT.View.Rooms.Kiosk
         /// Partner 21 is the vendor, and when he sleeps the room has no default partner (-1).
         /// </summary>
         protected override int DefaultDialogPartner
-            => Awake ? 21 : -1;
+            => Awake ? Talkers.Kiosk : -1;
 
         /// <summary>
         /// البائع مستيقظ حين تحمل الجرائد خبراً مثيراً.
@@ -121,7 +122,7 @@ namespace OpenAT.View.Rooms.Kiosk
                 _zoom[i] = Mathf.Clamp(_zoom[i] + (i == hoverTarget ? step : -step), 0f, 100f);
         }
 
-        bool HasStinkBomb => App.Session?.Local.HasItem(20) ?? false;
+        bool HasStinkBomb => App.Session?.Local.HasItem(ItemId.StinkBomb) ?? false;
 
         // ---- النطاقات التفاعلية ----
 
@@ -138,9 +139,9 @@ namespace OpenAT.View.Rooms.Kiosk
         protected override void OnClick(int id)
         {
             if (id == ClickMan)
-                StartDialog(21);
+                StartDialog(Talkers.Kiosk);
             else if (id == ClickStink)
-                StartDialog(21, DialogMedium.Air, 1000);
+                StartDialog(Talkers.Kiosk, DialogMedium.Air, 1000);
         }
 
         // ---- الرسم ----

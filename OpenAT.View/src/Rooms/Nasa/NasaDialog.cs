@@ -11,7 +11,7 @@ namespace OpenAT.View.Rooms.Nasa
     /// The NASA office dialog. Space parts are sold from two kiosks: rocket
     /// parts or station parts, depending on the mission.
     /// </summary>
-    [DialogScript(18)]
+    [DialogScript(Talkers.Nasa)]
     public sealed class NasaDialog : DialogTree
     {
         // Phone vs in person: the game forks 100 entries up here.

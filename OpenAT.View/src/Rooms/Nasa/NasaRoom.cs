@@ -16,12 +16,12 @@ namespace OpenAT.View.Rooms.Nasa
     /// Office screen: the clerk (partner 18) and a display case whose clip flips to the alien when
     /// the clerk's clip 15 reaches its sixth frame.
     /// </summary>
-    [Room(115), ScreenName("nasa")]
+    [Room(RoomIds.Nasa), ScreenName("nasa")]
     public sealed class NasaRoom : RoomScreen
     {
         protected override string Library => "room/nasa.gli";
         protected override string Background => "NASA";
-        protected override int DefaultDialogPartner => 18;
+        protected override int DefaultDialogPartner => Talkers.Nasa;
 
         private SmackerPerson _man;
         private SmackerPerson _case;
@@ -72,7 +72,7 @@ namespace OpenAT.View.Rooms.Nasa
         {
             _loop = App.Audio.PlayLoop("SOUND/funk.raw", 0.4f);
             // Par1 0 opens with line 500, the greeting on entry.
-            StartDialog(18, DialogMedium.Air, 0);
+            StartDialog(Talkers.Nasa, DialogMedium.Air, 0);
         }
 
         private AudioSource _loop;
@@ -86,7 +86,7 @@ namespace OpenAT.View.Rooms.Nasa
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium)
-            => talker == 18 ? _man : null;
+            => talker == Talkers.Nasa ? _man : null;
 
         public override void Animate(float dt)
         {
@@ -103,7 +103,7 @@ namespace OpenAT.View.Rooms.Nasa
         protected override void OnClick(int id)
         {
             if (id == ClickMan)
-                StartDialog(18, DialogMedium.Air, 1);
+                StartDialog(Talkers.Nasa, DialogMedium.Air, 1);
         }
 
         protected override void Leave()
@@ -114,7 +114,7 @@ namespace OpenAT.View.Rooms.Nasa
             if (session != null && !session.Local.TalkedToNasa
                 && session.World.Execute(new NasaFarewellCommand(session.Local.Index)).Ok)
             {
-                StartDialog(18, DialogMedium.Air, 2);
+                StartDialog(Talkers.Nasa, DialogMedium.Air, 2);
                 // The player's face stays hidden until dialog line 9999 shows it again.
                 App.Advisors.HidePlayer = true;
                 return;

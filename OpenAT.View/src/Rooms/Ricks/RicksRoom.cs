@@ -13,7 +13,7 @@ using OpenAT.Sim.Staff;
 namespace OpenAT.View.Rooms.Ricks
 {
     /// <summary>Rick's bar: Rick behind the counter and the drinker.</summary>
-    [Room(84), ScreenName("ricks")]
+    [Room(RoomIds.Ricks), ScreenName("ricks")]
     public sealed class RicksRoom : RoomScreen
     {
         internal const int PartnerRick = 22, PartnerDrinker = 23;
@@ -141,7 +141,7 @@ namespace OpenAT.View.Rooms.Ricks
         private static bool Applied(World w, AdvisorType t)
         {
             // Only workers whose employer is 101 count as applicants.
-            foreach (var a in w.Workers.Workers) if (a.Type == (int)t && a.Employer == 101) return true;
+            foreach (var a in w.Workers.Workers) if (a.Type == (int)t && a.Employer == WorkerType.Jobless) return true;
             return false;
         }
 

@@ -82,7 +82,7 @@ namespace OpenAT.View.Rooms.Rivals
         {
             _menus = new MenuHost(App, () => CanvasX);
             _dialog = new DialogSession(this);
-            _dialog.Start(20, _inPerson ? DialogMedium.Person : DialogMedium.Telephone, _caller,
+            _dialog.Start(Talkers.Competitor, _inPerson ? DialogMedium.Person : DialogMedium.Telephone, _caller,
                 _callerLeads ? 1 : 0, -1);
             var w = App.Session?.World;
             // Only a telephone call registers a phone call with the world, and only when a hall

@@ -1,12 +1,13 @@
 using OpenAT.View.Boot;
 using OpenAT.View.UI.Dialog;
 using OpenAT.Sim;
+using OpenAT.Sim.Items;
 using OpenAT.Sim.Rivals;
 
 namespace OpenAT.View.Rooms.Rivals
 {
     /// <summary>Talking with another airline: greetings, business, chocolates and cooperation.</summary>
-    [DialogScript(20)]
+    [DialogScript(Talkers.Competitor)]
     public sealed class RivalDialog : IDialogScript
     {
         /// <summary>
@@ -20,7 +21,7 @@ namespace OpenAT.View.Rooms.Rivals
         /// Chocolates can be offered only face to face, and only while item 14 or 15 is held.
         /// </summary>
         private static bool HasChocolates(DialogSession d) => d.Medium == DialogMedium.Air
-            && d.World != null && (d.World.Local.HasItem(14) || d.World.Local.HasItem(15));
+            && d.World != null && (d.World.Local.HasItem(ItemId.Chocolates) || d.World.Local.HasItem(ItemId.SpikedChocolates));
 
         /// <summary>
         /// Par1 is clamped to 0..3 so that a stray value still picks a valid seat rather than
@@ -61,9 +62,9 @@ namespace OpenAT.View.Rooms.Rivals
         private static void PartnerTopic(DialogSession d)
         {
             var r = d.Stage as RivalCallScreen;
-            bool gambit = r != null && r.TopicPending;
+            bool topicPending = r != null && r.TopicPending;
             if (r != null) r.TopicPending = false;
-            PartnerSays(d, gambit || UnityEngine.Random.value < 0.5f ? 2001 : 2000);
+            PartnerSays(d, topicPending || UnityEngine.Random.value < 0.5f ? 2001 : 2000);
         }
 
         public void Click(DialogSession d, int id)
@@ -115,7 +116,7 @@ namespace OpenAT.View.Rooms.Rivals
                 case 2012:                                 // the chocolates
                     // "cashed" is true when only item 15 is left, so the reply is computed before
                     // the command uses up the item.
-                    bool cashed = !w.Local.HasItem(14) && w.Local.HasItem(15);
+                    bool cashed = !w.Local.HasItem(ItemId.Chocolates) && w.Local.HasItem(ItemId.SpikedChocolates);
                     var gift = w.Execute(new OpenAT.Sim.Items.OfferChocolatesCommand(w.LocalPlayer, d.Par1));
                     // If the gift is refused, undo the turn flip so the player chooses again from
                     // the list without the direct-greeting entry.
@@ -149,7 +150,7 @@ namespace OpenAT.View.Rooms.Rivals
                     // The player hanging up costs 10 sympathy, and it ends cooperation only if that
                     // drops sympathy below -100; the partner says it only below -100 and ends
                     // cooperation at no cost.
-                    if (!me) Effect(d, -10, sympathy - 10 < -100 ? false : (bool?)null); else Effect(d, 0, false);
+                    if (!me) Effect(d, -10, sympathy - 10 < -100 ? false : null); else Effect(d, 0, false);
                     d.End(); return;
                 case 1602:
                     Effect(d, me ? 0 : -100, false); d.End(); return;

@@ -1,5 +1,6 @@
 using System;
 using OpenAT.View.UI.Dialog;
+using OpenAT.View.UI.Menus;
 using OpenAT.Sim;
 using OpenAT.Sim.Items;
 using OpenAT.Sim.Core;
@@ -7,7 +8,7 @@ using UnityEngine;
 
 namespace OpenAT.View.Rooms.Sabotage {
 
-[DialogScript(17)]
+[DialogScript(Talkers.Sabotage)]
 public sealed class SaboDialog:DialogTree
 {
     /// <summary>
@@ -33,14 +34,14 @@ public sealed class SaboDialog:DialogTree
         On(1049,d=>Category(d,PrankFamily.Promotion,1080));
         On(new[]{1050,1250,1080},d=>d.Say(1071));
         On(1051,1055,(d,id)=>{var r=d.World.Execute(new SelectPlanePrankCommand(d.Player.Index,Victim,id-1050));if(!r.Ok)Refuse(d,r);else{Mode=id-1050;d.Say(1060);}});
-        On(1060,d=>d.OpenMenu(SabotageTargetMenus.Planes(d,29,1070),1071,new Vector2Int(320,220),0.17f));
+        On(1060,d=>d.OpenMenu(SabotageTargetMenus.Planes(d,MenuIds.SabotagePlane,1070),1071,new Vector2Int(320,220),0.17f));
         On(1070,d=>Order(d,PrankFamily.PlaneHit,Mode,Target));
         On(1251,1254,(d,id)=>Order(d,PrankFamily.Reports,id-1250,-1,1160));
         On(1081,1084,(d,id)=>Order(d,PrankFamily.Promotion,id-1080,-1,1160));
         // A positive result is a refusal line to speak, a negative one ends the dialog, and zero
         // lets the target pick go ahead.
         On(1085,d=>{int n=SabotageEngine.CheckOrder(d.World,d.Player,Victim,PrankFamily.Promotion,5,-1,false);if(n>0){d.Say(n,VictimAirline(d));return;}if(n<0){d.End();return;}
-            d.OpenMenu(SabotageTargetMenus.Planes(d,29,1090),1071,new Vector2Int(320,220),0.17f);});
+            d.OpenMenu(SabotageTargetMenus.Planes(d,MenuIds.SabotagePlane,1090),1071,new Vector2Int(320,220),0.17f);});
         On(1090,d=>Order(d,PrankFamily.Promotion,5,Target,1160));
         On(1086,d=>{int n=SabotageEngine.CheckOrder(d.World,d.Player,Victim,PrankFamily.Promotion,6,-1,false);if(n>0){d.Say(n,VictimAirline(d));return;}if(n<0){d.End();return;}
             d.OpenMenu(SabotageTargetMenus.Routes(d,1091),1071,new Vector2Int(320,220),0.17f);});

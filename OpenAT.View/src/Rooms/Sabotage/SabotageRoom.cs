@@ -16,13 +16,13 @@ namespace OpenAT.View.Rooms.Sabotage
 	/// pliers that can be picked up, and the steam, smoke, eye and fuse
 	/// animations.
 	/// </summary>
-	[Room(112), ScreenName("sabotage")]
+	[Room(RoomIds.Sabotage), ScreenName("sabotage")]
 	public sealed class SabotageRoom : RoomScreen
 	{
 		internal const string Lib = "room/sabotage.gli";
 		protected override string Library => Lib;
 		protected override string Background => "SABOTAGE";
-		protected override int DefaultDialogPartner => 17;
+		protected override int DefaultDialogPartner => Talkers.Sabotage;
 		private const int ClickMan = 10;    // Hot spot id for the supervisor
 		private const int ClickDart = 800;
 
@@ -75,7 +75,7 @@ namespace OpenAT.View.Rooms.Sabotage
 			// A pending sabotage call opens dialog 17 at node 2000 right away. It is taken once by
 			// TakeCallFor.
 			if (SabotageNotifications.TakeCallFor(App))
-				StartDialog(17, DialogMedium.Air, 2000, -1, -1);
+				StartDialog(Talkers.Sabotage, DialogMedium.Air, 2000, -1, -1);
 		}
 
 		protected override void OnLeaveRoom()
@@ -86,7 +86,7 @@ namespace OpenAT.View.Rooms.Sabotage
 		}
 
 		public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) =>
-			talker == 17 ? _man : null;
+			talker == Talkers.Sabotage ? _man : null;
 
 		/// <summary>
 		/// Turned means any clip other than 0, 1 or ClickMan, which are the clips where he faces
@@ -97,7 +97,7 @@ namespace OpenAT.View.Rooms.Sabotage
 		/// The dart counts as gone once the player holds item 10 or 11, or has WerbungTrust.
 		/// Without a player it stays in place.
 		/// </summary>
-		private bool DartTaken => P != null && (P.HasItem(10) || P.HasItem(11) || P.WerbungTrust);
+		private bool DartTaken => P != null && (P.HasItem(ItemId.Dart) || P.HasItem(ItemId.Diskette) || P.WerbungTrust);
 
 		public override void Animate(float dt)
 		{
@@ -137,9 +137,9 @@ namespace OpenAT.View.Rooms.Sabotage
 			{
 				// Item 23 is the pliers. The request menu only appears when the inventory is full.
 				// Other failures show nothing.
-				var taken = W.Execute(new PickUpItemCommand(P.Index, 23));
+				var taken = W.Execute(new PickUpItemCommand(P.Index, ItemId.Pliers));
 				if (!taken.Ok && taken.Reason == "inventory-full")
-					Menus.Open(RequestMenu.Create(19, null, null, null), new Vector2Int(screenX, y), 0.17f, false);
+					Menus.Open(RequestMenu.Create(RequestMenu.Items, null, null, null), new Vector2Int(screenX, y), 0.17f, false);
 				// The click is consumed even when nothing is picked up, so it doesn't also trigger
 				// the hot spots underneath.
 				input.Consume();
@@ -149,9 +149,9 @@ namespace OpenAT.View.Rooms.Sabotage
 		protected override void OnClick(int id)
 		{
 			if (id == ClickMan)
-				StartDialog(17, DialogMedium.Air, 0, -1, -1);
+				StartDialog(Talkers.Sabotage, DialogMedium.Air, 0, -1, -1);
 			else if (id == ClickDart)
-				StartDialog(17, DialogMedium.Air, 800, -1, -1);
+				StartDialog(Talkers.Sabotage, DialogMedium.Air, 800, -1, -1);
 		}
 
 		protected override void DrawRoom(Screen2D s)

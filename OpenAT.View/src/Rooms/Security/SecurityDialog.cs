@@ -6,7 +6,7 @@ namespace OpenAT.View.Rooms.Security
 	/// <summary>
 	/// The security officer's dialog (dialog 25).
 	/// </summary>
-	[DialogScript(25)]
+	[DialogScript(Talkers.Security)]
 	public sealed class SecurityDialog : DialogTree
 	{
 		public SecurityDialog() : base("Secu")

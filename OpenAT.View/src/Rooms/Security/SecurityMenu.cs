@@ -15,7 +15,7 @@ namespace OpenAT.View.Rooms.Security
 	public sealed class SecurityMenu : PopupMenu
 	{
 		private const string Lib = "gli/wartung.gli";
-		public override int Type => 41;
+		public override int Type => MenuIds.Security;
 		public override Vector2Int Size => new Vector2Int(368, 249);
 		public override Vector2Int? FixedPos => new Vector2Int(136, 95);
 		public override Texture Background => Assets.Texture(Lib, "WARTUNG");
@@ -30,7 +30,7 @@ namespace OpenAT.View.Rooms.Security
 			for (int i = 0; i < 9; i++)
 			{
 				// Row 1 can't be clicked without item 0. Draw shows the same row in grey.
-				if (i == 1 && !me.HasItem(0)) continue; // hidden row
+				if (i == 1 && !me.HasItem(ItemId.Laptop)) continue; // hidden row
 				// Each row is 12 px high. Row i covers y from 53+12i to 65+12i on the menu.
 				if (Hot(l, 63, 53 + 12 * i, 346, 66 + 12 * i - 1, 0, CursorLook.Hot))
 					hover = i;
@@ -69,7 +69,7 @@ namespace OpenAT.View.Rooms.Security
 						: SecurityBits.GateLevel(flags) == 2 ? 8010
 						: 8008)
 					: 8000 + i;
-				bool hidden = i == 1 && !me.HasItem(0);
+				bool hidden = i == 1 && !me.HasItem(ItemId.Laptop);
 				if (!hidden && l.x >= 63 && l.x <= 346 && l.y >= 53 + 12 * i && l.y < 65 + 12 * i)
 					PopupMenu.HoverBand(s, new RectInt(x + 63, y + 53 + 12 * i, 283, 13));
 				var font = hidden ? strikethrough : bold;

@@ -12,13 +12,13 @@ namespace OpenAT.View.Rooms.Security
 	/// The security office (room 123): the officer, the watcher at the door,
 	/// the safe, the gas mask and four camera monitors.
 	/// </summary>
-	[Room(123), ScreenName("security")]
+	[Room(RoomIds.Security), ScreenName("security")]
 	public sealed class SecurityRoom : RoomScreen
 	{
 		protected override string Library => "room/security.gli";
 		protected override string Background => "SECURITY";
 		// Dialog room: the partner is the security officer.
-		protected override int DefaultDialogPartner => 25;
+		protected override int DefaultDialogPartner => Talkers.Security;
 		/// <summary>
 		/// One player per monitor; each cycles through its own camera views.
 		/// </summary>
@@ -35,7 +35,7 @@ namespace OpenAT.View.Rooms.Security
 		/// reads it through Decide. Officer clip 14 sets it to 1, and the spy's own clip 1 sets it
 		/// back to 0.
 		/// </summary>
-		private int _comm = -1;
+		private int _spyNext = -1;
 
 		protected override void OnCreate()
 		{
@@ -57,16 +57,16 @@ namespace OpenAT.View.Rooms.Security
 			_officer.Clip(12, "SO_tasse_zittern.smk", x, y, Mood.Idle, "A1:11 A1:12 A1:13 E1:13", 1, 1, 0, 0, false, null);
 			_officer.Clip(13, "SO_tasse_hinsetzen.smk", x, y, Mood.Idle, "A1:0", 1, 1, 0, 0, false, null);
 			// Starting this officer clip is what lets the spy at the door play next, through
-			// _comm.
-			_officer.Clip(14, "SO_normal.smk", x, y, Mood.Idle, "A1:6 E1:1", 1, 1, 120, 120, true, null).OnStart = () => _comm = 1;
+			// _spyNext.
+			_officer.Clip(14, "SO_normal.smk", x, y, Mood.Idle, "A1:6 E1:1", 1, 1, 120, 120, true, null).OnStart = () => _spyNext = 1;
 
 			_spy = new SmackerPerson(Assets, App.Audio);
 			const int sx = 85, sy = 327;
-			// Decide returns _comm, so the spy stays idle until the officer reaches clip 14.
+			// Decide returns _spyNext, so the spy stays idle until the officer reaches clip 14.
 			_spy.Clip(0, "SO_spion_pause.smk", sx, sy, Mood.Idle, "A9:0 A0:1", 1, 1, 0, 0, true, null)
-				.Decide = () => _comm;
+				.Decide = () => _spyNext;
 			_spy.Clip(1, "SO_spion.smk", sx, sy, Mood.Idle, "A9:0", 1, 1, 0, 0, true, null)
-				.OnStart = () => _comm = 0;
+				.OnStart = () => _spyNext = 0;
 
 			_door = new SmackerPerson(Assets, App.Audio);
 			_door.Clip(0, "SO_tuer.smk", 38, 145, Mood.Idle, "A9:0", 1, 1, 0, 0, true, null);
@@ -133,7 +133,7 @@ namespace OpenAT.View.Rooms.Security
 		}
 
 		public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) =>
-			talker == 25 ? _officer : null;
+			talker == Talkers.Security ? _officer : null;
 
 		public override void Animate(float dt)
 		{
@@ -150,7 +150,7 @@ namespace OpenAT.View.Rooms.Security
 		protected override void OnClick(int id)
 		{
 			if (id == ClickOfficer)
-				StartDialog(25, DialogMedium.Air, 1000, -1, -1);
+				StartDialog(Talkers.Security, DialogMedium.Air, 1000, -1, -1);
 		}
 		protected override void DrawRoom(Screen2D s)
 		{

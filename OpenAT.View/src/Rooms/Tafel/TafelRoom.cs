@@ -13,7 +13,7 @@ namespace OpenAT.View.Rooms.Tafel
     /// Auction table room. Routes and gates go up as slips; the player bids on slips belonging to
     /// another airline, and there is a fly to scare and a postcard to pick up.
     /// </summary>
-    [Room(108)]
+    [Room(RoomIds.Tafel)]
     [ScreenName("tafel")]
     public sealed class TafelRoom : RoomScreen
     {
@@ -148,7 +148,7 @@ namespace OpenAT.View.Rooms.Tafel
             if (w == null) return;
             if (id == ClickPostcard)
             {
-                w.Execute(new PickUpItemCommand(w.LocalPlayer, 7));
+                w.Execute(new PickUpItemCommand(w.LocalPlayer, ItemId.Postcard));
                 return;
             }
             // Ids 100..106 are cities, 200..206 gates; n is the slot 0..6.

@@ -11,7 +11,7 @@ namespace OpenAT.View.Rooms.Telescope
     /// The island panorama. Each player's rocket parts stand on the island and are
     /// mirrored in the rippling water. A boat crosses the water, and a bird flies over.
     /// </summary>
-    [Room(116)]
+    [Room(RoomIds.Insel)]
     [ScreenName("insel")]
     public sealed class InselRoom : TelescopeRoom
     {

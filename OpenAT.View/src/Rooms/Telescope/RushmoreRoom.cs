@@ -11,7 +11,7 @@ using UnityEngine;
 namespace OpenAT.View.Rooms.Telescope
 {
     /// <summary>The mission board: each player's logo with current score and target, best first.</summary>
-    [Room(118)]
+    [Room(RoomIds.Rushmore)]
     [ScreenName("rushmore")]
     public sealed class RushmoreRoom : TelescopeRoom
     {

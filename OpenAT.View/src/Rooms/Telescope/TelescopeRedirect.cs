@@ -19,9 +19,9 @@ namespace OpenAT.View.Rooms.Telescope
         {
             switch (difficulty)
             {
-                case 20: return 122;
-                case 5: return 116;
-                default: return 118;
+                case 20: return RoomIds.WeltAll;
+                case 5: return RoomIds.Insel;
+                default: return RoomIds.Rushmore;
             }
         }
 
@@ -31,7 +31,7 @@ namespace OpenAT.View.Rooms.Telescope
             // The registered factories pick the right class for the
             // current difficulty, falling back to the requested room
             // when no game is running.
-            foreach (int room in new[] { 116, 118, 122 })
+            foreach (int room in new[] { RoomIds.Insel, RoomIds.Rushmore, RoomIds.WeltAll })
             {
                 // Copied per iteration so each factory keeps its own room id.
                 int requested = room;
@@ -41,8 +41,8 @@ namespace OpenAT.View.Rooms.Telescope
                     // With a running game the difficulty decides the class no matter which of the
                     // three ids was entered.
                     int actual = w != null ? For(w.Difficulty) : requested;
-                    if (actual == 116) return new InselRoom();
-                    if (actual == 122) return new WeltAllRoom();
+                    if (actual == RoomIds.Insel) return new InselRoom();
+                    if (actual == RoomIds.WeltAll) return new WeltAllRoom();
                     return new RushmoreRoom();
                 });
             }

@@ -134,11 +134,11 @@ namespace OpenAT.View.Rooms.Telescope
                 int cap = button ? 44 : 14;
                 // Current speed when it already runs towards the target, else 0, so a reversal
                 // falls to the braking branch.
-                int sign = System.Math.Sign(_speed) == target ? System.Math.Abs(_speed) : 0;
+                int current = System.Math.Sign(_speed) == target ? System.Math.Abs(_speed) : 0;
                 // At or below the cap the speed grows by 2, e.g. 12 -> 14 then held at 14; above
                 // it, after the button is released at 44, it decays by 4 to the cap.
-                if (target != 0 && sign <= cap)
-                    _speed = Mathf.Clamp(target * System.Math.Min(cap, sign + 2), -66, 66);
+                if (target != 0 && current <= cap)
+                    _speed = Mathf.Clamp(target * System.Math.Min(cap, current + 2), -66, 66);
                 else if (_speed > 0) _speed = System.Math.Max(0, _speed - 4);
                 else if (_speed < 0) _speed = System.Math.Min(0, _speed + 4);
                 if (_speed != 0)
@@ -204,7 +204,7 @@ namespace OpenAT.View.Rooms.Telescope
         private void DrawEyepiece(Render.Screen2D s)
         {
             int rx = RX;
-            void Atex(string n, int px, int py)
+            void Ring(string n, int px, int py)
             {
                 var t = Shade(n);
                 if (t != null) s.Draw(t, rx + px, py);
@@ -215,9 +215,9 @@ namespace OpenAT.View.Rooms.Telescope
                 if (b != null) s.FillRect(new RectInt(rx + px, py, b.Width, b.Height), Color.black);
             }
             // The ring goes first, and the black squares then paint over its outer ends.
-            Atex("ATOP", 108, 0); Atex("ABOTTOM", 108, 411);
-            Atex("AL1", 39, 30); Atex("AL2", 0, 95); Atex("AL3", 39, 346);
-            Atex("AR1", 513, 30); Atex("AR2", 589, 94); Atex("AR3", 515, 346);
+            Ring("ATOP", 108, 0); Ring("ABOTTOM", 108, 411);
+            Ring("AL1", 39, 30); Ring("AL2", 0, 95); Ring("AL3", 39, 346);
+            Ring("AR1", 513, 30); Ring("AR2", 589, 94); Ring("AR3", 515, 346);
             Mask("O1", 532, 0); Mask("O1", 532, 410); Mask("O1", 0, 0); Mask("O1", 0, 410);
             Mask("O2", 601, 30); Mask("O2", 601, 346); Mask("O2", 0, 30); Mask("O2", 0, 346);
             // Blinks at 1 Hz: visible for the first half of each second.

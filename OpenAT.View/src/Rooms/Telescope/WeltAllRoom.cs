@@ -12,7 +12,7 @@ namespace OpenAT.View.Rooms.Telescope
     /// complete station shows its animated flag. Stars drift across, and a saucer
     /// flies past.
     /// </summary>
-    [Room(122)]
+    [Room(RoomIds.WeltAll)]
     [ScreenName("weltall")]
     public sealed class WeltAllRoom : TelescopeRoom
     {
