@@ -15,7 +15,7 @@ namespace OpenAT.View
         /// <summary>Volume percentage for a room file number, <c>null</c> if the
         /// table does not know it.</summary>
         public static int? For(int room) =>
-            Volumes.TryGetValue(room, out int v) ? (int?)v : null;
+            Volumes.TryGetValue(room, out int v) ? v : null;
 
         // replaces an entry, clamped to 0..Hall
         public static void Set(int room, int volume)

@@ -247,47 +247,47 @@ namespace OpenAT.View.Airport
         {
             int airline = 9 + (owner & 3) * 5;
 
-            const int shadow = 9;
-            const int tail = 10;
-            const int cabin = 11;
+            const int baseNose = 9;
+            const int baseCabin = 10;
+            const int baseTail = 11;
             const int enginePlate = 4;
 
-            HallSprite bm = PlaneBm(shadow);
-            HallSprite hntmp = PlaneBm(tail, true);
-            HallSprite hmtmp = PlaneBm(cabin);
-            HallSprite hc = PlaneBm(enginePlate);
-            HallSprite h1 = PlaneBm(airline);
-            HallSprite h2 = PlaneBm(airline + 1, true);
-            HallSprite h5 = PlaneBm(airline + 2);
+            HallSprite nose = PlaneBm(baseNose);
+            HallSprite cabinPiece = PlaneBm(baseCabin, true);
+            HallSprite tailPiece = PlaneBm(baseTail);
+            HallSprite plate = PlaneBm(enginePlate);
+            HallSprite noseColour = PlaneBm(airline);
+            HallSprite cabinColour = PlaneBm(airline + 1, true);
+            HallSprite tailColour = PlaneBm(airline + 2);
             HallSprite h4 = PlaneBm(8);
             HallSprite hs = PlaneBm(7);
-            if (bm == null || hntmp == null || hmtmp == null
-                || h1 == null || h2 == null || h5 == null)
+            if (nose == null || cabinPiece == null || tailPiece == null
+                || noseColour == null || cabinColour == null || tailColour == null)
                 return;
             if (x + 2000 < 0 || x - 2000 > s.Width)
                 return;
 
             // The plane is centred on x: nose, cabins and tail widths halved to the left.
-            int ix = -(h1.W + h5.W + h2.W * cabins) / 2;
-            DrawSprite(s, bm, x + ix, y - bm.H);
+            int ix = -(noseColour.W + tailColour.W + cabinColour.W * cabins) / 2;
+            DrawSprite(s, nose, x + ix, y - nose.H);
             // Airline 0 uses the bare sprites without a colour overlay.
             if (owner != 0)
-                DrawSprite(s, h1, x + ix, y - bm.H);
-            ix += h1.W;
+                DrawSprite(s, noseColour, x + ix, y - nose.H);
+            ix += noseColour.W;
             for (int i = 0; i < cabins; i++)
             {
-                DrawSprite(s, hntmp, x + ix, y - hntmp.H);
+                DrawSprite(s, cabinPiece, x + ix, y - cabinPiece.H);
                 if (owner != 0)
-                    DrawSprite(s, h2, x + ix, y - hntmp.H);
-                ix += h2.W;
+                    DrawSprite(s, cabinColour, x + ix, y - cabinPiece.H);
+                ix += cabinColour.W;
             }
 
-            int wx = hc != null ? hc.W : 0;
+            int wx = plate != null ? plate.W : 0;
             if (h4 != null)
                 DrawSprite(s, h4, x - wx / 2 + 28, y - 20 - 42 - 57);
-            DrawSprite(s, hmtmp, x + ix, y - hmtmp.H + 19);
+            DrawSprite(s, tailPiece, x + ix, y - tailPiece.H + 19);
             if (owner != 0)
-                DrawSprite(s, h5, x + ix, y - hmtmp.H + 19);
+                DrawSprite(s, tailColour, x + ix, y - tailPiece.H + 19);
             if (hs != null)
                 DrawSprite(s, hs, x - wx / 2, y - 20 - 8 - 19);
         }
@@ -426,7 +426,7 @@ namespace OpenAT.View.Airport
             if (App.Ui.Pad.Walk != Vector2.zero) _edgeZone = 0;
             _scrollFast = input.LeftHeld || input.Left || input.Right;
 
-            _h.Hover = onHall ? new Pt(m.x + ViewX, m.y + ViewY) : (Pt?)null;
+            _h.Hover = onHall ? new Pt(m.x + ViewX, m.y + ViewY) : null;
             int room = onHall ? _h.MarkedArea(new Pt(m.x + ViewX, m.y + ViewY)) : 0;
             // Area 254 is never a tooltip target.
             if (room == 254) room = 0;   // railing of the mezzanine
@@ -563,7 +563,7 @@ namespace OpenAT.View.Airport
             }
             if (input.Tab && RoomHotkeys.GlobalKeysAllowed(App, _w, _menus.IsOpen))
             {
-                _menus.Open(RequestMenu.Create(1,
+                _menus.Open(RequestMenu.Create(RequestMenu.CallItADay,
                     null,
                     () => GameFlow.CallItADay(App),
                     null), new Vector2Int(320, 220));
@@ -1092,12 +1092,12 @@ namespace OpenAT.View.Airport
             if (b.Triggered == 2)
             {
                 // shop shutter, moved by the opening hours
-                int nn = ShutterOpen(b.BaseY);
+                int shutterOpen = ShutterOpen(b.BaseY);
                 HallSprite full = _g.Brick(b.Frames.Length != 0 ? b.Frames[0] : null,
                     b.NonTrans == 1);
                 if (full == null) return;
                 s.PushClip(new RectInt(x, y, full.W, full.H));
-                DrawSprite(s, full, x, y - (full.H * nn >> 8));
+                DrawSprite(s, full, x, y - (full.H * shutterOpen >> 8));
                 s.PopClip();
                 return;
             }
@@ -1299,12 +1299,12 @@ namespace OpenAT.View.Airport
 
             if (pos.X <= -60 || pos.X >= s.Width + 50) return;
 
-            HallPlayer kStat = k.IsPlayer ? _h.Players[k.Type - 21] : null;
-            bool youth = kStat != null && (kStat.DirectToRoom == 123
-                                            || kStat.ExRoom == 123);
+            HallPlayer hallPlayer = k.IsPlayer ? _h.Players[k.Type - 21] : null;
+            bool atSecurity = hallPlayer != null && (hallPlayer.DirectToRoom == OpenAT.Sim.Hall.RoomIds.Security
+                                                     || hallPlayer.ExRoom == OpenAT.Sim.Hall.RoomIds.Security);
 
             // No shadow for type 30, group 5, or a player headed to or coming from room 123.
-            if (k.Type != 30 && grp != 5 && !youth)
+            if (k.Type != 30 && grp != 5 && !atSecurity)
             {
                 var shadows = k.Shadows[grp];
                 if (shadows != null && shadows.Length != 0)

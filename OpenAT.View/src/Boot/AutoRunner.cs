@@ -137,16 +137,16 @@ namespace OpenAT.View.Boot
                             return;
                         }
                         case "money":
-                            if (_app.EnsureSession() is GameSession mg)
-                                mg.Local.Money = long.Parse(p[1], CultureInfo.InvariantCulture);
+                            if (_app.EnsureSession() is GameSession s)
+                                s.Local.Money = long.Parse(p[1], CultureInfo.InvariantCulture);
                             break;
                         case "planename":                       // plane index + rest of line
                         {
-                            GameSession pg = _app.EnsureSession();
+                            GameSession session = _app.EnsureSession();
                             int i = int.Parse(p[1], CultureInfo.InvariantCulture);
                             // Out-of-range indexes are ignored silently.
-                            if (pg != null && i >= 0 && i < pg.Local.Planes.Count)
-                                pg.Local.Planes[i].Name = string.Join(" ", p, 2, p.Length - 2);
+                            if (session != null && i >= 0 && i < session.Local.Planes.Count)
+                                session.Local.Planes[i].Name = string.Join(" ", p, 2, p.Length - 2);
                             break;
                         }
                         case "room":

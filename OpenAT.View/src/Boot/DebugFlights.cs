@@ -36,7 +36,7 @@ namespace OpenAT.View.Boot
                     CultureInfo.InvariantCulture,
                     out int x)
                     ? x
-                    : (int?)null;
+                    : null;
             }
         }
 

@@ -337,7 +337,7 @@ namespace OpenAT.View.Screens {
             // time. Otherwise it is left null.
             settings.StartTime = PlayerPrefs.GetInt("OpenAT.Opt.RandomStartDay", 1) == 0
                 ? (long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalSeconds
-                : (long?)null;
+                : null;
             settings.Seed = System.Environment.TickCount;
             for (int i = 0; i < 4; i++) {
                 settings.PlayerNames[i] = _names[i].Trim();

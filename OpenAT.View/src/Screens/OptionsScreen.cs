@@ -24,7 +24,7 @@ namespace OpenAT.View.Screens
         /// at board line 2, plus 11 to sit mid-line. Slot 0 gives 63 + 44 + 11 = 118.
         /// </summary>
         protected override int? TextCursorY =>
-            _editSlot < 0 ? (int?)null : 63 + 22 * (_editSlot + 2) + 11;
+            _editSlot < 0 ? null : 63 + 22 * (_editSlot + 2) + 11;
 
         /// <summary>
         /// A missing key reads as the default; any stored nonzero int counts as on.

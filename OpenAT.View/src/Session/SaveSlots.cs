@@ -87,7 +87,7 @@ namespace OpenAT.View.Session
                 w.Hall.IsRoomBusy = (room, except) => GameFlow.IsRoomBusy(GameApp.Instance, w, room, except);
             }
             PendingCamera = w.Extensions.TryGetValue(CameraKey, out object cam) && cam is int[] c && c.Length == 2
-                ? new Vector2Int(c[0], c[1]) : (Vector2Int?)null;
+                ? new Vector2Int(c[0], c[1]) : null;
             ReplacedHall = Hall(app);
 
             app.Ui.SetPaused(false);

@@ -138,7 +138,7 @@ namespace OpenAT.View.Session
                     {
                         Debug.Log("OpenAT camdebug f" + Time.frameCount + " " + w.Clock.ClockText
                             + " view " + a.ViewX + "," + a.ViewY
-                            + " me " + (w.Hall == null ? (int?)null : w.Hall.PlayerPerson(w.LocalPlayer)?.ScreenPos.X));
+                            + " me " + (w.Hall == null ? null : w.Hall.PlayerPerson(w.LocalPlayer)?.ScreenPos.X));
                     }
                 }
             }
@@ -233,9 +233,9 @@ namespace OpenAT.View.Session
             {
                 return;
             }
-            string story = app.Assets.StdText.GetOr("Misc", 5000, null);
+            string saveName = app.Assets.StdText.GetOr("Misc", 5000, null);
             // Slot 11 holds the autosave; the advisor line only follows a save that succeeded.
-            if (!SaveSlots.Save(app, 11, story))
+            if (!SaveSlots.Save(app, 11, saveName))
             {
                 return;
             }

@@ -60,7 +60,7 @@ namespace OpenAT.View.Session
             int personal = RoomIds.PersonalOf(player);
             bool inPersonal = room == personal;
             // Without item 1 the player can only be reached in their own office or personal room.
-            if (!me.HasItem(1) && room != RoomIds.OfficeOf(player) && !inPersonal)
+            if (!me.HasItem(OpenAT.Sim.Items.ItemId.Phone) && room != RoomIds.OfficeOf(player) && !inPersonal)
             {
                 return;
             }

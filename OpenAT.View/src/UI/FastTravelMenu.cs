@@ -62,16 +62,15 @@ public sealed class FastTravelMenu
         int tip = target;
         // Targets 10 and 11 are replaced by the local player's own office or personal room id
         // before the tip lookup; 6 and 118 use fixed names and skip the lookup.
-        if (target == 10) tip = RoomIds.OfficeOf(w.LocalPlayer);
-        else if (target == 11) tip = RoomIds.PersonalOf(w.LocalPlayer);
-        else if (target == 6) return de ? "Planer (Globus)" : "Planner (globe)";
-        else if (target == 118) return de ? "Fernrohr" : "Telescope";
+        if (target == RoomIds.OfficeA) tip = RoomIds.OfficeOf(w.LocalPlayer);
+        else if (target == RoomIds.PersonalA) tip = RoomIds.PersonalOf(w.LocalPlayer);
+        else if (target == RoomIds.Globe) return de ? "Planer (Globus)" : "Planner (globe)";
+        else if (target == RoomIds.Rushmore) return de ? "Fernrohr" : "Telescope";
         // Tip ids are 5000 plus the room id; a missing tip returns null, and BuildEntries then
         // leaves that destination out.
         var tool = _app.Assets.StdText.Get("Tool", 5000 + tip); if (tool == null) return null;
         if (tool.Contains("%s")) tool = tool.Replace("%s", w.Local.Airline ?? "");
-        var n = tool.Trim();
-        return n;
+        return tool.Trim();
     }
     public void Update(InputState input)
     {

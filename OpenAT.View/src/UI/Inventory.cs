@@ -43,9 +43,8 @@ namespace OpenAT.View.UI
                 PropertyInfo pr = t.GetProperty("Items");
                 if (pr != null) v = pr.GetValue(p);
             }
-            // Only if neither a field nor a property yielded a value. This throws when Extensions
-            // is not a Dictionary<string, object>.
-            if (v == null) ((Dictionary<string, object>)p.Extensions).TryGetValue("items", out v);
+            // Only if neither a field nor a property yielded a value.
+            if (v == null) p.Extensions.TryGetValue("items", out v);
             // A byte array is copied to ints, so writes to the result do not reach the player.
             if (v is byte[] arr) return Array.ConvertAll(arr, x => (int)x);
             // An int list is handed back as is, so writes reach the record.

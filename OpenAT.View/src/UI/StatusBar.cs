@@ -1,5 +1,6 @@
 using UnityEngine;
 using OpenAT.Sim;
+using OpenAT.Sim.Core;
 using OpenAT.View.Boot;
 using OpenAT.View.Render;
 using OpenAT.View.Rooms.Framework;
@@ -31,7 +32,7 @@ namespace OpenAT.View.UI
         /// stay shut then.
         /// </summary>
         static bool Before9(GameApp app)
-            => app.Session != null && app.Session.World.Clock.Time < 540000 && app.Session.World.Clock.Date > 0;
+            => app.Session != null && app.Session.World.Clock.Time < GameClock.DayStart && app.Session.World.Clock.Date > 0;
 
         public bool Update(IStatusBarHost host, InputState input)
         {
@@ -50,8 +51,8 @@ namespace OpenAT.View.UI
             ui.Targets.AddBar(80, top + 20, 242, top + Height - 1);
             // Only filled slots (not 255) become targets, so an empty slot is never offered for
             // selection.
-            for (int i = 0; i < 6; i++)
-                if (Inventory.At(me, i) != 255)
+            for (int i = 0; i < Inventory.Slots; i++)
+                if (Inventory.At(me, i) != Inventory.Empty)
                     ui.Targets.AddBar(248 + 60 * i, top, 248 + 60 * i + 59, top + Height - 1);
             ui.Targets.AddBar(width - 30, top, width - 1, top + 19);
             ui.Targets.AddBar(width - 30, top + 20, width - 1, top + Height - 1);
@@ -79,7 +80,7 @@ namespace OpenAT.View.UI
                     ui.Tooltip.Set(1000);
                 }
             }
-            else if (local.x < 80 && host is RoomScreen r119 && r119.RoomId == 119)
+            else if (local.x < 80 && host is RoomScreen room && room.RoomId == RoomIds.Statistics)
                 ui.Cursor = CursorLook.Exit;                              // the statistics room's way out
             else if (local.x < 80) { ui.Cursor = CursorLook.Hot; ui.Tooltip.Set(2102); }
             else if (local.x <= 102 && row < 20) { ui.Cursor = CursorLook.Hot; ui.Tooltip.Set(1003); }
@@ -91,7 +92,7 @@ namespace OpenAT.View.UI
                 // the slot in 0..5.
                 int slot = (local.x - 248) / 60;
                 int item = Inventory.At(me, slot);
-                if (item != 255) { ui.Cursor = CursorLook.Hot; ui.Tooltip.Set(2000 + item); }
+                if (item != Inventory.Empty) { ui.Cursor = CursorLook.Hot; ui.Tooltip.Set(2000 + item); }
             }
 
             // Reset every frame so the clock runs at normal rate unless a button is held over the
@@ -157,7 +158,7 @@ namespace OpenAT.View.UI
                 {
                     int slot = (local.x - 248) / 60;
                     int item = Inventory.At(me, slot);
-                    if (item != 255 && !host.Menus.IsOpen) host.UseItem(slot, item);
+                    if (item != Inventory.Empty && !host.Menus.IsOpen) host.UseItem(slot, item);
                     input.Consume();
                     return true;
                 }
@@ -181,12 +182,12 @@ namespace OpenAT.View.UI
                 {
                     int slot = (local.x - 248) / 60;
                     int item = Inventory.At(me, slot);
-                    if (item != 255)
+                    if (item != Inventory.Empty)
                     {
                         string name = app.Assets.StdText.Get("Tool", 2000 + item) ?? "";
                         // Asks for confirmation before discarding; the lambda captures slot, which
                         // was read when the click happened.
-                        host.Menus.Open(RequestMenu.Create(6, new object[] { name }, () => DiscardItem(me, slot)),
+                        host.Menus.Open(RequestMenu.Create(RequestMenu.KillItem, new object[] { name }, () => DiscardItem(me, slot)),
                             new Vector2Int(250 + slot * 60, 446), 0.17f, true);
                     }
                     input.Consume();
@@ -209,7 +210,7 @@ namespace OpenAT.View.UI
             }
             if (items is int[]) return;
             // Writing 255 marks the slot empty; slots beyond the list length are ignored.
-            if (slot < items.Count) items[slot] = 255;
+            if (slot < items.Count) items[slot] = Inventory.Empty;
         }
 
         void Press(int icon)
@@ -262,12 +263,12 @@ namespace OpenAT.View.UI
             k.Cash.Draw(s, 110, top + 21, cash);
 
             // item slots: empty slots show the plain strip
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Inventory.Slots; i++)
             {
                 // A missing ITEMnn texture falls back to the plain strip rather than the
                 // missing-texture art.
                 int item = Inventory.At(me, i);
-                Texture2D icon = item != 255 && k.HasStd("ITEM" + item.ToString("00"))
+                Texture2D icon = item != Inventory.Empty && k.HasStd("ITEM" + item.ToString("00"))
                     ? k.Std("ITEM" + item.ToString("00")) : mid5;
                 s.Draw(icon, 248 + 60 * i, top);
             }

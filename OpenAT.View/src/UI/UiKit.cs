@@ -13,29 +13,29 @@ namespace OpenAT.View.UI
     /// variants of textures whose most common colour is made partly transparent, and formats numbers.</summary>
     public sealed class UiKit
     {
-        public UiKit(GameAssets assets) { _a = assets; }
+        public UiKit(GameAssets assets) { _assets = assets; }
 
-        public GameAssets Assets => _a;
+        public GameAssets Assets => _assets;
 
-        public BitmapFont Cash => _a.Font("status.mcf");
-        public BitmapFont SmallBlack => _a.Font("norm_bl.mcf");
-        public BitmapFont SmallGrey => _a.Font("norm_gr.mcf");
-        public BitmapFont SmallRed => _a.Font("norm_rt.mcf");
-        public BitmapFont SmallWhite => _a.Font("norm_wh.mcf");
-        public BitmapFont VerySmall => _a.Font("small_bl.mcf");
-        public BitmapFont Dialog => _a.Font("dlgfont1.mcf");
-        public BitmapFont DialogLight => _a.Font("dlgfont2.mcf");
-        public BitmapFont DialogPartner => _a.Font("dlgfont1.mcf");
-        public BitmapFont BigGrey => _a.Font("dlgfont3.mcf");
-        public BitmapFont BigWhite => _a.Font("dlgfont3.mcf");
-        public BitmapFont NormalGreen => _a.Font("norm_ve.mcf");
-        public BitmapFont NormalGrey => _a.Font("norm_drk.mcf");
-        public BitmapFont BankBlack => _a.Font("bank_bl.mcf");
-        public BitmapFont BankRed => _a.Font("bank_ro.mcf");
-        public BitmapFont Stat(int n) => _a.Font("stat_" + n + ".mcf");
+        public BitmapFont Cash => _assets.Font("status.mcf");
+        public BitmapFont SmallBlack => _assets.Font("norm_bl.mcf");
+        public BitmapFont SmallGrey => _assets.Font("norm_gr.mcf");
+        public BitmapFont SmallRed => _assets.Font("norm_rt.mcf");
+        public BitmapFont SmallWhite => _assets.Font("norm_wh.mcf");
+        public BitmapFont VerySmall => _assets.Font("small_bl.mcf");
+        public BitmapFont Dialog => _assets.Font("dlgfont1.mcf");
+        public BitmapFont DialogLight => _assets.Font("dlgfont2.mcf");
+        public BitmapFont DialogPartner => _assets.Font("dlgfont1.mcf");
+        public BitmapFont BigGrey => _assets.Font("dlgfont3.mcf");
+        public BitmapFont BigWhite => _assets.Font("dlgfont3.mcf");
+        public BitmapFont NormalGreen => _assets.Font("norm_ve.mcf");
+        public BitmapFont NormalGrey => _assets.Font("norm_drk.mcf");
+        public BitmapFont BankBlack => _assets.Font("bank_bl.mcf");
+        public BitmapFont BankRed => _assets.Font("bank_ro.mcf");
+        public BitmapFont Stat(int n) => _assets.Font("stat_" + n + ".mcf");
 
-        public Texture2D Std(string name) => _a.Texture(StdLib, name);
-        public bool HasStd(string name) => _a.Has(StdLib, name);
+        public Texture2D Std(string name) => _assets.Texture(StdLib, name);
+        public bool HasStd(string name) => _assets.Has(StdLib, name);
 
         readonly Dictionary<string, Texture2D> _whiteTrans = new Dictionary<string, Texture2D>();
 
@@ -44,7 +44,7 @@ namespace OpenAT.View.UI
         public const string StdLib = "gli/glstd.gli";
         public const string BasisLib = "gli/glbasis.gli";
         public const string AdvisorLib = "gli/glberatr.gli";
-        readonly GameAssets _a;
+        readonly GameAssets _assets;
         /// <summary>
         /// Results are cached per library and name, including the missing-texture fallback, so each
         /// bitmap is converted only once.
@@ -53,10 +53,10 @@ namespace OpenAT.View.UI
         {
             string key = library + "|" + name;
             if (_whiteTrans.TryGetValue(key, out Texture2D t)) return t;
-            Bitmap16 b = _a.Bitmap(library, name);
+            Bitmap16 b = _assets.Bitmap(library, name);
             if (b == null)
             {
-                t = _a.Missing;
+                t = _assets.Missing;
                 _whiteTrans[key] = t;
                 return t;
             }
@@ -155,7 +155,7 @@ namespace OpenAT.View.UI
         /// 8 plain; 9 ': $'; 10 kg; 11 t; 12 million $; 13 million.</summary>
         public static string UnitFormat(int index)
         {
-            string v = null;
+            string v;
             try { v = GameApp.Instance?.Assets?.Texts("ein_ger.res")?.Get(1000, 1000 + index); }
             catch (Exception) { v = null; }
             // Index 13 falls back to " Mio" with no %s, so Unit(13, 5) gives "5 Mio"; an unknown

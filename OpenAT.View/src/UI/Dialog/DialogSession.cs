@@ -411,7 +411,7 @@ namespace OpenAT.View.UI.Dialog
         {
             BitmapFont font = App.Ui.Kit.Dialog;
             LayoutPlayer(font, out int[] tops, out int[] heights, out RectInt rect,
-                out int textX, out int textW);
+                out _, out _);
             int my = input.Mouse.y;
             int hl = -1;
             for (int i = 0; i < tops.Length; i++)

@@ -15,7 +15,7 @@ public sealed class ClosedMenu : PopupMenu
     /// <summary>
     /// The other menus return different Type values, so each value picks out one kind of window.
     /// </summary>
-    public override int Type => 32;
+    public override int Type => MenuIds.Closed;
     public override Vector2Int Size => new(290, 200);
     public override Texture? Background => Assets.Texture("gli/request.gli", "REQUEST");
 

@@ -25,7 +25,7 @@ namespace OpenAT.View.UI.Menus
         /// </summary>
         string Lib => Mode == 1 ? "gli/adressen.gli" : "gli/telefons.gli";
 
-        public override int Type => 2;
+        public override int Type => MenuIds.Filofax;
 
         public override Vector2Int Size => Mode == 1 ? new Vector2Int(204, 239) : new Vector2Int(204, 210);
         public override Vector2Int? FixedPos => Mode == 1 ? new Vector2Int(218, 100) : new Vector2Int(218, 115);

@@ -18,7 +18,7 @@ public sealed class KontoauszugMenu : PopupMenu
     // 9 = the last page; the window opens there.
     private int _page = 9;
 
-    public override int Type => 28;
+    public override int Type => MenuIds.Kontoauszug;
     public override Vector2Int Size => new(400, 214);
     public override Texture? Background => Assets.Texture(Lib, "TIPMONEY");
     private Player? P => App!.Session?.Local;

@@ -17,7 +17,7 @@ public sealed class LettersMenu : PopupMenu
     private const string Lib = "gli/letter.gli";
     private int _page;
 
-    public override int Type => 7;
+    public override int Type => MenuIds.Letters;
     public override Vector2Int Size => new(300, 390);
     /// <summary>
     /// The box always opens at 170,25, not at a position that varies.

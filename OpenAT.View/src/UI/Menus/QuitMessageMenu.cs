@@ -9,7 +9,7 @@ namespace OpenAT.View.UI.Menus
     /// </summary>
     public sealed class QuitMessageMenu : PopupMenu
     {
-        public override int Type => 34;
+        public override int Type => MenuIds.QuitMessage;
         /// <summary>
         /// A fixed 640×480 at the origin covers the whole screen, whatever the window size.
         /// </summary>

@@ -31,7 +31,7 @@ public sealed class RequestMenu : PopupMenu
     /// </summary>
     public bool Plain => Sub is >= NoRentRoute1 and <= NoRentRoute4 or Forbidden or Destroyed
         or Items or NoGlue or NoStench or >= 20 and <= 26 or >= 32 and <= 37;
-    public override int Type => 5;
+    public override int Type => MenuIds.Request;
     public override Vector2Int Size => new(290, 200);
     public override Texture? Background => Assets.Texture("gli/request.gli", "REQUEST");
 
