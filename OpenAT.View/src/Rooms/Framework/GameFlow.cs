@@ -308,7 +308,7 @@ namespace OpenAT.View.Rooms.Framework
             // 540000 is the same working-day start used for room 107. The hook fires once, after
             // that time has passed.
             if (_evening == 1 && world != null && world.Clock.State == DayState.Working
-                && world.Clock.Time > 540000)
+                && world.Clock.Time > GameClock.DayStart)
             {
                 Debug.Log($"OpenAT flow: evening hook: {world.Execute(new CallItADayCommand(world.LocalPlayer))}");
                 _evening = 2;
@@ -316,7 +316,7 @@ namespace OpenAT.View.Rooms.Framework
 
             if (_walkTo > 0 && world?.Hall != null && world.Clock.Date >= _walkDay
                 && world.Clock.State == DayState.Working
-                && world.Clock.Time > 540000 + _walkAt * 1000)
+                && world.Clock.Time > GameClock.DayStart + _walkAt * GameClock.UnitsPerMinute)
             {
                 CommandResult result = world.Execute(new WalkToRoomCommand(world.LocalPlayer, _walkTo));
                 Debug.Log($"OpenAT flow: walk to room {_walkTo}: {result}");
@@ -394,20 +394,20 @@ namespace OpenAT.View.Rooms.Framework
                     flowSb.Append(' ').Append(s.GetType().Name);
                 }
                 flowSb.Append(" rooms ").Append(string.Join(",", app.Rooms.Locations));
-                World fw = app.Session?.World;
-                if (fw?.Hall != null)
+                World shown = app.Session?.World;
+                if (shown?.Hall != null)
                 {
-                    HallPlayer hp = fw.Hall.Players[fw.LocalPlayer];
-                    Person us = fw.Hall.PlayerPerson(fw.LocalPlayer);
-                    flowSb.Append(" | ").Append(fw.Clock.ClockText)
+                    HallPlayer hp = shown.Hall.Players[shown.LocalPlayer];
+                    Person me = shown.Hall.PlayerPerson(shown.LocalPlayer);
+                    flowSb.Append(" | ").Append(shown.Clock.ClockText)
                         .Append(" room ").Append(hp.Room)
                         .Append(" direct ").Append(hp.DirectToRoom)
                         .Append(" ex ").Append(hp.ExRoom)
                         .Append(" wait ").Append(hp.WaitForRoom)
                         .Append(" thrown ").Append(hp.ThrownOutOfRoom)
                         .Append(" walkToPlayer ").Append(hp.IsWalkingToPlayer)
-                        .Append(" busy107 ").Append(fw.Hall.RoomBusy[107])
-                        .Append(" me ").Append(us);
+                        .Append(" busy107 ").Append(shown.Hall.RoomBusy[107])
+                        .Append(" me ").Append(me);
                 }
                 Debug.Log(flowSb.ToString());
             }
@@ -449,10 +449,10 @@ namespace OpenAT.View.Rooms.Framework
                 ClosePhone(app);
                 // Room 8 is the evening screen. When it is already current, nothing is closed or
                 // re-entered.
-                if (app.Rooms.CurrentRoom != 8)
+                if (app.Rooms.CurrentRoom != RoomIds.Abend)
                 {
                     app.Rooms.LeaveAll();
-                    if (!app.Rooms.Enter(8))
+                    if (!app.Rooms.Enter(RoomIds.Abend))
                     {
                         Debug.Log("OpenAT: no evening screen");
                     }
@@ -583,7 +583,7 @@ namespace OpenAT.View.Rooms.Framework
                 app.Rooms.LeaveAll();
                 // Room 107 is the briefing. If it cannot be entered, the day has to start here, or
                 // the frozen clock would never move.
-                if (!app.Rooms.Enter(107))
+                if (!app.Rooms.Enter(RoomIds.Aufsicht))
                 {
                     // No briefing screen: start the day from the desk.
                     world.Execute(new StartWorkingDayCommand());
@@ -736,7 +736,7 @@ namespace OpenAT.View.Rooms.Framework
 
             // Room 107 is free at exactly 540000 because that is when every player is inside it
             // together for the briefing. Any other time uses the normal check.
-            if (room == 107 && w.Clock.Time == 540000)
+            if (room == RoomIds.Aufsicht && w.Clock.Time == GameClock.DayStart)
             {
                 return false;
             }
@@ -789,7 +789,7 @@ namespace OpenAT.View.Rooms.Framework
                     // Computer players never get an entry, so the hall alone returns them. The
                     // expiry adds whole thousands of clock units. At a time of 600000 with the
                     // default of 10, the player is sent back once the time reaches 610000.
-                    _aiInRoom.Add((e.Player, w.Clock.Date, w.Clock.Time + ComputerRoomMinutes * 1000));
+                    _aiInRoom.Add((e.Player, w.Clock.Date, w.Clock.Time + ComputerRoomMinutes * GameClock.UnitsPerMinute));
                 }
 
                 return;
@@ -848,7 +848,7 @@ namespace OpenAT.View.Rooms.Framework
                         return;
                     }
 
-                    menus.Open(RequestMenu.Create(1, null, () => CallItADay(app), null), at, 0.17f);
+                    menus.Open(RequestMenu.Create(RequestMenu.CallItADay, null, () => CallItADay(app), null), at, 0.17f);
                     return;
                 }
                 case 2:
@@ -906,7 +906,7 @@ namespace OpenAT.View.Rooms.Framework
                     return;
                 }
                 case 8:
-                    menus.Open(RequestMenu.Create(17, null, null, null), at, 0.17f);
+                    menus.Open(RequestMenu.Create(RequestMenu.Forbidden, null, null, null), at, 0.17f);
                     return;
                 case 10:
                     menus.Open(new ClosedMenu(e.Arg), at, 0.17f);

@@ -82,7 +82,7 @@ namespace OpenAT.View.Rooms.Framework
         /// <summary>F2 outside the global gate: out of dialogs and menus, and once the clock is
         /// past its start.</summary>
         public static bool RoomF2Allowed(World w, bool dialogOrMenuOpen)
-            => !dialogOrMenuOpen && (w == null || w.Clock.Time > 540000);
+            => !dialogOrMenuOpen && (w == null || w.Clock.Time > GameClock.DayStart);
 
         /// <summary>F2 opens Options→Start whenever the global keys or <see cref="RoomF2Allowed"/>
         /// let it; Escape, F3 and F4 need the global gate. Returns true when a key opened the menu.</summary>
@@ -115,7 +115,7 @@ namespace OpenAT.View.Rooms.Framework
             if (w == null || dialogOrMenuOpen) return false;
             GameClock clock = w.Clock;
             // Room keys need a clock past 540000, the Day state and an hour from 8 to 17.
-            if (clock.Time <= 540000 || clock.State != DayState.Day
+            if (clock.Time <= GameClock.DayStart || clock.State != DayState.Day
                 || clock.Hour < 8 || clock.Hour >= 18) return false;
             if (w.CallItADay || w.Local.CalledItADay || TutorialBlocksGlobalKeys(w)) return false;
             // Being in room 8 or room 2 blocks every global key.
