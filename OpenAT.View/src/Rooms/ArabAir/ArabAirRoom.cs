@@ -11,8 +11,8 @@ using static OpenAT.View.UI.UiKit;
 
 namespace OpenAT.View.Rooms.ArabAir
 {
-    /// <summary>The Arab’en Air kerosene dealer (§6.13) – scripts/rooms/arabair.cnut.</summary>
-    [Room(104), ScreenName("arabair")]
+    /// <summary>The Arab’en Air kerosene dealer – scripts/rooms/arabair.cnut.</summary>
+    [Room(RoomIds.ArabAir), ScreenName("arabair")]
     public sealed class ArabAirRoom : RoomScreen
     {
         private const string Lib = "room/arab.gli";
@@ -24,7 +24,7 @@ namespace OpenAT.View.Rooms.ArabAir
 
         protected override string Library => Lib;
         protected override string Background => "ARAB_AUS";
-        protected override int DefaultDialogPartner => 11;   // arabw.cnut
+        protected override int DefaultDialogPartner => Talkers.Arab;   // arabw.cnut
 
         // -------------------------------------------------- animations
         // arabai.cnut
@@ -52,19 +52,19 @@ namespace OpenAT.View.Rooms.ArabAir
             if (session == null)
                 return;
             // A remark id of 0 means there is nothing to say.
-            int anId = session.Local.KeroseneEntryRemark();
-            string text = anId != 0 ? Assets.StdText.Get("Advi", anId) : null;
+            int remarkId = session.Local.KeroseneEntryRemark();
+            string text = remarkId != 0 ? Assets.StdText.Get("Advi", remarkId) : null;
             if (text != null)
                 App.Advisors.Queue(AdvisorKind.Kerosene, text, AdvisorUrgency.Normal);
         }
 
-        public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) => talker == 11 ? _man : null;
+        public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) => talker == Talkers.Arab ? _man : null;
         public override void Animate(float dt) => _man.Update(dt);
 
         // -------------------------------------------------- scene
 
         private bool GloveThere => App.Session != null && App.Session.World.Items.Glove
-                                   && !App.Session.Local.HasItem(18);
+                                   && !App.Session.Local.HasItem(ItemId.Glove);
 
         protected override void Hotspots(InputState input)
         {
@@ -97,14 +97,14 @@ namespace OpenAT.View.Rooms.ArabAir
         {
             if (id == ClickClerk)
             {
-                StartDialog(11, DialogMedium.Air);
+                StartDialog(Talkers.Arab, DialogMedium.Air);
                 return;
             }
             if (id == ClickGlove)
             {
                 // Clicks come only from hotspots that exist while a session is shown, so Session
                 // is not checked here.
-                App.Session.World.Execute(new PickUpItemCommand(App.Session.Local.Index, 18));   // ItemGlove
+                App.Session.World.Execute(new PickUpItemCommand(App.Session.Local.Index, ItemId.Glove));
             }
         }
 

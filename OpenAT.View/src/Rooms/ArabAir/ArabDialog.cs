@@ -10,7 +10,7 @@ using static OpenAT.View.UI.UiKit;
 namespace OpenAT.View.Rooms.ArabAir
 {
     /// <summary>arabw.cnut – the kerosene dealer’s dialogue: the prices, the choice of kind, buying barrels and tanks.</summary>
-    [DialogScript(11)]
+    [DialogScript(Talkers.Arab)]
     public sealed class ArabDialog : DialogTree
     {
         private static readonly int[] TankSize = { 10000, 30000, 50000, 100000 };
@@ -19,12 +19,12 @@ namespace OpenAT.View.Rooms.ArabAir
         /// <summary>The current price per barrel of each kind.</summary>
         private static object[] Prices(DialogSession d)
         {
-            int baseInt = d.World.Kerosene;
+            int market = d.World.Kerosene;
             return new object[]
             {
-                (long)Player.PricePerBarrel(baseInt, KeroseneKind.Petrol),
-                (long)Player.PricePerBarrel(baseInt, KeroseneKind.Jetfuel),
-                (long)Player.PricePerBarrel(baseInt, KeroseneKind.Diesel),
+                (long)Player.PricePerBarrel(market, KeroseneKind.Petrol),
+                (long)Player.PricePerBarrel(market, KeroseneKind.Jetfuel),
+                (long)Player.PricePerBarrel(market, KeroseneKind.Diesel),
             };
         }
 

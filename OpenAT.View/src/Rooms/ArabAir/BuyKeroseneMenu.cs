@@ -31,7 +31,7 @@ namespace OpenAT.View.Rooms.ArabAir
             _kind = kind;
         }
 
-        public override int Type => 26;
+        public override int Type => MenuIds.BuyKerosin;
         public override Vector2Int Size => new Vector2Int(330, 160);
         public override Vector2Int? FixedPos => new Vector2Int(155, 140);
         public override Texture Background => Assets.Texture(Lib, "FORM");
@@ -90,12 +90,12 @@ namespace OpenAT.View.Rooms.ArabAir
             // A free order is never refused for cash.
             if (cost > 0 && !P.CanAfford(cost))
             {
-                room?.StartDialog(11, DialogMedium.Air, 6000);
+                room?.StartDialog(Talkers.Arab, DialogMedium.Air, 6000);
                 return;
             }
             // The cast to int assumes the clamp keeps the barrel count within int range.
             w.Execute(new BuyKeroseneCommand(P.Index, _kind, (int)_barrels));
-            room?.StartDialog(11, DialogMedium.Air, 700);
+            room?.StartDialog(Talkers.Arab, DialogMedium.Air, 700);
         }
 
         public override void Draw(Screen2D s, int x, int y, Vector2Int l)

@@ -14,6 +14,7 @@ using OpenAT.View.UI.Dialog;
 using System;
 using UnityEngine;
 using Mood = OpenAT.View.Rooms.Framework.Mood;
+using RoomIds = OpenAT.View.Rooms.Framework.RoomIds;
 
 namespace OpenAT.View.Rooms.Aufsicht
 {
@@ -31,7 +32,7 @@ namespace OpenAT.View.Rooms.Aufsicht
     /// THE BOARD. The little board shows a slip for each open auction; clicking
     /// it enters room 108.
     /// </summary>
-    [Room(107)]
+    [Room(RoomIds.Aufsicht)]
     [ScreenName("aufsicht")]
     public sealed class AufsichtRoom : RoomScreen
     {
@@ -58,14 +59,14 @@ namespace OpenAT.View.Rooms.Aufsicht
 
         protected override string Library => Lib;
         protected override string Background => "AUFSICHT";
-        protected override int DefaultDialogPartner => 12;
+        protected override int DefaultDialogPartner => Talkers.Boss;
 
         private bool Out(int c)
         {
-            World rw = App.Session?.World;
+            World world = App.Session?.World;
             // A missing world counts every player as out, so nothing of the managers is drawn or
             // animated.
-            return rw == null || rw.Players[c].IsOut;
+            return world == null || world.Players[c].IsOut;
         }
 
         /// <summary>The briefing at the start of a day: morning with the clock frozen.</summary>
@@ -205,7 +206,7 @@ namespace OpenAT.View.Rooms.Aufsicht
             if (w == null) return;
             if (forceDialog || w.Clock.Date == 0 || !OpenAT.View.Screens.OptionsScreen.Get("ShortBriefing", true))
             {
-                StartDialog(12, DialogMedium.Air, 1);
+                StartDialog(Talkers.Boss, DialogMedium.Air, 1);
                 App.Advisors.HidePlayer = true;
             }
             else Menus.Open(new BriefingMenu(this));
@@ -227,7 +228,7 @@ namespace OpenAT.View.Rooms.Aufsicht
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium)
         {
-            return talker == 12 ? _boss : null;
+            return talker == Talkers.Boss ? _boss : null;
         }
 
         public override void OnDialogStopped(int talker)
@@ -285,8 +286,8 @@ namespace OpenAT.View.Rooms.Aufsicht
 
         protected override void OnClick(int id)
         {
-            if (id == ClickBoard) App.Rooms.Enter(108);
-            else if (id == ClickBoss) StartDialog(12, DialogMedium.Air, 2);
+            if (id == ClickBoard) App.Rooms.Enter(RoomIds.Tafel);
+            else if (id == ClickBoss) StartDialog(Talkers.Boss, DialogMedium.Air, 2);
         }
 
         protected override void DrawRoom(Screen2D s)

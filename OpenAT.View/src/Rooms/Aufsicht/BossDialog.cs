@@ -12,7 +12,7 @@ namespace OpenAT.View.Rooms.Aufsicht
     /// Registered under script id 12; BossDialogLoop binds its actions under the same id, so the
     /// two must change together.
     /// </summary>
-    [DialogScript(12)]
+    [DialogScript(Talkers.Boss)]
     public sealed class BossDialog : DialogTree
     {
         private static readonly System.Random Rng = new System.Random();

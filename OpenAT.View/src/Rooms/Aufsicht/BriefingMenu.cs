@@ -20,7 +20,7 @@ namespace OpenAT.View.Rooms.Aufsicht
     {
         private const string Lib = "gli/briefing.gli";
 
-        public override int Type => 36;
+        public override int Type => MenuIds.Briefing;
         public override Vector2Int Size => new Vector2Int(640, 440);
         public override Vector2Int? FixedPos => new Vector2Int(0, 0);
         public override Texture Background => Assets.Texture(Lib, "MENU");
@@ -122,7 +122,7 @@ namespace OpenAT.View.Rooms.Aufsicht
         private void Row(Screen2D s, BitmapFont f, int px, int y, int text, long value)
         {
             f.Draw(s, px + 51, y, Std("Misc", text), TextAlign.Left);
-            f.Draw(s, px + 240, y, Unit(7, value), TextAlign.Right);
+            f.Draw(s, px + 240, y, Unit(UnitPercent, value), TextAlign.Right);
         }
 
         private static string RatingText(World w, IMissionRule rule, Player p, int diff)
@@ -132,12 +132,12 @@ namespace OpenAT.View.Rooms.Aufsicht
             long r = rule.Rating(w, p, false);
             switch (diff)
             {
-                case 2: return Unit(9, r);
-                case 4: return Unit(7, r);
+                case 2: return Unit(UnitColonMoney, r);
+                case 4: return Unit(UnitPercent, r);
                 // This difficulty shows both ratings, the second from the call with true.
                 case 47: return Thousands(r) + "/" + Thousands(rule.Rating(w, p, true));
                 default: return r >= 10000000
-                        ? Thousands(r / 1000000) + UnitFormat(13)
+                        ? Thousands(r / 1000000) + UnitFormat(UnitMio)
                         : Thousands(r);
             }
         }

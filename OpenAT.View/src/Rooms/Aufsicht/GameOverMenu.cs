@@ -24,7 +24,7 @@ namespace OpenAT.View.Rooms.Aufsicht
             _lost = lost;
         }
 
-        public override int Type => 17;
+        public override int Type => MenuIds.GameOver;
         public override Vector2Int Size => new Vector2Int(640, 440);
         public override Vector2Int? FixedPos => new Vector2Int(0, 0);
 

@@ -17,7 +17,7 @@ namespace OpenAT.View.Rooms.Bank
         private int _dividend;
         private bool _editing;
 
-        public override int Type => 10;
+        public override int Type => MenuIds.SetRendite;
         public override Vector2Int Size => new Vector2Int(330, 160);
         public override Texture Background => Assets.Texture(Lib, "FORM");
         private Player P => App.Session.Local;
@@ -61,7 +61,7 @@ namespace OpenAT.View.Rooms.Bank
             dark.Draw(s, x + 56, y + 37, Std("Akti", 2001));
             dark.Draw(s, x + 56, y + 50, Std("Akti", 2002));
             dark.Draw(s, x + 56, y + 63, Std("Akti", 2003));
-            Kit.SmallBlack.Draw(s, x + 320, y + 37, UiKit.Unit(7, _dividend), TextAlign.Right);
+            Kit.SmallBlack.Draw(s, x + 320, y + 37, UiKit.Unit(UiKit.UnitPercent, _dividend), TextAlign.Right);
             dark.Draw(s, x + 320, y + 50, UiKit.Money(_dividend * shares), TextAlign.Right);
             // Daily figure: the yearly total divided by 365 with integer division. For example, 10
             // × 3650 shares = 36500, which is 100 per day.
@@ -91,7 +91,7 @@ namespace OpenAT.View.Rooms.Bank
 
         protected override string Library => Lib;
         protected override string Background => "BANK";
-        protected override int DefaultDialogPartner => 8;
+        protected override int DefaultDialogPartner => Talkers.Banker1;
 
         private static readonly uint[] ChartColours = { 0x0080ff, 0x00ff40, 0xff0000, 0xffff00 };
         private static readonly Vector2Int[] TopLeft =
@@ -175,8 +175,8 @@ namespace OpenAT.View.Rooms.Bank
         /// </summary>
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) => talker switch
         {
-            9 => _woman,
-            8 => _man,
+            Talkers.Banker2 => _woman,
+            Talkers.Banker1 => _man,
             _ => null
         };
 
@@ -214,14 +214,14 @@ namespace OpenAT.View.Rooms.Bank
         {
             switch (id)
             {
-                case ClickBanker1: StartDialog(8, DialogMedium.Air); break;
-                case ClickBanker2: StartDialog(9, DialogMedium.Air); break;
+                case ClickBanker1: StartDialog(Talkers.Banker1, DialogMedium.Air); break;
+                case ClickBanker2: StartDialog(Talkers.Banker2, DialogMedium.Air); break;
                 case ClickMoney:
                     var s = App.Session;
                     // The money dialog starts only if the collect command reports success. A
                     // failed or empty collection is silent.
                     if (s != null && s.World.Execute(new OpenAT.Sim.Finance.CollectBankBinMoneyCommand(s.World.LocalPlayer)).Ok)
-                        StartDialog(8, DialogMedium.Air, par1: ClickMoney);
+                        StartDialog(Talkers.Banker1, DialogMedium.Air, par1: ClickMoney);
                     break;
             }
         }
@@ -343,7 +343,7 @@ namespace OpenAT.View.Rooms.Bank
             Text(98, 42, a.Dividend.ToString(CultureInfo.InvariantCulture));
             // Yield in percent, using integer division: a dividend of 5 on a price of 120 shows 4.
             // A price of zero shows 0 instead of dividing by zero.
-            Text(98, 53, UiKit.Unit(7, price > 0 ? a.Dividend * 100 / price : 0));
+            Text(98, 53, UiKit.Unit(UiKit.UnitPercent, price > 0 ? a.Dividend * 100 / price : 0));
             Text(32, 75, T(1004));
             int position = 98;
             for (int i = 0; i < 3; i++)
@@ -365,7 +365,7 @@ namespace OpenAT.View.Rooms.Bank
                 Text(42, 141 + i * 11, owner.Name);
                 // Each owner's share of the issued stock, in whole percent. When no shares are
                 // issued it shows 0.
-                Text(150, 141 + i * 11, UiKit.Unit(7, a.SharesIssued > 0 ? owner.SharesOwned[index] * 100 / a.SharesIssued : 0));
+                Text(150, 141 + i * 11, UiKit.Unit(UiKit.UnitPercent, a.SharesIssued > 0 ? owner.SharesOwned[index] * 100 / a.SharesIssued : 0));
             }
             Line(s, x, new Vector2(140, y + 48), new Vector2(200, y + 48), Rgb(0x084848));
             Line(s, x, new Vector2(140, y + 79), new Vector2(140, y + 17), Rgb(0x080808));

@@ -13,7 +13,7 @@ using UnityEngine;
 
 // Loan clerk: take a loan, repay it, or show the account overview.
 // Taking and repaying open the loan form, which is not available over the phone.
-[DialogScript(9)]
+[DialogScript(Talkers.Banker2)]
 public sealed class LoanClerkDialog : DialogTree
 {
 	public LoanClerkDialog() : base("Bank")

@@ -28,7 +28,7 @@ public sealed class LoanMenu : PopupMenu
 		_amount = preset;
 	}
 
-	public override int Type => 1;
+	public override int Type => MenuIds.Bank;
 	public override Vector2Int Size => new(318, 200);
 	public override Texture Background => Assets.Texture(Lib, "KREDIT");
 	private Player P => App.Session.Local;
@@ -62,20 +62,20 @@ public sealed class LoanMenu : PopupMenu
 		var host = App.Rooms.Current;
 		// Closed before executing so the clerk dialog can open cleanly with the outcome.
 		Close();
-		int egg;
+		int clerkLine;
 		if (_take)
 		{
 			// Loans under 1000 are not sent; a failed or skipped take reports 100, success 101.
-			egg = _amount >= 1000 && s.World.Execute(new TakeLoanCommand(P.Index, _amount)).Ok ? 101 : 100;
+			clerkLine = _amount >= 1000 && s.World.Execute(new TakeLoanCommand(P.Index, _amount)).Ok ? 101 : 100;
 		}
 		else
 		{
 			long rep = Math.Max(0, Math.Min(_amount, Max));
 			// A repayment that is zero or fails reopens nothing (-1); success reopens with 102.
-			egg = rep > 0 && s.World.Execute(new RepayLoanCommand(P.Index, rep)).Ok ? 102 : -1;
+			clerkLine = rep > 0 && s.World.Execute(new RepayLoanCommand(P.Index, rep)).Ok ? 102 : -1;
 		}
-		if (egg >= 0)
-			host?.StartDialog(9, DialogMedium.Air, par1: egg);
+		if (clerkLine >= 0)
+			host?.StartDialog(Talkers.Banker2, DialogMedium.Air, par1: clerkLine);
 	}
 
 	public override void Draw(Screen2D s, int x, int y, Vector2Int l)

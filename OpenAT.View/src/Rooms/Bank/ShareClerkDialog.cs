@@ -14,7 +14,7 @@ using UnityEngine;
 
 // Share clerk: buys and sells shares between airlines, issues own shares, takes takeover
 // bids and opens the dividend form.
-[DialogScript(8)]
+[DialogScript(Talkers.Banker1)]
 public sealed class ShareClerkDialog : DialogTree
 {
 	private static readonly int[] MainMenu = { 900, 901, 3000, 3001, 3015, 3033, 3051, 2014, 2024, 2114, 2124, 2514, 2532 };

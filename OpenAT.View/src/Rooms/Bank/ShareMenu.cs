@@ -25,7 +25,7 @@ public sealed class ShareMenu : PopupMenu
 
 	public ShareMenu(int target, bool buy) { _target = target; _buy = buy; }
 
-	public override int Type => 11;
+	public override int Type => MenuIds.Aktie;
 	public override Vector2Int Size => new(330, 160);
 	public override Texture Background => Assets.Texture(Lib, "FORM");
 	private World W => App.Session.World;
@@ -113,10 +113,10 @@ public sealed class ShareMenu : PopupMenu
 		long issued = t.SharesIssued;
 		string Text(int id) => Std("Akti", id);
 		// Columns: count, percent of outstanding, money value.
-		void Cells3(BitmapFont font, int ry, long count)
+		void DrawShareRow(BitmapFont font, int ry, long count)
 		{
 			font.Draw(s, x + 140, y + ry, count.ToString(CultureInfo.InvariantCulture));
-			font.Draw(s, x + 200, y + ry, UiKit.Unit(7, issued > 0 ? count * 100 / issued : 0));
+			font.Draw(s, x + 200, y + ry, UiKit.Unit(UiKit.UnitPercent, issued > 0 ? count * 100 / issued : 0));
 			font.Draw(s, x + 240, y + ry, UiKit.Money(count * price));
 		}
 		long current = p.SharesOwned[_target];
@@ -129,16 +129,16 @@ public sealed class ShareMenu : PopupMenu
 		f.Draw(s, x + 240, y + 27, Text(3012));
 		f.Draw(s, x + 30, y + 40, Text(1000));
 		f.Draw(s, x + 90, y + 40, UiKit.Money(price));
-		Cells3(f, 40, W.FreeFloat(t));
+		DrawShareRow(f, 40, W.FreeFloat(t));
 		f.Draw(s, x + 30, y + 60, Text(3020));
-		Cells3(f, 60, current);
+		DrawShareRow(f, 60, current);
 		for (int i = 0; i < 3; i++)
 			if (_cell == i || (!Host.Calculator.IsOpen && l.x >= Cells[i, 0] && l.x <= Cells[i, 1] && l.y >= 71 && l.y <= 85))
 				HoverBand(s, new RectInt(x + Cells[i, 0], y + 71, Cells[i, 1] - Cells[i, 0], 14));
 		f.Draw(s, x + 30, y + 73, Text(_buy ? 3021 : 3022));
-		Cells3(Kit.SmallBlack, 73, a);
+		DrawShareRow(Kit.SmallBlack, 73, a);
 		f.Draw(s, x + 30, y + 86, Text(3023));
-		Cells3(f, 86, after);
+		DrawShareRow(f, 86, after);
 		f.Draw(s, x + 30, y + 111, Text(3030));
 		// Cash preview after trade: a buy subtracts the cost, a sale adds the proceeds because
 		// after minus current is negative.

@@ -17,7 +17,7 @@ namespace OpenAT.View.Rooms.Designer
         /// <summary>Each plane's file name and design, in list order.</summary>
         public readonly List<(string File, PlaneDesign Design)> Designs;
 
-        public BuyXPlaneMenu(GameApp app) : base(44, "gli/list.gli")
+        public BuyXPlaneMenu(GameApp app) : base(MenuIds.BuyXPlane, "gli/list.gli")
         {
             PlaneDesignLibrary lib = DesignFiles.Library(app);
             // Only buildable designs are listed, and row i always matches Designs[i], which the

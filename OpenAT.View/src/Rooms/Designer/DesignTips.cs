@@ -38,14 +38,14 @@ namespace OpenAT.View.Rooms.Designer
                 f.Draw(s, lx + 70, ly + dy, value);
             }
             Row(0, 1000, $"{st.Seats}");
-            // The unit-11 row is fed Seats / 10 with integer division, so 156 seats gives 15.
-            Row(11, 1017, UiKit.Unit(11, st.Seats / 10));
-            Row(22, 1001, UiKit.Unit(0, st.Range));
+            // The UnitT row is fed Seats / 10 with integer division, so 156 seats gives 15.
+            Row(11, 1017, UiKit.Unit(UiKit.UnitT, st.Seats / 10));
+            Row(22, 1001, UiKit.Unit(UiKit.UnitKm, st.Range));
             ly += 4;
-            Row(33, 1002, UiKit.Unit(1, st.Speed));
+            Row(33, 1002, UiKit.Unit(UiKit.UnitKmh, st.Speed));
             ly += 11;
-            Row(44, 1008, UiKit.Unit(4, st.Tank));
-            Row(55, 1009, UiKit.Unit(5, st.Burn));
+            Row(44, 1008, UiKit.Unit(UiKit.UnitL, st.Tank));
+            Row(55, 1009, UiKit.Unit(UiKit.UnitLh, st.Burn));
             ly += 19;
             Row(66, 1010, $"{st.Pilots}");
             Row(77, 1011, $"{st.Attendants}");

@@ -10,7 +10,7 @@ namespace OpenAT.View.Rooms.Designer
     /// <summary>
     /// The plane designer's dialog (dialog 26): order planes built to one of the player's own designs.
     /// </summary>
-    [DialogScript(26)]
+    [DialogScript(Talkers.Designer)]
     public sealed class DesignerDialog : DialogTree
     {
         /// <summary>The quantities the player can order. Ids 6011..6015 are the choices; 6020 answers
@@ -48,7 +48,7 @@ namespace OpenAT.View.Rooms.Designer
             {
                 var menu = new BuyXPlaneMenu(d.Stage.App);
                 menu.Picked = (n, _) => d.Stage.App.Rooms.Current
-                    ?.StartDialog(26, DialogMedium.Air, 6000, n);
+                    ?.StartDialog(Talkers.Designer, DialogMedium.Air, 6000, n);
                 d.OpenMenu(menu);
             });
             On(2002, d => d.Say(5000)); // 5000 — maybe next time

@@ -19,7 +19,7 @@ namespace OpenAT.View.Rooms.Designer
     /// board itself leads to room 124. Bat, the worker, the blender and the
     /// legs are animated around them.
     /// </summary>
-    [Room(125)]
+    [Room(RoomIds.Designer)]
     [Screens.ScreenName("designer")]
     public sealed class DesignerRoom : RoomScreen
     {
@@ -39,7 +39,7 @@ namespace OpenAT.View.Rooms.Designer
         protected override string Background => "DESIGNER";
 
         /// <summary>Stan consults the board.</summary>
-        protected override int DefaultDialogPartner => 26;
+        protected override int DefaultDialogPartner => Talkers.Designer;
 
         protected override void OnCreate()
         {
@@ -101,7 +101,7 @@ namespace OpenAT.View.Rooms.Designer
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium)
-            => talker == 26 ? _stan : null;
+            => talker == Talkers.Designer ? _stan : null;
 
         public override void Animate(float dt)
         {
@@ -127,10 +127,10 @@ namespace OpenAT.View.Rooms.Designer
             switch (id)
             {
                 case ClickStan:
-                    StartDialog(26, DialogMedium.Air, 1000);
+                    StartDialog(Talkers.Designer, DialogMedium.Air, 1000);
                     break;
                 case ClickBoard:
-                    App.Rooms.Enter(124);
+                    App.Rooms.Enter(RoomIds.Editor);
                     break;
             }
         }

@@ -16,7 +16,7 @@ namespace OpenAT.View.Rooms.Designer
     /// The plane editor (room 124): build a plane from the catalog's parts, see its stats, name the design
     /// and keep a library of designs.
     /// </summary>
-    [Room(124), ScreenName("editor")]
+    [Room(RoomIds.Editor), ScreenName("editor")]
     public sealed class EditorRoom : RoomScreen
     {
         private const string Lib = "room/editor.gli";
@@ -163,7 +163,7 @@ namespace OpenAT.View.Rooms.Designer
         /// <summary>The panel's 'clear?' confirmation, which deleting the file shares.</summary>
         private void AskClear(bool deleteFile)
         {
-            Menus.Open(RequestMenu.Create(38, null, () =>
+            Menus.Open(RequestMenu.Create(RequestMenu.KillPlane, null, () =>
             {
                 if (deleteFile) DeleteCurrent(); else ClearBoard();
                 UpdateSlots();
@@ -372,7 +372,7 @@ namespace OpenAT.View.Rooms.Designer
                     App.Rooms.Leave();
                     break;
                 case IdRename:
-                    Menus.Open(new TextEntryMenu(42, 3099, _ed.Design.Name, n => _ed.Design.Name = n, new object[] { _ed.Design.Name }),
+                    Menus.Open(new TextEntryMenu(MenuIds.RenameEditPlane, 3099, _ed.Design.Name, n => _ed.Design.Name = n, new object[] { _ed.Design.Name }),
                         new Vector2Int(320, 10));
                     break;
                 case IdDelete:
@@ -548,9 +548,9 @@ namespace OpenAT.View.Rooms.Designer
             if (burn > 0) lines.Add((50, DialogText.Format(Std("Misc", 8202), burn)));
             if (noise != 0) lines.Add((65, DialogText.Format(Std("Misc", 8204), Std("Misc", PlaneDesignEditor.NoiseLabel(noise)), Mathf.Abs(noise))));
             lines.Add((80, DialogText.Format(Std("Misc", 8206), Std("Misc", PlaneDesignEditor.MaintenanceLabel(maint)))));
-            if (speed > 0) lines.Add((95, DialogText.Format(Std("Misc", 8207), UiKit.Unit(1, speed))));
-            if (wingWeight > 0) lines.Add((110, Std("Plne", 1008) + ": " + UiKit.Unit(4, wingWeight)));
-            if (range > 0) lines.Add((125, Std("Plne", 1001) + ": " + UiKit.Unit(0, range)));
+            if (speed > 0) lines.Add((95, DialogText.Format(Std("Misc", 8207), UiKit.Unit(UiKit.UnitKmh, speed))));
+            if (wingWeight > 0) lines.Add((110, Std("Plne", 1008) + ": " + UiKit.Unit(UiKit.UnitL, wingWeight)));
+            if (range > 0) lines.Add((125, Std("Plne", 1001) + ": " + UiKit.Unit(UiKit.UnitKm, range)));
             lines.Add((150, DialogText.Format(Std("Misc", 8203), UiKit.Money(cost))));
 
             var black = Kit.SmallBlack;

@@ -20,7 +20,7 @@ namespace OpenAT.View.Rooms.Makler
         /// <summary>
         /// Rows keep the broker list order, so a row index is also an index into that list.
         /// </summary>
-        public BuyPlaneMenu(World w, GameAssets assets) : base(6, "gli/list.gli")
+        public BuyPlaneMenu(World w, GameAssets assets) : base(MenuIds.BuyPlane, "gli/list.gli")
         {
             Types = PlaneMarket.BrokerList(w);
             Title0 = assets.StdText.Get("Schd", 1601);
@@ -33,7 +33,7 @@ namespace OpenAT.View.Rooms.Makler
     }
 
     /// <summary>The plane broker.</summary>
-    [DialogScript(13)]
+    [DialogScript(Talkers.Makler)]
     public sealed class MaklerDialog : DialogTree
     {
         /// <summary>
@@ -91,7 +91,7 @@ namespace OpenAT.View.Rooms.Makler
                     var g = d.Stage.App.Rooms.Current;
                     // One of four offer lines 130 to 133 is picked at random; the row index goes
                     // in Par2.
-                    g?.StartDialog(13, DialogMedium.Air, 130 + UnityEngine.Random.Range(0, 4), i, -1);
+                    g?.StartDialog(Talkers.Makler, DialogMedium.Air, 130 + UnityEngine.Random.Range(0, 4), i, -1);
                 };
                 d.OpenMenu(menu, -1, null, 1f);
             });

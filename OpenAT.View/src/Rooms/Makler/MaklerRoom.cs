@@ -11,7 +11,7 @@ using Ui = OpenAT.View.UI;
 namespace OpenAT.View.Rooms.Makler
 {
     /// <summary>The plane broker owns an aquarium.</summary>
-    [Room(105), ScreenName("makler")]
+    [Room(RoomIds.Makler), ScreenName("makler")]
     public sealed class MaklerRoom : RoomScreen
     {
         private const string Lib = "room/makler.gli";
@@ -30,7 +30,7 @@ namespace OpenAT.View.Rooms.Makler
 
         protected override string Library => Lib;
         protected override string Background => "MAKLER";
-        protected override int DefaultDialogPartner => 13;
+        protected override int DefaultDialogPartner => Talkers.Makler;
 
         /// <summary>
         /// Clips are numbered states; the "A"/"E" strings name the follow-up clip numbers, so
@@ -75,9 +75,9 @@ namespace OpenAT.View.Rooms.Makler
                 var s = App.Session;
                 if (s is null) return false;
                 var p = s.Local;
-                // Items 12 and 13 both count as already having the bra; difficulty 0 never shows
-                // it.
-                return !p.HasItem(12) && !p.HasItem(13) &&
+                // Holding the bra or the horseshoe counts as already having the bra; difficulty 0
+                // never shows it.
+                return !p.HasItem(Sim.Items.ItemId.Bra) && !p.HasItem(Sim.Items.ItemId.Horseshoe) &&
                        !p.TrinkerTrust && s.World.Difficulty != 0;
             }
         }
@@ -91,7 +91,7 @@ namespace OpenAT.View.Rooms.Makler
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) =>
-            talker == 13 ? _man : null;
+            talker == Talkers.Makler ? _man : null;
 
         public override void Animate(float dt)
         {
@@ -139,13 +139,13 @@ namespace OpenAT.View.Rooms.Makler
 
         protected override void OnClick(int id)
         {
-            if (id == ClickBroker) { StartDialog(13, DialogMedium.Air, -1, -1, -1); return; }
+            if (id == ClickBroker) { StartDialog(Talkers.Makler, DialogMedium.Air, -1, -1, -1); return; }
             // Taking the bra swaps the flap's frames.
             if (id == ClickFlap)
             {
                 var a = App.Session!;
                 // Only a successful pick-up swaps the flap to the empty frames.
-                if (a.World.Execute(new Sim.Items.PickUpItemCommand(a.Local.Index, 12)).Ok)
+                if (a.World.Execute(new Sim.Items.PickUpItemCommand(a.Local.Index, Sim.Items.ItemId.Bra)).Ok)
                     _flap.Prefix = "KLAPOH";
             }
         }

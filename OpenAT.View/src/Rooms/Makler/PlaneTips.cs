@@ -37,14 +37,14 @@ namespace OpenAT.View.Rooms.Makler
             Row(s, kit, x, b,       Std(a, "Plne", 1000), t.Seats.ToString());
             // This second row shows seats divided by ten with integer division, e.g. 155 seats
             // give 15.
-            Row(s, kit, x, b + 11,  Std(a, "Plne", 1017), UiKit.Unit(11, t.Seats / 10));
-            Row(s, kit, x, b + 22,  Std(a, "Plne", 1001), UiKit.Unit(0, t.Range));
+            Row(s, kit, x, b + 11,  Std(a, "Plne", 1017), UiKit.Unit(UiKit.UnitT, t.Seats / 10));
+            Row(s, kit, x, b + 22,  Std(a, "Plne", 1001), UiKit.Unit(UiKit.UnitKm, t.Range));
             b += 4;
-            Row(s, kit, x, b + 33,  Std(a, "Plne", 1002), UiKit.Unit(1, t.Speed));
+            Row(s, kit, x, b + 33,  Std(a, "Plne", 1002), UiKit.Unit(UiKit.UnitKmh, t.Speed));
             b += 11;
-            Row(s, kit, x, b + 33,  Std(a, "Plne", 1007), UiKit.Unit(3, t.Thrust));
-            Row(s, kit, x, b + 44,  Std(a, "Plne", 1008), UiKit.Unit(4, t.TankSize));
-            Row(s, kit, x, b + 55,  Std(a, "Plne", 1009), UiKit.Unit(5, t.FuelBurn));
+            Row(s, kit, x, b + 33,  Std(a, "Plne", 1007), UiKit.Unit(UiKit.UnitKn, t.Thrust));
+            Row(s, kit, x, b + 44,  Std(a, "Plne", 1008), UiKit.Unit(UiKit.UnitL, t.TankSize));
+            Row(s, kit, x, b + 55,  Std(a, "Plne", 1009), UiKit.Unit(UiKit.UnitLh, t.FuelBurn));
             b += 19;
             Row(s, kit, x, b + 66,  Std(a, "Plne", 1010), t.Pilots.ToString());
             Row(s, kit, x, b + 77,  Std(a, "Plne", 1011), t.Attendants.ToString());
@@ -64,14 +64,14 @@ namespace OpenAT.View.Rooms.Makler
             kit.SmallBlack.Draw(s, x, plineY + 7, p.Model ?? "");
             int b = plineY + 27;
             Row(s, kit, x, b,       Std(a, "Plne", 1000), p.Seats.ToString());
-            Row(s, kit, x, b + 11,  Std(a, "Plne", 1017), UiKit.Unit(11, p.Seats / 10));
-            Row(s, kit, x, b + 22,  Std(a, "Plne", 1001), UiKit.Unit(0, p.Range));
+            Row(s, kit, x, b + 11,  Std(a, "Plne", 1017), UiKit.Unit(UiKit.UnitT, p.Seats / 10));
+            Row(s, kit, x, b + 22,  Std(a, "Plne", 1001), UiKit.Unit(UiKit.UnitKm, p.Range));
             b += 4;
-            Row(s, kit, x, b + 33,  Std(a, "Plne", 1002), UiKit.Unit(1, p.Speed));
-            Row(s, kit, x, b + 44,  Std(a, "Plne", 1008), UiKit.Unit(4, p.Tank));
-            Row(s, kit, x, b + 55,  Std(a, "Plne", 1009), UiKit.Unit(5, p.Burn));
+            Row(s, kit, x, b + 33,  Std(a, "Plne", 1002), UiKit.Unit(UiKit.UnitKmh, p.Speed));
+            Row(s, kit, x, b + 44,  Std(a, "Plne", 1008), UiKit.Unit(UiKit.UnitL, p.Tank));
+            Row(s, kit, x, b + 55,  Std(a, "Plne", 1009), UiKit.Unit(UiKit.UnitLh, p.Burn));
             b += 4;
-            if (ownPlane) Row(s, kit, x, b + 66, Std(a, "Plne", 1020), UiKit.Unit(7, p.Condition));
+            if (ownPlane) Row(s, kit, x, b + 66, Std(a, "Plne", 1020), UiKit.Unit(UiKit.UnitPercent, p.Condition));
             b += 15;
             // Crew on board against the crew needed.
             var crew = Std(a, "Plne", 1014);

@@ -10,7 +10,7 @@ using OpenAT.View.UI.Menus;
 namespace OpenAT.View.Rooms.Museum
 {
     /// <summary>The museum director.</summary>
-    [DialogScript(10)]
+    [DialogScript(Talkers.Museum)]
     public sealed class MuseumDialog : DialogTree
     {
         /// <summary>
@@ -29,9 +29,9 @@ namespace OpenAT.View.Rooms.Museum
                 {
                     // The slot is kept in Par3 because the buy step at 600 reads it there.
                     d.Par3 = d.Par1;
-                    var its = d.World.UsedPlanes[d.Par1];
+                    var used = d.World.UsedPlanes[d.Par1];
                     // An empty slot shows a market value of zero.
-                    d.Say(500, UiKit.Thousands(its?.MarketValue ?? 0));
+                    d.Say(500, UiKit.Thousands(used?.MarketValue ?? 0));
                     return;
                 }
 
@@ -86,7 +86,7 @@ namespace OpenAT.View.Rooms.Museum
                     int dialogId = 100 + (pl.Sponsored ? 2 : 0) +
                                    (FlightPlanner.CanBeSold(d.World, pl) ? 0 : 1);
                     // The pick restarts this dialog in the current room with the plane id as Par2.
-                    d.Stage.App.Rooms.Current?.StartDialog(10, DialogMedium.Air, dialogId, pl.Id, -1);
+                    d.Stage.App.Rooms.Current?.StartDialog(Talkers.Museum, DialogMedium.Air, dialogId, pl.Id, -1);
                 };
                 d.OpenMenu(menu, 699, new UnityEngine.Vector2Int(320, 220), 0.1f);
             });

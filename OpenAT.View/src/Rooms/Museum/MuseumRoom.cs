@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace OpenAT.View.Rooms.Museum
 {
-    [Room(102), ScreenName("museum")]
+    [Room(RoomIds.Museum), ScreenName("museum")]
     public sealed class MuseumRoom : RoomScreen
     {
         private const string Lib = "room/museum.gli";
@@ -21,7 +21,7 @@ namespace OpenAT.View.Rooms.Museum
         /// <summary>
         /// Partner id 10 is shared with the plane hotspot id and clip 10.
         /// </summary>
-        protected override int DefaultDialogPartner => ClickPlane;
+        protected override int DefaultDialogPartner => Talkers.Museum;
 
         private SmackerPerson _man;
         private SmackerPerson _skeleton;
@@ -119,7 +119,7 @@ namespace OpenAT.View.Rooms.Museum
         }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium)
-            => talker == ClickPlane ? _man : null;
+            => talker == Talkers.Museum ? _man : null;
 
         public override void Animate(float dt)
         {
@@ -183,14 +183,14 @@ namespace OpenAT.View.Rooms.Museum
             if (id == ClickMan)
             {
                 // Par1 -1 marks a talk with the man, not about a plane.
-                StartDialog(ClickPlane, DialogMedium.Air, -1);
+                StartDialog(Talkers.Museum, DialogMedium.Air, -1);
             }
             else if (id == ClickPlane && _clickSlot >= 0 && W.UsedPlanes[_clickSlot] != null)
             {
                 // Clears queued comments so they don't overlap the dialog.
                 App.Advisors.NoComments();
                 // Par1 = the slot of the clicked plane.
-                StartDialog(ClickPlane, DialogMedium.Air, _clickSlot);
+                StartDialog(Talkers.Museum, DialogMedium.Air, _clickSlot);
             }
         }
 

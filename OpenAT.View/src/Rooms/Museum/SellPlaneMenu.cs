@@ -21,7 +21,7 @@ namespace OpenAT.View.Rooms.Museum
         /// its plane for the tooltip and the pick.
         /// </summary>
         public SellPlaneMenu(World w, Player p, UiKit kit, GameAssets assets)
-            : base(4, "gli/list.gli")
+            : base(MenuIds.SellPlane, "gli/list.gli")
         {
             Title0 = assets.StdText.Get("Schd", 1001);
             Title1 = assets.StdText.Get("Schd", 1002);
@@ -36,7 +36,7 @@ namespace OpenAT.View.Rooms.Museum
             });
             foreach (var pl in sellable)
             {
-                Rows.Add(new Row { Name = pl.Name, Value = UiKit.Unit(7, pl.Condition),
+                Rows.Add(new Row { Name = pl.Name, Value = UiKit.Unit(UiKit.UnitPercent, pl.Condition),
                                    Red = Risky(pl), Tag = pl });
             }
             // The tooltip reads the plane from the row's tag, so it follows the row order after

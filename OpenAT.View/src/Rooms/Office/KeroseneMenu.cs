@@ -13,7 +13,7 @@ namespace OpenAT.View.Rooms.Office
     {
         private const string Lib = "gli/oilmenu.gli";
 
-        public override int Type { get { return 25; } }
+        public override int Type { get { return MenuIds.Kerosin; } }
         public override Vector2Int Size { get { return new Vector2Int(256, 199); } } // oilmenu.gli 0,0-255,198
 
         public override Texture Background { get { return Assets.Texture(Lib, "OILMENU"); } }

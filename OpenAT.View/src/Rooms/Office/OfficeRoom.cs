@@ -15,10 +15,10 @@ namespace OpenAT.View.Rooms.Office
     /// A player's office (rooms 10, 20, 30 and 40). The owner follows from the room id;
     /// outside that range it is the local player.
     /// </summary>
-    [Room(10)]
-    [Room(20)]
-    [Room(30)]
-    [Room(40)]
+    [Room(RoomIds.OfficeA)]
+    [Room(RoomIds.OfficeB)]
+    [Room(RoomIds.OfficeC)]
+    [Room(RoomIds.OfficeD)]
     [Screens.ScreenName("office")]
     public sealed class OfficeRoom : RoomScreen
     {
@@ -37,7 +37,7 @@ namespace OpenAT.View.Rooms.Office
             {
                 // Rooms 10 to 40 map to owners 0 to 3, e.g. room 20 gives 1. Other ids fall back
                 // to the local player, or 0 without a session.
-                return RoomId >= ClickGlobe && RoomId <= 40
+                return RoomId >= RoomIds.OfficeA && RoomId <= RoomIds.OfficeD
                     ? RoomId / 10 - 1
                     : App.Session?.World.LocalPlayer ?? 0;
             }
@@ -176,7 +176,7 @@ namespace OpenAT.View.Rooms.Office
             switch (id)
             {
                 case ClickGlobe:
-                    App.Rooms.Enter(6);
+                    App.Rooms.Enter(RoomIds.Globe);
                     break;
                 case ClickKerosene:
                     Menus.Open(new KeroseneMenu(), new Vector2Int(357, 107), 0.1f);
@@ -185,7 +185,7 @@ namespace OpenAT.View.Rooms.Office
                     // The coat ends the day only in the afternoon; at other times the click does
                     // nothing.
                     if (Clock != null && Clock.State == DayState.Afternoon)
-                        Menus.Open(RequestMenu.Create(1, null, ()
+                        Menus.Open(RequestMenu.Create(RequestMenu.CallItADay, null, ()
                             => GameFlow.CallItADay(App), null), new Vector2Int(480, 170), 0.17f);
                     break;
                 case ClickLetters:
@@ -197,7 +197,7 @@ namespace OpenAT.View.Rooms.Office
                     _me.SetDesired(Mood.Listening, Mood.None, Mood.None);
                     break;
                 case ClickPlanes:
-                    App.Rooms.Enter(120);
+                    App.Rooms.Enter(RoomIds.PlaneProps);
                     break;
             }
         }
@@ -205,7 +205,7 @@ namespace OpenAT.View.Rooms.Office
         public override void UseItem(int slot, int item)
         {
             // using the phone picks it up unless a dialog or menu is open
-            if (item == 2 && !IsDialogOpen && !Menus.IsOpen)
+            if (item == OpenAT.Sim.Items.ItemId.Filofax && !IsDialogOpen && !Menus.IsOpen)
             {
                 _onPhone = true;
                 _me.SetDesired(Mood.Listening, Mood.None, Mood.None);

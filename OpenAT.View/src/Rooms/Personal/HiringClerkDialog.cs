@@ -24,8 +24,8 @@ namespace OpenAT.View.Rooms.Personal
             // Counts workers held by the public agency (employer 101). Types below 10 count any
             // advisor, the others the exact worker type.
             foreach (Worker k in w.Workers.Workers)
-                if (k.Employer == 101
-                    && (type < 10 ? k.IsAdvisor : (int)k.Type == type))
+                if (k.Employer == WorkerType.Jobless
+                    && (type < 10 ? k.IsAdvisor : k.Type == type))
                     n++;
             return n;
         }
@@ -80,7 +80,7 @@ namespace OpenAT.View.Rooms.Personal
             On(301, d =>
             {
                 d.World.Execute(new OpenAT.Sim.Items.ReceiveRewardCommand(
-                    d.Player.Index, 8));
+                    d.Player.Index, OpenAT.Sim.Items.ItemId.Pills));
                 d.End();
             });
         }

@@ -37,7 +37,7 @@ namespace OpenAT.View.Rooms.Personal
             _page = page;
         }
 
-        public override int Type => 3;
+        public override int Type => MenuIds.Personal;
         public override Vector2Int Size => new Vector2Int(261, 330);   // ORDNER1
         public override Vector2Int? FixedPos => new Vector2Int(189, 55);
         public override Texture Background => Assets.Texture(Lib, "ORDNER1");
@@ -72,7 +72,7 @@ namespace OpenAT.View.Rooms.Personal
                 }
                 // In hire mode only workers with employer 101 are kept; otherwise only the local
                 // player's own workers are kept.
-                bool own = _hire ? wk.Employer == 101 : wk.Employer == P.Index;
+                bool own = _hire ? wk.Employer == WorkerType.Jobless : wk.Employer == P.Index;
                 if (own)
                 {
                     _workers.Add(i);
@@ -131,7 +131,7 @@ namespace OpenAT.View.Rooms.Personal
             {
                 // The employer is checked again because a worker hired or fired while the folder
                 // is open stays in the list; the buttons then change to match the new state.
-                if (_hire && wk.Employer == 101)
+                if (_hire && wk.Employer == WorkerType.Jobless)
                 {
                     hire = Hot(l, 40, 254, 250, 268);
                 }
@@ -196,7 +196,7 @@ namespace OpenAT.View.Rooms.Personal
             MenuHost host = Host;
             // The page is captured now because this menu is closed before the list opens.
             int page = _page;
-            NotepadListMenu list = new NotepadListMenu(23, "gli/list.gli");
+            NotepadListMenu list = new NotepadListMenu(MenuIds.PlaneJob, "gli/list.gli");
             foreach (PlaneSnapshot p in W.OperationsBridge.Planes(W, P))
             {
                 list.Rows.Add(new NotepadListMenu.Row { Name = p.Name, Tag = p.Id });
@@ -321,11 +321,11 @@ namespace OpenAT.View.Rooms.Personal
                 }
             }
             // the comment of a free worker
-            if (!mine && wk.Employer == 101 && !string.IsNullOrEmpty(wk.Comment))
+            if (!mine && wk.Employer == WorkerType.Jobless && !string.IsNullOrEmpty(wk.Comment))
             {
                 font.DrawBlock(s, new RectInt(col, y + 184, 205, 66), wk.Comment, Color.white, TextAlign.Left);
             }
-            if (!mine && wk.Employer == 101)
+            if (!mine && wk.Employer == WorkerType.Jobless)
             {
                 if (_hire)
                 {

@@ -13,10 +13,10 @@ namespace OpenAT.View.Rooms.Personal
     /// Private quarters (rooms 11, 21, 31 and 41).
     /// Ownership = floor(roomId/10) - 1.
     /// </summary>
-    [Room(11)]
-    [Room(21)]
-    [Room(31)]
-    [Room(41)]
+    [Room(RoomIds.PersonalA)]
+    [Room(RoomIds.PersonalB)]
+    [Room(RoomIds.PersonalC)]
+    [Room(RoomIds.PersonalD)]
     [Screens.ScreenName("personal")]
     public sealed class PersonalRoom : RoomScreen
     {
@@ -57,7 +57,7 @@ namespace OpenAT.View.Rooms.Personal
             {
                 // Rooms 11 to 41 map to owners 0 to 3, e.g. room 31 gives 31/10 - 1 = 2. Any other
                 // id falls back to the local player, or 0 without a session.
-                return RoomId >= ClickB && RoomId <= 41
+                return RoomId >= RoomIds.PersonalA && RoomId <= RoomIds.PersonalD
                     ? RoomId / 10 - 1
                     : App.Session?.World.LocalPlayer ?? 0;
             }
@@ -95,13 +95,13 @@ namespace OpenAT.View.Rooms.Personal
             // 2 through it.
             _woman.Clip( 1, "PFLeseB.smk", 340, 113, Mood.Idle, "A9:2", 1, 1, 30, 90, true)
                 .OnStart = () => _paperOnTable = 2;
-            var udrop = _woman.Clip( 2, "PFWerf.smk", 340, 113, Mood.Idle, "A9:0 A2:3 E1:6", 1, 1, 0, 0, false, "PFWerf.raw");
+            var throwClip = _woman.Clip( 2, "PFWerf.smk", 340, 113, Mood.Idle, "A9:0 A2:3 E1:6", 1, 1, 0, 0, false, "PFWerf.raw");
             // The ball is launched on frame 5; Animate turns 0 into a real trajectory on the next
             // update.
-            udrop.OnFrame = f => { if (f == 5) _flight = 0; };
+            throwClip.OnFrame = f => { if (f == 5) _flight = 0; };
             // With a paper on the table, she turns to the dialog if one is wanted, otherwise goes
             // to clip 3. Without one, the script's own choice stands.
-            udrop.Decide = () => _paperOnTable != -1
+            throwClip.Decide = () => _paperOnTable != -1
                 ? (_woman.Desired == Mood.Talking || _woman.Desired == Mood.Listening ? 6 : 3)
                 : -1;
             _woman.Clip( 3, "PFWild.smk", 340, 113, Mood.Idle, "A9:4", 1, 1, 0, 0, false, "PFWild.raw")
@@ -180,7 +180,7 @@ namespace OpenAT.View.Rooms.Personal
 
         // ---- input -------------------------------------------
 
-        private bool HasPills => App.Session?.World.Players[Owner].HasItem(8) ?? false;
+        private bool HasPills => App.Session?.World.Players[Owner].HasItem(OpenAT.Sim.Items.ItemId.Pills) ?? false;
 
         protected override void Hotspots(InputState input)
         {

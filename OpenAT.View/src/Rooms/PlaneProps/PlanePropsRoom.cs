@@ -9,15 +9,14 @@ using UnityEngine;
 namespace OpenAT.View.Rooms.PlaneProps
 {
     /// <summary>
-    /// The configuration slide set (<c>ROOM 120</c>,
-    /// <c>CSetPara::OnLButtonDown</c> :323): a technical/comfort switch over
+    /// The configuration slide set (<c>ROOM 120</c>): a technical/comfort switch over
     /// one plane of the company, with a brand panel, prev/copy/OK/paste/next
     /// in the middle, and either the seating level grid with its attendants
     /// or the engines/hull/cockpit/tyres levels over the
     /// passenger and boost gauges. Sizes and prices are sim commands
     /// (<see cref="SetEquipmentCommand"/> with the CheckTakeOut refusal).
     /// </summary>
-    [Room(120)]
+    [Room(RoomIds.PlaneProps)]
     [ScreenName("planeprops")]
     public sealed class PlanePropsRoom : RoomScreen
     {
@@ -55,12 +54,12 @@ namespace OpenAT.View.Rooms.PlaneProps
         {
             public bool UsedOnce;
             public int PlaneId = -1;
-            public float Page = 100f;              // m_nAP; 100 = technical
+            public float Slide = 100f;             // 100 = comfort
         }
 
         private Memory _mem;
-        private float _ap = 100f;                  // m_nAP target
-        private int _dir;                          // m_nAP_Dir -1/0/1
+        private float _slide = 100f;               // 0 = technical, 100 = comfort
+        private int _dir;                          // slide direction -1/0/1
         private float _blinkUntil;                 // the "COMFORT" start flash
         private int _index = -1;
         private float _repeatAt;
@@ -99,7 +98,7 @@ namespace OpenAT.View.Rooms.PlaneProps
                 P.Extensions["openat.planeprops"] = mem;
             }
             _mem = mem;
-            _ap = mem.Page;
+            _slide = mem.Slide;
             var list = Planes;
             // The remembered plane is found again by id. If it is gone, the first plane is used;
             // with no planes _index stays -1 and Current is null.
@@ -126,7 +125,7 @@ namespace OpenAT.View.Rooms.PlaneProps
                 P.InPlanePropRoom = false;
             _mem.PlaneId = Current?.Id ?? -1;
             // Stores only a resting page, so a room left mid-slide comes back on the nearer end.
-            _mem.Page = _ap > 50f ? 100f : 0f;
+            _mem.Slide = _slide > 50f ? 100f : 0f;
         }
 
         public override void Animate(float dt)
@@ -135,21 +134,21 @@ namespace OpenAT.View.Rooms.PlaneProps
             {
                 // The slide moves 100 units per second, so a full switch takes one second.
                 // Clamping lets the end test stop it exactly at 0 or 100.
-                _ap = Mathf.Clamp(_ap + _dir * dt * 100f, 0f, 100f);
-                if (_ap <= 0f || _ap >= 100f)
+                _slide = Mathf.Clamp(_slide + _dir * dt * 100f, 0f, 100f);
+                if (_slide <= 0f || _slide >= 100f)
                     _dir = 0;
             }
         }
 
-        /// <summary>Seating shown (AP at the 100 end).</summary>
-        private bool Comfort => _ap >= 100f;
-        private bool Technical => _ap <= 0f;
+        /// <summary>Seating shown (_slide at the 100 end).</summary>
+        private bool Comfort => _slide >= 100f;
+        private bool Technical => _slide <= 0f;
 
         /// <summary>
-        /// Headline offset: 0 at _ap 100 (comfort) and 229 at _ap 0 (technical), so the button bar
-        /// follows the sliding pages.
+        /// Headline offset: 0 at _slide 100 (comfort) and 229 at _slide 0 (technical), so the button
+        /// bar follows the sliding pages.
         /// </summary>
-        private int HeadX => (int)(229f * (100f - _ap) / 100f);
+        private int HeadX => (int)(229f * (100f - _slide) / 100f);
 
         protected override void Hotspots(InputState input)
         {
@@ -340,18 +339,18 @@ namespace OpenAT.View.Rooms.PlaneProps
         {
             int ox = RX;
             Plane pl = Current;
-            if (_ap < 100f)
+            if (_slide < 100f)
             {
-                // The technical page slides in from the left as _ap falls. Both pages are drawn
+                // The technical page slides in from the left as _slide falls. Both pages are drawn
                 // while mid-slide.
-                int x = -(int)(_ap * 229f / 100f);
+                int x = -(int)(_slide * 229f / 100f);
                 s.Draw(Assets.Texture(Lib, "BACK2"), ox + x, 0);
                 if (pl != null)
                     DrawTechnical(s, ox + x, pl);
             }
-            if (_ap > 0f)
+            if (_slide > 0f)
             {
-                int x = (int)((100f - _ap) * 229f / 100f);
+                int x = (int)((100f - _slide) * 229f / 100f);
                 s.Draw(Assets.Texture(Lib, "BACK"), ox + x, 0);
                 if (pl != null)
                     DrawComfort(s, ox + x, pl);

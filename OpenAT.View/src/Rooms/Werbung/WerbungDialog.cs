@@ -12,7 +12,7 @@ using UnityEngine;
 namespace OpenAT.View.Rooms.Werbung
 {
     /// <summary>Marketing's conversation tree.</summary>
-    [DialogScript(15)]
+    [DialogScript(Talkers.Werbung)]
     public sealed class WerbungDialog : DialogTree
     {
         /// <summary>
@@ -95,7 +95,7 @@ namespace OpenAT.View.Rooms.Werbung
                 d.Say(3401);
             });
             On(8001, d => d.End());
-            On(8002, d => { d.World.Execute(new ReceiveRewardCommand(d.Player.Index, 11)); d.End(); });
+            On(8002, d => { d.World.Execute(new ReceiveRewardCommand(d.Player.Index, ItemId.Diskette)); d.End(); });
         }
     }
 
@@ -106,7 +106,7 @@ namespace OpenAT.View.Rooms.Werbung
         public static NotepadListMenu Create(DialogSession d)
         {
             var w = d.World; var p = d.Player;
-            var menu = new NotepadListMenu(9, "gli/listrout.gli");
+            var menu = new NotepadListMenu(MenuIds.AdRoute, "gli/listrout.gli");
             var ops = w.OperationsBridge;
             // Routes whose id is not found in the data are skipped, not shown empty.
             foreach (int id in ops.RentedRouteIds(w, p))
@@ -125,7 +125,7 @@ namespace OpenAT.View.Rooms.Werbung
             menu.Picked = (_, row) =>
             {
                 if (stage is OpenAT.View.Rooms.Framework.RoomScreen room)
-                    room.StartDialog(15, DialogMedium.Air, 3501, (int)row.Tag);
+                    room.StartDialog(Talkers.Werbung, DialogMedium.Air, 3501, (int)row.Tag);
             };
             return menu;
         }

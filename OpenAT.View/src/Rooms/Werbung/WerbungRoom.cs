@@ -14,7 +14,7 @@ namespace OpenAT.View.Rooms.Werbung
     /// person).  Below difficulty 3 the room is closed and shows
     /// `room/nowerb.gli` instead, without the man.
     /// </summary>
-    [Room(109)]
+    [Room(RoomIds.Werbung)]
     [ScreenName("werbung")]
     public sealed class WerbungRoom : RoomScreen
     {
@@ -39,7 +39,7 @@ namespace OpenAT.View.Rooms.Werbung
         /// <summary>
         /// -1 means no dialog partner while the room is closed.
         /// </summary>
-        protected override int DefaultDialogPartner => Closed ? -1 : 15;
+        protected override int DefaultDialogPartner => Closed ? -1 : Talkers.Werbung;
 
         protected override void OnCreate()
         {
@@ -68,7 +68,7 @@ namespace OpenAT.View.Rooms.Werbung
         protected override void OnRoomEnter() { }
 
         public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) =>
-            talker == 15 ? _man : null;
+            talker == Talkers.Werbung ? _man : null;
 
         public override void Animate(float dt)
         {
@@ -83,7 +83,7 @@ namespace OpenAT.View.Rooms.Werbung
         /// <summary>
         /// Item 11 is the diskette; while held it is drawn as taken and its hotspot is removed.
         /// </summary>
-        private bool HasDiskette => App.Session?.Local.HasItem(11) ?? false;
+        private bool HasDiskette => App.Session?.Local.HasItem(OpenAT.Sim.Items.ItemId.Diskette) ?? false;
 
         protected override void Hotspots(InputState input)
         {
@@ -119,8 +119,8 @@ namespace OpenAT.View.Rooms.Werbung
         {
             // A Par1 of 1 takes the normal greeting; ClickDisk passes 800, which the dialog
             // answers with the diskette texts.
-            if (id == ClickMan) StartDialog(15, DialogMedium.Air, 1);
-            else if (id == ClickDisk) StartDialog(15, DialogMedium.Air, ClickDisk);
+            if (id == ClickMan) StartDialog(Talkers.Werbung, DialogMedium.Air, 1);
+            else if (id == ClickDisk) StartDialog(Talkers.Werbung, DialogMedium.Air, ClickDisk);
         }
 
         protected override void DrawRoom(Screen2D s)

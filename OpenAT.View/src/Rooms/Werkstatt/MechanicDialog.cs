@@ -2,6 +2,7 @@ using System;
 using OpenAT.Sim;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Finance;
+using OpenAT.View.Rooms.Framework;
 using OpenAT.View.Rooms.Makler;
 using OpenAT.View.UI;
 using OpenAT.View.UI.Dialog;
@@ -15,7 +16,7 @@ namespace OpenAT.View.Rooms.Werkstatt
     /// Conversation tree for dialog partner 14; text ids index the "Mech" text table and each
     /// handler runs when its id is reached.
     /// </summary>
-    [DialogScript(14)]
+    [DialogScript(Talkers.Mechaniker)]
     public sealed class MechanicDialog : DialogTree
     {
         private static int Angry(Player p) { return p.MechAngry; }
@@ -92,13 +93,13 @@ namespace OpenAT.View.Rooms.Werkstatt
             On(2002, d => d.Say(d.World.Clock.Date == 0 ? 2500 : 2501));
             On(2501, d =>
             {
-                var menu = new NotepadListMenu(21, "gli/list.gli");
+                var menu = new NotepadListMenu(MenuIds.PlaneCosts, "gli/list.gli");
                 menu.Title0 = d.Assets.StdText.Get("Schd", 1000);
                 menu.Title1 = d.Assets.StdText.Get("Schd", 1003);
                 foreach (var p in d.Player.Planes.Items)
                     menu.Rows.Add(new NotepadListMenu.Row { Name = p.Name, Value = UiKit.Thousands(p.MaintenanceCosts), Tag = p });
                 var kit = d.Stage.App.Ui.Kit;
-                menu.DrawTip = (srf, x, y, i) => PlaneTips.DrawPlane(srf, d.Assets, kit, x + 8, y + 6,
+                menu.DrawTip = (s, x, y, i) => PlaneTips.DrawPlane(s, d.Assets, kit, x + 8, y + 6,
                     (Plane)menu.Rows[i].Tag, null, 166, d.Assets.StdText.Get("Schd", 1003),
                     UiKit.Money(((Plane)menu.Rows[i].Tag).MaintenanceCosts), true, false, 22);
                 // Picking a row does nothing; the list is for viewing only.
@@ -131,7 +132,7 @@ namespace OpenAT.View.Rooms.Werkstatt
                 SetAngry(d.Player, 2);
                 d.End();
                 // Only a visit in room 110 leaves the room; a phone call just ends.
-                if (d.Medium == DialogMedium.Air && d.Stage.App.Rooms.CurrentRoom == 110) d.Stage.App.Rooms.Leave();
+                if (d.Medium == DialogMedium.Air && d.Stage.App.Rooms.CurrentRoom == RoomIds.Werkstatt) d.Stage.App.Rooms.Leave();
             });
         }
     }

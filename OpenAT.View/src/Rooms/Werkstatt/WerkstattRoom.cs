@@ -19,7 +19,7 @@ namespace OpenAT.View.Rooms.Werkstatt
     /// Mechanic's workshop: the mechanic, the aircraft on its stand, the slime with its
     /// bubbles, the bomb, and the oil can that can be picked up.
     /// </summary>
-    [Room(110), ScreenName("werkstatt")]
+    [Room(RoomIds.Werkstatt), ScreenName("werkstatt")]
     public sealed class WerkstattRoom : RoomScreen
     {
         private const string Lib = "room/werkstat.gli";
@@ -37,7 +37,7 @@ namespace OpenAT.View.Rooms.Werkstatt
 
         protected override string Library => Lib;
         protected override string Background => "WERKSTAT";
-        protected override int DefaultDialogPartner => 14;
+        protected override int DefaultDialogPartner => Talkers.Mechaniker;
 
         /// <summary>
         /// Bit 128 of the security flags selects the guarded stand with the spike clip instead of
@@ -49,7 +49,7 @@ namespace OpenAT.View.Rooms.Werkstatt
         /// Without a session the oil counts as already held, so neither the oil hotspot nor its
         /// picture appears.
         /// </summary>
-        private bool HasOil => App.Session == null || App.Session.Local.HasItem(6);
+        private bool HasOil => App.Session == null || App.Session.Local.HasItem(ItemId.Oil);
 
         protected override void OnCreate()
         {
@@ -117,7 +117,7 @@ namespace OpenAT.View.Rooms.Werkstatt
             SetBackgroundFx(2, "crash3.raw", 120000, 75000, 100);
         }
 
-        public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) => talker == 14 ? _man : null;
+        public override SmackerPerson PartnerAnimation(int talker, DialogMedium medium) => talker == Talkers.Mechaniker ? _man : null;
 
         public override void Animate(float dt)
         {
@@ -141,17 +141,17 @@ namespace OpenAT.View.Rooms.Werkstatt
 
         protected override void OnClick(int id)
         {
-            if (id == ClickMech) { StartDialog(14, DialogMedium.Air, 1); return; }
+            if (id == ClickMech) { StartDialog(Talkers.Mechaniker, DialogMedium.Air, 1); return; }
             if (id == ClickOil)
             {
                 GameSession g = App.Session;
                 // With no trust the mechanic refuses and the oil stays. With no free space nothing
                 // happens at all.
-                if (g.Local.MechTrust == 0) { StartDialog(14, DialogMedium.Air, ClickOil); return; }
+                if (g.Local.MechTrust == 0) { StartDialog(Talkers.Mechaniker, DialogMedium.Air, ClickOil); return; }
                 if (g.Local.Items.HasSpace)
                 {
-                    StartDialog(14, DialogMedium.Air, 21);
-                    g.World.Execute(new PickUpItemCommand(g.Local.Index, 6));
+                    StartDialog(Talkers.Mechaniker, DialogMedium.Air, 21);
+                    g.World.Execute(new PickUpItemCommand(g.Local.Index, ItemId.Oil));
                 }
             }
         }
@@ -184,7 +184,7 @@ namespace OpenAT.View.Rooms.Werkstatt
         private const string Lib = "gli/wartung.gli";
         private int _all = 100;
         private int _sel = -1, _page;
-        public override int Type => 22;
+        public override int Type => MenuIds.PlaneRepairs;
         public override Vector2Int Size => new Vector2Int(368, 249);
         public override Texture Background => Assets.Texture(Lib, "WARTUNG");
         private Player P => App.Session.Local;
@@ -285,7 +285,7 @@ namespace OpenAT.View.Rooms.Werkstatt
         private const string Lib = "gli/wartung.gli";
         private int _page;
         private int _detail = -1;
-        public override int Type => 31;
+        public override int Type => MenuIds.Pannen;
         public override Vector2Int Size => new Vector2Int(368, 249);
         public override Texture Background => Assets.Texture(Lib, "WARTUNG");
         private List<Plane> Planes => App.Session.Local.Planes.ToList();
