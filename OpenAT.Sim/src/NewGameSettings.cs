@@ -13,9 +13,9 @@ namespace OpenAT.Sim
         public int HomeCity;
         public int LocalPlayer;
         public Owner[] Owners;
-        public string[] PlayerNames = new string[4];
-        public string[] AirlineNames = new string[4];
-        public string[] Abbreviations = new string[4];
+        public string[] PlayerNames = new string[Player.Count];
+        public string[] AirlineNames = new string[Player.Count];
+        public string[] Abbreviations = new string[Player.Count];
 
         public int Seed = 12345;
 

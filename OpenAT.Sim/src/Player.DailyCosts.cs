@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using OpenAT.Sim.Finance;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim;
 
@@ -37,7 +38,7 @@ public sealed partial class Player
         long value = SecurityCosts(BridgePlaneCount());
         if (value <= 0) return;
         Book(-value, 3503);
-        Statistics.Add(0x26, -value);
+        Statistics.Add(StatId.ExpenseOther, -value);
     }
 
     /// <summary>Books the day's rents (a 30th of each monthly rent) under reasons
@@ -58,7 +59,7 @@ public sealed partial class Player
             // day.
             if (value != 0 || reason == 2050) Book(value, reason);
             // The statistics entry is added for every reason, including zeros.
-            Statistics.Add(0x22, value);
+            Statistics.Add(StatId.ExpenseRents, value);
         }
     }
 
@@ -75,7 +76,7 @@ public sealed partial class Player
     {
         long value = extraRepairCost + MechanicFeesPerDay(planes);
         Book(-value, 3110);
-        Statistics.Add(19, -value);
+        Statistics.Add(StatId.Maintenance, -value);
         MaintenanceBookedToday = true;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using OpenAT.Sim.Core;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim;
 
@@ -63,7 +64,7 @@ public sealed partial class Player
             Book(-value, 3150);
             // The cost basis includes the fee, so it tracks what was actually paid.
             ShareCostBasis[i] += value;
-            Statistics.Add(0x26, -value);
+            Statistics.Add(StatId.ExpenseOther, -value);
         }
         return value;
     }
@@ -95,7 +96,7 @@ public sealed partial class Player
             // proceeds; with it, 100 is taken off.
             value = value - (value / 10) + (World != null && World.Options.FixShareSaleFee ? -100 : 100);
             Book(value, 3151);
-            Statistics.Add(0x21, value);
+            Statistics.Add(StatId.IncomeOther, value);
         }
         return value;
     }
@@ -134,7 +135,7 @@ public sealed partial class Player
         long fee = IssueFee(n, issuePrice);
         Book(takes * issuePrice, 3162);
         Book(-fee, 3160);
-        Statistics.Add(33, takes * issuePrice - fee);
+        Statistics.Add(StatId.IncomeOther, takes * issuePrice - fee);
         // diluting the market
         SharePrice = (SharePrice * SharesIssued + (double)issuePrice * takes) / (SharesIssued + takes);
         if (SharePrice < 0) SharePrice = 0;
@@ -156,7 +157,7 @@ public sealed partial class Player
                 {
                     long saved = (long)(p.SharesOwned[Index] * (oldPrice - SharePrice));
                     p.Book(saved, 3161);
-                    p.Statistics.Add(33, saved);
+                    p.Statistics.Add(StatId.IncomeOther, saved);
                 }
         // The issued count changes only after the price and compensation are worked out from the
         // old count.
@@ -177,13 +178,13 @@ public sealed partial class Player
         if (value != 0) Book(-value / 365, 3140);
         // Without FixDividendStatistics, the statistics receive the full yearly amount rather than
         // the daily share.
-        Statistics.Add(0x26, fix ? -value / 365 : -value);
+        Statistics.Add(StatId.ExpenseOther, fix ? -value / 365 : -value);
         long gain = 0;
         if (World != null)
             foreach (Player p in World.Players)
                 if (p != this && !p.IsOut) gain += SharesOwned[p.Index] * p.Dividend;
         if (gain != 0) Book(gain / 365, 3141);
-        Statistics.Add(0x21, fix ? gain / 365 : gain);
+        Statistics.Add(StatId.IncomeOther, fix ? gain / 365 : gain);
     }
 
     /// <summary>dividend ÷ share price × 100%.</summary>
@@ -196,7 +197,7 @@ public sealed partial class Player
         int quality = AdvisorQuality(Staff.AdvisorType.Security);
         // Advisors of quality 20 or less give no rebate and no remark.
         if (quality <= 20) return 0;
-        World?.Events.Publish(new AdvisorMessage(this, 9,
+        World?.Events.Publish(new AdvisorMessage(this, (int)Staff.AdvisorType.Security,
                                                  inDutyFree ? 6001 : 6000,
                                                  price, quality / 10));
         // Quality 55 gives 5%; the price is cut to hundreds first, so 1099 at 5% gives 50.

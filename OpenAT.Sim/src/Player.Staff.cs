@@ -28,7 +28,7 @@ public sealed partial class Player
         foreach (Worker wk in pool)
         {
             // Only types 10 and up are crew; advisors and other staff are skipped.
-            if (wk.Employer != Index || wk.Type < 10) continue;
+            if (wk.Employer != Index || wk.Type < WorkerType.Pilot) continue;
             if (wk.PlaneId == -1 || !byId.ContainsKey(wk.PlaneId))
             {
                 // A worker pointing at a plane that is gone is freed, so no plane id stays
@@ -105,7 +105,7 @@ public sealed partial class Player
         // 5) the advisor's say-so
         if (advice && HasAdvisor(AdvisorType.Personnel))
         {
-            const int P = 1;   // PERSONNEL
+            const int P = (int)AdvisorType.Personnel;
             // Pilot changes take priority; the attendant remark comes only when the pilot count
             // stayed the same.
             if (pilots != x)
@@ -200,7 +200,7 @@ public sealed partial class Player
         for (int i = 0; i < count; i++) byId[planes[i].Id] = i;
         foreach (Worker wk in pool)
         {
-            if (wk.Employer != Index || wk.Type < 10 || wk.PlaneId == -1
+            if (wk.Employer != Index || wk.Type < WorkerType.Pilot || wk.PlaneId == -1
                 || !byId.TryGetValue(wk.PlaneId, out int i)) continue;
             if (wk.IsPilot) pil[i]++;
             if (wk.IsAttendant) att[i]++;
@@ -235,7 +235,7 @@ public sealed partial class Player
             };
         }
         if (shed && advice)
-            World.Events.Publish(new AdvisorMessage(this, 0, 1260));
+            World.Events.Publish(new AdvisorMessage(this, AdvisorMessage.Secretary, 1260));
     }
 
     /// <summary>Takes one crew member of the given kind off the plane.</summary>
@@ -268,7 +268,7 @@ public sealed partial class Player
     public AdvisorMessage PersonnelAdvisorRemark(int tolerance)
     {
         if (!HasAdvisor(AdvisorType.Personnel)) return null;
-        const int P = 1;
+        const int P = (int)AdvisorType.Personnel;
         int x = PilotSurplus, xa = AttendantSurplus;
         AdvisorMessage m = null;
         if (x > tolerance) m = new AdvisorMessage(this, P, 1100, x);
@@ -313,7 +313,7 @@ public sealed partial class Player
                     WorkerPool.Quit(World, this, wk);
                 // Employer 100 marks the worker as back in the unemployed pool, reset to the
                 // original salary and full happiness.
-                wk.Employer = 100;
+                wk.Employer = WorkerType.Reserve;
                 wk.Salary = wk.OriginalSalary;
                 wk.Happiness = 100;
                 // Remapping moves crew onto the planes the leaver's departure left short.
@@ -349,11 +349,11 @@ public sealed partial class Player
         if (quality == 0 || World == null) return 0;
         Worker wk = World.Workers[workerIndex];
         // Workers with employer 100 are unemployed applicants; the remark depends on Sex.
-        if (wk.Employer == 100)
+        if (wk.Employer == WorkerType.Reserve)
             return wk.Sex == 1 ? 1005 : 1004;
         if (wk.IsAdvisor && HasAdvisor((AdvisorType)wk.Type))
         {
-            if (wk.Type == 1) return 1272;
+            if (wk.Type == (int)AdvisorType.Personnel) return 1272;
             if (wk.Talent <= AdvisorQuality((AdvisorType)wk.Type)) return 1270;
             return 1271;
         }

@@ -180,7 +180,7 @@ public sealed partial class Player
         if (!applies) return false;
         // The loan rate becomes the midpoint: 10% with 2% savings gives 6%.
         LoanRate = (LoanRate + SavingsRate) / 2;
-        World.Events.Publish(new AdvisorMessage(this, 5, 5000));
+        World.Events.Publish(new AdvisorMessage(this, (int)AdvisorType.Finance, 5000));
         return true;
     }
 
@@ -258,12 +258,12 @@ public sealed partial class Player
         BadKerosene -= drawn;
         if (BadKerosene < 0) BadKerosene = 0;
         if (TankContents == 0 && drawn > 0 && HasAdvisor(AdvisorType.Kerosene))
-            World?.Events.Publish(new AdvisorMessage(this, 2, 3030, planeName));
+            World?.Events.Publish(new AdvisorMessage(this, (int)AdvisorType.Kerosene, 3030, planeName));
         draw.FromTank = drawn;
         // The fuel is valued at the tank's average purchase price, not the current market price.
         draw.ImputedCost = (long)(drawn * TankPrice);
         Today.Kerosene += (int)(drawn * TankPrice);
-        Statistics.Add(35, -(long)(drawn * TankPrice));
+        Statistics.Add(StatId.ExpenseKerosene, -(long)(drawn * TankPrice));
         return draw;
     }
 
@@ -366,7 +366,7 @@ public sealed partial class Player
     {
         for (int i = 0; i < DebtWarnings.Length; i++)
             if (old > DebtWarnings[i] && now < DebtWarnings[i])
-                World.Events.Publish(new AdvisorMessage(this, 0, 2380 + i));
+                World.Events.Publish(new AdvisorMessage(this, AdvisorMessage.Secretary, 2380 + i));
     }
 
     /// <summary>Changes the image, clamped to <see cref="ImageMin"/>..<see cref="ImageMax"/>.</summary>
@@ -409,9 +409,9 @@ public sealed partial class Player
     }
 
     // ---------- staff ----------
-    public int PilotCount => !IsComputer ? CountWorkers(10) : RequiredCrew(true);
+    public int PilotCount => !IsComputer ? CountWorkers(WorkerType.Pilot) : RequiredCrew(true);
 
-    public int AttendantCount => !IsComputer ? CountWorkers(11) : RequiredCrew(false);
+    public int AttendantCount => !IsComputer ? CountWorkers(WorkerType.Attendant) : RequiredCrew(false);
 
     public bool StrikeRunning => StrikeHours > 0;
 
@@ -465,7 +465,7 @@ public sealed partial class Player
     {
         int speed = 3;
         foreach (Worker wk in StaffMembers())
-            if (wk.Type == 8) speed += (wk.Talent - 30) / 30;
+            if (wk.Type == (int)AdvisorType.Fitness) speed += (wk.Talent - 30) / 30;
         if (speed < 1) return 1;
         return speed <= 5 ? speed : 5;
     }
@@ -502,7 +502,7 @@ public sealed partial class Player
     public bool IsActive => !IsOut;
 
     public readonly int[] Sympathy = { 50, 50, 50, 50 };
-    public readonly bool[] Cooperates = new bool[4];
+    public readonly bool[] Cooperates = new bool[Count];
     public RobotState Robot = new RobotState();
     public readonly Album<Contract> Contracts = new Album<Contract>(40, 10, 3);
     public readonly Album<FreightContract> Freights = new Album<FreightContract>(40, 10, 3);
@@ -512,8 +512,8 @@ public sealed partial class Player
     public int Tank = 100;
     public long SharesIssued = 10000;
     public long MaxShares = 20000;
-    public readonly long[] SharesOwned = new long[4];
-    public readonly long[] ShareCostBasis = new long[4];
+    public readonly long[] SharesOwned = new long[Count];
+    public readonly long[] ShareCostBasis = new long[Count];
     public readonly double[] SharePrices = { 100, 100, 100, 100, 100, 100, 100, 100, 100, 100 };
     public int Dividend = 10;
     public int TrustedDividend = 10;

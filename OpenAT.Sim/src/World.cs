@@ -73,7 +73,7 @@ namespace OpenAT.Sim
         public readonly GameClock Clock = new GameClock();
         public readonly SimPipeline Systems = new SimPipeline();
         public readonly EventBus Events = new EventBus();
-        public readonly Player[] Players = new Player[4];
+        public readonly Player[] Players = new Player[Player.Count];
         public int Difficulty = -1;
         public readonly TeakRand PersonRandCreate = new TeakRand();
         public readonly TeakRand PersonRandMisc = new TeakRand();
@@ -750,7 +750,7 @@ namespace OpenAT.Sim
 
         public void Advise(Player p, int textId, params object[] args)
         {
-            Events.Publish(new AdvisorMessage(p, 0, textId, args));
+            Events.Publish(new AdvisorMessage(p, AdvisorMessage.Secretary, textId, args));
         }
 
         public bool TravelHolding => Difficulty != 16;
@@ -839,12 +839,12 @@ namespace OpenAT.Sim
 
             int lastMinute = Clock.Minute;
             // Each tick adds 30 to Time; the day ends at 1440000, so one day is 48000 ticks.
-            Clock.Time += 30;
+            Clock.Time += GameClock.UnitsPerTick;
             Clock.TicksPlayed++;
 
             // The new-day pass runs before the minute check, so a day rollover that resets Time to
             // 0 makes the minute drop below lastMinute and also fires the hour pass below.
-            if (Clock.Time >= 1440000) RunNewDay();
+            if (Clock.Time >= GameClock.UnitsPerDay) RunNewDay();
 
             int minute = Clock.Minute;
             if (minute != lastMinute)
@@ -905,7 +905,7 @@ namespace OpenAT.Sim
             public void Apply(World w, NewGameSettings s)
             {
                 TextResource text = w.Data.StdText;
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Player.Count; i++)
                 {
                     Player p = w.Players[i];
                     p.Owner = s.Owners != null ? s.Owners[i] : (i == s.LocalPlayer ? Owner.Human : Owner.Computer);

@@ -34,12 +34,12 @@ public static class AiSystems
         w.Events.Subscribe<Hall.HallRequest>(e => {
             // The event can carry a player outside the four seats, so it is filtered before
             // indexing Players.
-            if (e.Player < 0 || e.Player >= 4) return;
+            if (e.Player < 0 || e.Player >= Player.Count) return;
             var p = w.Players[e.Player];
             if (!p.IsComputer || p.IsOut) return;
             // Only request kinds 7, 8 and 9 are passed on as busy rooms; every other hall request
             // is ignored here.
-            if (e.Kind is 7 or 9 or 8) w.Rules.Get<IRobotBrain>().RoomBusy(w, p, e.Room);
+            if (e.Kind is HallRequest.ThrownOut or HallRequest.ThrownOutBoard or HallRequest.Forbidden) w.Rules.Get<IRobotBrain>().RoomBusy(w, p, e.Room);
         });
         // FlightsToday is cleared each new day by FlightCountSystem while FlightsTotal is never
         // cleared, so the runner can diff totals across a day.
@@ -146,9 +146,9 @@ public static class AiSystems
 
         public static void Drift(World w)
         {
-            for (int a = 0; a < 4; a++)
+            for (int a = 0; a < Player.Count; a++)
             {
-                for (int b = 0; b < 4; b++)
+                for (int b = 0; b < Player.Count; b++)
                 {
                     var pa = w.Players[a];
                     var pb = w.Players[b];

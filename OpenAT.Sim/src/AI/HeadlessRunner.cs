@@ -29,8 +29,8 @@ public sealed class HeadlessRunner
     /// Morning marks of the running totals; a row's flights and actions are the difference from
     /// these.
     /// </summary>
-    private readonly int[] _flightsAtMorning = new int[4];
-    private readonly int[] _actionsAtMorning = new int[4];
+    private readonly int[] _flightsAtMorning = new int[Player.Count];
+    private readonly int[] _actionsAtMorning = new int[Player.Count];
 
     public readonly List<(int Day, int Player)> Winners = new();
     public readonly List<(int Day, int Player, OutReason Reason)> Outs = new();
@@ -57,7 +57,7 @@ public sealed class HeadlessRunner
 
     private void Mark()
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Player.Count; i++)
         {
             _flightsAtMorning[i] = World.AI.FlightsTotal[i];
             _actionsAtMorning[i] = World.Players[i].Robot.ActionsExecuted;
@@ -103,8 +103,8 @@ public sealed class HeadlessRunner
     public AirlineDayRow[] Snapshot()
     {
         var w = World;
-        var row = new AirlineDayRow[4];
-        for (int i = 0; i < 4; i++)
+        var row = new AirlineDayRow[Player.Count];
+        for (int i = 0; i < Player.Count; i++)
         {
             var p = w.Players[i];
             int branches = 0;

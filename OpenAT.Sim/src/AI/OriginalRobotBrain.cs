@@ -15,10 +15,10 @@ public class OriginalRobotBrain : IRobotBrain, IRule
     public virtual void NewGame(World w, Player p)
     {
         // GET_VAL_SET_INTO_RECALT_SYM: 60 towards the next player, 50 towards everyone else.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Player.Count; i++)
         {
             // Player 3's favoured player wraps round to player 0.
-            p.Sympathy[i] = i == (p.Index + 1) % 4 ? 60 : 50;
+            p.Sympathy[i] = i == (p.Index + 1) % Player.Count ? 60 : 50;
             // Only computer pairs start out cooperating; a player never cooperates with itself.
             p.Cooperates[i] = p.IsComputer && i != p.Index && w.Players[i].IsComputer;
         }
@@ -236,7 +236,7 @@ public class OriginalRobotBrain : IRobotBrain, IRule
         {
             // Timed by the distance to a random point of the room.
             var pl = h.PlayerPerson(p.Index);
-            var dest = h.RandomRune(2033, room, w.PersonRandCreate);
+            var dest = h.RandomRune(RuneId.ToShop, room, w.PersonRandCreate);
             if (pl is not null && dest is { } dp)
             {
                 var orig = pl.Position;

@@ -5,9 +5,11 @@ using OpenAT.Sim.Core;
 using OpenAT.Sim.Data;
 using OpenAT.Sim.Finance;
 using OpenAT.Sim.Fleet;
+using OpenAT.Sim.Hall;
 using OpenAT.Sim.Items;
 using OpenAT.Sim.Missions;
 using OpenAT.Sim.Routes;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim.AI;
 
@@ -127,7 +129,7 @@ public static class RobotExecutor
             if (ci == home) continue;
             bool mine = p.BranchAt(ci).Rank != 0;
             // A branch of an active cooperating rival also opens that city's board.
-            for (int rival = 0; rival < 4 && !mine; rival++)
+            for (int rival = 0; rival < Player.Count && !mine; rival++)
                 if (!w.Players[rival].IsOut && p.Cooperates[rival] && w.Players[rival].BranchAt(ci).Rank != 0) mine = true;
             if (!mine) continue;
             w.Execute<VisitOfferBoardCommand>(new VisitOfferBoardCommand(p.Index, OfferBoard.Branch, ci, 0));
@@ -150,7 +152,7 @@ public static class RobotExecutor
         // Scans the 60 plan entries from the end; the last one with a non-zero Kind sets the free
         // point. Its landing hour is relative to today, so a landing tomorrow at 5 gives 5 + 1 +
         // 24 = 30.
-        for (int i = 59; i >= 0; i--) if (t[i].Kind != 0)
+        for (int i = FlightPlan.Size - 1; i >= 0; i--) if (t[i].Kind != FlightKinds.Empty)
         {
             city = t[i].To; hour = t[i].LandHour + 1 + (t[i].LandDate - date) * 24; break;
         }
@@ -164,11 +166,11 @@ public static class RobotExecutor
         c.Has(RobotFeature.ShortFlights) && c.P.Planes.Count == 4
             && (c.W.Distance(o.From, o.To) > 3_000_000 || o.Persons <= 90);
 
-    // TutorialLimit holds Travel Agency/Last Minute orders once the passenger statistic
+    // TutorialLimit holds Travel Agency/Last Minute orders once the order statistic
     // reaches two per day plus 3 + slot % 2. Abroad orders are exempt.
     static bool TutorialLimitOk(Ctx c, OfferSource src) =>
         src == OfferSource.Abroad || !c.Has(RobotFeature.TutorialLimit)
-            || c.P.Statistics.Total(7)
+            || c.P.Statistics.Total(StatId.Orders)
                < c.W.Clock.Date * 2 + 3 + (c.Slot & 1);
 
     static void TakeOrders(Ctx c, ContractBoard board, OfferSource src, int cityIndex)
@@ -188,7 +190,7 @@ public static class RobotExecutor
                 if (loop < 2)
                 {
                     // Local offer at the free-point airport.
-                    for (int i = 5; i >= 0; i--)
+                    for (int i = ContractBoard.Slots - 1; i >= 0; i--)
                     {
                         Contract o = board.Offers[i];
                         if (o == null || o.Premium == 0 || o.From != hv) continue;
@@ -204,7 +206,7 @@ public static class RobotExecutor
                 {
                     // Nearest reachable offer within the source's distance limits.
                     int best = -1, bestDist = int.MaxValue;
-                    for (int i = 5; i >= 0; i--)
+                    for (int i = ContractBoard.Slots - 1; i >= 0; i--)
                     {
                         Contract o = board.Offers[i];
                         if (o == null || o.Premium == 0) continue;
@@ -245,7 +247,7 @@ public static class RobotExecutor
         if (id == 0) return false;
         // The hour may exceed 24 and is split into a day offset and an hour of day. Example: hour
         // 30 gives date + 1 at 6 o'clock.
-        RobotShortcuts.AppendFlight(w, p, plane, 2, id, w.Clock.Date + hour / 24, hour % 24, -1, true);
+        RobotShortcuts.AppendFlight(w, p, plane, FlightKinds.Order, id, w.Clock.Date + hour / 24, hour % 24, -1, true);
         ContractUsage.UpdateContracts(w, p);
         RobotShortcuts.DelayFlightsIfNecessary(w, p);
         // Logs the board slot after acceptance, which may already hold a new or empty offer; Short
@@ -274,7 +276,7 @@ public static class RobotExecutor
                 if (hourv < 0 || hourv >= 71) continue;        // cargo horizon check is strictly below 71
                 if (loop < 2)
                 {
-                    for (int i = 5; i >= 0; i--)
+                    for (int i = FreightBoard.Slots - 1; i >= 0; i--)
                     {
                         FreightContract o = board.Offers[i];
                         if (o == null || !IsOpen(o, atStart) || o.From != hv) continue;
@@ -298,7 +300,7 @@ public static class RobotExecutor
                     while (true)
                     {
                         int best = -1, dist = int.MaxValue;
-                        for (int i = 5; i >= 0; i--)
+                        for (int i = FreightBoard.Slots - 1; i >= 0; i--)
                         {
                             FreightContract o = board.Offers[i];
                             if (o == null || !IsOpen(o, atStart)) continue;
@@ -358,7 +360,7 @@ public static class RobotExecutor
         // behind earlier ones.
         for (int i = 0; i < trips; i++)
         {
-            RobotShortcuts.AppendFlight(w, p, plane, 4, id, w.Clock.Date + hour / 24, hour % 24, -1, true);
+            RobotShortcuts.AppendFlight(w, p, plane, FlightKinds.Freight, id, w.Clock.Date + hour / 24, hour % 24, -1, true);
             RobotShortcuts.DelayFlightsIfNecessary(w, p);
         }
         c.Log($"takes cargo {ContractUsage.CityPair(w, o.From, o.To)} {o.Tons}t in {trips} trips for {plane.Name}");
@@ -395,7 +397,7 @@ public static class RobotExecutor
             {
                 IMissionRule rules = w.Rules.Get<IMissionRule>();
                 long best = -9999;
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Player.Count; i++)
                 {
                     if (w.Players[i].IsOut) continue;
                     long rating = rules.Rating(w, w.Players[i], false);
@@ -482,7 +484,7 @@ public static class RobotExecutor
         // When at least two choices were blocked and nothing was placed, even dates with a bolt
         // cutter available queue a power cut as the next action.
         if (!placed && planeAct == 0 && officeAct == 0 && specialAct == 0 && blockedChoices >= 2 && (date & 1) == 0
-            && immunities.BoltCutterAvailable(w) && RobotRooms.Exists(w, 123) && immunities.TakeBoltCutter(w, p))
+            && immunities.BoltCutterAvailable(w) && RobotRooms.Exists(w, RoomIds.Security) && immunities.TakeBoltCutter(w, p))
             r.Queue[1] = RobotAction.Security2;
         // A fixed busy time replaces the normal work time for every attempt that gets past the
         // early returns.
@@ -607,7 +609,7 @@ public static class RobotExecutor
     {
         World w = c.W; Player p = c.P;
         int enemies = 0;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Player.Count; i++)
             if (p.Sympathy[i] < 0 && !w.Players[i].IsOut) enemies++;
         // The throwaway draw keeps the random stream advancing by the same amount whether or not
         // an enemy exists, so later draws in this tick stay aligned.
@@ -615,7 +617,7 @@ public static class RobotExecutor
         // Picks the n-th disliked active rival, n in 1..enemies; the loop below counts down to it.
         // Example: enemies at indices 1 and 3, a draw of 1 gives n = 2 and selects index 3.
         enemies = c.Rnd.Rand(enemies) + 1;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Player.Count; i++)
             if (p.Sympathy[i] < 0 && !w.Players[i].IsOut && --enemies == 0) { c.Dislike = i; return; }
     }
 

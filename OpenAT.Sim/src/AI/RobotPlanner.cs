@@ -1,4 +1,5 @@
 using OpenAT.Sim.Fleet;
+using OpenAT.Sim.Hall;
 
 namespace OpenAT.Sim.AI
 {
@@ -100,11 +101,11 @@ namespace OpenAT.Sim.AI
             var st = c.S;
             int time = w.Clock.Time, wd = w.Clock.Weekday, date = w.Clock.Date;
 
-            // 660000 is 11:00 in clock units; weekdays 5 and 6 are excluded.
-            if (p.Money > 5000000 && p.Image > -100 && !st.SavingForRocket && time > 660000
+            // Only after 11:00; weekdays 5 and 6 are excluded.
+            if (p.Money > 5000000 && p.Image > -100 && !st.SavingForRocket && time > Core.GameClock.At(11, 0)
                 && wd != 5 && wd != 6 && !p.VisitedMuseumToday)
                 return RobotAction.BuyUsedPlane;
-            if (c.Has(RobotFeature.GoodPlanes) && date % 4 == p.Index && w.Clock.Hour == 9 && w.Clock.Minute <= 35)
+            if (c.Has(RobotFeature.GoodPlanes) && date % Player.Count == p.Index && w.Clock.Hour == 9 && w.Clock.Minute <= 35)
                 return RobotAction.Mechanic;
             if (st.WantsRoutes && p.Image < 150 && c.Roll(4) == 0)
                 return RobotAction.Advertising;
@@ -115,11 +116,11 @@ namespace OpenAT.Sim.AI
             if (date + 1 >= p.Index && p.MaxShares - p.SharesIssued >= 25000
                 && (p.Money < 3000000 || p.Credit > 1000000 || c.Has(RobotFeature.EmitMuchShares)))
                 return RobotAction.EmitShares;
-            if (Diff(time, st.TimePersonnel) > 180000)
+            if (Diff(time, st.TimePersonnel) > 3 * Hour)
                 return RobotAction.Personnel;
             // Board lateness: without the option the unsigned difference is taken the other way round; the option times it from the last board visit.
-            bool boardLate = w.AI.Options.FixLateBoardTimer ? Diff(time, st.TimeBoard) > 60000 : Diff(st.TimeBoard, time) > 60000;
-            if (Diff(time, st.TimeBoard) > 180000 || (boardLate && time > 960000 && c.Has(RobotFeature.LateBoard)))
+            bool boardLate = w.AI.Options.FixLateBoardTimer ? Diff(time, st.TimeBoard) > Hour : Diff(st.TimeBoard, time) > Hour;
+            if (Diff(time, st.TimeBoard) > 3 * Hour || (boardLate && time > Core.GameClock.At(16, 0) && c.Has(RobotFeature.LateBoard)))
                 return RobotAction.Board;
             if (Diff(time, st.TimeAgents) > 90000 && !st.RouteMode)
             {
@@ -129,7 +130,7 @@ namespace OpenAT.Sim.AI
                 return RobotAction.LastMinute;
             }
             // Office visit: without the option the unsigned difference is taken the other way round; the option times it from the last office visit.
-            bool officeLate = w.AI.Options.FixOfficeTimer ? Diff(time, st.TimeOffice) > 180000 : Diff(st.TimeOffice, time) > 180000;
+            bool officeLate = w.AI.Options.FixOfficeTimer ? Diff(time, st.TimeOffice) > 3 * Hour : Diff(st.TimeOffice, time) > 3 * Hour;
             if (officeLate && !c.R.OfficeDestroyed(w, p))
                 return RobotAction.Office;
             return RobotAction.None;
@@ -216,8 +217,8 @@ namespace OpenAT.Sim.AI
             if (a == RobotAction.Advertising && !c.Has(RobotFeature.Advertising)) return false;
             // Room ids are checked against the world's rooms; the Telescope needs either of its
             // two rooms.
-            if (a == RobotAction.Nasa && !RobotRooms.Exists(w, 115)) return false;
-            if (a == RobotAction.Telescope && !RobotRooms.Exists(w, 118) && !RobotRooms.Exists(w, 116))
+            if (a == RobotAction.Nasa && !RobotRooms.Exists(w, RoomIds.Nasa)) return false;
+            if (a == RobotAction.Telescope && !RobotRooms.Exists(w, RoomIds.Rushmore) && !RobotRooms.Exists(w, RoomIds.Insel))
                 return false;
             return true;
         }

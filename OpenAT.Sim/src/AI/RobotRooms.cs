@@ -15,19 +15,19 @@ public static class RobotRooms
     {
         // The security-office check runs before the hall check, so a shut office closes room 123
         // with or without a hall.
-        if (room == 123 && !w.Rules.Get<IRivalActions>().SecurityOfficeOpen(w)) return true;
+        if (room == RoomIds.Security && !w.Rules.Get<IRivalActions>().SecurityOfficeOpen(w)) return true;
         if (w.Hall != null)
             return w.Hall.ClosedMenu(room) >= 0;
         int t = w.Clock.Time, wd = w.Clock.Weekday;
         return room switch
         {
-            80 => t < 600000 || (wd is 5 or 6) && t > 960000,
-            104 => t < 660000 || wd == 6,
-            103 => t > 960000 || wd == 5,
-            102 => t < 660000 || wd is 5 or 6,
-            111 => t > 1020000,
-            105 => t > 960000,
-            109 => (w.Difficulty >= 2 || w.Difficulty == -1) && (t < 720000 || wd is 5 or 6),
+            RoomIds.Shop1 => t < OpeningHours.DutyOpen || (wd is 5 or 6) && t > OpeningHours.DutyClose,
+            RoomIds.ArabAir => t < OpeningHours.ArabOpen || wd == 6,
+            RoomIds.LastMinute => t > OpeningHours.LastClose || wd == 5,
+            RoomIds.Museum => t < OpeningHours.MuseOpen || wd is 5 or 6,
+            RoomIds.Reisebuero => t > OpeningHours.ReisClose,
+            RoomIds.Makler => t > OpeningHours.MaklClose,
+            RoomIds.Werbung => (w.Difficulty >= 2 || w.Difficulty == -1) && (t < OpeningHours.WerbOpen || wd is 5 or 6),
             _ => false,
         };
     }
@@ -36,16 +36,16 @@ public static class RobotRooms
     public static bool Exists(World w, int room)
     {
         if (w.Hall != null)
-            return w.Hall.Layout.HasRune(2033, room);
+            return w.Hall.Layout.HasRune(RuneId.ToShop, room);
         return room switch
         {
-            115 => w.Difficulty is 5 or 20,               // NASA
-            116 => w.Difficulty == 5,                     // Telescope
-            103 or 111 => w.TravelHolding,
+            RoomIds.Nasa => w.Difficulty is 5 or 20,               // NASA
+            RoomIds.Insel => w.Difficulty == 5,                     // Telescope
+            RoomIds.LastMinute or RoomIds.Reisebuero => w.TravelHolding,
             _ => true,
         };
     }
 
     /// <summary>The shared rooms: every room from 80 up except 113 and 114.</summary>
-    public static bool IsShared(int room) => room is >= 80 and not 113 and not 114;
+    public static bool IsShared(int room) => room is >= 80 and not RoomIds.WcF and not RoomIds.WcM;
 }

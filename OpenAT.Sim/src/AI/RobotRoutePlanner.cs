@@ -39,23 +39,23 @@ namespace OpenAT.Sim.AI
             var loc = new int[planes.Count];
             var usage = new int[routes.Count];
             // Future entries of the wipe kind are cleared; route entries count towards their route's usage and set the plane's location; with FixRouteSurveyOrders kind-2 entries set the location too.
-            int wipeThreshold = cfg.FixRouteWipe ? 1 : 2;
+            int wipeKind = cfg.FixRouteWipe ? FlightKinds.Route : FlightKinds.Order;
             for (int i = 0; i < planes.Count; i++)
             {
                 FlightEntry[] orders = planes[i].Plan.Entries;
                 // Entries are walked from the last to the first, so the earliest route entry is
                 // the one that sets the location last.
-                for (int j = 59; j >= 0; j--)
+                for (int j = FlightPlan.Size - 1; j >= 0; j--)
                 {
-                    if (orders[j].Kind == wipeThreshold && orders[j].StartDate > date)
-                        orders[j].Kind = 0;
-                    if (orders[j].Kind == 1)
+                    if (orders[j].Kind == wipeKind && orders[j].StartDate > date)
+                        orders[j].Kind = FlightKinds.Empty;
+                    if (orders[j].Kind == FlightKinds.Route)
                     {
                         int ri = w.RouteIndexOf(orders[j].ObjectId);
                         if (ri >= 0) usage[ri]++;
                         loc[i] = orders[j].To;
                     }
-                    else if (cfg.FixRouteSurveyOrders && orders[j].Kind == 2)
+                    else if (cfg.FixRouteSurveyOrders && orders[j].Kind == FlightKinds.Order)
                     {
                         loc[i] = orders[j].To;
                     }
@@ -77,8 +77,8 @@ namespace OpenAT.Sim.AI
                         // With the option, a rescue hour past midnight moves to the next day
                         // before the booking is made.
                         if (cfg.FixRescueHourWrap && fHour >= 24) { fHour -= 24; fDate++; }
-                        bool order = RobotShortcuts.AppendFlight(w, p, plane, 1, routes[r].Id, fDate, fHour, HoursBefore, false);
-                        if (!cfg.FixRescueHourWrap && i < 60)
+                        bool order = RobotShortcuts.AppendFlight(w, p, plane, FlightKinds.Route, routes[r].Id, fDate, fHour, HoursBefore, false);
+                        if (!cfg.FixRescueHourWrap && i < FlightPlan.Size)
                         {
                             ref FlightEntry e = ref plane.Plan.Entries[i];
                             while (e.StartHour >= 24) { e.StartHour -= 24; e.StartDate++; }
@@ -165,7 +165,7 @@ namespace OpenAT.Sim.AI
                     else
                     {
                         // The leg is booked two hours from now; a failed booking makes the plane unusable for this planning.
-                        bool ordered = RobotShortcuts.AppendFlight(w, p, eligible, 1, leg.Id, date, hour + 2, HoursBefore, false);
+                        bool ordered = RobotShortcuts.AppendFlight(w, p, eligible, FlightKinds.Route, leg.Id, date, hour + 2, HoursBefore, false);
                         loc[chosen] = ordered ? leg.To : Unusable;
                         // Only with FixDemandComparison does a booking add to usage; otherwise the
                         // same route keeps its score on later passes.
@@ -174,7 +174,7 @@ namespace OpenAT.Sim.AI
                         // A plane booked FillDays ahead takes no more legs in this planning.
                         foreach (FlightEntry o in eligible.Plan.Entries)
                         {
-                            if (o.Kind != 0 && o.LandDate >= date + FillDays)
+                            if (o.Kind != FlightKinds.Empty && o.LandDate >= date + FillDays)
                             {
                                 loc[chosen] = Unusable;
                                 break;
@@ -197,17 +197,17 @@ namespace OpenAT.Sim.AI
             foreach (Plane plane in planes)
             {
                 FlightEntry[] orders = plane.Plan.Entries;
-                for (int j = 0; j < 60; j++)
+                for (int j = 0; j < FlightPlan.Size; j++)
                 {
                     // Kind 3 marks a plain flight; every licensed route with the same endpoints
                     // rewrites it, so the last matching route wins.
-                    if (orders[j].Kind == 3)
+                    if (orders[j].Kind == FlightKinds.Transit)
                     {
                         for (int r = 0; r < routes.Count; r++)
                         {
                             if (p.RentRoutes[r].Licensed && routes[r].From == orders[j].From && routes[r].To == orders[j].To)
                             {
-                                orders[j].Kind = 1;
+                                orders[j].Kind = FlightKinds.Route;
                                 orders[j].ObjectId = routes[r].Id;
                                 orders[j].Okay = 0;
                                 orders[j].HoursBefore = HoursBefore;

@@ -176,7 +176,7 @@ namespace OpenAT.Sim.Airport
             slip.Player = p.Index;
             if (p.Index == w.LocalPlayer) slip.WasInterested = true;
             // Tell listeners that the previous leader of a city or gate slip was outbid.
-            if (previousLeader >= 0 && previousLeader < 4 && w.Auctions != null)
+            if (previousLeader >= 0 && previousLeader < Player.Count && w.Auctions != null)
             {
                 bool isGate = Array.IndexOf(w.Auctions.Gates, slip) >= 0;
                 bool isCity = Array.IndexOf(w.Auctions.Cities, slip) >= 0;

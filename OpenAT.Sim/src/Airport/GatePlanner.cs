@@ -92,18 +92,18 @@ namespace OpenAT.Sim.Airport
             for (int h = 0; h < PlayerGates.Hours; h++) g.Occupancy[h] = 0;
             // Clear every gate warning before the new pass.
             foreach (var pl in p.Planes.Items)
-                for (int c = 59; c >= 0; c--)
+                for (int c = FlightPlan.Size - 1; c >= 0; c--)
                     pl.Plan.Entries[c].GateWarning = false;
             foreach (var pl in p.Planes.Items)
             {
                 var row = pl.Plan.Entries;
-                for (int col = 59; col >= 0; col--)
+                for (int col = FlightPlan.Size - 1; col >= 0; col--)
                 {
                     ref var e = ref row[col];
-                    if (e.Kind != 1 && e.Kind != 2) continue;
+                    if (e.Kind != FlightKinds.Route && e.Kind != FlightKinds.Order) continue;
                     // Gate -2 marks a flight that never touches the home airport, as opposed to -1
                     // for a home flight with no free gate.
-                    if (e.From != home && e.To != home) { e.Gate = -2; continue; }
+                    if (e.From != home && e.To != home) { e.Gate = FlightEntry.GateAway; continue; }
                     bool isFuture = e.IsFuture(date, hour);
                     // Past flights keep the gate they already had; only future ones are reset and
                     // reassigned.
@@ -160,10 +160,10 @@ namespace OpenAT.Sim.Airport
             foreach (var pl in p.Planes.Items)
             {
                 var row = pl.Plan.Entries;
-                for (int c = 59; c >= 0; c--)
+                for (int c = FlightPlan.Size - 1; c >= 0; c--)
                 {
                     ref var e = ref row[c];
-                    if (e.Kind != 1 && e.Kind != 2) continue;
+                    if (e.Kind != FlightKinds.Route && e.Kind != FlightKinds.Order) continue;
                     // Departures within one hour of the clash get a warning, as do arrivals whose
                     // landing hour is tmp or tmp+1.
                     if (e.From == home && System.Math.Abs(e.StartHour + (e.StartDate - date) * 24 - tmp) < 2)
@@ -183,10 +183,10 @@ namespace OpenAT.Sim.Airport
             foreach (var pl in p.Planes.Items)
             {
                 var row = pl.Plan.Entries;
-                for (int c = 59; c >= 0; c--)
+                for (int c = FlightPlan.Size - 1; c >= 0; c--)
                 {
                     ref var e = ref row[c];
-                    if (e.Kind != 1 && e.Kind != 2) continue;
+                    if (e.Kind != FlightKinds.Route && e.Kind != FlightKinds.Order) continue;
                     int leg = e.StartHour + (e.StartDate - date) * 24;
                     // Departures whose start hour is tmp or tmp+1 share the arrival's gate hour
                     // and get a warning.

@@ -24,7 +24,7 @@ public static class CounterHours
         if (w.CityIdAt(cityIndex) == w.HomeCity) return false;   // home has no branch
         if (p.RentCities[cityIndex].Rank != 0) return true;
         // cooperating players' facilities count too
-        for (var i = 0; i < 4; i++)
+        for (var i = 0; i < Player.Count; i++)
         {
             var ally = w.Players[i];
             // Allied rent counts only when this player cooperates with them and they are still in

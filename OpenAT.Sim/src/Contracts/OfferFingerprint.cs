@@ -28,7 +28,7 @@ public sealed class OfferFingerprint
         var board2 = board == OfferBoard.LastMinute ? w.LastMinute
                    : board == OfferBoard.TravelAgency ? w.TravelAgency : null;
         // The passenger boards hold slots 0..5; any other board kind gives null.
-        if (board2 == null || slot is < 0 or >= 6 || board2.IsEmpty(slot)) return null;
+        if (board2 == null || slot is < 0 or >= ContractBoard.Slots || board2.IsEmpty(slot)) return null;
         var o = board2.Offers[slot];
         return new OfferFingerprint
         {

@@ -19,7 +19,7 @@ namespace OpenAT.Sim.Contracts
         public bool Freight => Offer.Freight;
 
         /// <summary>Flight kind the trip's legs are laid with: 4 for freight, 2 otherwise.</summary>
-        private int Kind => Freight ? 4 : 2;
+        private int Kind => Freight ? FlightKinds.Freight : FlightKinds.Order;
 
         /// <summary>The flights of the trip, in the order they are laid.</summary>
         public readonly List<TrialLeg> Legs = new List<TrialLeg>();
@@ -59,7 +59,7 @@ namespace OpenAT.Sim.Contracts
             int n = 0, now = w.Clock.Date * 24 + w.Clock.Hour;
             foreach (var pl in p.Planes.Items)
                 foreach (var f in pl.Plan.Entries)
-                    if (f.Kind != 0 && f.StartAbs > now && f.GateWarning) n++;
+                    if (f.Kind != FlightKinds.Empty && f.StartAbs > now && f.GateWarning) n++;
             return n;
         }
 
@@ -124,8 +124,8 @@ namespace OpenAT.Sim.Contracts
             r.Reason = res.Reason;
             if (!res.Ok) return r;
             // A ferry in the way does not count as a replaced flight.
-            r.PickedUpKind = cmd.PickedUpKind == 3 ? 0 : cmd.PickedUpKind;
-            r.PickedUpId = r.PickedUpKind != 0 ? cmd.PickedUpId : 0;
+            r.PickedUpKind = cmd.PickedUpKind == FlightKinds.Transit ? FlightKinds.Empty : cmd.PickedUpKind;
+            r.PickedUpId = r.PickedUpKind != FlightKinds.Empty ? cmd.PickedUpId : 0;
             var after = pl.Plan.Entries;
             // Find the newly laid flight of this job.
             foreach (var f in after)
@@ -144,14 +144,14 @@ namespace OpenAT.Sim.Contracts
                 }
             // Count ferries before and after; gained and lost ferries are reported separately.
             int beforeFerries = 0, afterFerries = 0;
-            foreach (var f in before) if (f.Kind == 3) beforeFerries++;
-            foreach (var f in after) if (f.Kind == 3) afterFerries++;
+            foreach (var f in before) if (f.Kind == FlightKinds.Transit) beforeFerries++;
+            foreach (var f in after) if (f.Kind == FlightKinds.Transit) afterFerries++;
             // Only one of the two counters is ever set; equal counts leave FerriesRemoved at 0.
             if (afterFerries > beforeFerries) r.FerriesAdded = afterFerries - beforeFerries;
             else r.FerriesRemoved = beforeFerries - afterFerries;
             foreach (var f in before)
             {
-                if (f.Kind == 0 || f.Kind == 3) continue;
+                if (f.Kind == FlightKinds.Empty || f.Kind == FlightKinds.Transit) continue;
                 if (f.Kind == Kind && f.ObjectId == objectId) continue;   // the job's own flights are not counted
                 bool unchanged = false, here = false;
                 foreach (var a in after)
@@ -176,7 +176,7 @@ namespace OpenAT.Sim.Contracts
                 if (!l.Ok) return l.Reason ?? "refused";
                 // Any replaced flight other than a ferry blocks applying, because the trip would
                 // remove one of the player's flights.
-                if (l.PickedUpKind != 0) return "replaces-flight";
+                if (l.PickedUpKind != FlightKinds.Empty) return "replaces-flight";
             }
             return null;
         }
@@ -219,7 +219,7 @@ namespace OpenAT.Sim.Contracts
                 var applied = live.Execute(cmd);
                 // Replacing a flight other than a ferry also triggers the rollback, matching
                 // ApplyBlocker's rule.
-                if (!applied.Ok || (cmd.PickedUpKind != 0 && cmd.PickedUpKind != 3)) { Undo(live, placed, acceptedId); return "refused"; }
+                if (!applied.Ok || (cmd.PickedUpKind != FlightKinds.Empty && cmd.PickedUpKind != FlightKinds.Transit)) { Undo(live, placed, acceptedId); return "refused"; }
                 foreach (var f in live.Players[Player].Planes.Find(leg.PlaneId).Plan.Entries)
                 {
                     if (f.Kind != Kind || f.ObjectId != acceptedId) continue;
@@ -242,7 +242,7 @@ namespace OpenAT.Sim.Contracts
             {
                 var pl = live.Players[Player].Planes.Find(placed[i].Item1);
                 if (pl == null) continue;
-                for (int col = 0; col < 60; col++)
+                for (int col = 0; col < FlightPlan.Size; col++)
                     if (pl.Plan.Entries[col].Kind == Kind && pl.Plan.Entries[col].ObjectId == objectId && pl.Plan.Entries[col].StartAbs == placed[i].Item2)
                     { live.Execute(new RemoveFlightCommand(Player, pl.Id, col)); break; }
             }

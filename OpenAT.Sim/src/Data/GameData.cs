@@ -193,7 +193,7 @@ public sealed class GameData
     {
         Routes.Clear();
         // Route ids share the city id offset and are numbered in file order, two per row.
-        int relId = 0x01000000;
+        int relId = City.IdBase;
         foreach (var c in t.Rows)
         {
             if (c.Length < 5) continue;

@@ -1,5 +1,6 @@
 using System;
 using OpenAT.Sim.Core;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim.Finance
 {
@@ -102,7 +103,7 @@ namespace OpenAT.Sim.Finance
             }
             // Statistic 38 is charged here for every type and tier, including the tier that sends
             // letters.
-            p.Statistics.Add(38, -price);
+            p.Statistics.Add(StatId.ExpenseOther, -price);
             p.Book(-price, 3120 + tier, null);
             p.BodyguardRebate(price, false);
         }

@@ -98,7 +98,7 @@ namespace OpenAT.Sim.Finance
 
         public void OvernightPenalty(World w, Player p)
         {
-            StatSeries s = p.Statistics[10];
+            StatSeries s = p.Statistics[StatId.CompanyValue];
             long todaysProfit = s[1];
             long overnightProfit = s[2];
 
@@ -195,7 +195,7 @@ namespace OpenAT.Sim.Finance
 
             foreach (PlaneSnapshot pl in ops.Planes(w, p)) value += pl.Value;
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Player.Count; i++)
                 if (p.SharesOwned[i] != 0) value += (long)(p.SharesOwned[i] * w.Players[i].SharePrice);
 
             // Net cash is counted, so credit reduces the value.
@@ -228,9 +228,9 @@ namespace OpenAT.Sim.Finance
             w.InitKerosene();
             w.Workers.Init(FinanceData.Workers(w.Data));
             w.Workers.NewDay(w); // (re)generate today's agent pool
-            w.Workers.EnsureAdvisor(w, 1);
-            w.Workers.EnsureAdvisor(w, 4);
-            w.Workers.EnsureAdvisor(w, 7);
+            w.Workers.EnsureAdvisor(w, (int)AdvisorType.Personnel);
+            w.Workers.EnsureAdvisor(w, (int)AdvisorType.Order);
+            w.Workers.EnsureAdvisor(w, (int)AdvisorType.PlaneAnalyst);
 
             var tune = w.Tunables ?? Tunables.CreateDefault();
             var setup = new Setup { moneyPct = tune.Int("finance.startMoneyPercent") };
@@ -266,7 +266,7 @@ namespace OpenAT.Sim.Finance
                 // All ten history slots start at the same price.
                 for (int d = 0; d < 10; d++) p.SharePrices[d] = tune.Int("shares.startPrice");
 
-                for (int j = 0; j < 4; j++)
+                for (int j = 0; j < Player.Count; j++)
                 {
                     p.SharesOwned[j] = 0;
                     p.ShareCostBasis[j] = 0;
@@ -350,8 +350,8 @@ namespace OpenAT.Sim.Finance
                     pilots += plane.RequiredPilots;
                     attendants += plane.RequiredAttendants;
                 }
-                Hire(pool, r, p, 10, pilots);
-                Hire(pool, r, p, 11, attendants);
+                Hire(pool, r, p, WorkerType.Pilot, pilots);
+                Hire(pool, r, p, WorkerType.Attendant, attendants);
             }
 
             // A registered crew-mapping rule replaces the player's own worker mapping.
@@ -372,7 +372,7 @@ namespace OpenAT.Sim.Finance
                 {
                     Worker c = pool[r.Rand(pool.Count)];
                     // Employer 100 marks a worker nobody employs.
-                    if (c.Employer != 100 || c.Type != type) continue;
+                    if (c.Employer != WorkerType.Reserve || c.Type != type) continue;
                     w = c;
                     break;
                 }

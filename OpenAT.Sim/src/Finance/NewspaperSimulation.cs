@@ -217,7 +217,7 @@ namespace OpenAT.Sim.Finance
                         replacement = FlexiNumber[p].ToString();
                     }
                     else if (string.Equals(tag, "{rand}", System.StringComparison.OrdinalIgnoreCase)) { replacement = FlexiNumber[p].ToString(); }
-                    else if (CsvTable.Atoi(tag) > 0) { replacement = w.Players[(CsvTable.Atoi(tag) - 1) % 4].Airline; }
+                    else if (CsvTable.Atoi(tag) > 0) { replacement = w.Players[(CsvTable.Atoi(tag) - 1) % Player.Count].Airline; }
 
                     // An unknown tag stops substitution for this headline, leaving it and any
                     // earlier tags in the text.
@@ -296,7 +296,7 @@ namespace OpenAT.Sim.Finance
                         best = BestWithTieStop(players, p => p.Image);
                         // Runner-up in image among the remaining active players, for the second
                         // name in the story.
-                        for (int i = 0; i < 4; i++) { if (!players[i].IsOut && i != best && (second == -1 || players[i].Image > players[second].Image)) { second = i; } }
+                        for (int i = 0; i < Player.Count; i++) { if (!players[i].IsOut && i != best && (second == -1 || players[i].Image > players[second].Image)) { second = i; } }
                         if (best >= 0 && second != -1 && players[best].Image > 100)
                         {
                             AddOverride(1, 2051, "LIEBSTE", best * 100, Slots + (best == local ? Slots : 0), players[best].Airline, players[second].Airline);
@@ -336,18 +336,18 @@ namespace OpenAT.Sim.Finance
                             // Without a talented local worker, a random other active airline gets
                             // the story with a made-up name; a draw landing on the local or an out
                             // player prints nothing.
-                            int id = rand.Rand(4);
+                            int id = rand.Rand(Player.Count);
                             if (!players[id].IsOut && id != local) { AddOverride(2, wanted, picture, 0, 20, players[id].Airline, players[id].Name, w.Workers.RandomName(pilot)); }
                         }
                         break;
                     case 6:
-                        for (int i = 0; i < 4; i++) { if (!players[i].IsOut && (best == -1 || players[i].Counters.Passengers > players[best].Counters.Passengers)) { best = i; } }
+                        for (int i = 0; i < Player.Count; i++) { if (!players[i].IsOut && (best == -1 || players[i].Counters.Passengers > players[best].Counters.Passengers)) { best = i; } }
                         if (best >= 0) { AddOverride(2, 2082, "PASSAG", 0, Slots, players[best].Airline, players[best].Counters.Passengers); }
                         break;
                     case 7:
                         // The plane in the worst condition across all airlines.
                         int worst = int.MaxValue; string trashed = null;
-                        for (int q = 0; q < 4; q++)
+                        for (int q = 0; q < Player.Count; q++)
                         {
                             if (players[q].IsOut) { continue; }
                             var list = bridge.Planes(w, players[q]);

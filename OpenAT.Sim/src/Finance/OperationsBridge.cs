@@ -27,15 +27,15 @@ namespace OpenAT.Sim.Finance
     /// routes and the bridge reports them.</summary>
     public sealed class ListOperationsBridge : IOperationsBridge, IRule
     {
-        public readonly List<PlaneSnapshot>[] PlaneLists = new List<PlaneSnapshot>[4];
-        public readonly List<RentItem>[] RentLists = new List<RentItem>[4];
-        public readonly int[] Branches = new int[4];
+        public readonly List<PlaneSnapshot>[] PlaneLists = new List<PlaneSnapshot>[Player.Count];
+        public readonly List<RentItem>[] RentLists = new List<RentItem>[Player.Count];
+        public readonly int[] Branches = new int[Player.Count];
         // Route image per rented route.
-        public readonly Dictionary<int, int>[] RouteImages = new Dictionary<int, int>[4];
+        public readonly Dictionary<int, int>[] RouteImages = new Dictionary<int, int>[Player.Count];
 
         public ListOperationsBridge()
         {
-            for (int i = 0; i < 4; i++) { PlaneLists[i] = new List<PlaneSnapshot>(); RentLists[i] = new List<RentItem>(); RouteImages[i] = new Dictionary<int, int>(); }
+            for (int i = 0; i < Player.Count; i++) { PlaneLists[i] = new List<PlaneSnapshot>(); RentLists[i] = new List<RentItem>(); RouteImages[i] = new Dictionary<int, int>(); }
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace OpenAT.Sim.Finance
                         {
                             for (int player = 3; player <= 6; player++)
                             {
-                                if (ticked[player]) { share += p.Statistics.Today(rows[player].Stat) * w.Players[player - 3].Statistics.Today(5); }
+                                if (ticked[player]) { share += p.Statistics.Today(rows[player].Stat) * w.Players[player - 3].Statistics.Today(StatId.SharePrice); }
                             }
                         }
                         result[r] = share; continue;

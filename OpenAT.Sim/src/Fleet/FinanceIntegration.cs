@@ -33,44 +33,44 @@ namespace OpenAT.Sim.Fleet
                 // DistanceM is in metres; 1609 metres make one mile, with the fraction dropped per
                 // flight.
                 c.Miles += e.DistanceM / 1609;
-                if (e.Kind == 1 || e.Kind == 2)
+                if (e.Kind == FlightKinds.Route || e.Kind == FlightKinds.Order)
                 {
-                    s.Add(3, e.Passengers + e.PassengersFC);
-                    s.Add(6, 1);
-                    if (e.TouchesHome) s.Add(4, e.Passengers + e.PassengersFC);
+                    s.Add(StatId.Passengers, e.Passengers + e.PassengersFC);
+                    s.Add(StatId.Flights, 1);
+                    if (e.TouchesHome) s.Add(StatId.HomePassengers, e.Passengers + e.PassengersFC);
                     c.Passengers += e.Passengers;
                 }
-                if (e.Kind == 1) s.Add(30, e.Income);
-                if (e.Kind == 2) s.Add(31, e.Income);
+                if (e.Kind == FlightKinds.Route) s.Add(StatId.IncomeRoutes, e.Income);
+                if (e.Kind == FlightKinds.Order) s.Add(StatId.IncomeOrders, e.Income);
                 if (e.ContractCounted) c.Orders++;
                 if (e.OrderFlightCounted) c.OrderFlights++;
                 // Fuel and food are booked as a negative statistic for every booked flight,
                 // whatever its kind.
-                s.Add(35, -(e.FuelCost + e.FoodCost));
+                s.Add(StatId.ExpenseKerosene, -(e.FuelCost + e.FoodCost));
                 if (e.FreightTons > 0)
                 {
                     c.Freight += e.FreightTons;
                     if (e.FreightFree) c.ReliefFreight += e.FreightTons;
                 }
             });
-            w.Events.Subscribe<PassengersEvaluated>(e => { e.Player.Statistics.Add(11, e.Satisfied); e.Player.Statistics.Add(12, e.Unsatisfied); });
-            w.Events.Subscribe<FlightDelayed>(e => e.Player.Statistics.Add(14, 1));
+            w.Events.Subscribe<PassengersEvaluated>(e => { e.Player.Statistics.Add(StatId.SatisfiedPassengers, e.Satisfied); e.Player.Statistics.Add(StatId.UnsatisfiedPassengers, e.Unsatisfied); });
+            w.Events.Subscribe<FlightDelayed>(e => e.Player.Statistics.Add(StatId.Delays, 1));
             w.Events.Subscribe<ContractAccepted>(e =>
             {
-                if (e.Freight != null) e.Player.Statistics.Add(39, 1);
-                else if (e.Source == Contracts.ContractSource.LastMinute) e.Player.Statistics.Add(8, 1);
-                else if (e.Source != Contracts.ContractSource.SparePart) e.Player.Statistics.Add(7, 1);
+                if (e.Freight != null) e.Player.Statistics.Add(StatId.FreightOrders, 1);
+                else if (e.Source == Contracts.ContractSource.LastMinute) e.Player.Statistics.Add(StatId.LastMinuteOrders, 1);
+                else if (e.Source != Contracts.ContractSource.SparePart) e.Player.Statistics.Add(StatId.Orders, 1);
             });
-            w.Events.Subscribe<ContractExpired>(e => { if (e.Penalty > 0) e.Player.Statistics.Add(36, -e.Penalty); });
+            w.Events.Subscribe<ContractExpired>(e => { if (e.Penalty > 0) e.Player.Statistics.Add(StatId.ExpensePenalties, -e.Penalty); });
             // A positive cost goes to statistic 38; zero or negative costs go to 33, where the
             // negated value counts as income.
-            w.Events.Subscribe<PlaneRefitted>(e => e.Player.Statistics.Add(e.Cost > 0 ? 38 : 33, -e.Cost));
+            w.Events.Subscribe<PlaneRefitted>(e => e.Player.Statistics.Add(e.Cost > 0 ? StatId.ExpenseOther : StatId.IncomeOther, -e.Cost));
             w.Events.Subscribe<PlaneTraded>(e =>
             {
                 // Planes from the game start are not counted as trades.
                 if (e.Source == "start") return;
-                if (e.Sold) e.Player.Statistics.Add(33, e.Price);
-                else e.Player.Statistics.Add(38, -e.Price);
+                if (e.Sold) e.Player.Statistics.Add(StatId.IncomeOther, e.Price);
+                else e.Player.Statistics.Add(StatId.ExpenseOther, -e.Price);
             });
         }
 
@@ -90,7 +90,7 @@ namespace OpenAT.Sim.Fleet
                 foreach (var plane in p.Planes.Items)
                     foreach (var e in plane.Plan.Entries)
                     {
-                        if (e.Kind != 1) continue;
+                        if (e.Kind != FlightKinds.Route) continue;
                         int ri = w.RouteIndexOf(e.ObjectId);
                         if (ri < 0) continue;
                         var rr = p.RentRoutes[ri];

@@ -132,7 +132,7 @@ namespace OpenAT.Sim.Fleet
                 target.Planes.Remove(pl.Id);
                 // All 60 plan slots are blanked, so no flight of the old owner survives the
                 // transfer.
-                for (int i = 0; i < 60; i++) pl.Plan.Entries[i] = FlightEntry.Empty;
+                for (int i = 0; i < FlightPlan.Size; i++) pl.Plan.Entries[i] = FlightEntry.Empty;
                 pl.Plan.StartCity = w.HomeCity;
                 pl.Plan.NextFlight = pl.Plan.NextStart = -1;
                 pl.Location = w.HomeCity;

@@ -29,11 +29,11 @@ namespace OpenAT.Sim.Fleet
 
         public static FlightEntry Empty => new FlightEntry
         {
-            Kind = 0, ObjectId = -1, Gate = GateNone,
+            Kind = FlightKinds.Empty, ObjectId = -1, Gate = GateNone,
         };
 
-        public bool IsEmpty => Kind == 0;
-        public bool IsPassengerFlight => Kind == 2 || Kind == 1;
+        public bool IsEmpty => Kind == FlightKinds.Empty;
+        public bool IsPassengerFlight => Kind == FlightKinds.Order || Kind == FlightKinds.Route;
         public int StartAbs => StartDate * 24 + StartHour;
         public int LandAbs => LandDate * 24 + LandHour;
 
@@ -116,7 +116,7 @@ namespace OpenAT.Sim.Fleet
 
         public int Count
         {
-            get { int n = 0; for (int i = 0; i < Size; i++) if (Entries[i].Kind != 0) n++; return n; }
+            get { int n = 0; for (int i = 0; i < Size; i++) if (Entries[i].Kind != FlightKinds.Empty) n++; return n; }
         }
     }
 
@@ -163,8 +163,8 @@ namespace OpenAT.Sim.Fleet
         private static bool Before(ref FlightEntry a, ref FlightEntry b, bool byTime)
         {
             // Empty rows rank after every non-empty row, and two empty rows never swap.
-            if (b.Kind == 0) return a.Kind != 0;
-            if (a.Kind == 0) return false;
+            if (b.Kind == FlightKinds.Empty) return a.Kind != FlightKinds.Empty;
+            if (a.Kind == FlightKinds.Empty) return false;
             if (!byTime) return false;
             return a.StartDate < b.StartDate || (a.StartDate == b.StartDate && a.StartHour < b.StartHour);
         }
@@ -191,9 +191,9 @@ namespace OpenAT.Sim.Fleet
             {
                 ref var e = ref entries[k];
                 if (!e.IsFuture(date, hour)) continue;
-                if (e.Kind == 3) { e.Kind = 0; continue; }
-                if (e.Kind == 0) continue;
-                if (!RefreshCities(w, p, ref e)) { e.Kind = 0; continue; }
+                if (e.Kind == FlightKinds.Transit) { e.Kind = FlightKinds.Empty; continue; }
+                if (e.Kind == FlightKinds.Empty) continue;
+                if (!RefreshCities(w, p, ref e)) { e.Kind = FlightKinds.Empty; continue; }
                 int dur = Duration(w, plane, e.From, e.To);
                 e.LandHour = (e.StartHour + dur) % 24;
                 // Adds at most one day, which is right only for durations below 24 hours. Longer
@@ -201,7 +201,7 @@ namespace OpenAT.Sim.Fleet
                 e.LandDate = e.StartDate + (e.LandHour < e.StartHour ? 1 : 0);
                 if (dur >= 24)
                 {
-                    e.Kind = 0;
+                    e.Kind = FlightKinds.Empty;
                     w.Advise(p, 2310); // flight time exceeds 24h
                 }
             }
@@ -210,12 +210,12 @@ namespace OpenAT.Sim.Fleet
             Sort(entries, sort);
 
             // 2) Prefix a transit leg from the start city if the first leg starts elsewhere.
-            if (entries[0].Kind != 0 && entries[0].From != plan.StartCity)
+            if (entries[0].Kind != FlightKinds.Empty && entries[0].From != plan.StartCity)
             {
                 // Shifting down by one discards whatever was in the last row.
                 for (int k = n - 1; k > 0; k--) entries[k] = entries[k - 1];
                 ref var e0 = ref entries[0];
-                e0.Kind = 3;
+                e0.Kind = FlightKinds.Transit;
                 e0.From = plan.StartCity;
                 e0.To = entries[1].From;
                 e0.StartDate = date;
@@ -230,14 +230,14 @@ namespace OpenAT.Sim.Fleet
             for (int k = 0; k < n - 1; k++)
             {
                 // Relies on empty rows sorting last. The first empty row ends the connected chain.
-                if (entries[k + 1].Kind == 0) break;
+                if (entries[k + 1].Kind == FlightKinds.Empty) break;
                 int toCity = entries[k + 1].From;
                 if (toCity != entries[k].To)
                 {
                     // Opens a slot after row k for a positioning leg. The last row is lost.
                     for (int m = n - 1; m > k + 1; m--) entries[m] = entries[m - 1];
                     ref var e = ref entries[k + 1];
-                    e.Kind = 3;
+                    e.Kind = FlightKinds.Transit;
                     e.From = entries[k].To;
                     e.To = toCity;
                     e.StartHour = entries[k].LandHour;
@@ -254,7 +254,7 @@ namespace OpenAT.Sim.Fleet
             // 4) Nudge forward: start at least 1h after landing onto REAL rows.
             for (int k = 0; k < n - 1; k++)
             {
-                if (entries[k + 1].Kind == 0) break;
+                if (entries[k + 1].Kind == FlightKinds.Empty) break;
                 // One hour of turnaround after landing. A landing at 23 on day 5 requires a start
                 // at 0 on day 6.
                 int needH = (entries[k].LandHour + 1) % 24;
@@ -279,12 +279,12 @@ namespace OpenAT.Sim.Fleet
                 // break still fires at the first originally empty row.
                 for (int k = 0; k < n; k++)
                 {
-                    if (entries[k].Kind == 0) break;
+                    if (entries[k].Kind == FlightKinds.Empty) break;
                     if (entries[k].StartDate >= date + 7)
                     {
-                        entries[k].Kind = 0;
-                        if (k > 0 && entries[k - 1].Kind == 3)
-                            entries[k - 1].Kind = 0;
+                        entries[k].Kind = FlightKinds.Empty;
+                        if (k > 0 && entries[k - 1].Kind == FlightKinds.Transit)
+                            entries[k - 1].Kind = FlightKinds.Empty;
                     }
                 }
             }
@@ -292,9 +292,9 @@ namespace OpenAT.Sim.Fleet
             // 6) Align future transit landings to one hour before the next leg's start.
             for (int k = 0; k < n - 1; k++)
             {
-                if (entries[k + 1].Kind == 0) break;
+                if (entries[k + 1].Kind == FlightKinds.Empty) break;
                 ref var e = ref entries[k];
-                if (e.Kind != 3 || !e.IsFuture(date, hour)) continue;
+                if (e.Kind != FlightKinds.Transit || !e.IsFuture(date, hour)) continue;
                 // One hour before the next start. A next start of 0 on day 8 gives a landing at 23
                 // on day 7.
                 int needH = (entries[k + 1].StartHour - 1 + 24) % 24;
@@ -325,17 +325,17 @@ namespace OpenAT.Sim.Fleet
             // or freight can disappear.
             switch (e.Kind)
             {
-                case 1:
+                case FlightKinds.Route:
                     var r = w.RouteById(e.ObjectId);
                     if (r == null) return false;
                     e.From = r.From; e.To = r.To;
                     return true;
-                case 2:
+                case FlightKinds.Order:
                     var c = p.Contracts.Find(e.ObjectId);
                     if (c == null) return false;
                     e.From = c.From; e.To = c.To;
                     return true;
-                case 4:
+                case FlightKinds.Freight:
                     var f = p.Freights.Find(e.ObjectId);
                     if (f == null) return false;
                     e.From = f.From; e.To = f.To;
@@ -353,13 +353,13 @@ namespace OpenAT.Sim.Fleet
             int date = w.Clock.Date;
             int rows = 0;
             // Counts the leading non-empty rows, which relies on empty rows being sorted last.
-            for (; rows < n && f[rows].Kind != 0; rows++) { }
+            for (; rows < n && f[rows].Kind != FlightKinds.Empty; rows++) { }
             int j = rows;
             int count = rows;
             // The repeated block runs from the first route row starting today or later to the last
             // filled row.
             for (rows = 0; rows < n; rows++)
-                if (f[rows].Kind == 1 && f[rows].StartDate >= date) break;
+                if (f[rows].Kind == FlightKinds.Route && f[rows].StartDate >= date) break;
             if (rows >= n || j <= 0) return;
             int k = rows;
             count -= rows;
@@ -383,7 +383,7 @@ namespace OpenAT.Sim.Fleet
                     // per round.
                     var src = f[j + rows - count];
                     // Non-route or unlicensed rows leave their target slot unchanged in that copy.
-                    if (src.Kind != 1) continue;
+                    if (src.Kind != FlightKinds.Route) continue;
                     int idx = w.RouteIndexOf(src.ObjectId);
                     if (idx < 0 || !p.RentRoutes[idx].Licensed) continue;
                     var e = src;
@@ -422,12 +422,12 @@ namespace OpenAT.Sim.Fleet
                 // Only rows that landed before today are retired or rolled forward.
                 if (e.LandDate >= date) continue;
                 // The row's destination becomes the city the plan starts from.
-                if (e.Kind == 2 || e.Kind == 3 || e.Kind == 4)
+                if (e.Kind == FlightKinds.Order || e.Kind == FlightKinds.Transit || e.Kind == FlightKinds.Freight)
                 {
                     plan.StartCity = e.To;
-                    e.Kind = 0;     // retire
+                    e.Kind = FlightKinds.Empty;     // retire
                 }
-                if (e.Kind == 1)
+                if (e.Kind == FlightKinds.Route)
                 {
                     int idx = w.RouteIndexOf(e.ObjectId);
                     if (idx >= 0 && p.RentRoutes[idx].Licensed)
@@ -454,7 +454,7 @@ namespace OpenAT.Sim.Fleet
                     }
                     // Unlicensed route rows, or rows still in the past after the shift, are
                     // retired.
-                    if (e.Kind == 1 && e.LandDate < date) e.Kind = 0;
+                    if (e.Kind == FlightKinds.Route && e.LandDate < date) e.Kind = FlightKinds.Empty;
                 }
             }
             // Check runs first so that the transit rows it inserts can be turned into route rows
@@ -462,10 +462,10 @@ namespace OpenAT.Sim.Fleet
             Check(w, p, plane);
             for (int k = 0; k < FlightPlan.Size; k++)
             {
-                if (f[k].Kind != 3) continue;
+                if (f[k].Kind != FlightKinds.Transit) continue;
                 for (int m = 0; m < FlightPlan.Size; m++)
                 {
-                    if (f[m].Kind != 1) continue;
+                    if (f[m].Kind != FlightKinds.Route) continue;
                     // When several route rows match the pair, the last one in the array wins.
                     if (f[k].From == f[m].From && f[k].To == f[m].To)
                     {
@@ -487,7 +487,7 @@ namespace OpenAT.Sim.Fleet
             {
                 // A landing two hours ago or earlier is sold-safe. At hour 10 a landing at 8
                 // allows the sale, a landing at 9 does not.
-                if ((f[k].Kind == 1 || f[k].Kind == 2 || f[k].Kind == 4) &&
+                if ((f[k].Kind == FlightKinds.Route || f[k].Kind == FlightKinds.Order || f[k].Kind == FlightKinds.Freight) &&
                     (f[k].LandDate > date || (f[k].LandDate == date && f[k].LandHour > hour - 2)))
                     return false;
             }
@@ -503,12 +503,12 @@ namespace OpenAT.Sim.Fleet
             {
                 // Rows landing today count even if they have already landed.
                 if (e.LandDate < w.Clock.Date) continue;
-                if (e.Kind == 2)
+                if (e.Kind == FlightKinds.Order)
                 {
                     var c = p.Contracts.Find(e.ObjectId);
                     if (c != null && c.Persons > max) max = c.Persons;
                 }
-                else if (e.Kind == 4)
+                else if (e.Kind == FlightKinds.Freight)
                 {
                     var fr = p.Freights.Find(e.ObjectId);
                     if (fr != null && fr.Tons * 10 > max) max = fr.Tons * 10;

@@ -291,7 +291,7 @@ public static class FlightOps
         var state = w.Rules.Get<IFlightSabotageState>();
         int target = state.BrochureTarget(w, p);
         Player brochureTarget = p;
-        if (target >= 0 && target < 4)
+        if (target >= 0 && target < Player.Count)
         {
             brochureTarget = w.Players[target];
             if (p.Owner == Owner.Player)
@@ -409,13 +409,13 @@ public static class FlightOps
                 if (plane.PseudoProblem > 0) plane.PseudoProblem--;
 
                 FlightEntry[] arr = plane.Plan.Entries;
-                for (int i = 0; i < 60; i++)
+                for (int i = 0; i < FlightPlan.Size; i++)
                     if (arr[i].Kind == FlightKinds.Route)
                         passRule.Calculate(w, p, plane, ref arr[i]);
 
                 plane.Plan.UpdateNextFlight(date, hour);
 
-                for (int i = 60 - 1; i >= 0; i--)
+                for (int i = FlightPlan.Size - 1; i >= 0; i--)
                 {
                     if (p.IsComputer || arr[i].Kind == FlightKinds.Empty) continue;
                     if (arr[i].StartDate * 24 + arr[i].StartHour - 1 != date * 24 + hour) continue;
@@ -426,7 +426,7 @@ public static class FlightOps
                     if (strikes.IsStriking(w, p)) { delay = true; reason = 2356; }
                     else if (CrewShort(crewMap.Crew(w, p, plane), plane)) { delay = true; reason = 2350; }
                     else if (plane.Condition < CustomersPerPerson) { delay = true; reason = 2351; }
-                    else if (arr[i].Kind == 2 && arr[i].Okay == 1) { delay = true; reason = 2352; }
+                    else if (arr[i].Kind == FlightKinds.Order && arr[i].Okay == 1) { delay = true; reason = 2352; }
                     else if (plane.Problem > 0) { delay = true; reason = 2355; }
 
                     if (delay)
@@ -484,13 +484,13 @@ public static class FlightOps
 
                 if (city == w.HomeCity)
                 {
-                    plane.Location = -1;
+                    plane.Location = PlaneLocation.Landing;
                     plane.PhaseStartMinute = w.AbsoluteMinute;
                     plane.Unloaded = false;
                 }
                 else
                 {
-                    if (e.Kind is not (3 or 4))
+                    if (e.Kind is not (FlightKinds.Transit or FlightKinds.Freight))
                         EvaluatePassengers(w, p, plane);
                     plane.Location = city;
                     plane.GlobeX = w.City(city).GlobeX;
@@ -522,16 +522,16 @@ public static class FlightOps
                 p.FlightCounters.FlightsToday++;
 
                 int city = e.From;
-                if (city == w.HomeCity && e.Gate != -1 && e.Gate != -2 && e.Kind is not (3 or 4))
+                if (city == w.HomeCity && e.Gate != FlightEntry.GateNone && e.Gate != FlightEntry.GateAway && e.Kind is not (FlightKinds.Transit or FlightKinds.Freight))
                 {
-                    plane.Location = -3;
+                    plane.Location = PlaneLocation.AtGate;
                     plane.GateStartHour = e.StartHour & 255;
                     plane.PhaseStartMinute = w.AbsoluteMinute;
                 }
                 else
                 {
-                    plane.Location = -5;
-                    bool rollOff = city == w.HomeCity && e.Gate == -1 && e.Kind is not (3 or 4);
+                    plane.Location = PlaneLocation.Airborne;
+                    bool rollOff = city == w.HomeCity && e.Gate == FlightEntry.GateNone && e.Kind is not (FlightKinds.Transit or FlightKinds.Freight);
                     BookFlight(w, p, plane, index);
                     if (rollOff)
                     {
@@ -560,11 +560,11 @@ public static class FlightOps
             {
                 switch (plane.Location)
                 {
-                    case -1:    // rolled off after landing — 5 minutes
+                    case PlaneLocation.Landing:    // rolled off after landing — 5 minutes
                         if (now - plane.PhaseStartMinute >= 5)
                             EndLandingRoll(w, p, plane, now);
                         break;
-                    case -3:    // in the airport, gate start hour pending (255 = arrival)
+                    case PlaneLocation.AtGate:    // in the airport, gate start hour pending (255 = arrival)
                         if (plane.GateStartHour == 255)
                         {
                             if (!plane.Unloaded && now - plane.PhaseStartMinute >= 5)
@@ -584,17 +584,17 @@ public static class FlightOps
                             int pending = plane.GateStartHour;
                             if ((pending == hour && minute >= 55) || pending < hour || (pending == 23 && hour == 0))
                             {
-                                plane.Location = -2;
+                                plane.Location = PlaneLocation.TakingOff;
                                 plane.PhaseStartMinute = now;
                             }
                         }
                         break;
-                    case -2:    // taxiing — 3 minutes
+                    case PlaneLocation.TakingOff:    // taxiing — 3 minutes
                         if (now - plane.PhaseStartMinute >= 3)
                         {
                             if (HasEntry(plane))
                                 BookFlight(w, p, plane, plane.Plan.NextFlight);
-                            plane.Location = -5;
+                            plane.Location = PlaneLocation.Airborne;
                         }
                         break;
                 }
@@ -614,9 +614,9 @@ public static class FlightOps
     {
         if (!HasEntry(plane)) { plane.Location = w.HomeCity; return; }
         ref FlightEntry e = ref Current(plane);
-        if (e.Kind is not (3 or 4) && e.Gate != -2)
+        if (e.Kind is not (FlightKinds.Transit or FlightKinds.Freight) && e.Gate != FlightEntry.GateAway)
         {
-            if (e.Gate == -1)
+            if (e.Gate == FlightEntry.GateNone)
             {
                 // A home return with no gate: the passengers are counted
                 // unsatisfied and the image suffers.
@@ -635,7 +635,7 @@ public static class FlightOps
             }
             else
             {
-                plane.Location = -3;
+                plane.Location = PlaneLocation.AtGate;
                 plane.GateStartHour = 255;
                 plane.PhaseStartMinute = now;
                 plane.Unloaded = false;
@@ -661,7 +661,7 @@ public static class FlightOps
             if (p.IsOut) continue;
             foreach (Plane plane in p.Planes.ToList())
             {
-                if (plane.Location != -5 || !HasEntry(plane)) continue;
+                if (plane.Location != PlaneLocation.Airborne || !HasEntry(plane)) continue;
                 ref FlightEntry e = ref Current(plane);
                 if (date <= e.StartDate && (date != e.StartDate || hour < e.StartHour + 1)) continue;
 
@@ -709,8 +709,8 @@ public static class FlightOps
         if (from == null || to == null) return;
 
         long hours = e.LandHour - e.StartHour - 1 + 24L * (e.LandDate - e.StartDate);
-        hours *= 60000;
-        if (hours == 0) hours = 60000;
+        hours *= GameClock.UnitsPerHour;
+        if (hours == 0) hours = GameClock.UnitsPerHour;
         long elapsed = w.Clock.Time;
         if (e.StartHour * 60000L <= elapsed)
             hours = (elapsed - (e.StartHour + 1) * 60000L) * 256 / hours;
@@ -745,7 +745,7 @@ public static class FlightOps
         for (int i = p.Planes.Capacity - 1; i >= 0; i--)
         {
             Plane? plane = p.Planes[i];
-            if (plane == null || plane.Location != -5 || !HasEntry(plane)) continue;
+            if (plane == null || plane.Location != PlaneLocation.Airborne || !HasEntry(plane)) continue;
             ref FlightEntry e = ref Current(plane);
             if (e.LandDate != date || e.LandHour != hour) continue;
             if (rnd.Rand(10) != 0 || rnd.Rand(100) <= plane.Condition || plane.Condition >= 90)

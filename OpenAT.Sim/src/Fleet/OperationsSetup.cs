@@ -147,7 +147,7 @@ namespace OpenAT.Sim.Fleet
         {
             int homeIdx = w.CityIndex(w.HomeCity);
             City home = w.Data.Cities.Find(w.HomeCity);
-            for (int p = 0; p < 4; p++)
+            for (int p = 0; p < Player.Count; p++)
             {
                 Player player = w.Players[p];
                 for (int i = 0; i < player.RentCities.Length; i++) player.RentCities[i] = default;
@@ -200,7 +200,7 @@ namespace OpenAT.Sim.Fleet
             if (w.Difficulty <= 3 || w.Difficulty == 12) return;
             var routes = w.RouteTable;
             Registry<City> cities = w.Data.Cities;
-            for (int p = 0; p < 4; p++)
+            for (int p = 0; p < Player.Count; p++)
             {
                 int want = p + 1;
                 for (int i = routes.Count - 1; i >= 0; i--)
@@ -220,8 +220,8 @@ namespace OpenAT.Sim.Fleet
                 }
             }
             // je Spieler die naechste Stadt jenseits von 1.000.000 als zusaetzliche Niederlassung
-            var near = new int[4];
-            for (int pp = 0; pp < 4; pp++)
+            var near = new int[Player.Count];
+            for (int pp = 0; pp < Player.Count; pp++)
             {
                 int found = int.MaxValue, closest = -1;
                 for (int i = cities.Count - 1; i >= 0; i--)
@@ -236,12 +236,12 @@ namespace OpenAT.Sim.Fleet
                 near[pp] = closest;
             }
             if (w.TravelHolding)
-                for (int p = 0; p < 4; p++)
-                    for (int i = 0; i < 4; i++)
+                for (int p = 0; p < Player.Count; p++)
+                    for (int i = 0; i < Player.Count; i++)
                     {
                         // Each player first tries its own nearby city, then the others in
                         // rotation, and takes the first one it has no branch in yet.
-                        int cityIndex = near[(p + i) % 4];
+                        int cityIndex = near[(p + i) % Player.Count];
                         if (cityIndex >= 0 && w.Players[p].RentCities[cityIndex].Rank == 0) { GiveBranch(w, p, cityIndex); break; }
                     }
         }
@@ -252,7 +252,7 @@ namespace OpenAT.Sim.Fleet
             int rank = 1;
             // Rank counts the other players already holding a branch there, so the second player
             // to arrive gets rank 2.
-            for (int i = 0; i < 4; i++) if (i != player && w.Players[i].RentCities[cityIndex].Rank != 0) rank++;
+            for (int i = 0; i < Player.Count; i++) if (i != player && w.Players[i].RentCities[cityIndex].Rank != 0) rank++;
             w.Players[player].RentCities[cityIndex].Rank = rank;
             w.Players[player].RentCities[cityIndex].Rent = w.Data.Cities.All[cityIndex].OfficeRent;
         }

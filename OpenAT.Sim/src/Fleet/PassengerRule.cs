@@ -10,7 +10,7 @@ namespace OpenAT.Sim.Fleet
         public void Calculate(World w, Player p, Plane plane, ref FlightEntry e)
         {
             // Kind 1 is a route flight and kind 2 a contract; any other kind is left unchanged.
-            if (e.Kind == 1)
+            if (e.Kind == FlightKinds.Route)
             {
                 OpenAT.Sim.Routes.Route r = w.RouteById(e.ObjectId);
                 if (r == null) return;
@@ -95,7 +95,7 @@ namespace OpenAT.Sim.Fleet
                     if (psBoost) e.PassengersFC = (ushort)(1 + e.PassengersFC % 3);
                 }
             }
-            else if (e.Kind == 2)
+            else if (e.Kind == FlightKinds.Order)
             {
                 Contracts.Contract c = p.Contracts.Find(e.ObjectId);
                 if (c == null) return;
@@ -226,10 +226,10 @@ namespace OpenAT.Sim.Fleet
             Plane pl = p.Planes.Find(PlaneId);
             if (pl == null) return CommandResult.Fail("no-plane");
             // A plan holds exactly 60 entries.
-            if (EntryIndex < 0 || EntryIndex >= 60) return CommandResult.Fail("bad-entry");
+            if (EntryIndex < 0 || EntryIndex >= FlightPlan.Size) return CommandResult.Fail("bad-entry");
             FlightEntry e = pl.Plan.Entries[EntryIndex];
-            if (e.Kind != 1 && e.Kind != 2
-                && e.Kind != 4) return CommandResult.Fail("bad-entry");
+            if (e.Kind != FlightKinds.Route && e.Kind != FlightKinds.Order
+                && e.Kind != FlightKinds.Freight) return CommandResult.Fail("bad-entry");
             if (!e.IsFuture(w.Clock.Date, w.Clock.Hour)) return CommandResult.Fail("too-late");
             return CommandResult.Success;
         }
@@ -248,12 +248,12 @@ namespace OpenAT.Sim.Fleet
             // previous day.
             int delta = date * 24 + hour - start;
             if (delta == 0) return;
-            for (int i = 0; i < 60; i++)
+            for (int i = 0; i < FlightPlan.Size; i++)
             {
                 // In chain mode, every later future entry of kind other than 0 or 3 moves by the
                 // same delta.
-                bool move = i == EntryIndex || (Chain && entries[i].Kind != 0
-                    && entries[i].Kind != 3 && entries[i].StartAbs > start
+                bool move = i == EntryIndex || (Chain && entries[i].Kind != FlightKinds.Empty
+                    && entries[i].Kind != FlightKinds.Transit && entries[i].StartAbs > start
                     && entries[i].IsFuture(w.Clock.Date, w.Clock.Hour));
                 if (!move) continue;
                 ref FlightEntry e = ref entries[i];
@@ -266,7 +266,7 @@ namespace OpenAT.Sim.Fleet
                 // Truncated to a byte; the passenger rule then caps it at 48 or 72.
                 e.HoursBefore = ((e.StartDate - w.Clock.Date) * 24 + e.StartHour - w.Clock.Hour) & 0xFF;
                 // A kind 4 entry has to be confirmed again after a move.
-                if (e.Kind == 4) e.Okay = 0;
+                if (e.Kind == FlightKinds.Freight) e.Okay = 0;
                 w.Rules.Get<IRoutePassengerRule>().Calculate(w, p, pl, ref e);
             }
             // This runs once after all entries have moved, so the plan is repaired as a whole.

@@ -28,15 +28,15 @@ namespace OpenAT.Sim.Fleet
             from = to = 0;
             switch (Kind)
             {
-                case 1:
+                case FlightKinds.Route:
                     var route = w.RouteById(ObjectId);
                     if (route == null) return false;
                     from = route.From; to = route.To; return true;
-                case 2:
+                case FlightKinds.Order:
                     var c = p.Contracts.Find(ObjectId);
                     if (c == null) return false;
                     from = c.From; to = c.To; return true;
-                case 4:
+                case FlightKinds.Freight:
                     var f = p.Freights.Find(ObjectId);
                     if (f == null) return false;
                     from = f.From; to = f.To; return true;
@@ -51,14 +51,14 @@ namespace OpenAT.Sim.Fleet
             if (!Cities(w, p, out int from, out int to)) return CommandResult.Fail("no-object");
             // Route-kind flights require a licence on that route; the other kinds are not checked
             // here.
-            if (Kind == 1) { var rr = p.RentRoutes[w.RouteIndexOf(ObjectId)]; if (!rr.Licensed) return CommandResult.Fail("route-not-rented"); }
+            if (Kind == FlightKinds.Route) { var rr = p.RentRoutes[w.RouteIndexOf(ObjectId)]; if (!rr.Licensed) return CommandResult.Fail("route-not-rented"); }
             // Range in metres, and the leg must take less than a day.
             if (w.Distance(from, to) > pl.Range * 1000) return CommandResult.Fail("too-far");
             // Legs lasting 24 hours or more are refused, so a flight never spans more than one day
             // boundary.
             if (FlightPlanner.Duration(w, pl, from, to) >= 24) return CommandResult.Fail("too-far");
             // A contract already done or already in the plan can't be placed.
-            if (Kind == 2)
+            if (Kind == FlightKinds.Order)
             {
                 var c = p.Contracts.Find(ObjectId);
                 // InPlan -1 marks a finished contract and 1 one already in the plan.
@@ -98,19 +98,19 @@ namespace OpenAT.Sim.Fleet
             int idx = -1;
             // The scan runs from slot 59 down, so the highest slot covering the click wins. Empty
             // slots and kind 3 entries are never picked up.
-            for (int i = 59; i >= 0; i--)
+            for (int i = FlightPlan.Size - 1; i >= 0; i--)
             {
                 ref var s = ref entries[i];
-                if (s.Kind != 0 &&
+                if (s.Kind != FlightKinds.Empty &&
                     (s.StartDate < cd || (s.StartDate == cd && s.StartHour <= ch)) &&
                     (s.LandDate > cd || (s.LandDate == cd && s.LandHour >= ch)) &&
-                    s.Kind != 3)
+                    s.Kind != FlightKinds.Transit)
                 { idx = i; break; }
             }
-            PickedUpKind = 0; PickedUpId = 0;
+            PickedUpKind = FlightKinds.Empty; PickedUpId = 0;
             if (idx >= 0 && entries[idx].IsFuture(w.Clock.Date, w.Clock.Hour))
             { PickedUpKind = entries[idx].Kind; PickedUpId = entries[idx].ObjectId; }
-            else idx = 59;
+            else idx = FlightPlan.Size - 1;
 
             ref var e = ref entries[idx];
             // Okay is cleared so that AfterEdit re-evaluates the slot.
@@ -118,7 +118,7 @@ namespace OpenAT.Sim.Fleet
             e.StartDate = date; e.StartHour = hour;
             e.Kind = Kind;
             e.ObjectId = ObjectId;
-            if (Kind == 1)
+            if (Kind == FlightKinds.Route)
             {
                 var rr = p.RentRoutes[w.RouteIndexOf(ObjectId)];
                 // Route flights fix their ticket prices at placement time from the current

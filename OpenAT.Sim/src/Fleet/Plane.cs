@@ -139,7 +139,7 @@ namespace OpenAT.Sim.Fleet
             for (int i = 0; i < 7; i++) copy.Balances[i] = Balances[i];
             copy.Incidents.AddRange(Incidents);
             copy.Plan.StartCity = Plan.StartCity;
-            for (int i = 0; i < 60; i++) copy.Plan.Entries[i] = Plan.Entries[i];
+            for (int i = 0; i < FlightPlan.Size; i++) copy.Plan.Entries[i] = Plan.Entries[i];
             copy.Plan.NextFlight = Plan.NextFlight;
             copy.Plan.NextStart = Plan.NextStart;
             // The design is cloned again because the reflection loop copied only the reference.

@@ -18,10 +18,10 @@ namespace OpenAT.Sim.Fleet
         {
             var pl = p.Planes.Find(PlaneId);
             if (pl == null) return CommandResult.Fail("no-plane");
-            if (EntryIndex < 0 || EntryIndex >= 60) return CommandResult.Fail("bad-entry");
+            if (EntryIndex < 0 || EntryIndex >= FlightPlan.Size) return CommandResult.Fail("bad-entry");
             var e = pl.Plan.Entries[EntryIndex];
             // Empty and kind 3 slots cannot be removed; nor can flights already started.
-            if (e.Kind == 0 || e.Kind == 3) return CommandResult.Fail("bad-entry");
+            if (e.Kind == FlightKinds.Empty || e.Kind == FlightKinds.Transit) return CommandResult.Fail("bad-entry");
             if (!e.IsFuture(w.Clock.Date, w.Clock.Hour))
                 return CommandResult.Fail("too-late");
             return CommandResult.Success;
@@ -31,7 +31,7 @@ namespace OpenAT.Sim.Fleet
         {
             var pl = p.Planes.Find(PlaneId);
             // Only the kind is reset, and AfterEdit then refreshes pointers and checks.
-            pl.Plan.Entries[EntryIndex].Kind = 0;
+            pl.Plan.Entries[EntryIndex].Kind = FlightKinds.Empty;
             FlightPlanner.AfterEdit(w, p, pl, true);
         }
     }
@@ -52,11 +52,11 @@ namespace OpenAT.Sim.Fleet
             var entries = pl.Plan.Entries;
             // Only future flights are cleared, so flights already flown or under way stay in the
             // plan.
-            for (int i = 59; i >= 0; i--)
+            for (int i = FlightPlan.Size - 1; i >= 0; i--)
             {
                 ref var e = ref entries[i];
-                if (e.Kind != 0 && e.IsFuture(w.Clock.Date, w.Clock.Hour))
-                    e.Kind = 0;
+                if (e.Kind != FlightKinds.Empty && e.IsFuture(w.Clock.Date, w.Clock.Hour))
+                    e.Kind = FlightKinds.Empty;
             }
             // Contract and freight usage is recounted, then the plan is checked, and the pointers
             // are updated last.

@@ -57,7 +57,7 @@ namespace OpenAT.Sim.Hall
         {
             if (w.Hall == null) return CommandResult.Fail("hall.none");
             if (Player < 0 || Player >= 4 || w.Players[Player].IsOut) return CommandResult.Fail("hall.player");
-            if (!w.Hall.Layout.HasRune(2033, Room)) return CommandResult.Fail("hall.no-such-room");
+            if (!w.Hall.Layout.HasRune(RuneId.ToShop, Room)) return CommandResult.Fail("hall.no-such-room");
             if (w.Hall.ClosedMenu(Room) >= 0) return CommandResult.Fail("hall.closed");
             return CommandResult.Success;
         }

@@ -52,10 +52,10 @@ namespace OpenAT.Sim.Hall
             Plane p = PlayerAt(airline)?.Planes.Find(planeId);
             // Plan entries are indexed 0..59; an index outside that range is rejected before the
             // ref is taken.
-            if (p == null || flightIndex < 0 || flightIndex >= 60) return false;
+            if (p == null || flightIndex < 0 || flightIndex >= FlightPlan.Size) return false;
             ref FlightEntry e = ref p.Plan.Entries[flightIndex];
             // Kind 0 marks an empty plan entry, which has no gate or hour to report.
-            if (e.Kind == 0) return false;
+            if (e.Kind == FlightKinds.Empty) return false;
             gate = e.Gate; startHour = e.StartHour;
             return true;
         }
@@ -75,7 +75,7 @@ namespace OpenAT.Sim.Hall
         {
             TeakRand r = w.PersonRandCreate;
             int date = w.Clock.Date, hour = w.Clock.Hour, minute = w.Clock.Minute;
-            for (int ai = 0; ai < 4; ai++)
+            for (int ai = 0; ai < Player.Count; ai++)
             {
                 Player p = w.Players[ai];
                 if (p.IsOut) continue;
@@ -84,11 +84,11 @@ namespace OpenAT.Sim.Hall
                     int idx = pl.Plan.NextStart;
                     if (idx < 0) continue;
                     ref FlightEntry f = ref pl.Plan.Entries[idx];
-                    if (f.Kind != 1 && f.Kind != 2) continue;
+                    if (f.Kind != FlightKinds.Route && f.Kind != FlightKinds.Order) continue;
                     int total = f.Passengers + f.PassengersFC;
                     // Spawning runs only in the hour before departure, on its date, from the home
                     // city, with a gate, and until everyone has arrived.
-                    if (f.StartHour - 1 != hour || f.StartDate != date || f.PArrived >= total || f.Gate == -1 || f.From != w.HomeCity) continue;
+                    if (f.StartHour - 1 != hour || f.StartDate != date || f.PArrived >= total || f.Gate == FlightEntry.GateNone || f.From != w.HomeCity) continue;
                     for (int k = 0; k < 2; k++)
                     {
                         // Before minute 20 only about one try in six spawns; from minute 20 on
@@ -101,12 +101,12 @@ namespace OpenAT.Sim.Hall
                         // advances either way.
                         if (!TutorialEngine.SpawnFirstPassenger(w, hall, r, ai, pl.Id, idx))
                         {
-                            Pt? seat = hall.RandomRune(2000, 0, r);
+                            Pt? seat = hall.RandomRune(RuneId.Creation, 0, r);
                             int type = r.Rand(2);
                             int clan = hall.CustomerId(0, type, r);
                             // A person is queued only when a rune and a customer id were found,
                             // but the arrived count grows even when neither was.
-                            if (seat != null && clan >= 0) hall.AddPersonToQueue(clan, seat.Value, 52, ai, pl.Id, idx, business ? 34 : 10, business);
+                            if (seat != null && clan >= 0) hall.AddPersonToQueue(clan, seat.Value, Reason.Flying, ai, pl.Id, idx, business ? Mood.TicketFC : Mood.Ticket, business);
                         }
                         // One person counts 15 passengers until 100 have arrived, then 45; e.g. 90
                         // becomes 105, and 105 becomes 150.
@@ -122,7 +122,7 @@ namespace OpenAT.Sim.Hall
         public int GateOwner(int gate)
         {
             int owner = -1;
-            for (int ai = 0; ai < 4; ai++)
+            for (int ai = 0; ai < Player.Count; ai++)
             {
                 Player p = _w.Players[ai]; if (p.IsOut) continue;
                 GateRecord[] gs = p.Gates.Gates;
@@ -166,7 +166,7 @@ namespace OpenAT.Sim.Hall
             var printed = new int[_short.Length];
             // 999 is above any hour, so the first flight printed into a slot always wins.
             for (int i = 0; i < _short.Length; i++) { _short[i] = _long[i] = ""; printed[i] = 999; }
-            for (int ai = 0; ai < 4; ai++)
+            for (int ai = 0; ai < Player.Count; ai++)
             {
                 foreach (Plane p in w.Players[ai].Planes.Items)
                 {
@@ -174,7 +174,7 @@ namespace OpenAT.Sim.Hall
                     if (start >= 0)
                     {
                         ref FlightEntry f = ref p.Plan.Entries[start];
-                        if ((f.Kind == 1 || f.Kind == 2)
+                        if ((f.Kind == FlightKinds.Route || f.Kind == FlightKinds.Order)
                             && f.Gate >= 0 && f.Gate < DisplaysPerHalf && f.StartDate == date
                             && (f.StartHour - 1 == hour || f.StartHour == hour) && f.From == home)
                         {
@@ -188,7 +188,7 @@ namespace OpenAT.Sim.Hall
                     if (next >= 0)
                     {
                         ref FlightEntry f = ref p.Plan.Entries[next];
-                        if ((f.Kind == 1 || f.Kind == 2)
+                        if ((f.Kind == FlightKinds.Route || f.Kind == FlightKinds.Order)
                             && f.Gate >= 0 && f.Gate < DisplaysPerHalf && f.LandDate == date && f.LandHour == hour && f.To == home)
                             Print(printed, DisplaysPerHalf + f.Gate, f.From, f.To, f.LandHour);
                     }

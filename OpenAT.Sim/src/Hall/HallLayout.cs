@@ -402,27 +402,27 @@ namespace OpenAT.Sim.Hall
                         if (y >= 0 && y <= 15 && x >= 0)
                             switch (b.BrickId)
                             {
-                                case 2010: grid.Clear(x, y, 64 | 48); break;
-                                case 2011: grid.Clear(x, y, 128 | 48); break;
-                                case 2012: grid.Clear(x, y, 64 | 128 | 16); break;
-                                case 2013: grid.Clear(x, y, 64 | 32 | 128); break;
-                                case 2036: grid.Clear(x, y, 16 | 32); break;
-                                case 2037: grid.Clear(x, y, 16 | 128); break;
-                                case 2038: grid.Clear(x, y, 64 | 128); break;
-                                case 2039: grid.Clear(x, y, 64 | 32); break;
+                                case RuneId.Up: grid.Clear(x, y, 64 | 48); break;
+                                case RuneId.Right: grid.Clear(x, y, 128 | 48); break;
+                                case RuneId.South: grid.Clear(x, y, 64 | 128 | 16); break;
+                                case RuneId.Left: grid.Clear(x, y, 64 | 32 | 128); break;
+                                case RuneId.UpRight: grid.Clear(x, y, 16 | 32); break;
+                                case RuneId.RightSouth: grid.Clear(x, y, 16 | 128); break;
+                                case RuneId.SouthLeft: grid.Clear(x, y, 64 | 128); break;
+                                case RuneId.LeftUp: grid.Clear(x, y, 64 | 32); break;
                                 // Both 2020 and 2021 clear three direction bits and set bit 1. Bit
                                 // 1 is outside the 252 start mask.
-                                case 2020: grid.Set(x, y, (byte)((grid.Get(x, y) & ~(16 | 32 | 128)) | 1)); break;
-                                case 2021: grid.Set(x, y, (byte)((grid.Get(x, y) & ~(128 | 64 | 32)) | 1)); break;
-                                case 2022: grid.Clear(x, y, 128 | 32); break;
-                                case 2023: grid.Clear(x, y, 64 | 16); break;
-                                case 2025: grid.Clear(x, y, 4); break;
-                                case 2026: grid.Clear(x, y, 8); break;
-                                case 2050: LeftEnd = x * 44; break;
-                                case 2051: RightEnd = x * 44; break;
-                                case 2060: grid.Clear(x, y, 16); grid.Clear(x - 1, y, 64); break;
-                                case 2061: grid.Clear(x, y, 32); grid.Clear(x, y + 1, 128); break;
-                                case 2062:
+                                case RuneId.BeltRight: grid.Set(x, y, (byte)((grid.Get(x, y) & ~(16 | 32 | 128)) | 1)); break;
+                                case RuneId.BeltLeft: grid.Set(x, y, (byte)((grid.Get(x, y) & ~(128 | 64 | 32)) | 1)); break;
+                                case RuneId.WestEast: grid.Clear(x, y, 128 | 32); break;
+                                case RuneId.NorthSouth: grid.Clear(x, y, 64 | 16); break;
+                                case RuneId.NoPlayer: grid.Clear(x, y, 4); break;
+                                case RuneId.NoClient: grid.Clear(x, y, 8); break;
+                                case RuneId.LeftEnd: LeftEnd = x * 44; break;
+                                case RuneId.RightEnd: RightEnd = x * 44; break;
+                                case RuneId.NoLeft: grid.Clear(x, y, 16); grid.Clear(x - 1, y, 64); break;
+                                case RuneId.NoDown: grid.Clear(x, y, 32); grid.Clear(x, y + 1, 128); break;
+                                case RuneId.NoWay:
                                     grid.Clear(x, y, 32);
                                     grid.Clear(x, y + 1, 128);
                                     grid.Clear(x, y - 1, 32);
@@ -432,9 +432,9 @@ namespace OpenAT.Sim.Hall
                                     grid.Clear(x + 1, y, 16);
                                     grid.Clear(x, y, 64);
                                     break;
-                                case 2065:
-                                case 2066:
-                                case 2067:
+                                case RuneId.ClipFull:
+                                case RuneId.ClipMiddle:
+                                case RuneId.ClipNone:
                                     ClipMarkers.Add(new ClipMarker { Type = b.BrickId, X = b.X });
                                     break;
                             }
@@ -511,10 +511,10 @@ namespace OpenAT.Sim.Hall
                 // Only corners with Par 0 are filled in. Markers of type 2033 are tried before
                 // 2032. Within one type, the last matching marker in Build order wins.
                 if (b.Par != 0) continue;
-                if (b.BrickId == 2063 || b.BrickId == 2064)
+                if (b.BrickId == RuneId.AreaTopLeft || b.BrickId == RuneId.AreaBottomRight)
                 {
-                    bool links = b.BrickId == 2063;
-                    int[] other = { 2033, 2032 };
+                    bool links = b.BrickId == RuneId.AreaTopLeft;
+                    int[] other = { RuneId.ToShop, RuneId.Shop };
                     foreach (var id in other)
                     {
                         if (b.Par != 0) break;
@@ -536,13 +536,13 @@ namespace OpenAT.Sim.Hall
             // areas: each top-left corner with the nearest bottom-right corner of the same number
             foreach (var a in Builds)
             {
-                if (a.BrickId != 2063) continue;
+                if (a.BrickId != RuneId.AreaTopLeft) continue;
                 int abst = int.MaxValue;
                 Pt p2 = default;
                 bool found = false;
                 foreach (var t in Builds)
                 {
-                    if (t.BrickId != 2064 || t.Par != a.Par) continue;
+                    if (t.BrickId != RuneId.AreaBottomRight || t.Par != a.Par) continue;
                     int d = Math.Abs(t.X - a.X);
                     // The nearest corner is chosen by horizontal distance only. It must lie
                     // strictly right of and below the top-left corner.
@@ -554,8 +554,8 @@ namespace OpenAT.Sim.Hall
             }
             // belt spots
             foreach (var b in Builds)
-                if (b.BrickId == 2032 && b.Par >= 220 && b.Par <= 229)
-                    NumBeltSpots = Math.Max(NumBeltSpots, b.Par - 220);
+                if (b.BrickId == RuneId.Shop && b.Par >= RoomIds.BeltX1 && b.Par <= RoomIds.BeltX10)
+                    NumBeltSpots = Math.Max(NumBeltSpots, b.Par - RoomIds.BeltX1);
 
             // query runes with their tile-centred position
             foreach (var b in Builds)
@@ -564,7 +564,7 @@ namespace OpenAT.Sim.Hall
                 var info = new RuneInfo { Id = b.BrickId, Par = b.Par, Raw = new Pt(b.X, b.Y), Pos = new Pt(b.X, b.Y), Brick = b.Brick };
                 // Rune 2070 keeps its raw pixel position. The others are snapped to the centre of
                 // their tile.
-                if (b.BrickId != 2070)
+                if (b.BrickId != RuneId.CondBlock)
                 {
                     int breit = b.Brick.Width, hoch = b.Brick.Height;
                     // The floor split here is at 170 px, not the 210 TileX uses. Upper-floor
@@ -592,7 +592,7 @@ namespace OpenAT.Sim.Hall
             get
             {
                 int n = 0;
-                foreach (var r in Runes) if (r.Id == 2035) n++;
+                foreach (var r in Runes) if (r.Id == RuneId.ToWait) n++;
                 return n;
             }
         }

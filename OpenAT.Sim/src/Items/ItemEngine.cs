@@ -6,6 +6,7 @@ using OpenAT.Sim.Core;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Hall;
 using OpenAT.Sim.Missions;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim.Items
 {
@@ -395,7 +396,7 @@ namespace OpenAT.Sim.Items
             // refused.
             if (!Give(w, p, item, "shop")) return;
             p.Book(-price, 9999, "Item:" + ItemCatalog.LedgerTextId(item));
-            p.Statistics.Add(38, -price);
+            p.Statistics.Add(StatId.ExpenseOther, -price);
             p.BodyguardRebate(price, true);
             w.Events.Publish(new ItemBought(p, item, price));
         }
@@ -439,7 +440,7 @@ namespace OpenAT.Sim.Items
             if (!free)
             {
                 p.Book(-price, 9999, "Item:" + (1000 + slot));
-                p.Statistics.Add(38, -price);
+                p.Statistics.Add(StatId.ExpenseOther, -price);
                 p.BodyguardRebate(price, true);
             }
             p.LaptopQuality = slot + 1;
@@ -759,7 +760,7 @@ namespace OpenAT.Sim.Items
         {
             Person per = w.Hall?.PlayerPerson(p.Index);
             // Checks the tile marker near the player against 123, the Security room id.
-            if (per != null) return w.Hall.RuneParNear(per.Position, new Pt(22, 22), 2033) == 123;
+            if (per != null) return w.Hall.RuneParNear(per.Position, new Pt(22, 22), RuneId.ToShop) == ItemRooms.Security;
             return ctx.NearSecurityDoor == true;
         }
 

@@ -58,7 +58,7 @@ public static class ItemSystems {
             // Outside 8:00 to 18:59 the blocks are left unchanged, except for 9 o'clock on day 0.
             if (!(c.Date == 0 && c.Hour == 9)) return;
         }
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Player.Count; i++)
             w.Hall.SetConditionBlock(20 + i, w.Players[i].OfficeState == 2);
     }
 
@@ -84,8 +84,8 @@ public static class ItemSystems {
                 // Walks the fixed 60 plan slots from the top down; every match is shifted and
                 // handled on its own, and an entry that slips by one hour no longer matches this
                 // hour.
-                for (int i = 59; i >= 0; i--)
-                    if (es[i].Kind != 0 && es[i].StartDate * 24 + es[i].StartHour - 1 == now * 24 + hour) {
+                for (int i = OpenAT.Sim.Fleet.FlightPlan.Size - 1; i >= 0; i--)
+                    if (es[i].Kind != OpenAT.Sim.Fleet.FlightKinds.Empty && es[i].StartDate * 24 + es[i].StartHour - 1 == now * 24 + hour) {
                         es[i].StartHour++;
                         // Hour 23 plus one wraps to hour 0 of the next day, so StartDate * 24 +
                         // StartHour stays one hour later.
@@ -151,10 +151,10 @@ public static class ItemSystems {
         if (p.ExtraRandom.Rand(4) != 0) return;
         // Player 0 uses room 113 and every other player room 114; both rooms count as occupied
         // below.
-        int room = p.Index == 0 ? 113 : 114;
+        int room = p.Index == 0 ? ItemRooms.WcF : ItemRooms.WcM;
         if (hall is not null) {
             var hp = hall.Players[p.Index];
-            if (hp.Room == 113 || hp.Room == 114) return;   // already using it
+            if (hp.Room == ItemRooms.WcF || hp.Room == ItemRooms.WcM) return;   // already using it
             // A human outside the hall is left alone; a robot is first pulled out of its room.
             if (!hp.InHall) {
                 if (!p.IsComputer) return;

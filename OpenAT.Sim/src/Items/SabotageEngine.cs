@@ -1,6 +1,7 @@
 using OpenAT.Sim.Core;
 using OpenAT.Sim.Fleet;
 using OpenAT.Sim.Routes;
+using OpenAT.Sim.Stats;
 
 namespace OpenAT.Sim.Items
 {
@@ -228,8 +229,8 @@ namespace OpenAT.Sim.Items
                 return;
             // These statistics are counted even when there is no flight and the prank is dropped,
             // unless the retrigger option is on.
-            v.Statistics.Add(15, 1);
-            s.Statistics.Add(16, 1);
+            v.Statistics.Add(StatId.Accidents, 1);
+            s.Statistics.Add(StatId.SabotageCommitted, 1);
             if (!hasFlight) return;                                 // prank abandoned
 
             ref FlightEntry e = ref plane.Plan.Entries[plane.Plan.NextFlight];
@@ -240,7 +241,7 @@ namespace OpenAT.Sim.Items
                 SabotageTables.PlaneSympathy[mode]);
 
             SabotageAct act;
-            if (e.Kind == 1)
+            if (e.Kind == FlightKinds.Route)
             {
                 int ri = w.RouteIndexOf(e.ObjectId);
                 if (ri >= 0 && ri < v.RentRoutes.Length)
@@ -259,7 +260,7 @@ namespace OpenAT.Sim.Items
                     ne.StartHour++;
                     if (ne.StartHour >= 24) { ne.StartHour = 0; ne.StartDate++; }
                     if (!foreign)
-                        (w.Options.FixSabotageDelayStatistic ? v : s).Statistics.Add(14, 1);
+                        (w.Options.FixSabotageDelayStatistic ? v : s).Statistics.Add(StatId.Delays, 1);
                     FlightPlanner.Check(w, v, plane, true, true);
                     // Pointers are recomputed after the plan check, because the start just moved.
                     plane.Plan.UpdatePointers(w.Clock.Date, w.Clock.Hour);
@@ -317,7 +318,7 @@ namespace OpenAT.Sim.Items
                     long fine = hints * 10000L;
                     line.Fine = fine;
                     per.Book(-fine, BookingKind.FinesPaid);
-                    per.Statistics.Add(36, -fine);
+                    per.Statistics.Add(StatId.ExpensePenalties, -fine);
                     vic.Book(fine, BookingKind.FinesReceived);
                     w.Events.Publish(new SabotageFined(per, vic, fine));
                 }
@@ -355,7 +356,7 @@ namespace OpenAT.Sim.Items
             st.PersonMode = 0; st.PersonForeign = false;
             if (st.PersonVictim < 0) return;
             Player v = w.Players[st.PersonVictim];
-            if (!foreign) s.Statistics.Add(16, 1);
+            if (!foreign) s.Statistics.Add(StatId.SabotageCommitted, 1);
             IRivalSympathy sym = w.Rules.Get<IRivalSympathy>();
             switch (mode)
             {
@@ -393,7 +394,7 @@ namespace OpenAT.Sim.Items
             st.SpecialMode = 0; st.SpecialForeign = false;
             if (st.SpecialVictim < 0) return;
             Player v = w.Players[st.SpecialVictim];
-            s.Statistics.Add(16, 1);
+            s.Statistics.Add(StatId.SabotageCommitted, 1);
             string plane = null;
             SabotageAct a;
             switch (mode)
@@ -452,8 +453,8 @@ namespace OpenAT.Sim.Items
             {
                 FlightEntry[] plan = p.Plan.Entries;
                 // This assumes every plan holds at least 60 entries.
-                for (int i = 0; i < 60; i++)
-                    if (plan[i].Kind == 1) r.Calculate(w, v, p, ref plan[i]);
+                for (int i = 0; i < FlightPlan.Size; i++)
+                    if (plan[i].Kind == FlightKinds.Route) r.Calculate(w, v, p, ref plan[i]);
             }
         }
 

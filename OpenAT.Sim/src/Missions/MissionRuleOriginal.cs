@@ -65,7 +65,7 @@ namespace OpenAT.Sim.Missions
                     // ServicePoints rather than calling Rating.
                     c.ServicePoints = sum; return sum;
                 }
-                case 16: case 49: case 50: return Clamp32(p.Statistics.Today(10));         // international
+                case 16: case 49: case 50: return Clamp32(p.Statistics.Today(StatId.CompanyValue));         // international
                 case 17:                                                                   // high_image
                 {
                     long sum = 0; foreach (var pl in planes) sum += pl.Condition;
@@ -87,10 +87,10 @@ namespace OpenAT.Sim.Missions
                     long passengers = 0;
                     // The two branches total the same past days differently, depending on whether
                     // the statistics day shift is corrected.
-                    if (w.Options.FixStatisticsDayShift) for (int day = 1; day <= 5; day++) passengers += s.PastDay(3, day);
-                    else passengers = s.PastDay(3, 1) - s.PastDay(3, 6);
+                    if (w.Options.FixStatisticsDayShift) for (int day = 1; day <= 5; day++) passengers += s.PastDay(StatId.Passengers, day);
+                    else passengers = s.PastDay(StatId.Passengers, 1) - s.PastDay(StatId.Passengers, 6);
                     // Early in the game only the days played so far are summed, up to five.
-                    long cur = 0; for (int day = 0; day < Math.Min(w.Clock.Date, 5); day++) cur += s.PastDay(2, day + 1);
+                    long cur = 0; for (int day = 0; day < Math.Min(w.Clock.Date, 5); day++) cur += s.PastDay(StatId.Planes, day + 1);
                     // If no days are counted the rating is 0, which avoids dividing by zero.
                     return cur == 0 ? 0 : passengers / cur;
                 }
@@ -106,10 +106,10 @@ namespace OpenAT.Sim.Missions
                     long sum = 0; long cnt = 0;
                     // The average covers up to 29 past days; on day 0 no days are counted and the
                     // rating is 0.
-                    if (!other) { for (int day = 1; day <= Math.Min(29, w.Clock.Date); day++) { sum += (int)s.PastDay(5, day); cnt++; } return cnt <= 0 ? 0 : sum / cnt; }
+                    if (!other) { for (int day = 1; day <= Math.Min(29, w.Clock.Date); day++) { sum += (int)s.PastDay(StatId.SharePrice, day); cnt++; } return cnt <= 0 ? 0 : sum / cnt; }
                     // A day counts when the player's share of that statistic is at most 20
                     // percent; days with a zero total are skipped to avoid dividing by zero.
-                    for (int day = 0; day <= 29; day++) { var t = s.PastDay(25, day); if (t > 0 && s.PastDay(26 + p.Index, day) * 100 / t <= 20) sum++; }
+                    for (int day = 0; day <= 29; day++) { var t = s.PastDay(StatId.SharesIssued, day); if (t > 0 && s.PastDay(StatId.SharesHeldBase + p.Index, day) * 100 / t <= 20) sum++; }
                     return sum;
                 }
                 case 48:                                                                   // fuel_efficient
@@ -153,7 +153,7 @@ namespace OpenAT.Sim.Missions
                 case 14: return NobodyHigher(w, p, o => o.Counters.Miles);
                 // The comparison is strict: exactly 150 points does not win.
                 case 15: return c.ServicePoints > MissionTargets.Service;                  // service_points
-                case 16: case 49: case 50: return NobodyHigher(w, p, o => o.Statistics.Today(10)); // international
+                case 16: case 49: case 50: return NobodyHigher(w, p, o => o.Statistics.Today(StatId.CompanyValue)); // international
                 case 17:
                     if (planeCount < 2) return false;                                      // high_image
                     foreach (var pl in w.OperationsBridge.Planes(w, p)) if (pl.Condition < 90) return false;
@@ -171,7 +171,7 @@ namespace OpenAT.Sim.Missions
                 case 47:                                                                   // frequent_flyer
                     if (Rating(w, p) < 200) return false;
                     // Unlike the rating, here a single day with a zero total fails the mission.
-                    for (int day = 0; day <= 29; day++) { var t = p.Statistics.PastDay(25, day); if (t <= 0) return false; if (p.Statistics.PastDay(26 + p.Index, day) * 100 / t > MissionTargets.AtfsOwnSharePercent) return false; }
+                    for (int day = 0; day <= 29; day++) { var t = p.Statistics.PastDay(StatId.SharesIssued, day); if (t <= 0) return false; if (p.Statistics.PastDay(StatId.SharesHeldBase + p.Index, day) * 100 / t > MissionTargets.AtfsOwnSharePercent) return false; }
                     return true;
                 case 48: return Rating(w, p) >= 5;                                         // fuel_efficient
                 default: return false;

@@ -133,7 +133,7 @@ namespace OpenAT.Sim.Routes
             int reverseId = reverse >= 0 ? w.RouteTable[reverse].Id : int.MinValue;
 
             foreach (Plane plane in p.Planes.Items)
-                if (plane.Plan.Contains(1, routeId, reverseId))
+                if (plane.Plan.Contains(FlightKinds.Route, routeId, reverseId))
                     return true;
             return false;
         }
@@ -239,9 +239,9 @@ namespace OpenAT.Sim.Routes
                 FlightEntry[] e = pl.Plan.Entries;
                 // Walking the 60 entries backwards keeps indices ahead of the current one
                 // untouched while entries are cleared.
-                for (int i = 59; i >= 0; i--)
+                for (int i = FlightPlan.Size - 1; i >= 0; i--)
                 {
-                    if (e[i].Kind != 1 || e[i].ObjectId != routeId) continue;
+                    if (e[i].Kind != FlightKinds.Route || e[i].ObjectId != routeId) continue;
                     // Only entries starting after today, or later today from hour 1 on, are
                     // removed; flights already under way stay.
                     if (e[i].StartDate > today || (e[i].StartHour >= 1 && e[i].StartDate == today))
@@ -249,7 +249,7 @@ namespace OpenAT.Sim.Routes
                         // Removing the first entry moves the plan's start city to where that
                         // flight would have landed.
                         if (i == 0) pl.Plan.StartCity = e[i].To;
-                        e[i].Kind = 0;
+                        e[i].Kind = FlightKinds.Empty;
                         FlightPlanner.Check(w, p, pl, true, true);
                         pl.Plan.UpdatePointers(today, hour);
                         GatePlanner.PlanGates(w, p);
@@ -380,10 +380,10 @@ namespace OpenAT.Sim.Routes
             foreach (Plane pl in p.Planes.ToList())
             {
                 FlightEntry[] e = pl.Plan.Entries;
-                for (int i = 59; i >= 0; i--)
+                for (int i = FlightPlan.Size - 1; i >= 0; i--)
                 {
                     ref FlightEntry entry = ref e[i];
-                    if (entry.Kind != 1 || entry.ObjectId != routeId) continue;
+                    if (entry.Kind != FlightKinds.Route || entry.ObjectId != routeId) continue;
                     if (!entry.IsFuture(today, hour)) continue;
 
                     // Passengers are recalculated only when either price rises; a cut only

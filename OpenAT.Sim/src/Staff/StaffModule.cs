@@ -32,7 +32,7 @@ namespace OpenAT.Sim.Staff
             {
                 int pi = ((PlayerCommand)cmd).PlayerIndex;
                 // Only player indices 0-3 have a personnel advisor to update.
-                if (pi >= 0 && pi < 4) w.Players[pi].UpdatePersonnelAdvisor(1);
+                if (pi >= 0 && pi < Player.Count) w.Players[pi].UpdatePersonnelAdvisor(1);
             }
         }
 

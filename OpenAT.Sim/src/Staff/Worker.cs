@@ -29,7 +29,7 @@ namespace OpenAT.Sim.Staff
         /// <summary>
         /// A new worker defaults to the reserve, not the job market.
         /// </summary>
-        public int Employer = 100;         // 0-3 player, 100 reserve, 101 applicant
+        public int Employer = WorkerType.Reserve;         // 0-3 player, 100 reserve, 101 applicant
         public int Salary;
         public int OriginalSalary;         // salary at application
         public int Happiness = 100;

@@ -26,7 +26,7 @@ public sealed class WorkerPool
             {
                 Name = r.Name, Sex = r.Sex, Type = r.Type, Salary = r.Salary,
                 OriginalSalary = r.Salary, Talent = r.Talent, Age = r.Age, Comment = r.Comment,
-                Employer = 100, PlaneId = -1, Happiness = 100,
+                Employer = WorkerType.Reserve, PlaneId = -1, Happiness = 100,
             });
         FemaleNames.AddRange(t.FemaleNames);
         MaleNames.AddRange(t.MaleNames);
@@ -66,7 +66,7 @@ public sealed class WorkerPool
                     // Computer-owned employers lose the worker silently; only humans get the
                     // advisor message and quit event.
                     if (emp.Owner == PlayerKind.Human) Quit(w, emp, wk);
-                    wk.Employer = 100;
+                    wk.Employer = WorkerType.Reserve;
                     // Called after Employer changes so the employer's mapping sees the worker
                     // gone.
                     emp.MapWorkers(false);
@@ -79,7 +79,7 @@ public sealed class WorkerPool
 
         // Yesterday's applicants go back to plain free before today's are drawn, so offers last
         // one day.
-        foreach (var wk in Workers) if (wk.Employer == 101) wk.Employer = 100;
+        foreach (var wk in Workers) if (wk.Employer == WorkerType.Jobless) wk.Employer = WorkerType.Reserve;
 
         // Draws 10 to 19 applicants of any type, then 5 or 6 of type 11 only.
         PickApplicants(rand, 10 + rand.Rand(10), anyType: true);  // everyone
@@ -102,15 +102,15 @@ public sealed class WorkerPool
                 // Probes forward with wrap-around from a random start; if none of the 100 probes
                 // fits, rnd stays on an unsuitable worker and the checks below skip it.
                 var c = Workers[(rnd + r) % n];
-                if (c.Employer != 100) continue;
-                if (!anyType && c.Type != 11) continue;
+                if (c.Employer != WorkerType.Reserve) continue;
+                if (!anyType && c.Type != WorkerType.Attendant) continue;
                 rnd = (rnd + r) % n;
                 break;
             }
             var w = Workers[rnd];
-            if (w.Employer != 100) continue;
-            if (!anyType && w.Type != 11) continue;
-            w.Employer = 101;
+            if (w.Employer != WorkerType.Reserve) continue;
+            if (!anyType && w.Type != WorkerType.Attendant) continue;
+            w.Employer = WorkerType.Jobless;
             w.Salary   = w.OriginalSalary;   // they don't respect your kickback
             got++;
         }
@@ -119,7 +119,7 @@ public sealed class WorkerPool
     internal static void Quit(World w, Player emp, Worker wk)
     {
         // Message id is 2000 + Type + 100 * Sex, e.g. a type 11 male gives 2111.
-        w.Events.Publish(new AdvisorMessage(emp, 0, 2000 + wk.Type + wk.Sex * 100, wk.Name));
+        w.Events.Publish(new AdvisorMessage(emp, AdvisorMessage.Secretary, 2000 + wk.Type + wk.Sex * 100, wk.Name));
         w.Events.Publish(new WorkerQuit(emp, wk));
     }
 
@@ -132,10 +132,10 @@ public sealed class WorkerPool
         NameRandom.SetSeed(Seed(w) + 7919);
         // Ten new workers are added whenever fewer than 40 free or applying workers of that type
         // have Talent over 60.
-        if (CountFreeTalented(10) < 40)
+        if (CountFreeTalented(WorkerType.Pilot) < 40)
             for (int i = 0; i < 10; i++)
             {
-                var wk = new Worker { Type = 10 };
+                var wk = new Worker { Type = WorkerType.Pilot };
                 // Type 10 is male when Rand(100) > 20, about 79 in 100; type 11 below uses
                 // NameRandom and is male only above 80.
                 wk.Sex    = rand.Rand(100) > 20 ? 1 : 0;
@@ -147,10 +147,10 @@ public sealed class WorkerPool
                 wk.Age    = 19 + rand.Rand(50);
                 Finish(wk);
             }
-        if (CountFreeTalented(11) < 40)
+        if (CountFreeTalented(WorkerType.Attendant) < 40)
             for (int i = 0; i < 10; i++)
             {
-                var wk = new Worker { Type = 11 };
+                var wk = new Worker { Type = WorkerType.Attendant };
                 wk.Sex    = NameRandom.Rand(100) > 80 ? 1 : 0;
                 wk.Name   = RandomName(wk.Sex == 1);
                 wk.Salary = (30 + rand.Rand(50)) * 100;
@@ -165,7 +165,7 @@ public sealed class WorkerPool
     private void Finish(Worker wk)
     {
         wk.Comment        = "";
-        wk.Employer       = 100;
+        wk.Employer       = WorkerType.Reserve;
         wk.Happiness      = 100;
         wk.WarnedToday    = false;
         wk.OriginalSalary = wk.Salary;
@@ -176,7 +176,7 @@ public sealed class WorkerPool
     {
         int n = 0;
         foreach (var w in Workers)
-            if ((w.Employer == 100 || w.Employer == 101) && w.Type == type && w.Talent > 60) n++;
+            if ((w.Employer == WorkerType.Reserve || w.Employer == WorkerType.Jobless) && w.Type == type && w.Talent > 60) n++;
         return n;
     }
 
@@ -194,15 +194,15 @@ public sealed class WorkerPool
     /// <summary>Make a free worker of the given type available (deterministic per seed).</summary>
     public void EnsureAdvisor(World w, int type)
     {
-        foreach (var x in Workers) if (x.Employer == 101 && x.Type == type) return;
+        foreach (var x in Workers) if (x.Employer == WorkerType.Jobless && x.Type == type) return;
         if (Workers.Count == 0) return;
         var rand = new Core.TeakRand(Seed(w));
         for (int tries = 0; tries < 1000; tries++)
         {
             var wk = Workers[rand.Rand(Workers.Count)];
-            if (wk.Employer == 100 && wk.Type == type)
+            if (wk.Employer == WorkerType.Reserve && wk.Type == type)
             {
-                wk.Employer = 101;
+                wk.Employer = WorkerType.Jobless;
                 wk.Salary   = wk.OriginalSalary;
                 return;
             }

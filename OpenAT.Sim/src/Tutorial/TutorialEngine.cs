@@ -28,7 +28,7 @@ namespace OpenAT.Sim.Tutorial
         /// 0.
         /// </summary>
         public static bool FiguresMayMove(World w) =>
-            w.Difficulty != 0 || !w.Tutorial.Active || w.Tutorial.Step >= 1100;
+            w.Difficulty != 0 || !w.Tutorial.Active || w.Tutorial.Step >= TutorialStep.GoToBoss;
 
         /// <summary>
         /// Room windows are allowed at step 0 and from step 1200 on.
@@ -37,20 +37,20 @@ namespace OpenAT.Sim.Tutorial
             w.Difficulty != 0 || !w.Tutorial.Active || w.Tutorial.Step == 0
             || w.Tutorial.Step >= 1200;
 
-        public static bool HallClicksBlocked(World w) => At(w, 1310);
+        public static bool HallClicksBlocked(World w) => At(w, TutorialStep.GoToOffice);
 
         /// <summary>First traveller at step 1600: placed at the leftmost of the sampled spots.</summary>
         public static bool SpawnFirstPassenger(World w, Hall.HallState hall, Core.TeakRand rand,
             int airline, int planeId, int planIndex)
         {
-            if (airline != w.LocalPlayer || !At(w, 1600)) return false;
+            if (airline != w.LocalPlayer || !At(w, TutorialStep.InHall)) return false;
 
             // Keeps the spot furthest to the left (smallest X) out of 101 samples; any sample may
             // be empty.
-            var place = hall.RandomRune(2000, type: 0, rand);
+            var place = hall.RandomRune(Hall.RuneId.Creation, type: 0, rand);
             for (int i = 0; i < 100; i++)
             {
-                var cand = hall.RandomRune(2000, type: 0, rand);
+                var cand = hall.RandomRune(Hall.RuneId.Creation, type: 0, rand);
                 if (cand.HasValue && (!place.HasValue || cand.Value.X < place.Value.X))
                     place = cand;
             }
@@ -59,11 +59,11 @@ namespace OpenAT.Sim.Tutorial
             int id = hall.CustomerId(sex: 0, kind, rand);
             if (place.HasValue && id >= 0)
                 hall.AddPersonToQueue(id, place.Value, Hall.Reason.Flying,
-                    airline, planeId, planIndex, 10, first: false);
+                    airline, planeId, planIndex, Hall.Mood.Ticket, first: false);
 
             // Moves to step 1602 even when no spot or customer was found, so step 1600 only spawns
             // once.
-            Advance(w, 1602, skipCurrent: true, null, 1602);
+            Advance(w, TutorialStep.PassengersComing, skipCurrent: true, null, 1602);
             return true;
         }
 
@@ -72,28 +72,28 @@ namespace OpenAT.Sim.Tutorial
         /// </summary>
         public static void PassengerAtCheckIn(World w, int airline)
         {
-            if (airline == w.LocalPlayer && At(w, 1602))
-                Advance(w, 1603, skipCurrent: true, null, 1603);
+            if (airline == w.LocalPlayer && At(w, TutorialStep.PassengersComing))
+                Advance(w, TutorialStep.CheckingIn, skipCurrent: true, null, 1603);
         }
 
         public static void PassengerInWaitingZone(World w, int airline)
         {
-            if (airline == w.LocalPlayer && At(w, 1603))
-                Advance(w, 1604, skipCurrent: true, null, 1604);
+            if (airline == w.LocalPlayer && At(w, TutorialStep.CheckingIn))
+                Advance(w, TutorialStep.Waiting, skipCurrent: true, null, 1604);
         }
 
         public static void PlaneReachedGate(World w, int airline)
         {
-            if (airline == w.LocalPlayer && At(w, 1604))
-                Advance(w, 1605, skipCurrent: true, null, 1605);
+            if (airline == w.LocalPlayer && At(w, TutorialStep.Waiting))
+                Advance(w, TutorialStep.PlaneAtGate, skipCurrent: true, null, 1605);
         }
 
         public static void PlaneLeftGate(World w, int airline)
         {
-            if (airline != w.LocalPlayer || !At(w, 1605)) return;
+            if (airline != w.LocalPlayer || !At(w, TutorialStep.PlaneAtGate)) return;
             // Set before Advance, so handlers of the event already see the monolog flag.
             w.Tutorial.Monolog = true;
-            Advance(w, 2000, skipCurrent: true, null, 1606, 2000);
+            Advance(w, TutorialStep.PlaneLeft, skipCurrent: true, null, 1606, 2000);
         }
     }
 }
