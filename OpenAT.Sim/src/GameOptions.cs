@@ -14,7 +14,7 @@ namespace OpenAT.Sim
         public bool RandomStartDay = true;
         public bool ShortBriefing = true;        // ☑ SHORT BRIEFING
         public bool Autosave = true;             // ☑ BACKUP CURRENT GAME
-        public bool FixLoanInterest = true;        // F17 lower credit line
+        public bool FixLoanInterest = true;        // lower credit line
 
         // ── Arithmetic/data fixes of the original game's behaviour. ──
         public bool FixFirstClassDemand = true;    // AND CL,0FE => CL,0FA -> 97F97/97FC1
@@ -23,49 +23,49 @@ namespace OpenAT.Sim
         /// original game's behaviour without affecting the others.
         /// </summary>
         public bool FixComputerBonusAbs = true;    // unique abs trigger -> 6096/609C/6366/636C
-        public bool FixCreditLimit = true;         // F18 higher DOS predicate -> 3F783
-        public bool FixOverdraftInterest = true;   // F19 overdue 2% -> 3F992
-        public bool FixLoanRepayCash = true;       // F31 cash concept inversion -> 3F032
-        public bool FixShareSaleFee = true;        // F32 effective gross fee -> 72D08
-        public bool FixDividendStatistics = true;  // F34 dividends in revenue, not profit -> CAE9/CAD5
-        public bool FixDilutionFreeFloat = true;   // F35 stale cap base -> 280E0
-        public bool FixShareIssueRounding = true;  // F36 straight per-share rounding -> 281C7
-        public bool FixProfitMissionProgress = true; // F37 high numeric id -> 79336/79357
-        public bool FixFinanceAdvisorPerk = true;  // F38 finance text/runtime dispatch -> 21D9A
-        public bool FixCrewMapping = true;         // F39 unused train commands -> select cabin crew
-        public bool FixFreightTonnageCount = true; // F40 count tonnage in freight mission counter
-        public bool FixOutOfGatesCounter = true;   // F41 omit cargo-delay marker -> 54C1D
-        public bool FixPasteCabinEquipment = true; // F42 MXY fields -> IX fields
+        public bool FixCreditLimit = true;         // higher DOS predicate -> 3F783
+        public bool FixOverdraftInterest = true;   // overdue 2% -> 3F992
+        public bool FixLoanRepayCash = true;       // cash concept inversion -> 3F032
+        public bool FixShareSaleFee = true;        // effective gross fee -> 72D08
+        public bool FixDividendStatistics = true;  // dividends in revenue, not profit -> CAE9/CAD5
+        public bool FixDilutionFreeFloat = true;   // stale cap base -> 280E0
+        public bool FixShareIssueRounding = true;  // straight per-share rounding -> 281C7
+        public bool FixProfitMissionProgress = true; // high numeric id -> 79336/79357
+        public bool FixFinanceAdvisorPerk = true;  // finance text/runtime dispatch -> 21D9A
+        public bool FixCrewMapping = true;         // unused train commands -> select cabin crew
+        public bool FixFreightTonnageCount = true; // count tonnage in freight mission counter
+        public bool FixOutOfGatesCounter = true;   // omit cargo-delay marker -> 54C1D
+        public bool FixPasteCabinEquipment = true; // MXY fields -> IX fields
         /// <summary>
         /// Repair costs are clamped at 65535, the largest unsigned 16-bit value, so a large cost
         /// stops at that ceiling instead of wrapping to a small number.
         /// </summary>
-        public bool FixRepairCostOverflow = true;  // F43 clamp cost at 65535 -> 5AAE0
-        public bool FixHiddenBonusDeduction = true; // F44 subtract cents before split -> 7310A
+        public bool FixRepairCostOverflow = true;  // clamp cost at 65535 -> 5AAE0
+        public bool FixHiddenBonusDeduction = true; // subtract cents before split -> 7310A
         /// <summary>
         /// Minutes carry into a full hour at 60, so flight time past 59 minutes adds an hour rather
         /// than wrapping.
         /// </summary>
-        public bool FixFlightHourWrap = true;      // F45 60-minute carry -> 6098E/6B5EA
-        public bool FixMissionBranchTries = true;  // F46 use current mission tries -> 761B5
-        public bool FixRouteAvgFlown = true;       // F47 success count as successful hours -> 7160F
-        public bool FixStatisticsDayShift = true;  // F48 520/530/540/550 day base -> CBBC
-        public bool FixHallWestboundLane = true;   // F49 hall aircraft flipHorizontal..westbound -> 58ADB
+        public bool FixFlightHourWrap = true;      // 60-minute carry -> 6098E/6B5EA
+        public bool FixMissionBranchTries = true;  // use current mission tries -> 761B5
+        public bool FixRouteAvgFlown = true;       // success count as successful hours -> 7160F
+        public bool FixStatisticsDayShift = true;  // 520/530/540/550 day base -> CBBC
+        public bool FixHallWestboundLane = true;   // hall aircraft flipHorizontal..westbound -> 58ADB
         /// <summary>
         /// Applies to the same routine as FixHallWestboundLane; the two flags are separate so each
         /// hall change can be switched alone.
         /// </summary>
-        public bool FixHallWaitPatience = true;    // F50 initializeWaitingTimer called twice -> 58ADB
-        public bool FixHallMonitorSpot = true;     // F51 Zurich shadow at 500 not 167 -> 587FD
-        public bool FixSabotageDelayStatistic = true; // F52 count final valid delay second -> 584A6
-        public bool FixSabotageRetrigger = true;   // F53 rolled second-time trigger check -> 547E1/54060
-        public bool FixImpoundComputerPlanes = true; // F54 aggregate report input -> 54A25
-        public bool FixRouteTheftTransfer = true;  // F55 count transferred excess aircraft -> 64C15
-        public bool FixSabotageSpecialAffordability = true; // F56 count bribe-only second option -> 656E4
-        public bool FixSpecialPrankTrust = true;   // F57 Special prank twice failure -> 6D8AB
-        public bool FixSpecialPrankNeeded = true;  // F58 count material needed by Special -> 6D8AB
-        public bool FixRobotRocketPrices = true;   // F59 charge copy -> base robot cost -> 6A5F2
-        public bool FixLaptopFullInventory = true; // F60 capacity parameter sign -> 7308F
+        public bool FixHallWaitPatience = true;    // initializeWaitingTimer called twice -> 58ADB
+        public bool FixHallMonitorSpot = true;     // Zurich shadow at 500 not 167 -> 587FD
+        public bool FixSabotageDelayStatistic = true; // count final valid delay second -> 584A6
+        public bool FixSabotageRetrigger = true;   // rolled second-time trigger check -> 547E1/54060
+        public bool FixImpoundComputerPlanes = true; // aggregate report input -> 54A25
+        public bool FixRouteTheftTransfer = true;  // count transferred excess aircraft -> 64C15
+        public bool FixSabotageSpecialAffordability = true; // count bribe-only second option -> 656E4
+        public bool FixSpecialPrankTrust = true;   // Special prank twice failure -> 6D8AB
+        public bool FixSpecialPrankNeeded = true;  // count material needed by Special -> 6D8AB
+        public bool FixRobotRocketPrices = true;   // charge copy -> base robot cost -> 6A5F2
+        public bool FixLaptopFullInventory = true; // capacity parameter sign -> 7308F
 
         public bool Widescreen = true;           // ☑ WIDESCREEN
         public bool PlannerEnhancements = true;  // ☑ PLANNER ENHANCEMENTS
