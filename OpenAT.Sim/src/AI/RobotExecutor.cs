@@ -197,7 +197,7 @@ public static class RobotExecutor
                         if (ShortFlightsReject(c, o)) continue;
                         // Local offers need a margin: the base price must not exceed 80 % of the
                         // premium. Example: premium 10000 allows a base price up to 8000.
-                        if (w.ContractBasePrice(hv, o.From, 100) > o.Premium * 8L / 10L) continue;
+                        if (w.ContractBasePrice(o.From, o.To, 100) > o.Premium * 8L / 10L) continue;
                         if (!TutorialLimitOk(c, src)) continue;
                         TakeOrder(c, board, src, cityIndex, i, plane, hourv); break;
                     }
@@ -226,7 +226,7 @@ public static class RobotExecutor
                         Contract o = board.Offers[best];
                         // The nearest-offer pass compares the base price with the full premium,
                         // with no 80 % margin.
-                        if (w.ContractBasePrice(hv, o.From, 100) <= o.Premium && TutorialLimitOk(c, src))
+                        if (w.ContractBasePrice(o.From, o.To, 100) <= o.Premium && TutorialLimitOk(c, src))
                             TakeOrder(c, board, src, cityIndex, best, plane, hourv);
                     }
                 }

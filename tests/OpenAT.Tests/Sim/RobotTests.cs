@@ -90,4 +90,33 @@ public sealed class RobotTests
         Assert.False(RobotShortcuts.AppendFlight(w, p, plane, 1, route.Id, 0, 11, 50, false));
         Assert.Equal(before, plane.Plan.Entries);
     }
+
+    // A robot at the travel agency weighs an order from where its plane stands by the price of
+    // that order's flight: at half that price it is left, at twice it is taken.
+    [Fact]
+    public void ARobotWeighsALocalOrderByItsFlightsPrice()
+    {
+        var w = HeadlessRunner.NewGame(Data.Value, 1, 7).World;
+        var p = w.Players[1];
+        RobotExecutor.FreePoint(w, p, p.Planes.Items.First(), out int city, out _);
+        var board = w.TravelAgency;
+        board.RefillTicks = 0;
+        var offer = board.Offers.First(o => o.From == city);
+        foreach (var o in board.Offers) o.Premium = 0;
+        int price = w.ContractBasePrice(offer.From, offer.To, 100);
+        int held = p.Contracts.Count;
+        void Visit(int premium)
+        {
+            offer.Premium = premium;
+            p.Robot.Current = RobotAction.TravelAgency;
+            p.Robot.LastExecTime = -1;
+            RobotExecutor.Execute(w, p);
+        }
+
+        Visit(price / 2);
+        Assert.Equal(price / 2, offer.Premium);          // left on the board
+        Visit(price * 2);
+        Assert.Equal(0, offer.Premium);                  // taken
+        Assert.Equal(held + 1, p.Contracts.Count);
+    }
 }

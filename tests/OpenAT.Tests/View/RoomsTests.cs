@@ -152,6 +152,11 @@ public sealed class RoomsTests : IDisposable
         Assert.Equal(before.Local.Money - Advertising.PriceOf(AdType.Company, 0), Read(3).Local.Money);
         Assert.Equal(1, after.Clock.Date);
         Assert.Equal(0, after.Auctions.Gates[0].Player);
+
+        // On day 5 the fourth gate's slip lies over the third city's: the click bids on the gate.
+        const string Day = "callday; wait 700; click 412 400; wait 30; stop; ";
+        (_, after, _) = Play(Begin + Day + Day + Day + Day + Day + "room 108; wait 10; click 20 160; wait 10; ");
+        Assert.Equal((5, 0, -1), (after.Clock.Date, after.Auctions.Gates[3].Player, after.Auctions.Cities[2].Player));
     }
 
     // V12: the mechanic's repair list sets the first plane's target to 80; the first plane gets

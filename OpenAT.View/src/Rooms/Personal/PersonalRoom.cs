@@ -184,9 +184,7 @@ namespace OpenAT.View.Rooms.Personal
 
         protected override void Hotspots(InputState input)
         {
-            // The exit lies over the pills id, so a click there runs the pills dialog like the
-            // hotspot does.
-            Exit(ClickPills, 0, 183, 293);
+            Exit(20, 0, 183, 293);
             Hot(385, 145, 566, 352, ClickA, 0);
             Hot(177, 94, 329, 248, ClickB, 0);
             // The pills spot exists only while the owner lacks item 8.

@@ -103,8 +103,20 @@ namespace OpenAT.View.Rooms.Tafel
             {
                 Player p = w.Local;
                 bool found = false;
-                // Only the first slip under the mouse is taken, cities before gates. An overlapped
-                // slip gets no hotspot even if the top one is not biddable.
+                // Only the first slip under the mouse is taken, gates before cities, as the gate
+                // slips are drawn over them. An overlapped slip gets no hotspot even if the top one
+                // is not biddable.
+                for (int n = 0; n < 7 && !found; n++)
+                {
+                    AuctionSlip a = w.Auctions.Gates[n];
+                    if (a.ObjectId != -1 && InSlip(TafelLayout.GateSlot(n), n, out RectInt r))
+                    {
+                        found = true;
+                        if (a.Player != p.Index)
+                            Hot(r.xMin, r.yMin, r.xMax, r.yMax, ClickGate + n,
+                                look: CursorLook.Hot);
+                    }
+                }
                 for (int n = 0; n < 7 && !found; n++)
                 {
                     AuctionSlip a = w.Auctions.Cities[n];
@@ -115,17 +127,6 @@ namespace OpenAT.View.Rooms.Tafel
                         // player does not rent that city yet.
                         if (a.Player != p.Index && p.RentCities[a.ObjectId].Rank == 0)
                             Hot(r.xMin, r.yMin, r.xMax, r.yMax, ClickCity + n,
-                                look: CursorLook.Hot);
-                    }
-                }
-                for (int n = 0; n < 7 && !found; n++)
-                {
-                    AuctionSlip a = w.Auctions.Gates[n];
-                    if (a.ObjectId != -1 && InSlip(TafelLayout.GateSlot(n), n, out RectInt r))
-                    {
-                        found = true;
-                        if (a.Player != p.Index)
-                            Hot(r.xMin, r.yMin, r.xMax, r.yMax, ClickGate + n,
                                 look: CursorLook.Hot);
                     }
                 }
